@@ -1,0 +1,3 @@
+namespace Alvefen.Overlay.Services.AldaDexAdmin;
+
+public sealed record LiveFeedPageState(bool Enabled);

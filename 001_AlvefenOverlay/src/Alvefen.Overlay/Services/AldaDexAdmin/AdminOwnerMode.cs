@@ -1,0 +1,27 @@
+namespace Alvefen.Overlay.Services.AldaDexAdmin;
+
+public static class AdminOwnerMode
+{
+    public static readonly IReadOnlyList<string> ServerGroups = ["Overview", "Rules", "Voice", "Communication"];
+
+    public static bool FallbackApplies(AdminGateOutcome outcome)
+        => outcome is AdminGateOutcome.Forbidden_ServerAccess or
+               AdminGateOutcome.Denied_ServerAccess or
+               AdminGateOutcome.ProviderDown or
+               AdminGateOutcome.NotLinked or
+               AdminGateOutcome.OverlayOutdated;
+
+    public static AldaDexServerAccess EmptyAccess(string? aldaDexServerId)
+        => AldaDexServerAccess.Create(
+            aldaDexServerId ?? "",
+            isOwner: false,
+            features: [],
+            permissions: [],
+            platformOwner: false);
+
+    public static bool AreaAllowed(AdminArea area) => area is
+        AdminArea.Management or AdminArea.Harbor or AdminArea.World or AdminArea.Access;
+
+    public static bool TabAllowed(string tab) => tab is
+        "Players" or "Support" or "Map" or "Garage" or "Wallet" or "Server" or "Team";
+}

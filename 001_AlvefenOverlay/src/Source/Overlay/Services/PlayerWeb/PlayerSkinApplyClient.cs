@@ -1,0 +1,10 @@
+namespace Alvefen.Overlay.Services.PlayerWeb;
+
+public sealed record PlayerSkinApplyResult(
+    PlayerSkinApplyOutcome Outcome,
+    string? JobId = null,
+    string? Error = null)
+{
+    public bool IsSuccess => Outcome is PlayerSkinApplyOutcome.CreatedByYou
+        or PlayerSkinApplyOutcome.RequestCreated;
+}

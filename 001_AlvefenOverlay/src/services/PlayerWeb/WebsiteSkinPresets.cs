@@ -1,0 +1,93 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Alvefen.Overlay.Services.SkinCodes;
+
+namespace Alvefen.Overlay.Services.PlayerWeb;
+
+/// <summary>One decoded website preset.</summary>
+public sealed record WebsiteSkinPreset(
+    string Id,
+    string Name,
+    string? Species,
+    ImportedSkin Skin,
+    JsonObject Raw);
+
+/// <summary>Read outcome: the store's availability alongside its presets.</summary>
+public sealed record WebsitePresetsRead(
+    WebsitePresetsAvailability Availability,
+    IReadOnlyList<WebsiteSkinPreset> Presets);
+
+/// <summary>
+/// Website preset payload convention: at most 200 presets and 60-char names.
+/// </summary>
+public static class WebsiteSkinPresets
+{
+    public const int MaxPresets = 200;
+    public const int MaxNameLength = 60;
+
+    /// <summary>Decode a stored payload via SkinCodeImporter; null for an invalid
+    /// id or anything the importer rejects.</summary>
+    public static WebsiteSkinPreset? FromPayload(JsonObject payload)
+    {
+        if (payload["id"] is not JsonValue { } idVal || !idVal.TryGetValue<string>(out var id) || id is not { Length: > 0 and <= 64 }) return null;
+        var name = payload["name"] is JsonValue { } nameVal && nameVal.TryGetValue<string>(out var n) && !string.IsNullOrWhiteSpace(n)
+            ? n.Trim() : "Preset";
+        var parsed = SkinCodeImporter.Parse(payload.ToJsonString());
+        if (parsed.Skin is not { Format: "AldaDex" } skin) return null;
+        return new WebsiteSkinPreset(id, name.Length > MaxNameLength ? name[..MaxNameLength] : name,
+            skin.Species, skin, (JsonObject)payload.DeepClone());
+    }
+
+    /// <summary>Build a payload from editor state. renderMode is always
+    /// "standard".</summary>
+    public static JsonObject Create(
+        string id, string name, string? species, bool female,
+        IReadOnlyDictionary<string, string> colors,
+        int variation, int pattern, int theme,
+        DateTimeOffset createdAt)
+    {
+        var palette = new JsonObject();
+        foreach (var (slot, region, keyLower) in SkinRegionNames.Map)
+        {
+            if (colors.TryGetValue(slot, out var hex) && SkinEditorModel.TryNormalizeHex(hex, out var norm))
+                palette[keyLower] = norm.ToLowerInvariant();
+        }
+        return new JsonObject
+        {
+            ["id"] = id,
+            ["name"] = name.Trim().Length > MaxNameLength ? name.Trim()[..MaxNameLength] : name.Trim(),
+            ["species"] = species,
+            ["sex"] = female ? "female" : "male",
+            ["variation"] = variation,
+            ["pattern"] = pattern,
+            ["theme"] = theme,
+            ["palette"] = palette,
+            ["renderMode"] = "standard",
+            ["createdAt"] = createdAt.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
+        };
+    }
+
+    /// <summary>A JSON array of up to MaxPresets entries, each holding the
+    /// payload's name, species and the payload itself.</summary>
+    public static string ToDraftsJson(IEnumerable<JsonObject> payloads) =>
+        new JsonArray(payloads.Take(MaxPresets).Select(p => (JsonNode?)new JsonObject
+        {
+            ["name"] = p["name"]?.DeepClone(),
+            ["species"] = p["species"]?.DeepClone(),
+            ["payload"] = p.DeepClone(),
+        }).ToArray()).ToJsonString();
+
+    /// <summary>Prepend a freshly created payload to the known preset list,
+    /// unless a preset with its id is already present.</summary>
+    public static IReadOnlyList<JsonObject> WithAdded(IReadOnlyList<WebsiteSkinPreset> fresh, JsonObject added)
+    {
+        var id = added["id"]!.GetValue<string>();
+        var list = fresh.Select(p => p.Raw).ToList();
+        if (fresh.Any(p => p.Id == id)) return list;
+        list.Insert(0, added);
+        return list;
+    }
+
+    public static IReadOnlyList<JsonObject> WithRemoved(IReadOnlyList<WebsiteSkinPreset> fresh, string id) =>
+        fresh.Where(p => p.Id != id).Select(p => p.Raw).ToList();
+}

@@ -1,0 +1,5 @@
+namespace Alvefen.Contracts;
+
+public sealed record EffectiveFeatureStateDto(
+    string FeatureKey,
+    EffectiveFeatureMode Mode);

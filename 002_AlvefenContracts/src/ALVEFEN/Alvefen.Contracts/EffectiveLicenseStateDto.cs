@@ -1,0 +1,10 @@
+using System;
+
+namespace Alvefen.Contracts;
+
+public sealed record EffectiveLicenseStateDto(
+    bool Usable,
+    LicenseStatus? Status,
+    bool IsTrial,
+    bool GraceActive,
+    DateTimeOffset? ExpiresAt);

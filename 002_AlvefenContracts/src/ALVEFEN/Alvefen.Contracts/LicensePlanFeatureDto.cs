@@ -1,0 +1,5 @@
+namespace Alvefen.Contracts;
+
+public sealed record LicensePlanFeatureDto(
+    string FeatureKey,
+    bool Enabled);

@@ -1,0 +1,11 @@
+using System;
+
+namespace Alvefen.Contracts;
+public sealed record SupportAiGapDto(
+    Guid Id,
+    int? TicketNumber,
+    string Question,
+    string Language,
+    DateTimeOffset At,
+    bool Resolved,
+    string ResolvedBy);

@@ -1,0 +1,9 @@
+namespace Alvefen.Contracts;
+
+public sealed record DiscordGuildLinkDto(
+    Guid Id,
+    string GuildId,
+    Guid TenantId,
+    Guid? ServerId,
+    DateTimeOffset CreatedAt,
+    IReadOnlyList<string>? Languages = null);

@@ -1,0 +1,4 @@
+namespace Alvefen.Contracts;
+
+public sealed record SessionExchangeRequestDto(
+    string Code);

@@ -1,0 +1,5 @@
+namespace Alvefen.Contracts;
+
+public sealed record AuthProvidersDto(
+    bool Steam,
+    bool Discord);

@@ -1,0 +1,3 @@
+namespace Alvefen.Contracts;
+
+public sealed record BuySkinRequestDto(string? ShopSkinId);

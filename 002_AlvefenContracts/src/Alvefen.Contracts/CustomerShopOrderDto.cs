@@ -1,0 +1,26 @@
+namespace Alvefen.Contracts;
+
+public sealed record CustomerShopOrderDto(
+    Guid Id,
+    string State,
+    ShopProductSnapshotDto Product,
+    string? GuildId,
+    string DiscordUserId,
+    string PlayerName,
+    string SteamId64,
+    string? PayPalOrderId,
+    string? CaptureId,
+    string? DisputeId,
+    string PaymentMode,
+    bool CreditDryRun,
+    string? ReversalState,
+    string? LastErrorCode,
+    string? LastErrorMessage,
+    DateTimeOffset CreatedAt,
+    DateTimeOffset UpdatedAt,
+    DateTimeOffset? PaidAt,
+    DateTimeOffset? CreditedAt,
+    DateTimeOffset? RefundedAt,
+    IReadOnlyList<string> AllowedActions,
+    bool IdentifiersMasked = false,
+    string PaymentMethod = "paypal-rest");

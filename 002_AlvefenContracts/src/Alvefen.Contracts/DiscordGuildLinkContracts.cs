@@ -1,0 +1,5 @@
+namespace Alvefen.Contracts;
+
+public sealed record SaveDiscordGuildLinkRequest(
+    string GuildId,
+    Guid? ServerId);

@@ -1,0 +1,6 @@
+using System;
+
+namespace Alvefen.Contracts;
+
+public sealed record ChangeLicensePlanRequestDto(
+    Guid LicensePlanId);

@@ -1,0 +1,28 @@
+namespace Alvefen.Contracts;
+
+public sealed record OverlayAuthDiagnosticsDto(
+    bool OverlayConnected,
+    DateTimeOffset? TokenStoredAt,
+    string? StoredTokenFingerprint,
+    DateTimeOffset? LastConnectAt,
+    string? LastConnectFingerprint,
+    bool? LastConnectReplacedToken,
+    bool? LastConnectSidPresent,
+    string? LastConnectSidMatch,
+    IReadOnlyList<string>? LastConnectCookieNames,
+    bool? LastConnectWebsiteSessionStored,
+    DateTimeOffset? LastRequestAt,
+    string? LastRequestFingerprint,
+    bool? RequestUsesStoredToken,
+    int? LastStatus,
+    bool? LastHasData,
+    bool? LastOnline,
+    string SteamMatch,
+    string ServerMatch,
+    string? OverlayServerName,
+    long Calls,
+    long HasDataTrueCalls,
+    long HasDataFalseCalls,
+    bool WebsiteSessionStored,
+    DateTimeOffset? WebsiteSessionStoredAt,
+    IReadOnlyList<OverlayMeTransitionDto> Transitions);

@@ -1,0 +1,5 @@
+namespace Alvefen.Contracts;
+
+public sealed record OwnedSkinsResponseDto(
+    bool ProviderConfigured,
+    IReadOnlyList<OwnedSkinDto> Skins);

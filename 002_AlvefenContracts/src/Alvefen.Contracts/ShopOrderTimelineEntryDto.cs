@@ -1,0 +1,3 @@
+namespace Alvefen.Contracts;
+
+public sealed record ShopOrderTimelineEntryDto(DateTimeOffset At, string State);

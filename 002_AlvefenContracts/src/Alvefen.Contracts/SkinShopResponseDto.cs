@@ -1,0 +1,5 @@
+namespace Alvefen.Contracts;
+
+public sealed record SkinShopResponseDto(
+    bool ProviderConfigured,
+    IReadOnlyList<ShopSkinDto> Skins);

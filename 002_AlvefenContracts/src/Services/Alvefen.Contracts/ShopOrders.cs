@@ -1,0 +1,3 @@
+namespace Alvefen.Contracts;
+
+public sealed record ShopOrderStatusDto(bool Ok, string Code, string? Message, ShopOrderSummaryDto? Order);

@@ -1,0 +1,3 @@
+namespace Alvefen.Contracts;
+
+public sealed record WarnPlayerResponseDto(bool Ok, string Error, double? AutoBanHours);

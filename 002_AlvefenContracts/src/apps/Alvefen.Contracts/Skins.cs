@@ -1,0 +1,3 @@
+namespace Alvefen.Contracts;
+
+public sealed record GrantSkinRequestDto(string SkinId, int? Count, string Reason);

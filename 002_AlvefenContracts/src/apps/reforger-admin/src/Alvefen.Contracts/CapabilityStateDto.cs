@@ -1,0 +1,5 @@
+namespace Alvefen.Contracts;
+
+public sealed record CapabilityStateDto(
+    string Status,
+    string Reason);

@@ -1,0 +1,6 @@
+namespace Alvefen.Contracts;
+
+public sealed record CurrentPlayerResponseDto(
+    bool ProviderConfigured,
+    bool Found,
+    PlayerDto? Player);

@@ -1,0 +1,5 @@
+namespace Alvefen.Contracts;
+
+public sealed record PlayersResponseDto(
+    IReadOnlyList<PlayerDto> Players,
+    bool ProviderConfigured);

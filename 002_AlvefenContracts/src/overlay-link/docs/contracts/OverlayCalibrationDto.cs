@@ -1,0 +1,5 @@
+namespace Alvefen.Contracts;
+
+public sealed record OverlayCalibrationDto(
+    OverlayCalPointDto? A,
+    OverlayCalPointDto? B);

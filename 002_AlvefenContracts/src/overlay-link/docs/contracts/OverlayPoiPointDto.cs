@@ -1,0 +1,5 @@
+namespace Alvefen.Contracts;
+
+public sealed record OverlayPoiPointDto(
+    double X,
+    double Y);

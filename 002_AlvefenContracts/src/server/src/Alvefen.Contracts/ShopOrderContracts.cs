@@ -1,0 +1,26 @@
+namespace Alvefen.Contracts;
+
+public sealed record ShopOrderSummaryDto(
+    Guid OrderId,
+    string State,
+    string StateTextDe,
+    string StateTextEn,
+    string ProductNameDe,
+    string ProductNameEn,
+    long PriceMinor,
+    string CurrencyIso,
+    string PriceDisplayDe,
+    string PriceDisplayEn,
+    long CreditAmount,
+    string CurrencyName,
+    string CreditDisplayDe,
+    string CreditDisplayEn,
+    string SellerLegalName,
+    string ServerName,
+    string PaymentMode,
+    bool TestMode,
+    bool DryRun,
+    DateTimeOffset CreatedAt,
+    DateTimeOffset UpdatedAt,
+    string? RecipientName = null,
+    string? RecipientSteamIdMasked = null);

@@ -1,0 +1,5 @@
+namespace Alvefen.Contracts;
+
+public sealed record ShopBuyerOrderRequestDto(
+    string GuildId,
+    string DiscordUserId);
