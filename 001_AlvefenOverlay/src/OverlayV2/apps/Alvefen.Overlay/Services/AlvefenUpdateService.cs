@@ -83,6 +83,7 @@ public sealed class AlvefenUpdateService : IDisposable
             manifest.Size, manifest.Sha256, DateTimeOffset.UtcNow.AddMinutes(5), nonce);
         UpdatePaths.WriteJson(instructionPath, instruction);
         var start = new ProcessStartInfo(helper) { UseShellExecute = false, CreateNoWindow = true };
+        start.ArgumentList.Add("--install-update");
         start.ArgumentList.Add(instructionPath);
         using var process = Process.Start(start) ?? throw new IOException("Cannot launch update helper.");
         var deadline = DateTime.UtcNow.AddSeconds(30);
