@@ -64,6 +64,10 @@ public static partial class AlvefenAdminCapabilities
     public static bool CanManageTickets(bool owner, IReadOnlyCollection<string> perms) =>
         owner || perms.Contains(TicketsManage);
 
+    /// <summary>Any ticket permission (see <see cref="TicketsAny"/>) lets the holder use tickets.</summary>
+    public static bool CanUseTickets(bool owner, IReadOnlyCollection<string> perms) =>
+        owner || TicketsAny.Any(perms.Contains);
+
     public static bool CanModeratePlayers(bool owner, IReadOnlyCollection<string> perms) =>
         owner || perms.Contains(Players);
 

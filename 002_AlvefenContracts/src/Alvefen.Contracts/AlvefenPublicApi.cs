@@ -2,14 +2,6 @@ namespace Alvefen.Contracts;
 
 // 外部消費者 (Web Companion) 向け read-only DTO 群。
 
-/// <summary>テレポート先候補 1 件 (外部公開 read-only)。Coordinate44 は string で保持 (information loss 回避)。</summary>
-public sealed record TeleportLocationDto(
-    string LocationId,
-    string Name,
-    string Coordinate44,
-    string? RegionFingerprint,
-    AlvefenPoint Spawn);
-
 /// <summary>テレポート候補一覧の読み取り結果 (provider 設定有無フラグを含む)。</summary>
 public sealed record TeleportLocationsResponseDto(
     bool ProviderConfigured,

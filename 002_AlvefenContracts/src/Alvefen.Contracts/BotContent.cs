@@ -5,24 +5,24 @@ namespace Alvefen.Contracts
     using System.Text.Json.Serialization;
 
     public sealed record BotContentCardDto(
-        string Id,
-        string Kind,
+        string Key,
         string Category,
+        string CategoryGroup,
         string Icon,
         string Name,
-        string Summary,
-        string ChannelName,
+        string Description,
+        string Channel,
         bool ChannelMissing,
-        string ChannelNote,
+        string Note,
         string Status,
-        string StatusLabel,
-        string StatusHint,
-        bool Customized,
+        string Headline,
+        string Outcome,
+        bool Locked,
         bool Enabled,
         bool Published,
         DateTimeOffset? UpdatedAt,
         string UpdatedBy,
-        string ContentKey,
+        string SystemKey,
         Guid? EmbedId,
         int? Color);
 

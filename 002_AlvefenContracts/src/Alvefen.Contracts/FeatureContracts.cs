@@ -46,10 +46,16 @@ public sealed record DietEntryDto(
 
 // ===================== Teleport =====================
 
-/// <summary>One teleport destination, optionally restricted by the player's health/growth.</summary>
+/// <summary>One teleport destination, optionally restricted by the player's health/growth.
+/// The read-only external shape adds LocationId, Coordinate44 (kept as a string, no information
+/// loss), the region fingerprint and the spawn point.</summary>
 public sealed record TeleportLocationDto(
     string Id,
     string Name,
     double? Cost = null,
     double? MinHealthPct = null,
-    double? MaxGrowthPct = null);
+    double? MaxGrowthPct = null,
+    string? LocationId = null,
+    string? Coordinate44 = null,
+    string? RegionFingerprint = null,
+    AlvefenPoint? Spawn = null);

@@ -45,7 +45,7 @@ public static class OfficialDiscordContentCatalog
         Item("official.welcome", "Start", "Willkommen", "#welcome — erste Nachricht für neue Mitglieder.", new DiscordEmbedContent(
             Title: "👋 Willkommen bei Alvefen",
             Description: "Alvefen ist das Multi-Server-Overlay für The Isle. Melde dich über Steam an und nutze servergebundene Features – präsentiert mit dem Branding deines Servers.",
-            ImageUrl: null, Author: "Alvefen", AccentColor: Accent, Url: null, ThumbnailUrl: null,
+            ImageUrl: null, Author: "Alvefen", Color: Accent, Footer: null, ThumbnailUrl: null,
             Fields:
             [
                 F("Los geht's", "1. Lies {rules}\n2. Erfahre mehr in {information}\n3. Lade Alvefen über {downloads} herunter\n4. Hilfe? {supportInfo}", "Getting started", "1. Read {rules}\n2. Learn more in {information}\n3. Download Alvefen via {downloads}\n4. Need help? {supportInfo}"),
@@ -170,7 +170,7 @@ public static class OfficialDiscordContentCatalog
         => new(name, value, inline, nameEn, valueEn);
 
     private static DiscordButtonContent B(string id, string label, string? emoji = null, string? style = null, string? labelEn = null)
-        => new(id, label, emoji, style, LabelEn: labelEn);
+        => new(id, label, emoji, style, Url: null, LabelEn: labelEn);
 
     private static DiscordContentDefinitionInfo Item(string key, string group, string label, string description, DiscordEmbedContent defaults,
         IReadOnlyList<DiscordButtonDefinition>? buttons = null, bool allowFields = true, bool allowImage = true)

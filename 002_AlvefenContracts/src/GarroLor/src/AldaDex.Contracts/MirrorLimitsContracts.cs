@@ -13,14 +13,17 @@ public sealed record MirrorGarageLimitsDto(
     GarageServerRulesDto? Rules = null
 );
 
-/// <summary>Regles serveur du garage miroir : delais, distances et couts de parking.
+/// <summary>Regles serveur du garage miroir : delais, distances et couts de parking,
+/// et les limites de stockage (par joueur, par dino).
 /// </summary>
 public sealed record GarageServerRulesDto(
     int? ParkDelaySec = null,
     int? ParkMinDistanceM = null,
     int? RestoreMinDistanceM = null,
     int? ParkCost = null,
-    int? UnparkCost = null
+    int? UnparkCost = null,
+    int? MaxStorageDinosPerPlayer = null,
+    int? PerDinoStorageLimit = null
 );
 
 /// <summary>Mise a jour du miroir des limites garage pour un serveur AldaDex.

@@ -23,7 +23,15 @@ public enum InfrastructureActionOutcome
 
     Validated = 8,
 
-    Reloaded = 9
+    Reloaded = 9,
+
+    AlreadyMatchesTarget = 10,
+
+    Executed = 11,
+
+    Converged = 12,
+
+    Executing = 13
 }
 
 /// <summary>Connection-derived health of a managed service.</summary>

@@ -34,10 +34,6 @@ public sealed record GarageResponseDto(
     GarageCapacityDto? Capacity = null,
     GarageServerRulesDto? Rules = null);
 
-public sealed record GarageServerRulesDto(
-    int MaxStorageDinosPerPlayer,
-    int PerDinoStorageLimit);
-
 /// <summary>
 /// The player's garage slot usage, mirrored onto <see cref="GarageResponseDto"/>.
 /// <c>Source</c> describes where <c>Used</c> and <c>Max</c> came from.

@@ -3,11 +3,6 @@ using System.Collections.Generic;
 namespace Alvefen.Contracts;
 
 /// <summary>
-/// A single ledger row scoped to the caller (e.g. <c>StarterBonus</c>).
-/// </summary>
-public sealed record WalletTransactionDto(string Kind, long Delta, string At);
-
-/// <summary>
 /// Response body for <c>GET /api/wallet</c>. Read-only balance labelled with
 /// <see cref="CurrencyLabel"/>. <c>ProviderConfigured=false</c> means no usable
 /// provider is configured, so <c>Balance</c> is null.
