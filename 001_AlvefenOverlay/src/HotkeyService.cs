@@ -35,6 +35,7 @@ public sealed partial class HotkeyService : IDisposable
     /// <summary>Mouse-button hotkeys, served by <see cref="MouseHotkeyHook"/>.</summary>
     private readonly Dictionary<int, MouseHotkeyBinding> _mouseBindings = new();
     private MouseHotkeyHook? _mouseHook;
+    private readonly Dispatcher _dispatcher;
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool RegisterHotKey(nint hWnd, int id, uint fsModifiers, uint vk);

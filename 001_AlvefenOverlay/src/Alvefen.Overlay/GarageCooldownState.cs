@@ -53,7 +53,7 @@ internal sealed class GarageCooldownState
     /// <summary>Remaining seconds for a concrete action; every action also follows the default cooldown.</summary>
     public int RemainingSeconds(string scope, GarageAction action) =>
         Remaining(scope, GarageCooldownKind.Any,
-            action == GarageAction.FromCatalog ? GarageCooldownKind.Garage : GarageCooldownKind.Swap);
+            action != GarageAction.Swap ? GarageCooldownKind.Garage : GarageCooldownKind.Swap);
 
     /// <summary>Remaining seconds for one cooldown kind.</summary>
     public int RemainingSeconds(string scope, GarageCooldownKind kind) =>

@@ -407,6 +407,11 @@ public sealed partial class CurrentPlayerState
         return new LiveData<T>(status, current, sampled);
     }
 
+    /// <summary>A game-vitals reading says something: no dino, or a dino with at least one metric.</summary>
+    private static bool CarriesVitals(OverlayGameVitalsDto v) =>
+        !v.Present || v.Health is not null || v.Hunger is not null || v.Thirst is not null
+        || v.Stamina is not null || v.Growth is not null;
+
     internal static DateTimeOffset SampledAt(DateTimeOffset receivedAt, double? ageMs)
     {
         var clamped = ageMs is { } a && double.IsFinite(a)

@@ -3,16 +3,10 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
 using Alvefen.Overlay;
-using Alvefen.Overlay.Browser;
 using Alvefen.Overlay.Models;
 using Alvefen.Overlay.Preferences;
-using Alvefen.Overlay.Shell;
 using Alvefen.Overlay.StatusHud;
-using Alvefen.Overlay.UI;
-using Alvefen.Overlay.UI.Chrome3D;
-using Alvefen.Overlay.WheelWindow;
 using Microsoft.Win32;
-using Alvefen.Overlay.Game;
 using Alvefen.Overlay.UpdateCore;
 
 namespace Alvefen.Overlay.Services;

@@ -61,7 +61,7 @@ public sealed record HotkeyIssue(HotkeyAction Action, string MessageKey, bool Bl
 /// What one key press produced while a binding is being captured: the recorded chord, whether
 /// only modifiers are held so far, or an error key.
 /// </summary>
-public sealed record HotkeyCaptureResult(HotkeyChord? Chord, bool ModifiersOnly, string? ErrorKey)
+public sealed record HotkeyCaptureResult(HotkeyChord? Chord, bool ModifiersOnly, string? ErrorKey = null)
 {
     public static HotkeyCaptureResult Pending { get; } = new(null, true, null);
 }

@@ -180,22 +180,22 @@ public static class AldaDexAccessParser
 /// `ownerOnly` (server owner), and — when `platformOwnerOnly` — the platform-owner flag.
 /// </summary>
 /// <param name="Feature">Capability the panel must enable for the viewer; null = none.</param>
-/// <param name="Perm">Exact permission required; null = none.</param>
-/// <param name="AnyPerm">Pass when ANY of these is held; null = not applicable.</param>
+/// <param name="Permission">Exact permission required; null = none.</param>
+/// <param name="AnyPermission">Pass when ANY of these is held; null = not applicable.</param>
 /// <param name="OwnerOnly">Only the server owner may see it.</param>
 /// <param name="Evidence">A note naming the source of the rule.</param>
-/// <param name="ExtraFeatures">The operation's OWN feature grants: every named feature must be
+/// <param name="RequiredFeatures">The operation's OWN feature grants: every named feature must be
 /// among the viewer's access features, independent of the admin area's feature. Null/empty
 /// adds no constraint.</param>
 /// <param name="PlatformOwnerOnly">Only the AldaDex platform owner may see it —
 /// AND'd with every other constraint.</param>
 public sealed record AdminAccessRequirement(
-string? Feature,
-string? Perm,
-IReadOnlyList<string>? AnyPerm,
-bool OwnerOnly,
-string Evidence,
-IReadOnlyList<string>? ExtraFeatures = null,
+string? Feature = null,
+string? Permission = null,
+IReadOnlyList<string>? AnyPermission = null,
+bool OwnerOnly = false,
+string Evidence = "",
+IReadOnlyList<string>? RequiredFeatures = null,
 bool PlatformOwnerOnly = false)
 {
     /// <summary>
@@ -231,7 +231,7 @@ bool PlatformOwnerOnly = false)
 
         // The operation's own feature grants: a viewer the panel grants the page but whose
         // FEATURE is gated off is not offered the button.
-        if (ExtraFeatures is not null && ExtraFeatures.Any(f => !access.Features.Contains(f)))
+        if (RequiredFeatures is not null && RequiredFeatures.Any(f => !access.Features.Contains(f)))
         {
             return false;
         }
@@ -243,14 +243,14 @@ bool PlatformOwnerOnly = false)
 
         // A server owner is exempt from the layout's permission filter (isOwner bypass),
         // so only non-owners are filtered by perms.
-        if (Perm is not null && !access.IsOwner && !access.Permissions.Contains(Perm))
+        if (Permission is not null && !access.IsOwner && !access.Permissions.Contains(Permission))
         {
             return false;
         }
 
-        if (AnyPerm is not null && !access.IsOwner)
+        if (AnyPermission is not null && !access.IsOwner)
         {
-            if (!AnyPerm.Any(access.Permissions.Contains))
+            if (!AnyPermission.Any(access.Permissions.Contains))
             {
                 return false;
             }

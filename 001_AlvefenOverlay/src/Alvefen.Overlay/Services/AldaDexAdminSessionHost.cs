@@ -91,12 +91,12 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
             var night = nightDoc.RootElement;
 
             return new WeatherPageState(
-                EnabledInitial: root.GetProperty("initialEnabled").GetBoolean(),
-                LoopInitial: root.GetProperty("initialLoop").GetBoolean(),
+                CycleEnabled: root.GetProperty("initialEnabled").GetBoolean(),
+                Loop: root.GetProperty("initialLoop").GetBoolean(),
                 Steps: initialSteps,
                 Presets: presets,
-                NightEnabled: night.GetProperty("initialEnabled").GetBoolean(),
-                NightValue: night.GetProperty("initialValue").GetDouble());
+                NightBrightnessEnabled: night.GetProperty("initialEnabled").GetBoolean(),
+                NightBrightnessValue: night.GetProperty("initialValue").GetDouble());
         }
         catch (Exception ex) when (ex is KeyNotFoundException or JsonException or InvalidOperationException or FormatException)
         {
@@ -162,7 +162,7 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
             return new GroupLimitsPageState(
                 NodeId: nodeId,
                 Species: species,
-                MasterEnabled: root.GetProperty("enabled").GetBoolean(),
+                Enabled: root.GetProperty("enabled").GetBoolean(),
                 Rules: rules);
         }
         catch (Exception ex) when (ex is KeyNotFoundException or JsonException or InvalidOperationException or FormatException)
@@ -461,6 +461,20 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
             "performance.getEntriesByType('resource').length");
         await ProbeAsync("outerHTML.length", "document.documentElement.outerHTML.length");
     }
+
+    // Evaluates one fixed diagnostic expression in the page and reports its value through the
+    // discovery channel, with the probe's label as correlation id.
+    private static string BuildDiagnosticProbeScript(string label, string expression) => $@"(async () => {{
+  const __correlationId = {JsonSerializer.Serialize(label)};
+  try {{
+    const value = ({expression});
+    window.chrome.webview.postMessage({{ type: 'alvefen-admin-discovery-result', correlationId: __correlationId, payload: {{ label: __correlationId, value: String(value) }} }});
+  }} catch (e) {{
+    try {{
+      window.chrome.webview.postMessage({{ type: 'alvefen-admin-discovery-result', correlationId: __correlationId, error: String(e && e.message || e) }});
+    }} catch (e2) {{ /* postMessage itself unavailable — caller will time out */ }}
+  }}
+}})()";
 
     private static string Truncate(string value, int maxLength) =>
         string.IsNullOrEmpty(value)

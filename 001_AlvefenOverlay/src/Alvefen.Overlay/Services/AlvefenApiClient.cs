@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text.Json;
 using Alvefen.Contracts;
-using Alvefen.Overlay.App;
-using Alvefen.Overlay.App.Security;
 using Alvefen.Overlay.Services.AldaDexAdmin;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;

@@ -6,5 +6,5 @@ public sealed record LiveData<T>(LiveDataStatus Status, T? Value, DateTimeOffset
     public static LiveData<T> Loading() => new(LiveDataStatus.Loading, null, null);
 
     public bool HasValue => Value is not null
-        && Status is LiveDataStatus.Fresh or LiveDataStatus.Stale;
+        && Status is LiveDataStatus.Available or LiveDataStatus.Stale;
 }

@@ -18,6 +18,10 @@ public static partial class StatusHudLayout
     /// </summary>
     public const double ReferenceHeight = 1080;
 
+    /// <summary>Where the geometry origin sits relative to the monitor's bottom-right
+    /// corner, in source px at 100 %.</summary>
+    public static Vector Anchor { get; }
+
     static StatusHudLayout()
     {
         Anchor = new Vector(-183.5, -121.7);

@@ -37,8 +37,8 @@ public static class GarageErrorText
     /// <summary>Tame / Return / Change — the action as the button names it.</summary>
     public static string ActionLabel(GarageAction action) => action switch
     {
-        GarageAction.ParkAsGarage => Loc.T("Ov_Garage_PackAction"),
-        GarageAction.TakeOutAsWildDino => Loc.T("Ov_Garage_UnpackAction"),
+        GarageAction.Pack => Loc.T("Ov_Garage_PackAction"),
+        GarageAction.Unpack => Loc.T("Ov_Garage_UnpackAction"),
         _ => Loc.T("Ov_Garage_SwapAction"),
     };
 

@@ -15,7 +15,7 @@ public sealed class OverlayGate
     /// <summary>Returns whether the visible state changed.</summary>
     public bool Update(CurrentPlayerSnapshot snapshot, PlayerReadOutcome read)
     {
-        if (read != PlayerReadOutcome.Unavailable) HasChecked = true;
+        if (read != PlayerReadOutcome.None) HasChecked = true;
 
         if (read == PlayerReadOutcome.Ok) ConsecutiveFailures = 0;
         else if (read == PlayerReadOutcome.Transient) ConsecutiveFailures++;

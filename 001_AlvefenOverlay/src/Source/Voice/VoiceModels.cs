@@ -254,6 +254,9 @@ namespace Alvefen.Overlay.Services.Voice
             };
         }
 
+        /// <summary>Virtual-key codes of the mouse buttons push-to-talk may use (Mouse3-5).</summary>
+        public const int VkMButton = 4, VkXButton1 = 5, VkXButton2 = 6;
+
         /// <summary>Key is a mouse button.</summary>
         public static bool IsMouseKey(int virtualKey) => virtualKey is >= 4 and <= 6;
 

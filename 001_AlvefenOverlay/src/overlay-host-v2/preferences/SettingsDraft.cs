@@ -71,7 +71,7 @@ public sealed class SettingsDraft
     /// <summary>Kürzel des Spieler-Aktionsrads.</summary>
     public string PlayerWheelHotkey { get; set; } = "";
 
-    public ActionWheelProfile Wheel { get; set; } = ActionWheelRules.Normalize(null);
+    public ActionWheelProfile Wheel { get; set; } = ActionWheelRules.Normalize((ActionWheelProfile?)null);
 
     public string WydalaniePoopHotkey { get; set; } = "";
 

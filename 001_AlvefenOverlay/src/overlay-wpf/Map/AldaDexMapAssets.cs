@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Alvefen.Overlay.Services;

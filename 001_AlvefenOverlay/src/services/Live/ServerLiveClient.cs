@@ -123,7 +123,7 @@ public sealed class ServerLiveClient : IDisposable
             }
 
             if (ct.IsCancellationRequested) break;
-            _onStatus(ServerLiveStatus.Retrying);
+            _onStatus(ServerLiveStatus.Backoff);
             try { await Task.Delay(wait, ct).ConfigureAwait(false); }
             catch (OperationCanceledException) { break; }
         }
@@ -140,7 +140,9 @@ public sealed class ServerLiveClient : IDisposable
         var helloReceived = false;
         try
         {
-            await ws.ConnectAsync(new Uri(ticket.LiveWebSocketUrl!), cts.Token).ConfigureAwait(false);
+            await ws.ConnectAsync(new Uri(ticket.Url), cts.Token).ConfigureAwait(false);
+            _onStatus(ServerLiveStatus.Connected);
+            await SendAsync(ws, new LiveClientMessageDto(LiveProtocol.Version, LiveProtocol.Auth, Ticket: ticket.Ticket), cts.Token).ConfigureAwait(false);
             ping = Task.Run(() => PingLoopAsync(ws, cts.Token));
             var buffer = new byte[MaxFrameBytes];
             while (ws.State == WebSocketState.Open && !cts.Token.IsCancellationRequested)
@@ -159,14 +161,14 @@ public sealed class ServerLiveClient : IDisposable
                 LiveFrameDto? frame;
                 try { frame = LiveFrameCodec.Parse(text); } catch { continue; } // one bad frame never kills the link
                 var now = _clock();
-                if (frame?.Type == "pong" && frame.Pong is { Id: var pongId }
+                if (frame?.Type == "pong" && frame.Id is { } pongId
                     && _pings.Remove(pongId, out var sentAt))
                 {
                     var rtt = (now - sentAt) * 1000.0;
                     if (double.IsFinite(rtt) && rtt >= 0) LastRttMs = rtt;
                 }
                 if (frame is null) continue; // unknown type / not a frame object — skipped
-                if (frame.Type == "hello") helloReceived = true;
+                if (frame.Type == LiveProtocol.Snapshot) helloReceived = true;
                 _onFrame(frame, now);
             }
             return helloReceived;
@@ -187,7 +189,7 @@ public sealed class ServerLiveClient : IDisposable
             try { await Task.Delay(PingEvery, ct).ConfigureAwait(false); } catch (OperationCanceledException) { return; }
             var id = ++_pingId;
             _pings[id] = _clock();
-            try { await SendAsync(ws, new LiveClientMessageDto("ping", Pong: null, Ping: new LivePingDto(id)), ct).ConfigureAwait(false); }
+            try { await SendAsync(ws, new LiveClientMessageDto(LiveProtocol.Version, LiveProtocol.Ping, Id: id), ct).ConfigureAwait(false); }
             catch (Exception ex) when (ex is OperationCanceledException or WebSocketException or ObjectDisposedException) { return; }
         }
     }

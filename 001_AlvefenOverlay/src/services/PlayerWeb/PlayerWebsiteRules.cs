@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -463,8 +464,8 @@ public static class PlayerWebsiteRules
                 return new PlayerSkinApplyResult(PlayerSkinApplyOutcome.Unavailable, null, null);
             }
             var authOutcome = everConnected
-                ? PlayerSkinApplyOutcome.SessionExpired
-                : PlayerSkinApplyOutcome.SignInIncomplete;
+                ? PlayerSkinApplyOutcome.AuthExpired
+                : PlayerSkinApplyOutcome.AuthMissing;
             switch (Str(document.RootElement, "stage"))
             {
                 case "auth":

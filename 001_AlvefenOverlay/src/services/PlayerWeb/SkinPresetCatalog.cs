@@ -29,7 +29,7 @@ public static class SkinPresetCatalog
                 .Where(kv => SkinEditorModel.TryNormalizeHex(kv.Value, out _))
                 .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
             var skin = new ImportedSkin(
-                Source: "Alvefen",
+                Format: "Alvefen",
                 Species: string.IsNullOrWhiteSpace(preset.Species) ? null : preset.Species,
                 Female: null,
                 Variation: preset.Variation,

@@ -90,4 +90,37 @@ public static class WebsiteSkinPresets
 
     public static IReadOnlyList<JsonObject> WithRemoved(IReadOnlyList<WebsiteSkinPreset> fresh, string id) =>
         fresh.Where(p => p.Id != id).Select(p => p.Raw).ToList();
+
+    /// <summary>Read the result of PlayerWebsiteRules.BuildSkinDraftsReadScript:
+    /// a sign-in answer is NotSignedIn, a failed read Unavailable, a browser
+    /// storage preference BrowserOnly, else Cloud with every payload that decodes.</summary>
+    public static WebsitePresetsRead ParseRead(string? json)
+    {
+        var unavailable = new WebsitePresetsRead(WebsitePresetsAvailability.Unavailable, Array.Empty<WebsiteSkinPreset>());
+        if (string.IsNullOrWhiteSpace(json)) return unavailable;
+        JsonObject? root;
+        try
+        {
+            root = JsonNode.Parse(json) as JsonObject;
+        }
+        catch (JsonException)
+        {
+            return unavailable;
+        }
+        if (root is null || root["networkError"] is JsonValue { } net && net.TryGetValue<bool>(out var failed) && failed)
+            return unavailable;
+
+        int Status(string key) => root[key] is JsonValue { } v && v.TryGetValue<int>(out var s) ? s : 0;
+        if (Status("status") is 401 or 403 || Status("prefsStatus") is 401 or 403)
+            return new WebsitePresetsRead(WebsitePresetsAvailability.NotSignedIn, Array.Empty<WebsiteSkinPreset>());
+        if (Status("status") is < 200 or >= 300 || root["drafts"] is not JsonArray drafts) return unavailable;
+
+        var presets = drafts.OfType<JsonObject>().Select(FromPayload).OfType<WebsiteSkinPreset>()
+            .Take(MaxPresets).ToList();
+        var storage = root["storage"] is JsonValue { } st && st.TryGetValue<string>(out var s) ? s : null;
+        var availability = storage is null || string.Equals(storage, "cloud", StringComparison.OrdinalIgnoreCase)
+            ? WebsitePresetsAvailability.Cloud
+            : WebsitePresetsAvailability.BrowserOnly;
+        return new WebsitePresetsRead(availability, presets);
+    }
 }

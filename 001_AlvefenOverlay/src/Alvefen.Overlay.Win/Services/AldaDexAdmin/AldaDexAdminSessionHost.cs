@@ -1,7 +1,6 @@
+using System.IO;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Wpf;
-using Alvefen.Overlay.Services.Diagnostics;
-using Alvefen.Overlay.Services.Logging;
 
 namespace Alvefen.Overlay.Services.AldaDexAdmin;
 
@@ -467,7 +466,7 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
 
     private readonly Dictionary<string, CapabilityCacheEntry> _capabilityCache = new();
 
-    private readonly Dictionary<string, (object State, DateTimeOffset FetchedAt)> _pageStates = new();
+    private readonly Dictionary<string, (object Value, DateTimeOffset Observed)> _pageStates = new();
 
     private readonly LinkedList<AdminPerfSample> _perf = new();
 
@@ -523,7 +522,7 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
             var ready = await _ensureWebViewReady(ct);
             LogSession($"GetStatusAsync webViewReady={ready}");
             if (!ready)
-                return new AdminSessionStatus(AdminAuthenticationState.Unknown, AdminServerContextState.Unknown, null, expectedServerId, _getCurrentSource(), NavigatedInThisCall: false);
+                return new AdminSessionStatus(AdminAuthenticationState.Unknown, AdminServerContextState.Unknown, null, expectedServerId, _getCurrentSource(), WebViewInitialized: false);
 
             var authOk = await _navigate("https://aldadex.eu/dashboard", ct);
             var landed = _getCurrentSource();
@@ -534,14 +533,14 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
             {
                 InvalidateAllCaches("GetStatusAsync: not authenticated (logout or session loss detected)");
                 MarkSessionLost();
-                return new AdminSessionStatus(AdminAuthenticationState.NotAuthenticated, AdminServerContextState.Unknown, null, expectedServerId, landed, NavigatedInThisCall: true);
+                return new AdminSessionStatus(AdminAuthenticationState.NotAuthenticated, AdminServerContextState.Unknown, null, expectedServerId, landed, WebViewInitialized: true);
             }
 
             if (string.IsNullOrWhiteSpace(expectedServerId))
             {
                 LogSession("GetStatusAsync expectedServerId missing -> ServerContext=Unknown (never Mismatch)");
                 // Expected is empty -> ServerContext is Unknown, never Mismatch.
-                return new AdminSessionStatus(AdminAuthenticationState.Authenticated, AdminServerContextState.Unknown, null, expectedServerId, landed, NavigatedInThisCall: true);
+                return new AdminSessionStatus(AdminAuthenticationState.Authenticated, AdminServerContextState.Unknown, null, expectedServerId, landed, WebViewInitialized: true);
             }
 
             // Server via dashboard path: the server context matches when the server page is where the
@@ -554,11 +553,11 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
             LogSession($"GetStatusAsync serverProbe navOk={navOk} landed={Describe(landedServer)} matched={matched}");
             return new AdminSessionStatus(
                 AdminAuthenticationState.Authenticated,
-                matched ? AdminServerContextState.Matches : AdminServerContextState.Mismatch,
+                matched ? AdminServerContextState.Matched : AdminServerContextState.Mismatch,
                 matched ? expectedServerId : null,
                 expectedServerId,
                 landedServer,
-                NavigatedInThisCall: true);
+                WebViewInitialized: true);
         }
         finally { _?.Dispose(); }
     }

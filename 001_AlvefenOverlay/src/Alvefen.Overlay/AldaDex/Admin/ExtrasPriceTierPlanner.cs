@@ -237,7 +237,7 @@ public static class ExtrasPriceTierPlanner
         if (plan.Removed.Count > 0)
         {
             lines.Add(Loc.T("Admin_Tiers_ConfirmRemoved"));
-            lines.AddRange(plan.Removed.Select(r => $"  • {r.Id} · {FormatCoins(r.Price)}"));
+            lines.AddRange(plan.Removed.Select(r => $"  • {r.OfferId} · {FormatCoins(r.Cost)}"));
         }
         if (plan.ChangesAldaDex == false)
         {

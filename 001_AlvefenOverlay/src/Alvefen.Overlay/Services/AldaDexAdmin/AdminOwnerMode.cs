@@ -5,16 +5,17 @@ public static class AdminOwnerMode
     public static readonly IReadOnlyList<string> ServerGroups = ["Overview", "Rules", "Voice", "Communication"];
 
     public static bool FallbackApplies(AdminGateOutcome outcome)
-        => outcome is AdminGateOutcome.Forbidden_ServerAccess or
-               AdminGateOutcome.Denied_ServerAccess or
-               AdminGateOutcome.ProviderDown or
-               AdminGateOutcome.NotLinked or
-               AdminGateOutcome.OverlayOutdated;
+        => outcome is AdminGateOutcome.NotMember or
+               AdminGateOutcome.NoCapability or
+               AdminGateOutcome.Unavailable or
+               AdminGateOutcome.LoginRequired or
+               AdminGateOutcome.NoAldaDexServer;
 
     public static AldaDexServerAccess EmptyAccess(string? aldaDexServerId)
         => AldaDexServerAccess.Create(
             aldaDexServerId ?? "",
             isOwner: false,
+            canManageAdmins: false,
             features: [],
             permissions: [],
             platformOwner: false);

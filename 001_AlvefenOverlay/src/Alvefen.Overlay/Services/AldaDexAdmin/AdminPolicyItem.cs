@@ -1,9 +1,10 @@
 namespace Alvefen.Overlay.Services.AldaDexAdmin;
 
 public enum AdminPolicyItemKind {
-    Root,
-    Group,
-    CheckboxItem
+    Tab,
+    Area,
+    Action,
+    Alvefen
 }
 
 public sealed record AdminPolicyItem(

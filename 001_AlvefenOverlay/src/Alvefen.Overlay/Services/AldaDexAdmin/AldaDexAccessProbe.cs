@@ -45,7 +45,7 @@ public sealed class AldaDexAccessProbe : IDisposable
         try
         {
             var host = CreateHost(aldaDexServerId, alvefenServerId);
-            var (state, access) = await host.RefreshAccessAsync(announce: true, ct);
+            var (state, access) = await host.RefreshAccessAsync(force: true, ct);
             return AdminGateDecision.From(aldaDexServerId, state, access);
         }
         catch (OperationCanceledException)
@@ -69,7 +69,7 @@ public sealed class AldaDexAccessProbe : IDisposable
         try
         {
             var host = CreateHost(aldaDexServerId, alvefenServerId);
-            var (state, access) = await host.RefreshAccessAsync(announce: true, ct);
+            var (state, access) = await host.RefreshAccessAsync(force: true, ct);
             var decision = AdminGateDecision.From(aldaDexServerId, state, access);
             if (!decision.IsAllowed)
             {
@@ -104,7 +104,7 @@ public sealed class AldaDexAccessProbe : IDisposable
         try
         {
             var host = CreateHost(aldaDexServerId, alvefenServerId);
-            var (state, access) = await host.RefreshAccessAsync(announce: true, ct);
+            var (state, access) = await host.RefreshAccessAsync(force: true, ct);
             var decision = AdminGateDecision.From(aldaDexServerId, state, access);
             if (!decision.IsAllowed)
             {
@@ -134,14 +134,14 @@ public sealed class AldaDexAccessProbe : IDisposable
         try
         {
             var host = CreateHost(aldaDexServerId, alvefenServerId);
-            var (state, access) = await host.RefreshAccessAsync(announce: true, ct);
+            var (state, access) = await host.RefreshAccessAsync(force: true, ct);
             var decision = AdminGateDecision.From(aldaDexServerId, state, access);
             if (!decision.IsAllowed)
             {
                 return (decision.Outcome, null);
             }
 
-            var garage = (await host.ReadGarageLimitsAsync(ct)).Garage;
+            var garage = (await host.ReadGarageLimitsAsync(ct)).Limits;
             return (AdminGateOutcome.Allowed, garage);
         }
         catch (OperationCanceledException)

@@ -123,9 +123,7 @@ public static class AldaDexAdminPageParsers
         var chatProps = payload.FindComponentProps("ChatLogSettings");
         var feedProps = payload.FindComponentProps("LogsFeedsManager");
         var chat = TryOrNull(() => { var initial = Obj(chatProps!, "initial");
-            return new ChatLogConfig(Bool(initial, "enabled"), StrList(initial, "channelIds"),
-                StrList(initial, "threadIds"), Bool(initial, "allowIngameCommands"),
-                Bool(initial, "allowLocalAdminRole"), StrList(initial, "adminRoleIds")); });
+            return new ChatLogConfig(Bool(initial, "enabled"), StrList(initial, "modes")); });
         var feeds = TryOrNull<IReadOnlyList<LogsFeed>>(() => Arr(feedProps!, "feeds").Select(n =>
         {
             var o = (n as JsonObject) ?? throw new InvalidOperationException("feed not an object");
@@ -150,9 +148,9 @@ public static class AldaDexAdminPageParsers
 
     public static AldaDexStaffPageState? ParseStaff(AldaDexRscPayload payload) => Guard(() =>
     {
-        var membersProps = payload.FindComponentProps("MembersManager", allowStale: true)
+        var membersProps = payload.FindComponentProps("MembersManager", resolvePathReferences: true)
                            ?? throw new KeyNotFoundException("MembersManager");
-        var rolesProps = payload.FindComponentProps("RolesManager", allowStale: true)
+        var rolesProps = payload.FindComponentProps("RolesManager", resolvePathReferences: true)
                          ?? throw new KeyNotFoundException("RolesManager");
 
         var members = Arr(membersProps, "members").OfType<JsonObject>().Select(m =>

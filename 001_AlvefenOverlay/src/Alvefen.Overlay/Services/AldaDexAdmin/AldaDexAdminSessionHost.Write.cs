@@ -174,6 +174,8 @@ public sealed partial class AldaDexAdminSessionHost
         return (args, null);
     }
 
+    private static (object[]? Args, string? Error) Built(object[]? args) => Built(args is not null, args);
+
     public Task<AdminActionResult> SetDayCycleConfigAsync(
         DayCyclePageState? read,
         DayCycleConfig edited,

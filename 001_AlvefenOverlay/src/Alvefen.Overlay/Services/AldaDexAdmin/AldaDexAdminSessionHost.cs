@@ -276,7 +276,7 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
             p => ExtrasPageParsers.ParseCarcass(p.FindComponentPropsJson("CarcassManager")),
             ct
         );
-        return (growthResult.Value, carcassResult.Value);
+        return (growthResult.State, carcassResult.State);
     }
 
     // ---- Price tiers --------------------------------------------------------------------
@@ -426,19 +426,44 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
             AdminCapability.EditGarageDino,
             async (serverId, token) =>
             {
-                var live = await ReadRuleStateAsync(steamId, dinoId, serverId, token);
+                var live = (await ReadGarageAdminStateAsync(steamId, token)).State?.Dinos
+                    .FirstOrDefault(d => d.Id == dinoId);
                 return live is null
                     ? MissingRead
-                    : edit.Validate(live) is { } reason
-                        ? Fail(reason)
-                        : !edit.SafeForRebuiltAction(live)
-                            ? Fail(AdminActionErrorCodes.ResultFlowViolation)
-                            : Built(AldaDexGarageMessagesParsers.BuildEditDinoArgs(
+                    : AdminEditRules.ValidateGarageEdit(edit, live) is not null
+                        ? (null, "validation_failed")
+                        : Built(AldaDexAdminArgs.TryBuildEditGarageDinoArgs(
                                 serverId,
-                                edit.ToServerForm(live)
-                            ));
+                                dinoId,
+                                edit,
+                                out var args
+                            ), args);
             },
             GarageEditFields(edit),
+            ct,
+            $"{steamId}/{dinoId}"
+        );
+
+    /// <summary>Sets the four mutation groups and the elder type of one Garage dino; every value must
+    /// come from the mutation catalogue.</summary>
+    public Task<AdminActionResult> EditGarageDinoMutationsAsync(
+        string steamId,
+        string dinoId,
+        IReadOnlyList<string> active,
+        IReadOnlyList<string> parent,
+        IReadOnlyList<string> elderA,
+        IReadOnlyList<string> elderB,
+        string elderType,
+        CancellationToken ct = default
+    ) =>
+        ExecuteServerAsync(
+            AdminCapability.EditGarageDinoMutations,
+            serverId => ValidMutationCatalog.Count > 0
+                        && AldaDexMutationCatalog.AreValidGroups(ValidMutationCatalog, new[] { active, parent, elderA, elderB })
+                        && AldaDexAdminArgs.TryBuildEditGarageDinoMutationsArgs(serverId, dinoId, active, parent, elderA, elderB, elderType, out var args)
+                ? (args, null)
+                : (null, "validation_failed"),
+            new[] { "active", "parent", "elderA", "elderB", "elderType" },
             ct,
             $"{steamId}/{dinoId}"
         );
@@ -545,7 +570,7 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
         return await ExecuteServerAsyncCore(
             AdminCapability.SetMemberIngameAdmin,
             (serverId, token) => Task.FromResult(Built(
-                AldaDexAdminArgs.BuildSetMemberIngameAdminArgs(serverId, memberId, enabled)
+                AldaDexAdminArgs.BuildMemberIngameAdminArgs(memberId, enabled)
             )),
             ["ingameAdmin"],
             ct,

@@ -138,8 +138,3 @@ public enum DinoRestoreOutcomeKind
     /// <summary>The actor was verified, but completing the request as restored did not succeed.</summary>
     CompleteFailed,
 }
-
-public sealed record DinoRestoreOutcome(
-    DinoRestoreOutcomeKind Kind,
-    string? Message,
-    DinoDeathSnapshotDto? Snapshot);

@@ -12,8 +12,11 @@ public enum ExtrasTierChange
     /// <summary>A new offer cloned from the base offer.</summary>
     Created,
 
-    /// <summary>An existing tier among those being replaced.</summary>
-    Reused,
+    /// <summary>An existing tier among those being replaced, kept as it is.</summary>
+    Unchanged,
+
+    /// <summary>An existing tier among those being replaced, rewritten.</summary>
+    Changed,
 }
 
 /// <summary>
@@ -85,7 +88,7 @@ public sealed class ExtrasTierPlan
 
     /// <summary>Whether applying changes the AldaDex file.</summary>
     public bool ChangesAldaDex =>
-        Removed.Count > 0 || Tiers.Any(t => t.Change != ExtrasTierChange.Base);
+        Removed.Count > 0 || Tiers.Any(t => t.Change is not (ExtrasTierChange.Base or ExtrasTierChange.Unchanged));
 
     /// <summary>Whether applying would change Alvefen' tier storefront.</summary>
     public bool ChangesAlvefen => !ExtrasPriceTierPlanner.SameTierSet(AlvefenTiers, PreviousTiers);

@@ -165,7 +165,7 @@ public sealed class PlayerWebsiteSession
                 EntitlementCheckedAt = DateTime.UtcNow;
                 SetState(PlayerWebsiteAuthState.Connected, canSetSkin: false, serverId: ServerId);
                 return result;
-            case PlayerSkinApplyOutcome.Ok when result.JobId is { } jobId:
+            case PlayerSkinApplyOutcome.Queued when result.JobId is { } jobId:
             {
                 DateTime deadline = DateTime.UtcNow.AddSeconds(20);
                 while (DateTime.UtcNow < deadline)
@@ -203,7 +203,7 @@ public sealed class PlayerWebsiteSession
             id => ExtrasWebRules.BuildBuyScript(slug, page, action, offerId, id),
             TimeSpan.FromSeconds(30));
         var result = ExtrasWebRules.ParseBuy(raw);
-        if (result.Status == "auth")
+        if (result.Outcome == "auth")
             SetState(App.Settings.PlayerWebsiteEverConnected
                 ? PlayerWebsiteAuthState.Expired : PlayerWebsiteAuthState.Missing);
         return result;
@@ -234,7 +234,7 @@ public sealed class PlayerWebsiteSession
         if (slug is null) return null;
 
         WebsitePresetsRead current = await ReadSkinPresetsAsync();
-        if (current.Availability != WebsitePresetsAvailability.Ok) return null;
+        if (current.Availability != WebsitePresetsAvailability.Cloud) return null;
 
         string draftsJson = WebsiteSkinPresets.ToDraftsJson(change(current.Presets));
         string? raw = await RunAsync(id => PlayerWebsiteRules.BuildSkinDraftsWriteScript(slug, draftsJson, id),
@@ -314,7 +314,7 @@ public sealed class PlayerWebsiteSession
         if (!await EnsureHostAsync()) return null;
         var core = _controller!.CoreWebView2;
         if (!Uri.TryCreate(core.Source, UriKind.Absolute, out Uri? current)
-            || current.Host != "playerweb.example")
+            || current.Host != new Uri(PlayerWebsiteRules.Origin).Host)
         {
             // Recover from a stray navigation.
             if (!await NavigateAsync(PlayerWebsiteRules.HostPageUrl)) return null;
@@ -335,7 +335,7 @@ public sealed class PlayerWebsiteSession
 
     private void OnWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
-        if (!Uri.TryCreate(e.Source, UriKind.Absolute, out Uri? uri) || uri.Host != "playerweb.example")
+        if (!Uri.TryCreate(e.Source, UriKind.Absolute, out Uri? uri) || uri.Host != new Uri(PlayerWebsiteRules.Origin).Host)
             return;
         try
         {

@@ -26,7 +26,7 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
             (AldaDexRscPayload payload) =>
             {
                 var (state, access) = AldaDexAccessParser.Parse(payload, serverId);
-                return state == AldaDexAccessState.ExplicitlyAbsent ? null : new AccessReadResult(state, access);
+                return state == AldaDexAccessState.Unknown ? null : new AccessReadResult(state, access);
             };
     }
 

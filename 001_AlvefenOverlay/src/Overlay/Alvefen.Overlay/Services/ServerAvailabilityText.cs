@@ -12,7 +12,7 @@ public static class ServerAvailabilityText
     {
         ServerAvailabilityState.Available => Loc.T("Ov_ServerState_Badge_Available"),
         ServerAvailabilityState.Inactive => Loc.T("Ov_ServerState_Badge_Inactive"),
-        ServerAvailabilityState.Archived => Loc.T("Ov_ServerState_Badge_Archived"),
+        ServerAvailabilityState.TenantArchived => Loc.T("Ov_ServerState_Badge_Archived"),
         ServerAvailabilityState.LicenseSuspended => Loc.T("Ov_ServerState_Badge_LicenseSuspended"),
         ServerAvailabilityState.LicenseExpired => Loc.T("Ov_ServerState_Badge_LicenseExpired"),
         ServerAvailabilityState.LicenseGrace => Loc.T("Ov_ServerState_Badge_LicenseGrace"),
@@ -32,7 +32,7 @@ public static class ServerAvailabilityText
     {
         ServerAvailabilityState.Available => Loc.T("Ov_ServerState_Available"),
         ServerAvailabilityState.Inactive => Loc.T("Ov_ServerState_Inactive"),
-        ServerAvailabilityState.Archived => Loc.T("Ov_ServerState_Archived"),
+        ServerAvailabilityState.TenantArchived => Loc.T("Ov_ServerState_Archived"),
         ServerAvailabilityState.LicenseSuspended => Loc.T("Ov_ServerState_LicenseSuspended"),
         ServerAvailabilityState.LicenseExpired => Loc.T("Ov_ServerState_LicenseExpired"),
         ServerAvailabilityState.LicenseGrace => Loc.T("Ov_ServerState_LicenseGrace"),

@@ -1,6 +1,4 @@
 using Alvefen.Contracts;
-using Alvefen.Overlay.ViewModels;
-using Alvefen.Overlay.Warden.Isle;
 
 namespace Alvefen.Overlay.Services.AldaDexAdmin;
 

@@ -452,6 +452,18 @@ public sealed partial class AldaDexAdminSessionHost : IAldaDexAdminSessionHost
             ct);
     }
 
+    public Task<AdminActionResult> DeletePlayerGarageDinoAsync(string steamId, string dinoId, string? reason, CancellationToken ct = default)
+    {
+        return ExecuteAsync(
+            AdminCapability.DeletePlayerGarageDino,
+            steamId,
+            serverId => (AldaDexAdminArgs.BuildDeletePlayerGarageDinoArgs(serverId, steamId, dinoId, reason), null),
+            new[] { "deleted:" + dinoId },
+            reason,
+            null,
+            ct);
+    }
+
     public Task<AdminActionResult> SetTicketStatusAsync(TicketTarget ticket, string status, CancellationToken ct = default)
     {
         return ExecuteTicketAsync(

@@ -154,7 +154,7 @@ public static class PlayerCharacterRules
     public static VitalProblem? CheckVitalPercent(VitalField field, double percent)
     {
         if (!double.IsFinite(percent)) return field == VitalField.Health ? VitalProblem.AtOrBelowZero : VitalProblem.AboveMax;
-        if (field == VitalField.Health ? percent <= 0 : percent < 0) return field == VitalField.Health ? VitalProblem.AtOrBelowZero : VitalProblem.AboveMax;
+        if (field == VitalField.Health ? percent <= 0 : percent < 0) return field == VitalField.Health ? VitalProblem.AtOrBelowZero : VitalProblem.Negative;
         return percent > 100.0 ? VitalProblem.AboveMax : null;
     }
 
@@ -236,7 +236,7 @@ public static class PlayerCharacterRules
         {
             if (value is not { } v) return;                                         // no change
             if (!double.IsFinite(v) || (field == VitalField.Health ? v <= 0 : v < 0))
-            { errors.Add(new VitalError(field, field == VitalField.Health ? VitalProblem.AtOrBelowZero : VitalProblem.AboveMax)); return; }
+            { errors.Add(new VitalError(field, field == VitalField.Health ? VitalProblem.AtOrBelowZero : VitalProblem.Negative)); return; }
             if (max is { } m && IsKnownMax(m)) { if (v > m) { errors.Add(new VitalError(field, VitalProblem.AboveMax, m)); return; } }
             else unknownMax = true;                                                  // unknown bound: enforce only what we know (file 17 C)
             if (field != VitalField.Health && v == 0) zero = true;

@@ -171,7 +171,10 @@ public static class AdminAccessMap
     }
 
     /// <summary>The «whole page» rule for a surface.</summary>
-    public static AdminAccessRequirement For(AdminArea area) => Areas[area];
+    public static AdminAccessRequirement For(AdminArea area) =>
+        Areas.TryGetValue(area, out var requirement)
+            ? requirement
+            : AdminAccessRequirement.Owner("unmapped — denied for everyone but the owner");
 
     /// <summary>The rule for one mutation.</summary>
     /// <remarks>A capability missing from the map is a coding error, but the *failure mode*

@@ -15,7 +15,7 @@ public static class AldaDexAdminKnownValues
     public static readonly IReadOnlyList<string> ChatLogModes = new[] { "spatial", "global", "admin" };
     public static readonly IReadOnlyList<string> TicketStatuses = new[] { "new", "open", "assigned", "waiting_player", "waiting_staff", "escalated", "resolved", "closed" };
     public static readonly IReadOnlyList<string> TicketPriorities = new[] { "normal", "urgent" };
-    public static readonly IReadOnlyList<(string Key, string Label)> LogsFeedTypes = new[]
+    public static readonly IReadOnlyList<(string Type, string Label)> LogsFeedTypes = new[]
     {
         ("login", "Logins"), ("logout", "Logouts"), ("gamble_win", "Gambling wins"), ("coins_given", "Coins given"),
         ("admin_action", "Admin actions"), ("panel_action", "Panel actions"), ("anticheat", "Anti-cheat"),

@@ -70,7 +70,7 @@ public static class SkinPreviewRules
     {
         if (skin is not { HasDino: true, Current: { } current } || string.IsNullOrWhiteSpace(skin.Species))
             return null;
-        if (SkinEditorModel.Regions.Any(r => !current.Colors.ContainsKey(r.EnumKey)))
+        if (SkinEditorModel.Regions.Any(r => !current.Colors.ContainsKey(r.Id)))
             return null;
         return (skin.Species.Trim(), current.Colors, current.Pattern is >= 0 ? current.Pattern : null);
     }

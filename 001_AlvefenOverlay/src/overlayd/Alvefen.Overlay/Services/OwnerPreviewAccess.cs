@@ -49,7 +49,7 @@ public sealed class OwnerPreviewAccess
     public static bool IsOwnerRole(PermissionSetDto? permissions)
     {
         return permissions is not null
-            && permissions.Role == ServerRole.ServerOwner;
+            && permissions.Role == ServerRole.Owner;
     }
 
     /// <summary>Whether the preview is open: owner role, confirmed owner,

@@ -58,8 +58,8 @@ public sealed class AlvefenUpdateService : IDisposable
         UpdatePaths.RequireLocalFile(target);
         try { using var _ = new FileStream(Path.Combine(Path.GetDirectoryName(target)!, $".alvefen-write-{Guid.NewGuid():N}"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { throw new InvalidOperationException(Loc.T("Update_NotWritable"), ex); }
-        foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(target)))
-            using (process) if (process.Id != Environment.ProcessId && !process.HasExited && string.Equals(process.MainModule?.FileName, target, StringComparison.OrdinalIgnoreCase))
+        foreach (var other in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(target)))
+            using (other) if (other.Id != Environment.ProcessId && !other.HasExited && string.Equals(other.MainModule?.FileName, target, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException(Loc.T("Update_OtherInstance"));
         await UpdateSecurity.VerifyAsync(ready, manifest.Size, manifest.Sha256, ct);
         var downloaded = FileVersionInfo.GetVersionInfo(ready);

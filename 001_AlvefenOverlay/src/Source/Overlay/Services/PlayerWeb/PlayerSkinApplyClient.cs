@@ -5,6 +5,6 @@ public sealed record PlayerSkinApplyResult(
     string? JobId = null,
     string? Error = null)
 {
-    public bool IsSuccess => Outcome is PlayerSkinApplyOutcome.CreatedByYou
-        or PlayerSkinApplyOutcome.RequestCreated;
+    public bool IsSuccess => Outcome is PlayerSkinApplyOutcome.Done
+        or PlayerSkinApplyOutcome.Queued;
 }

@@ -3,9 +3,6 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text.Json;
-using Alvefen.Overlay.Client;
-using Alvefen.Overlay.Mirror;
-using Alvefen.Overlay.Native;
 using Alvefen.Overlay.Services;
 
 namespace Alvefen.Overlay;

@@ -4,7 +4,6 @@ using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Alvefen.Contracts;
-using Alvefen.Overlay.Client;
 using Alvefen.Overlay.Services;
 
 namespace Alvefen.Overlay;

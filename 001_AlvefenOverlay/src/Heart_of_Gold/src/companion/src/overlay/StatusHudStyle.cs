@@ -33,14 +33,14 @@ internal static class StatusHudStyle
    /// </summary>
    internal static StatusHudBadge BadgeFor(StatusHudGeometry.Node node) => node.Key switch
    {
-      "stamina" => new(node.Size, Stamina, Icon: Icons.Bolt),
-      "hunger" => new(node.Size, Hunger, Icon: Icons.Meat),
-      "thirst" => new(node.Size, Thirst, Icon: Icons.Drop),
-      "health" => new(node.Size, Health, Icon: Icons.Heart),
-      "growth" => new(node.Size, Growth, Icon: Icons.Sprout),
-      "carb" => new(node.Size, Carb, Letter: CarbLetter),
-      "protein" => new(node.Size, Protein, Letter: ProteinLetter),
-      _ => new(node.Size, Lipid, Letter: LipidLetter),
+      "stamina" => new(node.Size, Stamina, icon: Icons.Bolt),
+      "hunger" => new(node.Size, Hunger, icon: Icons.Meat),
+      "thirst" => new(node.Size, Thirst, icon: Icons.Drop),
+      "health" => new(node.Size, Health, icon: Icons.Heart),
+      "growth" => new(node.Size, Growth, icon: Icons.Sprout),
+      "carb" => new(node.Size, Carb, letter: CarbLetter),
+      "protein" => new(node.Size, Protein, letter: ProteinLetter),
+      _ => new(node.Size, Lipid, letter: LipidLetter),
    };
 
    internal static Color ColorOf(string hex, double opacity = 1)
@@ -57,7 +57,7 @@ internal static class StatusHudStyle
    /// the body colour feeds in over a near-black (10,13,16) base. Factory because the Color
    /// cannot be frozen; a <c>SolidColorBrush</c> built from it can (<see cref="BrushOf"/>).
    /// </summary>
-   internal static Color Tint(string hex, double share, double opacity)
+   internal static Color Tint(string hex, double share, double opacity = 1)
    {
       var source = ColorOf(hex);
       byte Mix(byte channel, byte dark) => (byte)System.Math.Round(channel * share + dark * (1 - share));
