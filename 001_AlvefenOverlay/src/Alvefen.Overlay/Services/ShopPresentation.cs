@@ -71,7 +71,7 @@ public static class ShopPresentation
             var i = name.IndexOf(skin.Species.Trim(), StringComparison.OrdinalIgnoreCase);
             if (i >= 0)
             {
-                var cleaned = (name[..i] + " " + name[(i + skin.Species.Trim().Length)..]).Replace("  ", " ").Trim(' ', '-', '–', '·', '_');
+                var cleaned = (name[..i] + " " + name[(i + skin.Species.Trim().Length)..]).Replace("   ", " ").Replace("  ", " ").Trim(' ', '-', '–', '·', '_');
                 if (cleaned.Length > 0)
                 {
                     return (cleaned, badge);

@@ -10,6 +10,8 @@ public sealed class EntitlementRevisionHandler : DelegatingHandler
 
     private readonly OverlayFeatureRegistry _registry;
 
+    public EntitlementRevisionHandler(OverlayFeatureRegistry registry) : base(new HttpClientHandler()) => _registry = registry;
+
     protected override async Task<HttpResponseMessage> SendAsync(
         HttpRequestMessage request,
         CancellationToken cancellationToken)
