@@ -185,7 +185,7 @@ internal sealed class ActionWheelWindow : Window
             if (!_closing)
             {
                 _closing = true;
-                if (_tookFocus) OverlayInputFocus.Release(restoreNonActivating: true);
+                if (_tookFocus) OverlayInputFocus.Release(force: true);
             }
         };
     }
@@ -303,7 +303,7 @@ internal sealed class ActionWheelWindow : Window
         if (ReferenceEquals(Open, this)) Open = null;
         Close();
         // Nothing to run: release the focus bridge right away.
-        if (_tookFocus && !_ran) OverlayInputFocus.Release(restoreNonActivating: true);
+        if (_tookFocus && !_ran) OverlayInputFocus.Release(force: true);
         if (id != null)
         {
             // Run after the window has closed, on the dispatcher.
@@ -318,7 +318,7 @@ internal sealed class ActionWheelWindow : Window
                         $"action {id} failed: {ex.GetType().Name}");
                 }
                 // The action did not commit: release the focus bridge now.
-                if (_tookFocus && !committed) OverlayInputFocus.Release(restoreNonActivating: true);
+                if (_tookFocus && !committed) OverlayInputFocus.Release(force: true);
             });
         }
     }

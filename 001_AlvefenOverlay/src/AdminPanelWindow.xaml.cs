@@ -18,7 +18,8 @@ namespace Alvefen.Overlay
     {
         #region Extras
 
-        private async void OnExtrasSaveRuleClick(object sender, RoutedEventArgs e)
+        private async Task SaveExtrasRuleAsync(AdminExtrasOfferDto o, AdminSearchableSelect species, AdminSelect availability,
+            TextBox uses, TextBox window, TextBox cooldown, AdminSelect? priceModeSelect, TextBox? priceValueBox)
         {
             if (species.SelectedValueKey == null)
             {
@@ -32,17 +33,17 @@ namespace Alvefen.Overlay
             }
             ExtrasPriceMode? priceMode = null;
             int? priceValue = null;
-            if (this.priceMode is not null && this.priceValue is not null)
+            if (priceModeSelect is not null && priceValueBox is not null)
             {
-                priceMode = Enum.Parse<ExtrasPriceMode>(this.priceMode.SelectedValueKey ?? "Inherit");
-                var (msg, ok) = ExtrasPriceBreakdown(o.Price, priceMode.Value, this.priceValue.Text);
+                priceMode = Enum.Parse<ExtrasPriceMode>(priceModeSelect.SelectedValueKey ?? "Inherit");
+                var (msg, ok) = ExtrasPriceBreakdown(o.Price, priceMode.Value, priceValueBox.Text);
                 if (!ok)
                 {
                     ToastWindow.ShowMessage(this, msg, true);
                     return;
                 }
-                TryOptionalInt(this.priceValue.Text, out priceValue);
-                if (priceMode == ExtrasPriceMode.Normal) priceValue = null;
+                TryOptionalInt(priceValueBox.Text, out priceValue);
+                if (priceMode == ExtrasPriceMode.Inherit) priceValue = null;
             }
             var rule = new ExtrasSpeciesRuleDto(
                 species.SelectedValueKey!,
@@ -56,9 +57,9 @@ namespace Alvefen.Overlay
         private void OnPriceUiChanged()
         {
             var mode = Enum.Parse<ExtrasPriceMode>(modeSelect.SelectedValueKey ?? "Inherit");
-            priceField.Visibility = mode == ExtrasPriceMode.Normal ? Visibility.Collapsed : Visibility.Visible;
+            priceField.Visibility = mode == ExtrasPriceMode.Inherit ? Visibility.Collapsed : Visibility.Visible;
             if (priceField is StackPanel stack && stack.Children.Count > 0 && stack.Children[0] is TextBlock label)
-                label.Text = mode == ExtrasPriceMode.Fixed ? ExtrasTexts.PriceValueFixed : ExtrasTexts.PriceValueSurcharge;
+                label.Text = mode == ExtrasPriceMode.FixedTotal ? ExtrasTexts.PriceValueFixed : ExtrasTexts.PriceValueSurcharge;
             var (text, ok) = ExtrasPriceBreakdown(o.Price, mode, valueBox.Text);
             breakdown.Text = text;
             breakdown.SetResourceReference(TextBlock.ForegroundProperty, ok ? "AdminBodyTextBrush" : "AdminWarningBrush");
@@ -154,7 +155,7 @@ namespace Alvefen.Overlay
             AdminFieldError.Show(steam, null);
             var label = IngameAdminManualRules.NormalizeName(name.Text);
             if (!ConfirmDialogWindow.Ask(this, IngameAdminManualTexts.AddTitle, IngameAdminManualTexts.AddText(label ?? IngameAdminManualTexts.NoName, id), IngameAdminManualTexts.Add, AdminText.Cancel)) return;
-            await ChangeIngameAdminManualAsync(() => _api.SaveIngameAdminManualAsync(id, label, _closed.Token), IngameAdminManualTexts.Added);
+            await ChangeIngameAdminManualAsync(() => _api.AddIngameAdminManualAsync(id, label, _closed.Token), IngameAdminManualTexts.Added);
         }
 
         private async void OnIngameAdminRemoveClick(object sender, RoutedEventArgs e)

@@ -257,19 +257,22 @@ namespace Alvefen.Overlay
             access.IsServerOwner || access.PolicyKeys == null || access.PolicyKeys.Contains("tab:Shop");
         private async Task PushExtrasMirrorAsync(AldaDexAccessProbe probe, OverlayAdminAccessDto context, CancellationToken ct)
         {
-            App.DinoExtras?.SetMirror(null);
-            if (!MayManageExtrasMirror(context)) return;
+            if (App.AlvefenApi is null || string.IsNullOrWhiteSpace(context.AldaDexServerId) || !MayManageExtrasMirror(context)) return;
             try
             {
-                var state = await App.ExtrasService!.GetMirrorStateAsync(
-                    probe, context.SelectedServerDatabaseId ?? 0, ct);
-                ct.ThrowIfCancellationRequested();
-                App.DinoExtras?.SetMirror(state.Enabled ? state.Config : null);
+                var (outcome, growth, carcass) = await probe.ReadExtrasShopConfigAsync(context.AldaDexServerId, context.ServerId, ct);
+                if (outcome != AdminGateOutcome.Allowed || growth is null || carcass is null) return;
+                var update = new ExtrasMirrorUpdateDto(context.AldaDexServerId, growth, carcass);
+                if (!ExtrasMirrorSync.ShouldPush(context.ServerId, ExtrasMirrorSync.Signature(update), DateTimeOffset.UtcNow)) return;
+                // A rejected push forgets the signature, so the next pass may try again.
+                var result = await App.AlvefenApi.UpdateExtrasMirrorAsync(update, CancellationToken.None);
+                if (result.Error is not null) ExtrasMirrorSync.Forget(context.ServerId);
+                OverlayRuntimeLog.Lifetime("dino-extras", result.Error is null ? "mirror stored" : $"mirror rejected code={result.Error.Code}");
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
-                OverlayRuntimeLog.Verbose("dino-extras", $"mirror unavailable: {ex.Message}");
+                OverlayRuntimeLog.Lifetime("dino-extras", $"mirror unavailable: {ex.Message}");
             }
         }
 
@@ -470,7 +473,7 @@ namespace Alvefen.Overlay
 
         private void DeactivateVoiceModule()
         {
-            App.Voice?.DisconnectAsync(leaveGroup: false);
+            App.Voice?.DisconnectAsync(persist: false);
             ApplyWidgetWindowVisible("voice", false);
             VoiceOnlineSidebarCard.Visibility = Visibility.Collapsed;
             SetFeatureHotkey(6, false);

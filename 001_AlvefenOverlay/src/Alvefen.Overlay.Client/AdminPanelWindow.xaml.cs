@@ -36,15 +36,12 @@ public partial class AdminPanelWindow : Window
     private string _playerPageLoadingFor;
     private string _playerPageFor;
     private string _playerPageError;
-    private readonly HashSet<string> _characterWriteInFlight = new(StringComparer.Ordinal);
     private PendingVitalsRefill _pendingVitalsRefill;
     private bool _sessionRefreshInFlight;
 
     internal const double PaletteFieldWidth = 280;
     internal const double PaletteFieldGap = 12;
     internal const double PaletteChipsMinWidth = 200;
-    private readonly List<(AdminPaletteEntry Entry, WpfControls.Border Shell)> _paletteRows = [];
-    private int _paletteHighlight;
     private IInputElement? _paletteReturnFocus;
     private bool _paletteHidWebAdmin;
     private (double Width, double MidW, double Max)? _paletteFieldInputs;
@@ -52,13 +49,10 @@ public partial class AdminPanelWindow : Window
     private readonly AlvefenApiClient _api;
     private OverlayAdminAccessDto _context;
     private readonly AdminWindowPlacement _placement;
-    private readonly CancellationTokenSource _closed;
-    private IReadOnlyList<OverlayAdminPlayerDto>? _data;
     private bool _listLoaded;
     private bool _busy;
     private DateTimeOffset _nextRequest;
     private int _selectionVersion;
-    private string _tab;
 
     private string? _bundleSteamId;
     private OverlayAdminPlayerDto? _cachedDetail;
@@ -71,13 +65,9 @@ public partial class AdminPanelWindow : Window
     private CancellationTokenSource? _bundleCts;
     private bool _reloadAfterBusy;
     private bool _bundleFresh;
-    private readonly Dictionary<string, PlayerBundle> _bundles = new(StringComparer.Ordinal);
-    private DateTimeOffset _accessCheckedAt = DateTimeOffset.MinValue;
 
-    private readonly WpfControls.Grid _workspace;
     private DateTime? _statusUpdatedAt;
     private string? _statusUpdatedText;
-    private string? _overlayFilter;
     private bool _renderingTab;
     private int _garageSelected;
     private string? _deathSnapshotsFor;
@@ -85,11 +75,7 @@ public partial class AdminPanelWindow : Window
     private DinoDeathSnapshotsDto? _deathSnapshots;
     private string? _deathSnapshotsError;
     private Guid? _restoreDetailsId;
-    private readonly Dictionary<Guid, (string, string)> _restoreChoices = new();
-    private readonly HashSet<Guid> _restoreInFlight = new();
 
-    private readonly Dictionary<string, (DateTimeOffset At, OverlayAdminDiscordTicketOptionsDto Data, ApiError Error)> _discordForPlayer = new(StringComparer.Ordinal);
-    private readonly HashSet<string> _discordForPlayerLoading = new(StringComparer.Ordinal);
     private (string SteamUserId, DiscordTicketForPlayerDialog.Draft Draft, string RequestId)? _discordCreatePending;
     private (OverlayAdminPlayerDto Player, WpfControls.StackPanel Host)? _discordSection;
     private IReadOnlyList<OverlayAdminDiscordTicketDto>? _discordInbox;
@@ -99,7 +85,6 @@ public partial class AdminPanelWindow : Window
     private string? _discordInboxError;
     private Guid? _selectedDiscordTicket;
     private OverlayAdminDiscordTicketDto? _discordDetail;
-    private string _discordReplyDraft = "";
     private string _discordReplyRequestId = "";
 
     private AdminExtrasOverviewDto? _extras;
@@ -107,11 +92,9 @@ public partial class AdminPanelWindow : Window
     private (ExtrasOfferKind Kind, string Id)? _extrasEditing;
     private int _extrasVersion;
     private bool _extrasBusy;
-    private DateTimeOffset _extrasMirrorReadAt = DateTimeOffset.MinValue;
     private ExtrasSpeciesRuleDto? _extrasRuleDraft;
     internal const string TiersChangedCode = "extras_tiers_changed";
     private ExtrasTierEditorState? _extrasTiers;
-    private string _garageMode = GarageModeBulk;
     private GarageAdminState? _garageAdmin;
     private string? _garageAdminFor;
     private string? _garageAdminError;
@@ -122,8 +105,6 @@ public partial class AdminPanelWindow : Window
     private int _ingameAdminsVersion;
     private bool _ingameAdminBusy;
     private AldaDexStaffPageState? _ingameAdminPage;
-    private readonly Dictionary<string, IngameAdminRowStatus> _ingameAdminRowState
-        = new(StringComparer.Ordinal);
     private bool _ingameAdminMigrationOpen;
     private GameAgentIngameAdminStatusDto? _ingameAdminAgent;
     private IngameAdminManualListDto? _ingameAdminManual;
@@ -132,68 +113,46 @@ public partial class AdminPanelWindow : Window
     private int _ingameAdminManualVersion;
 
     private const double S1 = 4, S2 = 8, S3 = 12, S4 = 16, S5 = 24, S6 = 32;
-    private readonly Stack<WpfControls.Panel> _cardTargets = new();
     private WpfControls.Panel? _rootTarget;
 
     private OverlayAdminMapDto? _mapData;
     private OverlayAdminTrailDto? _trail;
-    private int _trailMinutes;
     private bool _mapLoading;
     private string? _mapError;
     private WinMedia.ImageSource? _adminBasemap;
     private bool _adminBasemapRequested;
     private bool _mapTimerHooked;
     private const double MapSurface = 1000;
-    private readonly MapViewport _adminMapView = new();
     private WpfControls.Grid? _adminMapRoot;
     private WpfControls.Image? _adminBasemapImage;
     private WinMedia.ScaleTransform? _adminMapScale;
     private WinMedia.TranslateTransform? _adminMapTranslate;
-    private readonly WinMedia.ScaleTransform _adminMarkerScale = new();
     private WpfControls.Canvas? _adminTrailLayer;
     private WpfControls.Canvas? _adminMarkerLayer;
     private WpfControls.StackPanel? _adminMapSide;
 
-    private readonly AdminMessageRateLimiter _messageLimiter;
-    private readonly List<MessageRecipient> _messageRecipients = new();
-    private string? _messageDraft;
-    private string? _messageSearch;
     private bool _ownerRecheckRunning;
     private ApiError? _ownerModeIngameAgentError;
     private (WpfControls.Border, WpfControls.StackPanel)? _playerContact;
-    private readonly HashSet<string> _teleportInFlight = new();
 
     // Role policy workspace.
     private StaffRolePoliciesDto? _rolePolicies;
     private int _rolePoliciesVersion;
     private string? _policyRoleId;
-    private HashSet<string> _policyDraft = new(StringComparer.Ordinal);
     private bool _policyDraftEnabled;
-    private string _policySearch = "";
     private bool _policySaving;
     private WinControls.StackPanel? _policyItemsHost;
     private WinControls.StackPanel? _policyFooterHost;
 
-    private readonly LatestRequestGate _serverView = new();
-    private string _serverGroup = "overview";
-    private readonly Dictionary<string, string> _serverSub = new()
-    {
-        ["world"] = "time", ["priority"] = "line", ["messaging"] = "compose",
-    };
-    private LogsQuery _logsQuery = LogsQuery.Empty;
     private bool _prefetchRunning;
     private WpfControls.Grid? _serverShell;
     private WpfControls.StackPanel? _serverContent;
     private WpfControls.ScrollViewer? _serverScroll;
-    private readonly Dictionary<string, WpfControls.Button> _serverNavButtons = new(StringComparer.Ordinal);
-    private string _announcementSelected = AnnouncementKind.ChatAnnounce;
-    private DateTimeOffset _staffMirrorAt = DateTimeOffset.MinValue;
+    private string? _announcementSelected;
     private bool _staffMirrorRunning;
     private bool _staffHintShown;
 
     private const double SupportDrawerBreakpoint = 1120;
-    private readonly LatestRequestGate _supportView = new();
-    private TicketQueueQuery _ticketQuery = TicketQueueQuery.Empty;
     private TicketQueuePage? _ticketQueue;
     private DateTimeOffset? _ticketQueueAt;
     private string? _ticketQueueError;
@@ -203,7 +162,6 @@ public partial class AdminPanelWindow : Window
     private TicketDetailState? _ticketDetail;
     private string? _ticketDetailError;
     private string? _ticketLoadingFor;
-    private string _replyDraft = "";
     private bool _replyInternal;
     private string? _replyComposerFor;
     private WpfControls.Grid? _supportGrid;
@@ -232,12 +190,10 @@ public partial class AdminPanelWindow : Window
     private string? _teamInboxError;
     private AdminTicketOrigin _ticketOrigin;
     private Guid? _selectedTeamConversation;
-    private string _teamReplyDraft = "";
 
     private WeatherPageState? _weatherDraftFrom;
     private bool _weatherDraftEnabled;
     private bool _weatherDraftLoop;
-    private List<WeatherStep>? _weatherDraftSteps;
     private WpfControls.StackPanel? _weatherStepsHost;
     private bool _weatherSaving;
 
@@ -246,80 +202,9 @@ public partial class AdminPanelWindow : Window
     private bool _webAdminReady;
     private Window? _webAdminPopup;
     private CoreWebView2Environment? _webAdminEnvironment;
-    private readonly Dictionary<string, TaskCompletionSource<string>> _pendingAsyncScriptResults
-        = new(StringComparer.Ordinal);
     private TaskCompletionSource<bool>? _pendingNavigation;
-    private readonly Dictionary<string, FrameworkElement> _wheelAnchors = new(StringComparer.Ordinal);
     private string? _pendingWheelAnchor;
 
-    internal WpfControls.Border _shell;
-    internal WpfControls.ColumnDefinition _railColumn;
-    internal WpfControls.Border _rail;
-    internal WpfControls.Border _railLogo;
-    internal WpfControls.ScrollViewer _railScroll;
-    internal WpfControls.StackPanel _navTabs;
-    internal WpfControls.Button _playersTab;
-    internal WpfControls.Button _mapTab;
-    internal WpfControls.Button _garageTab;
-    internal WpfControls.Button _walletTab;
-    internal WpfControls.Button _supportTab;
-    internal WpfControls.Button _serverTab;
-    internal WpfControls.Button _shopTab;
-    internal WpfControls.Button _teamTab;
-    internal WpfControls.Button _rolesTab;
-    internal WpfControls.Button _webAdminTab;
-    internal WpfControls.Grid _headerBar;
-    internal WpfControls.StackPanel _headerTitle;
-    internal WpfControls.TextBlock _product;
-    internal WpfControls.TextBlock _header;
-    internal WpfControls.TextBlock _role;
-    internal WpfControls.Border _onlineChip;
-    internal WpfControls.TextBlock _onlineChipText;
-    internal WpfControls.Border _sessionChip;
-    internal Shapes.Ellipse _sessionDot;
-    internal WpfControls.TextBlock _sessionText;
-    internal WpfControls.Button _paletteField;
-    internal WpfControls.TextBlock _paletteFieldKey;
-    internal WpfControls.TextBlock _paletteFieldText;
-    internal WpfControls.Button _paletteIcon;
-    internal WpfControls.Button _refresh;
-    internal WpfControls.TextBlock _refreshLabel;
-    internal WpfControls.Button _hotkey;
-    internal WpfControls.Button _close;
-    internal WpfControls.ColumnDefinition _listColumn;
-    internal WpfControls.Border _listPane;
-    internal WpfControls.TextBox _search;
-    internal WpfControls.TextBlock _searchHint;
-    internal WpfControls.Border _overlayFilterHost;
-    internal WpfControls.TextBlock _count;
-    internal WpfControls.ListBox _players;
-    internal WpfControls.TextBlock _empty;
-    internal WpfControls.Border _detailPane;
-    internal WpfControls.ScrollViewer _detailScroll;
-    internal WpfControls.StackPanel _detail;
-    internal WpfControls.Border _webAdminPane;
-    internal WpfControls.Button _webBack;
-    internal WpfControls.Button _webForward;
-    internal WpfControls.Button _webRefresh;
-    internal WpfControls.Button _webHome;
-    internal WpfControls.TextBlock _webTitle;
-    internal WpfControls.Button _webOpenPlayer;
-    internal WpfControls.Button _webResetSession;
-    internal Microsoft.Web.WebView2.Wpf.WebView2 _webAdminBrowser;
-    internal WpfControls.Border _webAdminError;
-    internal WpfControls.TextBlock _webAdminErrorText;
-    internal WpfControls.Button _webRetry;
-    internal WpfControls.Button _webHomeFallback;
-    internal WpfControls.TextBlock _status;
-    internal WpfControls.TextBlock _closeHint;
-    internal WpfControls.Grid _paletteLayer;
-    internal WpfControls.Border _paletteBackdrop;
-    internal WpfControls.Border _palette;
-    internal WpfControls.TextBox _paletteQuery;
-    internal WpfControls.TextBlock _paletteQueryHint;
-    internal WpfControls.TextBlock _paletteFooter;
-    internal WpfControls.ScrollViewer _paletteScroll;
-    internal WpfControls.StackPanel _paletteResults;
 
     private bool Allowed(AdminArea area)
         => !_accessRevoked && (_ownerMode

@@ -18,13 +18,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using AdminText = Alvefen.Overlay.Services.AldaDexAdmin.AldaDexAdminAdminText;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WinForms = System.Windows.Forms;
 
 namespace Alvefen.Overlay
 {
-    public partial class AdminPanelWindow : Window, System.Windows.Markup.IComponentConnector
+    public partial class AdminPanelWindow : Window
     {
         private void AppendAutoRestartCard(AutoRestartConfig c, string err)
         {

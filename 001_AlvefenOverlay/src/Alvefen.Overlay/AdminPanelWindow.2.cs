@@ -263,7 +263,7 @@ public partial class AdminPanelWindow : Window
         var chips = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         chips.Children.Add(DiscordStatusBadge(t.Status));
         chips.Children.Add(StatusBadge(BadgeKind.Neutral, Loc.T("AdminDiscord_SourceBadge")));
-        chips.Children.Add(StatusBadge(t.AccountLinked ? BadgeKind.Active : BadgeKind.Disabled,
+        chips.Children.Add(StatusBadge(t.AccountLinked ? BadgeKind.Enabled : BadgeKind.Disabled,
             Loc.T(t.AccountLinked ? "AdminDiscord_AccountLinkedShort" : "AdminDiscord_AccountUnlinkedShort")));
         chips.Children.Add(new TextBlock
         {

@@ -18,9 +18,6 @@ namespace Alvefen.Overlay;
 
 public partial class AdminPanelWindow : Window
 {
-    private readonly Dictionary<string, (DateTimeOffset At, OverlayAdminDiscordTicketOptionsDto? Value, ApiError? Error)> _discordForPlayer = new();
-    private readonly HashSet<string> _discordForPlayerLoading = new();
-
     private void AppendDeathSnapshotRow(
         string steamId,
         DinoDeathSnapshotDto s,
@@ -126,7 +123,7 @@ public partial class AdminPanelWindow : Window
         MetricRow(RestoreTexts.Species, AldaDexSpecies.Display(s.Species));
         MetricRow(RestoreTexts.Growth, PercentText(DinoRestoreRules.GrowthPercent(s)));
         MetricRow(RestoreTexts.Gender, s.Gender == null ? null : AdminText.GenderLabel(s.Gender),
-            unknown: RestoreTexts.Unknown);
+            missing: RestoreTexts.Unknown);
 
         if (DinoRestoreRules.MutationsUnknown(s))
         {
@@ -160,7 +157,7 @@ public partial class AdminPanelWindow : Window
             DinoRestoreRules.HasElderSlots(s) ? RestoreTexts.ElderUnknown : RestoreTexts.ElderNone);
         MetricRow(RestoreTexts.PrimeEligible,
             s.PrimeEligible is bool p ? (p ? AdminText.Yes : AdminText.No) : null,
-            unknown: RestoreTexts.Unknown);
+            missing: RestoreTexts.Unknown);
         // In Ortszeit: sonst zeigt ein später Abend den falschen Kalendertag.
         MetricRow(RestoreTexts.Died, s.DeathAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm", RestoreCulture));
         MetricRow(RestoreTexts.Cause, RestoreTexts.CauseLabel(s.DeathCause));
@@ -180,13 +177,13 @@ public partial class AdminPanelWindow : Window
     {
         if (Selected != steamId || _bundleSteamId != steamId)
         {
-            ToastWindow.ShowMessage(this, AdminText.SelectionChangedAction, isError: true);
+            ToastWindow.ShowMessage(this, AdminText.SelectionChangedAction, error: true);
             return;
         }
         if (!Guard(AdminCapability.AddPlayerGarageDino)) return;
         if (_restoreInFlight.Contains(s.Id))
         {
-            ToastWindow.ShowMessage(this, AdminText.WriteInProgress, isError: true);
+            ToastWindow.ShowMessage(this, AdminText.WriteInProgress, error: true);
             return;
         }
         var (chosenGender, chosenElder) = _restoreChoices.GetValueOrDefault(s.Id);
@@ -194,12 +191,12 @@ public partial class AdminPanelWindow : Window
         var elder = DinoRestoreRules.DefaultElderType(s) ?? chosenElder;
         if (gender == null)
         {
-            ToastWindow.ShowMessage(this, RestoreTexts.GenderRequired, isError: true);
+            ToastWindow.ShowMessage(this, RestoreTexts.GenderRequired, error: true);
             return;
         }
         if (elder == null)
         {
-            ToastWindow.ShowMessage(this, RestoreTexts.ElderRequired, isError: true);
+            ToastWindow.ShowMessage(this, RestoreTexts.ElderRequired, error: true);
             return;
         }
 
@@ -222,7 +219,7 @@ public partial class AdminPanelWindow : Window
             }
             if (catalogs == null || !catalogs.HasSpecies || !catalogs.HasMutations)
             {
-                ToastWindow.ShowMessage(this, RestoreTexts.CatalogMissing, isError: true);
+                ToastWindow.ShowMessage(this, RestoreTexts.CatalogMissing, error: true);
                 return;
             }
 
@@ -239,7 +236,7 @@ public partial class AdminPanelWindow : Window
                     DinoRestoreProblem.GenderRequired => RestoreTexts.GenderRequired,
                     _ => RestoreTexts.ElderRequired,
                 };
-                ToastWindow.ShowMessage(this, message, isError: true);
+                ToastWindow.ShowMessage(this, message, error: true);
                 return;
             }
             // _cachedDetail, wenn er zu diesem Spieler gehört.
@@ -261,8 +258,8 @@ public partial class AdminPanelWindow : Window
                     this,
                     garageChecked ? RestoreTexts.RestoreAgainTitle : RestoreTexts.ConfirmTitle,
                     body,
-                    confirmLabel: RestoreTexts.ConfirmButton,
-                    cancelLabel: AdminText.Cancel))
+                    confirmText: RestoreTexts.ConfirmButton,
+                    cancelText: AdminText.Cancel))
             {
                 return;
             }
@@ -270,7 +267,7 @@ public partial class AdminPanelWindow : Window
             // Nach dem Dialog: die Auswahl kann sich inzwischen geändert haben.
             if (Selected != steamId || _bundleSteamId != steamId)
             {
-                ToastWindow.ShowMessage(this, AdminText.SelectionChangedAction, isError: true);
+                ToastWindow.ShowMessage(this, AdminText.SelectionChangedAction, error: true);
                 return;
             }
 
@@ -315,7 +312,7 @@ public partial class AdminPanelWindow : Window
                     message = outcome.Message ?? AdminText.UnknownError;
                     break;
             }
-            ToastWindow.ShowMessage(this, message, isError: outcome.Kind != DinoRestoreOutcomeKind.Restored);
+            ToastWindow.ShowMessage(this, message, error: outcome.Kind != DinoRestoreOutcomeKind.Restored);
 
             // Nur nach Erfolg: nach einem Fehlversuch bleibt die Wahl für den nächsten.
             if (outcome.Kind == DinoRestoreOutcomeKind.Restored)

@@ -26,7 +26,7 @@ using Alvefen.Overlay.Services.AldaDexAdmin;
 
 namespace Alvefen.Overlay;
 
-public partial class AdminPanelWindow : Window, IComponentConnector
+public partial class AdminPanelWindow : Window
 {
     /// <summary>Renders the opened dino's detail: summary fields, editable values and mutations.</summary>
     private void RenderGarageDinoDetail(string steamId, GarageAdminState state, GarageAdminDino dino)
@@ -118,7 +118,7 @@ public partial class AdminPanelWindow : Window, IComponentConnector
                     }
                     if (!Guard(AdminCapability.EditGarageDinoMutations)) return;
 
-                    var runtimeResult = await AdminSessionHost!.SetGarageDinoMutationsAsync(steamId, dino.Id, groups, _closed.Token);
+                    var runtimeResult = await AdminSessionHost!.EditGarageDinoMutationsAsync(steamId, dino.Id, groups.Active, groups.Parent, groups.ElderA, groups.ElderB, elderType ?? "", _closed.Token);
                     await AfterGarageWriteAsync(steamId, runtimeResult, after =>
                         after.Dinos.FirstOrDefault(d => d.Id == dino.Id) is { } saved
                         && AdminEditRules.GarageGroupsView(saved.Active, saved.Parent, saved.ElderA, saved.ElderB) is { } view

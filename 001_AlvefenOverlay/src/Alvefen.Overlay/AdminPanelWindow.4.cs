@@ -46,7 +46,7 @@ public partial class AdminPanelWindow
         if (this._ticketDetail is not { } t || this._ticketDetailFor != this._selectedTicket)
         {
             this.Caption(AdminText.TicketManagement);
-            LoadingRows(rows: 5, height: 38);
+            LoadingRows(count: 5, height: 38);
             return;
         }
 
@@ -124,7 +124,7 @@ public partial class AdminPanelWindow
         }
         else
         {
-            this.CurrentTarget.Children.Add(StatusBadge(t.Priority == "urgent" ? BadgeKind.Urgent : BadgeKind.Normal, AdminText.PriorityLabel(t.Priority)));
+            this.CurrentTarget.Children.Add(StatusBadge(t.Priority == "urgent" ? BadgeKind.Danger : BadgeKind.Neutral, AdminText.PriorityLabel(t.Priority)));
         }
 
         Divider(S4, S4);
@@ -352,11 +352,11 @@ public partial class AdminPanelWindow
         ApiResult<OverlayAdminConversationDto> result = await this._api.CreateAdminConversationAsync(request, this._closed.Token);
         if (!result.Ok)
         {
-            ToastWindow.ShowMessage(this, MainWindow.DescribeAdminAccessError(result.Error), isWarning: true);
+            ToastWindow.ShowMessage(this, MainWindow.DescribeAdminAccessError(result.Error), error: true);
             return;
         }
 
-        ToastWindow.ShowMessage(this, Loc.F("AdminTeam_Created", result.Value.Number, p.Name ?? p.SteamId), isWarning: false);
+        ToastWindow.ShowMessage(this, Loc.F("AdminTeam_Created", result.Value.Number, p.Name ?? p.SteamId), error: false);
         this._teamInbox = new[] { result.Value }.Concat((this._teamInbox ?? Array.Empty<OverlayAdminConversationDto>())
             .Where(c => c.Id != result.Value.Id)).ToList();
         this.OpenTeamConversationInTickets(result.Value.Id);
@@ -426,7 +426,7 @@ public partial class AdminPanelWindow
                 }
                 else
                 {
-                    LoadingRows(rows: 4, height: 64);
+                    LoadingRows(count: 4, height: 64);
                 }
 
                 return;

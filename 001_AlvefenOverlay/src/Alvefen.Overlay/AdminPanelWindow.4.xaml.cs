@@ -258,7 +258,7 @@ public partial class AdminPanelWindow : Window
 
     private UIElement IngameAdminManualStatusCell(IngameAdminManualEntryDto entry)
     {
-        var written = StatusBadge(entry.Written ? BadgeKind.Success : BadgeKind.Warning,
+        var written = StatusBadge(entry.Written ? BadgeKind.Enabled : BadgeKind.Warning,
             entry.Written ? IngameAdminManualTexts.Written : IngameAdminManualTexts.Waiting);
         written.HorizontalAlignment = HorizontalAlignment.Left;
         if (!entry.FromAldaDex)
@@ -285,18 +285,18 @@ public partial class AdminPanelWindow : Window
         AutomationProperties.SetAutomationId(button, "IngameManualRemove_" + entry.SteamId64);
         button.Click += async (_, _) =>
         {
-            if (await ConfirmUnlockFromSettings(
-                    IngameAdminManualTexts.Title,
-                    IngameAdminManualTexts.ConfirmRemove(IngameAdminManualTexts.NameOf(entry)),
+            if (!ConfirmDialogWindow.Ask(this,
+                    IngameAdminManualTexts.RemoveTitle,
+                    IngameAdminManualTexts.RemoveText(IngameAdminManualTexts.NameOf(entry), entry.SteamId64),
                     IngameAdminManualTexts.Remove,
-                    destructive: true) is not true)
+                    AdminText.Cancel))
             {
                 return;
             }
 
             await ChangeIngameAdminManualAsync(
-                () => _api.RemoveIngameAdminAsync(entry.SteamId64, _closed.Token),
-                IngameAdminManualTexts.Removed(IngameAdminManualTexts.NameOf(entry)));
+                () => _api.RemoveIngameAdminManualAsync(entry.SteamId64, _closed.Token),
+                IngameAdminManualTexts.Removed);
         };
         return button;
     }
@@ -334,13 +334,13 @@ public partial class AdminPanelWindow : Window
             AutomationProperties.SetAutomationId(pick, "IngameManualPick");
             pick.SelectionChanged += (_, _) =>
             {
-                if (pick.SelectedValue is string value &&
-                    IngameAdminManualRules.NormalizeSteamId(steam.Text).Length == 0)
+                if (pick.SelectedValueKey is not string value) return;
+                if (IngameAdminManualRules.NormalizeSteamId(steam.Text) is null)
                 {
                     steam.Text = value;
                 }
 
-                pick.SelectedValue = null;
+                pick.SelectedOption = null;
             };
             FieldRow(Field(IngameAdminManualTexts.PickLabel, pick));
         }
@@ -351,22 +351,16 @@ public partial class AdminPanelWindow : Window
         var add = StyledButton(IngameAdminManualTexts.Add, "AdminPrimaryButtonStyle", async () =>
         {
             var steamId = IngameAdminManualRules.NormalizeSteamId(steam.Text);
-            var nameText = IngameAdminManualRules.TrimName(name.Text);
-            if (IngameAdminManualRules.SteamIdError(steamId) is { } steamError)
+            var nameText = IngameAdminManualRules.NormalizeName(name.Text);
+            if (steamId is null)
             {
-                ToastWindow.ShowMessage(this, steamError, true);
-                return;
-            }
-
-            if (IngameAdminManualRules.NameError(nameText) is { } nameError)
-            {
-                ToastWindow.ShowMessage(this, nameError, true);
+                ToastWindow.ShowMessage(this, IngameAdminManualTexts.SteamIdInvalid, true);
                 return;
             }
 
             await ChangeIngameAdminManualAsync(
-                () => _api.AddIngameAdminAsync(steamId, nameText.Length == 0 ? null : nameText, _closed.Token),
-                IngameAdminManualTexts.Added(string.IsNullOrEmpty(nameText) ? steamId : nameText));
+                () => _api.AddIngameAdminManualAsync(steamId, nameText, _closed.Token),
+                IngameAdminManualTexts.Added);
         }, !_ingameAdminManualBusy);
         AutomationProperties.SetAutomationId(add, "IngameManualAdd");
         CurrentTarget.Children.Add(add);

@@ -125,7 +125,7 @@ public partial class AdminPanelWindow
         {
             var isLiveOnline = live.Online == true;
             ContextBadgeRow(Loc.T("AdminTicket_Status"),
-                isLiveOnline ? BadgeKind.Approved : BadgeKind.Neutral,
+                isLiveOnline ? BadgeKind.Online : BadgeKind.Neutral,
                 Loc.T(isLiveOnline ? "AdminTicket_Online" : "AdminTicket_Offline"));
             ContextRow(Loc.T("AdminTicket_Dino"),
                 AdminPositionRules.DinoLine(live.Species, live.Growth),

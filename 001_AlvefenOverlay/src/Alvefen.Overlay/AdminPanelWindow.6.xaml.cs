@@ -17,25 +17,6 @@ namespace Alvefen.Overlay;
 
 public partial class AdminPanelWindow : Window
 {
-    private bool _accessRevoked;
-    private readonly bool _ownerMode;
-    private readonly AlvefenApiClient _api;
-    private OverlayAdminAccessDto? _context;
-    private readonly CancellationTokenSource _closed = new();
-    private IReadOnlyList<OverlayAdminPlayerDto> _data = [];
-    private string _tab = "Players";
-    private int _ingameAdminsVersion;
-    private GameAgentIngameAdminStatusDto? _ingameAdminAgent;
-
-    private const double S4 = 16, S5 = 24;
-    private readonly Stack<Panel> _cardTargets = [];
-    private Panel CurrentTarget => _cardTargets.Peek();
-    private readonly AdminMessageRateLimiter _messageLimiter = new();
-    private readonly List<MessageRecipient> _messageRecipients = [];
-    private string _messageDraft = "";
-    private bool _ownerRecheckRunning;
-    private ApiError? _ownerModeIngameAgentError;
-
     private async Task SendPlayerMessageAsync(MessagesPageState state)
     {
         var recipients = _messageRecipients.Where(r => state.Players.Any(p => p.SteamId == r.SteamId)).ToList();
@@ -65,7 +46,7 @@ public partial class AdminPanelWindow : Window
             var result = await host.SendMessagesAsync(ids, body, _closed.Token);
             sent = result.Success;
             if (!result.Success) { ToastWindow.ShowMessage(this, DescribeMessageSendError(result.ErrorCode), error: true); return; }
-            _ = _api.NotifyPlayerMessagesSentAsync(ids);
+            _ = _api.NotifyPlayerMessagesSentAsync(ids, _closed.Token);
             var (after, _) = await host.ReadMessagesPageStateAsync(_closed.Token);
             var confirmed = after is not null && ids.All(id => after.Sent.Any(m => m.SteamId == id && m.Body == body));
             var withoutOverlay = recipients.Where(r => !AdminOverlayPresenceText.IsActive(_data.FirstOrDefault(d => d.SteamId == r.SteamId)?.Overlay)).ToList();
@@ -81,7 +62,7 @@ public partial class AdminPanelWindow : Window
             var diagnostic = DiagnosticLog.RecordException("Spieler-Nachricht senden", ex);
             NoticeDialogWindow.ShowMessage(this, MessageTexts.Title, (sent ? MessageTexts.SentButUnconfirmed : MessageTexts.ErrorUnexpected) + "\n\n" + string.Format(CultureInfo.CurrentCulture, MessageTexts.TechnicalDetails, diagnostic.Id));
         }
-        finally { _messageLimiter.End(DateTimeOffset.UtcNow, sent); if (_tab == "Server" && !_closed.IsCancellationRequested) ShowServerSection(refresh: false); }
+        finally { _messageLimiter.End(DateTimeOffset.UtcNow, sent); if (_tab == "Server" && !_closed.IsCancellationRequested) ShowServerSection(forceRefresh: false); }
     }
 
     internal static bool OwnerModeDenied(ApiError? error) => error?.Code is "forbidden" or "unauthorized" or "session_expired" or "http_403" or "http_401" or "no_server_selected";
@@ -111,7 +92,7 @@ public partial class AdminPanelWindow : Window
         BeginCard();
         SectionHeader(Loc.T("AdminUi_OwnerMode_CardTitle"), Loc.T("AdminUi_OwnerMode_CardSubtitle"));
         MetricRow(Loc.T("AdminUi_OwnerMode_CardServer"), _context!.ServerName);
-        MetricRow(Loc.T("AdminUi_OwnerMode_CardAldaDexServer"), _context.AldaDexServerId, null, AdminText.No, tabular: true);
+        MetricRow(Loc.T("AdminUi_OwnerMode_CardAldaDexServer"), _context.AldaDexServerId, null, AdminText.No, mono: true);
         MetricRow(Loc.T("AdminUi_OwnerMode_CardAldaDexRole"), _context.StaffPermissions is { Count: > 0 } ? AdminText.Yes : AdminText.No);
         Help(Loc.T("AdminUi_OwnerMode_CardAudit"));
         Help(Loc.T("AdminUi_OwnerMode_AldaDexOnly"));
@@ -131,9 +112,9 @@ public partial class AdminPanelWindow : Window
         {
             BeginCard();
             SectionHeader(Loc.T("AdminUi_OwnerMode_AnnounceTitle"), Loc.T("AdminUi_OwnerMode_AnnounceSubtitle"));
-            var title = InputBox(width: 320);
+            var title = InputBox("", 320);
             title.MaxLength = 100;
-            var message = TextArea(width: 520, height: 88);
+            var message = TextArea("", 520, 88);
             message.MaxLength = 500;
             FieldRow(Field(Loc.T("AdminUi_OwnerMode_AnnounceTitleField"), title, Loc.T("AdminUi_OwnerMode_AnnounceTitleHelp")));
             FieldRow(Field(Loc.T("AdminUi_OwnerMode_AnnounceMessageField"), message, Loc.T("AdminUi_OwnerMode_AnnounceMessageHelp")));
@@ -223,9 +204,9 @@ public partial class AdminPanelWindow : Window
         header.Children.Add(nameBlock);
 
         var badges = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new(12, 4, 0, 0), MaxWidth = 300 };
-        badges.Children.Add(StatusBadge(p.Online ? BadgeKind.Success : BadgeKind.Danger, p.Online ? AdminText.Online : AdminText.Offline));
+        badges.Children.Add(StatusBadge(p.Online ? BadgeKind.Online : BadgeKind.Danger, p.Online ? AdminText.Online : AdminText.Offline));
         if (AdminOverlayPresenceText.ListLine(p.Overlay, DateTimeOffset.UtcNow) is { } line)
-            badges.Children.Add(StatusBadge(AdminOverlayPresenceText.IsActive(p.Overlay) ? BadgeKind.Success : BadgeKind.Muted, line.TrimStart('●', ' ')));
+            badges.Children.Add(StatusBadge(AdminOverlayPresenceText.IsActive(p.Overlay) ? BadgeKind.Enabled : BadgeKind.Neutral, line.TrimStart('●', ' ')));
         Grid.SetColumn(badges, 1);
         header.Children.Add(badges);
         stack.Children.Add(header);

@@ -7,6 +7,7 @@ using Orientation = System.Windows.Controls.Orientation;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
+using AldaDexAdmin = Alvefen.Overlay.Services.AldaDexAdmin;
 
 namespace Alvefen.Overlay;
 
@@ -209,7 +210,7 @@ public partial class AdminPanelWindow : Window
                     && AldaDexAdmin.AdminRolePolicyCatalog.IsEffective(i, keys, access, items))
                     .Select(i => i.Label).ToList();
                 var actions = items.Count(i => i.Kind is AldaDexAdmin.AdminPolicyItemKind.Area
-                    or AldaDexAdmin.AdminPolicyItemKind.Command
+                    or AldaDexAdmin.AdminPolicyItemKind.Action
                     && AldaDexAdmin.AdminRolePolicyCatalog.IsEffective(i, keys, access, items));
                 Help(tabs.Count == 0 ? RolePolicyTexts.PreviewNoTabs : string.Format(RolePolicyTexts.PreviewTabs, string.Join(", ", tabs)));
                 Hint(string.Format(RolePolicyTexts.PreviewActions, actions));

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Globalization;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.Services.Configuration;
 using Alvefen.Overlay.Services.AldaDexAdmin;
 
 namespace Alvefen.Overlay;
@@ -326,7 +325,7 @@ public partial class AdminPanelWindow : Window
         {
             var host = AdminSessionHost;
             if (host is null) return;
-            try { await host.RefreshAccessAsync(verifyLinkedDiscord: false, _closed.Token); }
+            try { await host.RefreshAccessAsync(force: false, _closed.Token); }
             catch { }
 
             await SyncStaffMirrorAsync();
@@ -351,6 +350,17 @@ public partial class AdminPanelWindow : Window
             VitalField.Hunger => a.hungerBox,
             _ => a.thirstBox
         };
+
+        private struct VitalBoxSet
+        {
+            public TextBox healthBox, hungerBox, thirstBox;
+        }
+
+        private static TextBox VitalBoxFor(VitalField field, TextBox healthBox, TextBox hungerBox, TextBox thirstBox)
+        {
+            var boxes = new VitalBoxSet { healthBox = healthBox, hungerBox = hungerBox, thirstBox = thirstBox };
+            return VitalBox(field, ref boxes);
+        }
 
         private void OnPanelKeyDown(object? sender, KeyEventArgs e)
         {
@@ -486,12 +496,13 @@ public partial class AdminPanelWindow : Window
         private void ShowServerMaintenance()
         {
             _serverGroup = "Maintenance";
-            ShowServerSection(focusChat: false);
+            ShowServerSection();
         }
 
         private void ShowServerAnnouncements()
         {
-            ShowServerSection(focusChat: true);
+            _serverGroup = "Communication";
+            ShowServerSection();
         }
 
         private void SummaryAnnouncements()
@@ -522,6 +533,12 @@ public partial class AdminPanelWindow : Window
         private void ScrollInboxToBottom()
         {
             _threadScroll.ScrollToEnd();
+        }
+
+        /// <summary>The admin wheel's target for the availability checks below.</summary>
+        private struct WheelPlanScope
+        {
+            public string? steamId;
         }
 
         private (bool, bool, string?) PlanForTab(string tab, ref WheelPlanScope a)
@@ -556,12 +573,4 @@ public partial class AdminPanelWindow : Window
                 return (false, false, null);
             return (true, true, null);
         }
-
-        private sealed partial record PendingVitalsRefill(
-            string SteamId,
-            CharacterDto Before,
-            double TargetPercent,
-            string Reason,
-            bool Shrink,
-            bool CanAlign);
 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
+using System.Windows;
 using System.Windows.Threading;
 
 using Grid = System.Windows.Controls.Grid;
@@ -14,6 +15,8 @@ using Microsoft.Web.WebView2.Core;
 using WpfClipboard = System.Windows.Clipboard;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfPoint = System.Windows.Point;
+using Button = System.Windows.Controls.Button;
+using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace Alvefen.Overlay;
 
@@ -21,7 +24,7 @@ public partial class AdminPanelWindow : Window
 {
 	private DispatcherTimer _accessTimer = new() { Interval = TimeSpan.FromMinutes(2d) };
 	private HashSet<string> _characterWriteInFlight = new(StringComparer.Ordinal);
-	private List<(AdminPaletteEntry, System.Windows.Controls.Border)> _paletteRows = new();
+	private List<(AdminPaletteEntry Entry, System.Windows.Controls.Border Row)> _paletteRows = new();
 	private int _paletteHighlight = -1;
 	private CancellationTokenSource _closed = new();
 	private DispatcherTimer _lockTimer = new() { Interval = TimeSpan.FromMilliseconds(250d) };
@@ -35,7 +38,7 @@ public partial class AdminPanelWindow : Window
 	private string _overlayFilter = "all";
 	private Dictionary<Guid, (string, string)> _restoreChoices = new();
 	private HashSet<Guid> _restoreInFlight = new();
-	private Dictionary<string, (DateTimeOffset, OverlayAdminDiscordTicketOptionsDto?, ApiError?)> _discordForPlayer = new();
+	private Dictionary<string, (DateTimeOffset At, OverlayAdminDiscordTicketOptionsDto? Value, ApiError? Error)> _discordForPlayer = new();
 	private HashSet<string> _discordForPlayerLoading = new();
 	private string _discordReplyDraft = "";
 	private DateTimeOffset _extrasMirrorReadAt = DateTimeOffset.MinValue;

@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
 using Alvefen.Overlay.Services.AldaDexAdmin;
-using Alvefen.Overlay.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

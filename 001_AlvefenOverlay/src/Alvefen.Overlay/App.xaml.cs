@@ -368,7 +368,7 @@ public partial class MainWindow
             }
             else if (item is JsonValue value && KeyNameMeansMutation(key))
             {
-                var text = JsonFx.Text(item);
+                var text = JsonFx.Str(item);
                 if (text.Length <= 80) Add(text);
             }
             else if (item is JsonObject container)
@@ -396,14 +396,22 @@ public partial class MainWindow
             {
                 foreach (var child in array) Walk(child, key);
             }
-            else if (item is JsonValue value && IsRealMutationName(JsonFx.Text(item)))
+            else if (item is JsonValue value && IsRealMutationName(JsonFx.Str(item)))
             {
-                result.Add(JsonFx.Text(item));
+                result.Add(JsonFx.Str(item));
             }
         }
         Walk(node);
         return result.Where(IsRealMutationName).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
+
+    // A key such as "mutations" or "activeMutation" names mutation data.
+    private static bool KeyNameMeansMutation(string key) => key.Contains("mutation", StringComparison.OrdinalIgnoreCase);
+
+    // An object that declares itself a mutation through its type/kind/category field.
+    private static bool LooksLikeMutationRecord(JsonObject obj, string key) =>
+        obj.Any(p => p.Key is "type" or "kind" or "category" or "Type" or "Kind" or "Category"
+            && p.Value is JsonValue v && v.TryGetValue(out string? text) && KeyNameMeansMutation(text));
 
     private bool IsRealMutationName(string? value)
     {

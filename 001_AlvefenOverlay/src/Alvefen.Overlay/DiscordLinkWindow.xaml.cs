@@ -111,7 +111,7 @@ public partial class DiscordLinkWindow : Window
         PrimaryButton.IsEnabled = false;
         try
         {
-            var result = await App.AlvefenApi.CreateDiscordLinkCodeAsync();
+            var result = await App.AlvefenApi.CreateDiscordLinkCodeAsync(CancellationToken.None);
             if (result.Value is { } code)
             {
                 ShowCode(code.Code, code.ExpiresAt);
@@ -139,7 +139,7 @@ public partial class DiscordLinkWindow : Window
             return;
         }
 
-        var status = (await App.AlvefenApi.GetDiscordLinkAsync()).Value;
+        var status = (await App.AlvefenApi.GetDiscordLinkAsync(CancellationToken.None)).Value;
         if (status is { Linked: true })
         {
             ShowLinked(status.DiscordName);

@@ -9,7 +9,6 @@ using Alvefen.Contracts;
 using Alvefen.Overlay.Expanded;
 using Alvefen.Overlay.Services;
 using Alvefen.Overlay.Services.Features;
-using Alvefen.Overlay.Toasts;
 using Alvefen.Overlay.Utils;
 
 namespace Alvefen.Overlay;
@@ -153,7 +152,7 @@ public partial class MainWindow
         var balance = ShopBalance;
         var borders = dinos.Select(dino => ShopTile(
             "ShopDino_" + dino.ShopDinoId,
-            DinoImage(dino.PictureUrl ?? dino.PictureData) ?? DinoImage(dino.Species),
+            DinoImage(dino.Species),
             dino.Species,
             dino.Species ?? "Dino",
             null,
@@ -161,7 +160,7 @@ public partial class MainWindow
             StateBadge(ShopPresentation.DinoState(dino, balance)),
             dino.Price,
             string.Equals(dino.ShopDinoId, selectedId, System.StringComparison.Ordinal),
-            () => SelectShopItem("dino", dino.ShopDinoId))).ToList();
+            () => SelectShopOffer("dino", dino.ShopDinoId))).ToList();
         FrameworkElement? detail = null;
         var selected = dinos.FirstOrDefault(dino => string.Equals(dino.ShopDinoId, selectedId, System.StringComparison.Ordinal));
         if (selected is not null)
@@ -178,7 +177,8 @@ public partial class MainWindow
             }
             dinoBadges.AddRange((selected.MutationNames ?? System.Array.Empty<string>())
                 .Select(name => InfoChip(MutationNameText.Display(name))));
-            var dinoAction = PriceAndAction(selected.ShopDinoId, selected.Price, selectedState, () => BuyDinoAsync(selected.ShopDinoId));
+            var dinoAction = PriceAndAction(selected.ShopDinoId, selected.Price, selectedState, () => BuyAsync(selected.ShopDinoId, title, selected.Price, true,
+                async () => (await App.AlvefenApi.BuyDinoAsync(selected.ShopDinoId, CancellationToken.None)).Error));
             detail = ShopDetail(DinoImage(title),
                 title, title,
                 new[] { ShopPresentation.DinoMeta(selected) },
@@ -206,7 +206,7 @@ public partial class MainWindow
                 ShopPresentation.SkinMeta(skin),
                 skinStateBadge, skin.Price,
                 string.Equals(skin.ShopSkinId, selectedId, System.StringComparison.Ordinal),
-                () => SelectShopItem("skin", skin.ShopSkinId));
+                () => SelectShopOffer("skin", skin.ShopSkinId));
         }).ToList();
         FrameworkElement? detail = null;
         var selected = skins.FirstOrDefault(skin => string.Equals(skin.ShopSkinId, selectedId, System.StringComparison.Ordinal));
@@ -233,7 +233,8 @@ public partial class MainWindow
             }
             var skinAction = PriceAndAction(
                 selected.ShopSkinId, selected.Price, state,
-                () => BuySkinAsync(selected.ShopSkinId),
+                () => BuyAsync(selected.ShopSkinId, display, selected.Price, false,
+                    async () => (await App.AlvefenApi.BuySkinAsync(selected.ShopSkinId, CancellationToken.None)).Error),
                 state == ShopItemState.Owned ? OwnedSkinButton(owned, display) : null);
             detail = ShopDetail(
                 SkinPicture(selected),

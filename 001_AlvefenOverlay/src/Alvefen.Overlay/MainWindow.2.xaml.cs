@@ -13,15 +13,12 @@ using System.Windows.Media;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Dino3D;
 using Alvefen.Overlay.Expanded;
-using Alvefen.Overlay.Plugin;
-using Alvefen.Overlay.Pmb;
 using Alvefen.Overlay.Services;
 using Alvefen.Overlay.Utils;
-using ArkItems = Alvefen.Overlay.Services.ArkItems;
 
 namespace Alvefen.Overlay;
 
-public partial class MainWindow : Window, IComponentConnector
+public partial class MainWindow : Window
 {
     private bool IsExpandedView => !_standaloneSkinEditor && _appliedLayoutMode == OverlayLayoutMode.Expanded;
 
@@ -256,7 +253,7 @@ public partial class MainWindow : Window, IComponentConnector
             var mode = TextOptions.GetTextFormattingMode(title);
             var pixelsPerDip = VisualTreeHelper.GetDpi(title).PixelsPerDip;
             double MeasureAt(double size)
-                => FormattedSkinText.For(title.Text, typeface, size, Brushes.Transparent, pixelsPerDip, mode).Width;
+                => new FormattedText(title.Text, Loc.Culture, FlowDirection.LeftToRight, typeface, size, Brushes.Transparent, null, mode, pixelsPerDip).Width;
             fitted = DashboardDinoLayout.TitleFontSize(preferred, minimum, available, MeasureAt(preferred));
             while (fitted > minimum && MeasureAt(fitted) > available)
             {
@@ -278,16 +275,16 @@ public partial class MainWindow : Window, IComponentConnector
         }
 
         _ = EnsureCurrentSkinLookAsync();
-        if (_currentSkinLook is not { } look
-            || !string.Equals(look.Species, state.Species, StringComparison.OrdinalIgnoreCase))
+        if (_currentSkinLook is not (string species, var regions, var pattern)
+            || !string.Equals(species, state.Species, StringComparison.OrdinalIgnoreCase))
         {
             return state;
         }
 
         return state with
         {
-            Palette = Alvefen.Overlay.Dino3D.SkinPalette.FromRegionDictionary(look.Regions),
-            Pattern = look.Pattern
+            Palette = Alvefen.Overlay.Dino3D.SkinPalette.FromRegionDictionary(regions),
+            Pattern = pattern
         };
     }
 

@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         };
     }
 
-    private Border ShopState(string glyph, string title, string? detail, bool retry = false)
+    private Border ShopState(string glyph, string title, string? detail = null, bool retry = false)
     {
         var stack = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(24, 48, 24, 48) };
         stack.Children.Add(new TextBlock
@@ -245,7 +245,7 @@ public partial class MainWindow : Window
         }
         else if (IsLoaded && IsVisible)
         {
-            ToastWindow.ShowMessage(this, Loc.F("Shop_PurchaseFailed", AlvefenErrorText.Describe(error)), isError: true);
+            ToastWindow.ShowMessage(this, Loc.F("Shop_PurchaseFailed", AlvefenErrorText.Describe(error)), error: true);
         }
 
         if (_tab == "shop")
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
         {
             ToastWindow.ShowMessage(this,
                 error is null ? Loc.F("Shop_Applied", name) : Loc.F("Shop_ApplyFailed", AlvefenErrorText.Describe(error)),
-                isError: error is not null);
+                error: error is not null);
         }
         if (_tab == "shop")
         {

@@ -84,10 +84,10 @@ public partial class MainWindow : Window
     private Grid ExtrasAction(ExtrasOfferDto offer, ExtrasDinoDto? dino, bool websiteReady, bool slim = false)
     {
         var state = offer.Available
-            ? ShopItemState.Normal
+            ? ShopItemState.Available
             : offer.ReasonCode == "extras_not_enough_coins"
-                ? ShopItemState.NotEnoughCoins
-                : ShopItemState.Normal;
+                ? ShopItemState.NotEnoughPoints
+                : ShopItemState.Available;
         var panel = PriceAndAction($"extras:{offer.Kind}:{offer.Id}", offer.Price, state, () => BuyExtrasAsync(offer, dino), slim: slim);
         if (!offer.Available || !websiteReady)
         {
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
     // EN: Extras buy gate uses the shared session probe result (no /account GET).
     // DE: Extras-Kauf prüft das gemeinsame Session-Probe-Ergebnis (kein /account-GET).
     internal static bool IsPlayerWebsiteReadyForExtras()
-        => App.PlayerWebsite.State is PlayerWebsiteAuthState.SignedIn or PlayerWebsiteAuthState.Unknown;
+        => App.PlayerWebsite.State is PlayerWebsiteAuthState.Connected or PlayerWebsiteAuthState.Checking;
 
     private async Task BuyExtrasAsync(ExtrasOfferDto offer, ExtrasDinoDto? dino)
     {
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
             }
             else
             {
-                ToastWindow.ShowMessage(this, Loc.F("Shop_PurchaseFailed", message), isError: true);
+                ToastWindow.ShowMessage(this, Loc.F("Shop_PurchaseFailed", message), error: true);
             }
         }
 
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
         _extrasLastLoadedAt = null;
         if (_tab == "shop")
         {
-            RenderShop(force: true); // rebuild cards immediately with the new balance/state
+            RenderShop(forceRender: true); // rebuild cards immediately with the new balance/state
         }
     }
 

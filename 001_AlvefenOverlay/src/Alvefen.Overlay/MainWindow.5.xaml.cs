@@ -16,20 +16,8 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Alvefen.Contracts;
-using Alvefen.Overlay.Localization.ViewModels;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.Services.Automation;
-using Alvefen.Overlay.Services.Hotkeys;
-using Alvefen.Overlay.Services.Onboarding;
-using Alvefen.Overlay.Services.Platform;
-using Alvefen.Overlay.Services.Platform.Windows;
 using Alvefen.Overlay.Services.PlayerWeb;
-using Alvefen.Overlay.Services.Roster;
-using Alvefen.Overlay.Services.Runemark;
-using Alvefen.Overlay.Services.Updates;
-using Alvefen.Overlay.Services.UseCases;
-using Alvefen.Overlay.ViewModels;
-using Alvefen.Overlay.Windows;
 using WinF = System.Windows.Forms;
 using WpfApp = System.Windows.Application;
 using MediaColor = System.Windows.Media.Color;
@@ -37,9 +25,6 @@ using DColor = System.Drawing.Color;
 using SdPoint = System.Drawing.Point;
 using WpfPoint = System.Windows.Point;
 using Application = System.Windows.Application;
-using SConfirmAction = Alvefen.Overlay.Services.Onboarding.ConfirmAction;
-using SOnboardingState = Alvefen.Overlay.Services.Onboarding.OnboardingState;
-using SOnboardingSetupViewModel = Alvefen.Overlay.ViewModels.OnboardingSetupViewModel;
 
 namespace Alvefen.Overlay;
 
@@ -189,13 +174,14 @@ public partial class MainWindow
 			Margin = new Thickness(0, 14, 0, 0),
 		};
 		AutomationProperties.SetAutomationId(done, "SkinColorDone");
-		done.Click += (_, _) => ShowSkinTab(SkinTab.Colors); // back to swatch picker
+		done.Click += (_, _) => { RememberRecent(model.ColorOf(regionId)); CloseSkinSide(); }; // back to swatch picker
 		content.Children.Add(done);
 
 		// ---- interaction wiring ----
 		void ApplyHueCursor()
 		{
-			hueCursor.Margin = new Thickness(hueBar.ActualWidth * SkinHsv.Normalize(hue) - 3, 0, 0, 0);
+			hueCursor.Margin = new Thickness(hueBar.ActualWidth * (hue / 360) - 3, 0, 0, 0);
+			svBase.Fill = new SolidColorBrush(SkinHsv.ToColor(hue, 1, 1));
 		}
 
 		void ApplySvCursor()
@@ -221,18 +207,20 @@ public partial class MainWindow
 			if (sv.ActualWidth <= 0) return;
 			sat = Math.Clamp(px / sv.ActualWidth, 0, 1);
 			val = 1 - Math.Clamp(py / sv.ActualHeight, 0, 1);
-			var (r, g, b) = SkinHsv.ToRgb(hue, sat, val);
-			hexBox.Text = SkinHsv.Hex(r, g, b);
+			var c = SkinHsv.ToColor(hue, sat, val);
+			hexBox.Text = SkinEditorModel.ToHex(c.R, c.G, c.B);
 			model.SetColor(regionId, hexBox.Text);
+			UpdateSwatch(hexBox.Text);
 		}
 
 		void PickHue(double clientX)
 		{
 			if (hueBar.ActualWidth <= 0) return;
-			hue = SkinHsv.Normalize(clientX / hueBar.ActualWidth * 360);
-			var (r, g, b) = SkinHsv.ToRgb(hue, sat, val);
-			hexBox.Text = SkinHsv.Hex(r, g, b);
+			hue = Math.Clamp(clientX / hueBar.ActualWidth, 0, 1) * 360;
+			var c = SkinHsv.ToColor(hue, sat, val);
+			hexBox.Text = SkinEditorModel.ToHex(c.R, c.G, c.B);
 			model.SetColor(regionId, hexBox.Text);
+			UpdateSwatch(hexBox.Text);
 		}
 
 		sv.MouseLeftButtonDown += (_, e) => { sv.CaptureMouse(); Pick(e.GetPosition(sv).X, e.GetPosition(sv).Y); };
@@ -249,19 +237,16 @@ public partial class MainWindow
 			if (!SkinEditorModel.TryParseHex(text, out var r, out var g, out var b)) return;
 			(hue, sat, val) = SkinHsv.FromRgb(r, g, b);
 			model.SetColor(regionId, text.ToUpperInvariant());
+			UpdateSwatch(text);
 			if (!(hexBox.CaretIndex <= hexBox.Text.Length)) hexBox.CaretIndex = hexBox.Text.Length;
 			ApplyHueCursor();
 			ApplySvCursor();
 		};
 		resetRegion.Click += (_, _) =>
 		{
-			// shop base-skin default; fall back to the stock blue
-			var baseId = SkinEditorModel.DefaultRegionSkins.TryGetValue(
-				regionId.ToLowerInvariant(), out var skinId) ? skinId : "01char1";
-			var def = _skinAlvefenPresets?.FirstOrDefault(p => p.Id.Equals(baseId, StringComparison.OrdinalIgnoreCase))
-				?.Hues.ValueOrDefault(regionId.ToLowerInvariant());
-			ApplyHex(!string.IsNullOrWhiteSpace(def) ? def! : "#0096C8");
-			model.SetColor(regionId, hexBox.Text);
+			// back to the last loaded/applied colour of this region
+			model.ResetRegion(regionId);
+			ApplyHex(model.ColorOf(regionId));
 		};
 
 		// open on the region that's showing, hue/saturation/value from its hex
@@ -270,7 +255,33 @@ public partial class MainWindow
 		UpdateSwatch(model.ColorOf(regionId));
 		void UpdateSwatch(string hexText)
 		{
-			swatch.Background = SkinHsv.TryParseColor(hexText, out var c) ? new SolidColorBrush(c) : Brushes.Transparent;
+			swatch.Background = Brush(hexText);
+		}
+
+		void RememberRecent(string hexText)
+		{
+			_skinRecentColors.RemoveAll(h => string.Equals(h, hexText, StringComparison.OrdinalIgnoreCase));
+			_skinRecentColors.Insert(0, hexText);
+			if (_skinRecentColors.Count > SkinRecentColorsMax)
+				_skinRecentColors.RemoveAt(_skinRecentColors.Count - 1);
+		}
+
+		recentLabel.Visibility = _skinRecentColors.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+		foreach (var recentHex in _skinRecentColors)
+		{
+			var chip = new Border
+			{
+				Width = 22, Height = 22,
+				CornerRadius = new CornerRadius(4),
+				Background = Brush(recentHex),
+				BorderBrush = (Brush)FindResource("NxBorderSubtle"),
+				BorderThickness = new Thickness(1),
+				Margin = new Thickness(0, 0, 4, 4),
+				Cursor = Cursors.Hand,
+				ToolTip = recentHex,
+			};
+			chip.MouseLeftButtonUp += (_, _) => { ApplyHex(recentHex); model.SetColor(regionId, hexBox.Text); };
+			recent.Children.Add(chip);
 		}
 		ApplyHueCursor();
 		ApplySvCursor();
@@ -283,7 +294,21 @@ public partial class MainWindow
 		var body = new StackPanel();
 		content.Children.Add(body);
 
-		_ = LoadWebsitePresetsAsync(() => BuildPresetList(body, model));
+		var showOwned = false;
+		void RenderTabs()
+		{
+			tabs.Children.Clear();
+			tabs.Children.Add(PresetTabButton(Loc.T("Skin_Presets"), !showOwned, () => { showOwned = false; RenderTabs(); RenderBody(); }));
+			tabs.Children.Add(PresetTabButton(Loc.T("Skin_OwnedSkins").ToUpper(CultureInfo.CurrentCulture), showOwned, () => { showOwned = true; RenderTabs(); RenderBody(); }));
+		}
+		void RenderBody()
+		{
+			body.Children.Clear();
+			if (showOwned) BuildOwnedList(body);
+			else BuildPresetList(body, model);
+		}
+		RenderTabs();
+		_ = LoadWebsitePresetsAsync(() => { if (!showOwned) RenderBody(); });
 	}
 
 	private async Task LoadWebsitePresetsAsync(Action rendered)
@@ -303,12 +328,6 @@ public partial class MainWindow
 	{
 		var owned = _skinWebsitePresets;
 		var cloud = owned?.Availability == WebsitePresetsAvailability.Cloud;
-
-		void Rebuild()
-		{
-			body.Children.Clear();
-			BuildPresetList(body, model);
-		}
 
 		// ---- save current colours ----
 		var saveRow = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
@@ -334,50 +353,8 @@ public partial class MainWindow
 		saveGrid.Children.Add(nameBox);
 		var saveBtn = SkinButton(Loc.T("Skin_Save"), "SkinPresetSave", async () =>
 		{
-			var presetName = nameBox.Text.Trim();
-			if (presetName.Length == 0) return;
-			var overlayParts = SkinPartNames.AllFor(_skinModel?.Species ?? "");
-			SkinSaveOutcome outcome;
-			if (cloud)
-			{
-				outcome = await model.SaveToWebsiteAndOverlayAsync(presetName, overlayParts).ConfigureAwait(true);
-			}
-			else
-			{
-				var bare = await App.PlayerWebsite.ReadBareMenuToggleAsync();
-				if (bare == true)
-				{
-					var changed = await App.PlayerWebsite.WriteBareMenuToggleAsync(false);
-					if (changed == false)
-					{
-						CustomMessageBox.ShowWarn(Loc.T("Skin_BareMenuTurnOffFailed"),
-							Loc.T("Skin_SaveFormTitle"));
-						return;
-					}
-				}
-
-				outcome = model.SaveUserPreset(presetName, overlayParts) ? SkinSaveOutcome.Overlay : SkinSaveOutcome.NoChanges;
-			}
-
-			if (outcome == SkinSaveOutcome.NoChanges)
-			{
-				CustomMessageBox.ShowWarn(Loc.T("Skin_SaveNoChanges"), Loc.T("Skin_SaveFormTitle"));
-				return;
-			}
-
-			if (outcome == SkinSaveOutcome.Overlay)
-			{
-				CustomMessageBox.ShowWarn(Loc.T("Skin_SavedOverlayNotice"), Loc.T("Skin_SaveFormTitle"));
-				nameBox.Text = "";
-				Rebuild();
-				return;
-			}
-
-			if (_skinWebsitePresets?.Availability == WebsitePresetsAvailability.BrowserOnly)
-				await OpenPlayerWebsiteSignInAsync().ConfigureAwait(true);
-
+			await SavePresetAsync(model, nameBox.Text).ConfigureAwait(true);
 			nameBox.Text = "";
-			await LoadWebsitePresetsAsync(Rebuild).ConfigureAwait(true);
 		}, true);
 		saveBtn.Margin = new Thickness(6, 0, 0, 0);
 		saveBtn.IsEnabled = model.Loaded;
@@ -417,32 +394,7 @@ public partial class MainWindow
 			});
 			foreach (var row in list)
 			{
-				var presetRow = new Grid { Margin = new Thickness(0, 0, 0, 5) };
-				presetRow.ColumnDefinitions.Add(new ColumnDefinition());
-				presetRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-
-				var card = PresetCard(row);
-				presetRow.Children.Add(card);
-
-				var stockBase = SkinEditorModel.StockBaseForSpecies(row.Species);
-				var canApply = SkinEditorModel.Regions.Any(region =>
-					RegionBelongsToSpecies(region.Item1, row.Species)
-					&& !SkinPresetCatalog.SamePresetHues(row.HuesFor(region.Item1), !row.Origin.IsShipped, stockBase, region.Item1));
-				var apply = SkinButton(canApply ? Loc.T("Skin_Apply") : Loc.T("Skin_Using"),
-					canApply ? "SkinApply" : null, () => ApplyPresetAsync(model, row, cloud, _skinWebsitePresets));
-				apply.Margin = new Thickness(6, 0, 0, 0);
-				apply.IsEnabled = model.Loaded && canApply;
-				Grid.SetColumn(apply, 1);
-				presetRow.Children.Add(apply);
-				if (apply.IsEnabled)
-				{
-					void SelectPreset(object _, RoutedEventArgs __)
-						=> _ = ApplyPresetAsync(model, row, cloud, _skinWebsitePresets);
-					card.Click += SelectPreset;
-					apply.Click += SelectPreset;
-				}
-
-				body.Children.Add(presetRow);
+				body.Children.Add(PresetRow(row, model, cloud));
 			}
 		}
 

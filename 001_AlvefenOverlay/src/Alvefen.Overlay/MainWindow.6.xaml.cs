@@ -81,7 +81,7 @@ public partial class MainWindow
             var dashboardUpdated = false;
             var presenceRead = PlayerReadOutcome.None;
             await Task.WhenAll(
-                RefreshDashboardAsync(u => dashboardUpdated = u),
+                RefreshDashboardAsync(u => dashboardUpdated = u, r => presenceRead = r),
                 RefreshMeAsync(),
                 RefreshWalletAsync(),
                 RefreshShopAsync(),
@@ -128,6 +128,23 @@ public partial class MainWindow
         finally { _refreshInFlight = false; }
     }
 
+    // The player read behind the dashboard (DashboardReload): whether it changed, and how the read went.
+    private async Task RefreshDashboardAsync(Action<bool> updated, Action<PlayerReadOutcome> read)
+    {
+        var reload = new DashboardReload { window = this, presenceRead = PlayerReadOutcome.None };
+        await reload.LoadDashboardAsync();
+        updated(reload.dashboardUpdated);
+        read(reload.presenceRead);
+    }
+
+    // The shop catalogs reload (when stale) only while the shop tab shows them.
+    private Task RefreshShopAsync() => _tab == "shop"
+        ? Task.WhenAll(EnsureSkinShopLoadedAsync(false), EnsureDinoShopLoadedAsync(false))
+        : Task.CompletedTask;
+
+    // The refresh tick reads /overlay/me itself when the fast poll has gone stale.
+    private Task RefreshOverlayMeFallbackAsync() => OverlayMeIsFresh() ? Task.CompletedTask : PollOverlayMeAsync();
+
     private bool OverlayMeIsFresh() =>
         _overlayMe is not null
         && _overlayMeLastFetchedAt.HasValue
@@ -143,7 +160,7 @@ public partial class MainWindow
             await Task.Delay(TimeSpan.FromSeconds(1.2));
             _overlayLinkRecheckPending = false;
             if (!_overlayConnected.HasValue && IsLoaded)
-                await InitializeAldaDexOverlayConnectionAsync();
+                await RefreshOverlayLinkAsync();
         });
     }
 
@@ -162,7 +179,7 @@ public partial class MainWindow
             FontSize = PlayerMapLabelSize,
             TextWrapping = TextWrapping.Wrap
         });
-        if (App.PlayerAuth.State is not (PlayerConnectionState.Connected or PlayerConnectionState.Connecting))
+        if (App.PlayerAuth.State is not (PlayerConnectionState.Connected or PlayerConnectionState.Checking))
         {
             var reconnect = new Button
             {
@@ -187,7 +204,7 @@ public partial class MainWindow
         T("PlayerAccount_WebsiteIndependent");
 
     internal static string PlayerAccountConnectionText(PlayerConnectionState state) =>
-        F("PlayerAccount_ConnectionStatusSingle", PlayerAuthPresentation.Status(state).Text);
+        F("PlayerAccount_ConnectionStatusSingle", PlayerAuthPresentation.Status(state).Label);
 
     internal static string OverlayAuthDiagnosticsText(OverlayAuthDiagnosticsDto? d, DateTimeOffset now)
     {
@@ -245,7 +262,7 @@ public partial class MainWindow
             ShowPlayerAuthResult(await App.PlayerAuth.SignInAsync(this, false));
             return;
         }
-        if (state is PlayerConnectionState.NotConnected or PlayerConnectionState.Expired or PlayerConnectionState.AccountMismatch
+        if (state is PlayerConnectionState.SignInRequired or PlayerConnectionState.Expired or PlayerConnectionState.AccountMismatch
             && await PlayerAuthPromptWindow.AskAsync(this, state))
             ShowPlayerAuthResult(await App.PlayerAuth.SignInAsync(this, false));
     }
@@ -350,7 +367,7 @@ public partial class MainWindow
         NameText.Text = string.IsNullOrWhiteSpace(name) ? T("Voice_Name_Neutral") : name;
         DiscordSmallText.Text = T(IsPlayerOnline() ? "Side_Online" : "Side_NotOnline");
         ServerText.Text = server;
-        LoadAvatar(avatar);
+        LoadAvatarAsync(avatar);
 
         RenderSidebarBalance();
         ApplySidebarMode();

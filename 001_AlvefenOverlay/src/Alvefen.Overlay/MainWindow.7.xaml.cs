@@ -33,7 +33,6 @@ using Alvefen.Contracts;
 using Microsoft.Win32;
 using Alvefen.Overlay.Map;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.Services.Updates;
 using Alvefen.Overlay.Utils;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using ButtonBase = System.Windows.Controls.Primitives.ButtonBase;
@@ -146,7 +145,7 @@ public partial class MainWindow
         setActive(true);
         try
         {
-            await TeleportToLocationAsync(id, name);
+            await LiveRun(id, name);
         }
         finally
         {
@@ -384,8 +383,8 @@ public partial class MainWindow
             stroke ??= Brush("#34d399");
 
             var points = item.WorldPoints
-                .Select(wp => ProjectGatewayMapToPercent(wp.X, wp.Y))
-                .Select(p => new System.Windows.Point(p.Left / 100.0 * w, p.Top / 100.0 * h))
+                .Select(wp => ProjectGatewayMapToPercent(wp.x, wp.y))
+                .Select(p => new System.Windows.Point(p.PercentX / 100.0 * w, p.PercentZ / 100.0 * h))
                 .ToList();
 
             switch (item.Kind)

@@ -24,9 +24,19 @@ namespace Alvefen.Overlay;
 
 public partial class MainWindow : Window
 {
+    // A 0-based index from a skin code as users read it (1-based), or "not in code".
+    private static string FormatOptionalIndex(int? index) =>
+        index is int value ? (value + 1).ToString(CultureInfo.CurrentCulture) : Loc.T("Skin_NotInCode");
+
     /// <summary>Skin code import: live preview of the pasted code and loading it into the editor model.</summary>
     private sealed partial class un
     {
+        public MainWindow gda = null!;
+        public SkinEditorModel model = null!;
+        public TextBox input = null!;
+        public StackPanel preview = null!;
+        public Button load = null!;
+        public ImportedSkin? parsed;
         internal void RefreshPreview()
         {
             preview.Children.Clear();
@@ -425,6 +435,13 @@ public partial class MainWindow : Window
         }
     }
 
+    // A global hotkey (HotkeyService.Pressed) runs its action on the window's thread.
+    private void OnHotkey(int id)
+    {
+        var dispatch = new HotkeyDispatch { id = id, window = this };
+        Dispatcher.BeginInvoke(new Action(dispatch.Execute));
+    }
+
     private sealed class HotkeyDispatch
     {
         public int id;
@@ -500,6 +517,7 @@ public partial class MainWindow : Window
     {
         public MainWindow window = null!;
         public Action websiteChanged = null!;
+        public System.Windows.Threading.DispatcherTimer entitlementTimer = null!;
 
         internal void OnWebsiteChanged()
         {

@@ -17,8 +17,6 @@ using Alvefen.Contracts;
 using Alvefen.Overlay.Models;
 using Alvefen.Overlay.Preferences;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.Services.Tabs;
-using Alvefen.Overlay.Shell;
 using Alvefen.Overlay.Utils;
 
 namespace Alvefen.Overlay;
@@ -74,11 +72,11 @@ public partial class MainWindow : Window
             VerticalAlignment = System.Windows.VerticalAlignment.Bottom,
             Margin = new Thickness(0, 0, 0, 8)
         };
-        var playerMapBtn = Button(Loc.T("Ov_Map_PlayerMap"), (_, _) => CenterPlayerMapOnSelf(mapHost, mapScale, mapTranslate), active: true);
+        var playerMapBtn = MapToolbarButton(Loc.T("Ov_Map_PlayerMap"), (_, _) => CenterPlayerMapOnSelf(mapHost, mapScale, mapTranslate));
         playerMapBtn.ToolTip = Loc.T("Ov_Map_OpenPlayerMapTip");
         mapToolbar.Children.Add(playerMapBtn);
         System.Windows.Controls.Button poiToggle = null!;
-        poiToggle = Button(Loc.T(_showAldaDexPois ? "Ov_Map_PoisOn" : "Ov_Map_PoisOff"), (_, _) =>
+        poiToggle = MapToolbarButton(Loc.T(_showAldaDexPois ? "Ov_Map_PoisOn" : "Ov_Map_PoisOff"), (_, _) =>
         {
             _showAldaDexPois = !_showAldaDexPois;
             poiToggle.Content = Loc.T(_showAldaDexPois ? "Ov_Map_PoisOn" : "Ov_Map_PoisOff");
@@ -86,10 +84,10 @@ public partial class MainWindow : Window
             App.SaveSettings();
             if (_aldaDexPoiCanvas != null) DrawAldaDexPois(_aldaDexPoiCanvas);
             UpdateMiniMap();
-        }, active: true);
+        });
         _aldaDexPoiCanvas = poiCanvas;
         mapToolbar.Children.Add(poiToggle);
-        mapToolbar.Children.Add(Button(Loc.T("Ov_Map_ResetView"), (_, _) => ResetPlayerMap(mapHost, mapScale, mapTranslate), active: true));
+        mapToolbar.Children.Add(MapToolbarButton(Loc.T("Ov_Map_ResetView"), (_, _) => ResetPlayerMap(mapHost, mapScale, mapTranslate)));
         mapCard.Child = new Grid
         {
             Children =
@@ -174,7 +172,7 @@ public partial class MainWindow : Window
         if (!string.IsNullOrWhiteSpace(tooltip))
             button.ToolTip = tooltip;
 
-        bool active = _teleportInFlightLocationId == locationId;
+        bool active = _teleportPendingId == locationId;
         var indicator = new TextBlock
         {
             Text = active ? "…" : (allowed ? "›" : "·"),
@@ -288,7 +286,7 @@ public partial class MainWindow : Window
             {
                 if (failures > 0)
                     await Task.Delay(OverlayLinkRules.RetryDelay(failures));
-                result = await App.AlvefenApi.GetOverlayStatusAsync();
+                result = await App.AlvefenApi.GetOverlayStatusAsync(CancellationToken.None);
                 failures++;
             } while (result.Error != null && OverlayLinkRules.IsTransient(result.Error.Code) && failures < 3);
 
@@ -301,7 +299,7 @@ public partial class MainWindow : Window
             
             if (_overlayConnected == true)
             {
-                _currentPlayer.ApplyOverlayMe(null, hasOverlay: true);
+                _currentPlayer.ApplyOverlayMe(null, connected: true);
                 _overlayMeTimer.Start();
                 PollOverlayMeAsync();
             }
@@ -354,7 +352,7 @@ public partial class MainWindow : Window
         var sampleStart = MiniMapSampleTiming.Clock();
         try
         {
-            var result = await App.AlvefenApi.GetOverlayMeAsync();
+            var result = await App.AlvefenApi.GetOverlayMeAsync(CancellationToken.None);
             var sampleReady = MiniMapSampleTiming.Clock();
             if (result.Error == null)
             {
@@ -365,8 +363,8 @@ public partial class MainWindow : Window
                     (sampleReady - sampleStart) * MapImageWidth,
                     sampleReady));
                 LogLiveResponse(result.Value);
-                _currentPlayer.ApplyOverlayMe(result.Value, hasOverlay: true);
-                ApplyOverlayGate();
+                _currentPlayer.ApplyOverlayMe(result.Value, connected: true);
+                ApplyOverlayGate(PlayerReadOutcome.None);
                 UpdateStatusHud();
                 LogLiveState();
                 ApplyOverlayMeCadence();
@@ -410,13 +408,13 @@ public partial class MainWindow : Window
                     App.PlayerAuth.SetOverlayConnected(_overlayConnected);
                     _overlayMe = null;
                     _overlayMeLastFetchedAt = null;
-                    _currentPlayer.ApplyOverlayMe(null, hasOverlay: false);
+                    _currentPlayer.ApplyOverlayMe(null, connected: false);
                     _overlayMeTimer.Stop();
                     if (_tab == "dashboard") RenderCurrentTab();
                 }
                 else
                 {
-                    _currentPlayer.ApplyOverlayMe(null, hasOverlay: true);
+                    _currentPlayer.ApplyOverlayMe(null, connected: true);
                 }
             }
         }

@@ -7,7 +7,7 @@ using System.Windows.Media;
 
 namespace Alvefen.Overlay;
 
-public partial class AdminPanelWindow : Window, System.Windows.Markup.IComponentConnector
+public partial class AdminPanelWindow : Window
 {
     // Thread pane chrome: ticket number with subject, the player and category
     // line, and the ticket's facts under a hairline.
@@ -91,7 +91,7 @@ public partial class AdminPanelWindow : Window, System.Windows.Markup.IComponent
         }
         var facts = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         facts.Children.Add(TicketStatusBadge(detail.Status, AdminText.TicketStatusLabel(detail.Status)));
-        facts.Children.Add(StatusBadge(detail.Priority == "urgent" ? BadgeKind.DangerText : BadgeKind.SuccessText,
+        facts.Children.Add(StatusBadge(detail.Priority == "urgent" ? BadgeKind.Danger : BadgeKind.Enabled,
             AdminText.PriorityLabel(detail.Priority)));
         var created = string.Format(AdminText.TicketCreated, RelativeTime(detail.CreatedAt));
         if (detail.ReopenedCount > 0)
@@ -438,7 +438,7 @@ public partial class AdminPanelWindow : Window, System.Windows.Markup.IComponent
         var send = ApplyButton(AdminText.Send, async () =>
         {
             if (!Guard(AdminCapability.StaffReply)) return;
-            var result = await AdminSessionHost!.ReplyToTicketAsync(target, _replyDraft, _replyInternal, _closed.Token);
+            var result = await AdminSessionHost!.StaffReplyAsync(target, _replyDraft, _replyInternal, _closed.Token);
             if (result.Success)
             {
                 _replyDraft = "";

@@ -45,7 +45,7 @@ public partial class MainWindow
         ("β", "Dash_Protein", "#4FC3E0"),
         ("γ", "Dash_Fats", "#E0B84A"),
     ];
-    private static readonly (string Slot, string TitleKey, double Width, double Height)[] GenericWidgetDefinitions =
+    private static readonly (string Key, string Title, double W, double H)[] GenericWidgetDefinitions =
     [
         ("mutations", "Widget_Mutations", 240, 200),
         ("prime", "Widget_Prime", 240, 170),
@@ -75,10 +75,5 @@ public partial class MainWindow
             null,
             b.mode,
             b.pixelsPerDip).WidthIncludingTrailingWhitespace + 2;
-    }
-
-    private async void OnSupportTimerTick(object? sender, EventArgs e)
-    {
-        await CheckEntitlementsAsync();
     }
 }

@@ -101,7 +101,7 @@ public partial class MainWindow
                 AddVoicePeerRows(host, nearby, voice, font, false, 6);
             }
         }
-        else if (snap.State == VoiceConnectionState.Off)
+        else if (snap.State == VoiceConnectionState.Disabled)
         {
             host.Children.Add(WidgetVisuals.EmptyState(Loc.T("Voice_WidgetHintOff")));
         }
@@ -251,7 +251,7 @@ public partial class MainWindow
     internal async Task<(VoiceGroupStatusDto? Group, string? Error)> LoadVoiceGroupAsync()
     {
         if (App.AlvefenApi == null) return (null, Loc.T("Voice_Error_Connection"));
-        var result = await App.AlvefenApi.GetVoiceGroupAsync();
+        var result = await App.AlvefenApi.GetVoiceGroupAsync(CancellationToken.None);
         return result.Error == null ? (result.Value, null) : (null, VoiceGroupError(result.Error.Code));
     }
 
@@ -260,12 +260,12 @@ public partial class MainWindow
         if (App.AlvefenApi == null) return (null, Loc.T("Voice_Error_Connection"));
         var result = action switch
         {
-            "create" => await App.AlvefenApi.CreateVoiceGroupAsync(),
-            "invite" => await App.AlvefenApi.InviteToVoiceGroupAsync(peerId ?? ""),
-            "kick" => await App.AlvefenApi.KickFromVoiceGroupAsync(peerId ?? ""),
-            "accept" => await App.AlvefenApi.AcceptVoiceGroupInviteAsync(),
-            "decline" => await App.AlvefenApi.DeclineVoiceGroupInviteAsync(),
-            _ => await App.AlvefenApi.LeaveVoiceGroupAsync()
+            "create" => await App.AlvefenApi.CreateVoiceGroupAsync(CancellationToken.None),
+            "invite" => await App.AlvefenApi.InviteToVoiceGroupAsync(peerId ?? "", CancellationToken.None),
+            "kick" => await App.AlvefenApi.KickFromVoiceGroupAsync(peerId ?? "", CancellationToken.None),
+            "accept" => await App.AlvefenApi.AcceptVoiceGroupInviteAsync(CancellationToken.None),
+            "decline" => await App.AlvefenApi.DeclineVoiceGroupInviteAsync(CancellationToken.None),
+            _ => await App.AlvefenApi.LeaveVoiceGroupAsync(CancellationToken.None)
         };
         return result.Error == null ? (result.Value, null) : (null, VoiceGroupError(result.Error.Code));
     }

@@ -11,8 +11,6 @@ using Microsoft.Win32;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Dino3D;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.Players;
-using Alvefen.Overlay.UI;
 using Alvefen.Overlay.Utils;
 
 namespace Alvefen.Overlay;
@@ -339,12 +337,12 @@ public partial class MainWindow
 
         if (IsExpandedView)
         {
-            RenderStorageExpanded(list, SpeciesOf);
+            RenderStorageExpanded(list, ReadDinoSpecies);
             _lastRenderedStorageStateKey = StorageStateKey(list);
             return;
         }
 
-        var groups = list.GroupBy(SpeciesOf, StringComparer.OrdinalIgnoreCase).OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase).ToList();
+        var groups = list.GroupBy(ReadDinoSpecies, StringComparer.OrdinalIgnoreCase).OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase).ToList();
         var selectors = new Grid { Margin = new Thickness(0, 0, 0, 5) };
         selectors.ColumnDefinitions.Add(new ColumnDefinition());
         selectors.ColumnDefinitions.Add(new ColumnDefinition());
@@ -379,7 +377,7 @@ public partial class MainWindow
         _storageDetails = new StackPanel();
         ContentRoot.Children.Add(_storageDetails);
         var prefer = list.FirstOrDefault(x => StorageItemKey(x).Equals(_selectedStorageKey, StringComparison.OrdinalIgnoreCase));
-        _initialSpecies = prefer is null ? groups[0].Key : SpeciesOf(prefer);
+        _initialSpecies = prefer is null ? groups[0].Key : ReadDinoSpecies(prefer);
         speciesCombo.SelectedIndex = Math.Max(0, groups.FindIndex(g => g.Key.Equals(_initialSpecies, StringComparison.OrdinalIgnoreCase)));
         speciesCombo.SelectionChanged += OnSpeciesSelectionChanged;
         dinoCombo.SelectionChanged += OnDinoSelectionChanged;
@@ -401,6 +399,21 @@ public partial class MainWindow
                 var preferred = dinos.FindIndex(x => StorageItemKey(x).Equals(_selectedStorageKey, StringComparison.OrdinalIgnoreCase));
                 dinoCombo.SelectedIndex = preferred >= 0 ? preferred : 0;
             }
+        }
+        void OnSpeciesSelectionChanged(object sender, SelectionChangedEventArgs e) => Fill();
+        void OnDinoSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (dinoCombo.SelectedItem is ComboBoxItem { Tag: string key }) _selectedStorageKey = key;
+            RenderSelectedStorage();
+        }
+        // The chosen dino's card (StorageDetailsCard) under the two pickers.
+        void RenderSelectedStorage()
+        {
+            _storageDetails!.Children.Clear();
+            var selected = dinoCombo.SelectedItem is ComboBoxItem { Tag: string key }
+                ? list.FirstOrDefault(x => StorageItemKey(x).Equals(key, StringComparison.OrdinalIgnoreCase))
+                : null;
+            if (selected is not null) _storageDetails.Children.Add(StorageDetailsCard(selected));
         }
         Fill();
         RenderSelectedStorage();

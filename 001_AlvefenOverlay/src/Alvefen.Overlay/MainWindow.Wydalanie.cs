@@ -5,7 +5,6 @@ using System.Windows.Threading;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Modules.Wydalanie;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.Views;
 
 namespace Alvefen.Overlay;
 
@@ -38,7 +37,7 @@ public partial class MainWindow
         ApiResult<WydalanieActionResultDto> result;
         try
         {
-            result = await client.SendWydalanieActionAsync(action);
+            result = await client.SendWydalanieActionAsync(action, CancellationToken.None);
         }
         catch (Exception)
         {

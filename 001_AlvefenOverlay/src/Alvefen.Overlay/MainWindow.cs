@@ -20,13 +20,10 @@ using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
 using Alvefen.Contracts;
-using Alvefen.Overlay.Controls.SpeciesInfo;
 using Keys = System.Windows.Forms.Keys;
 using Comparer = System.Collections.Comparer;
 using Alvefen.Overlay.Dino3D;
 using Alvefen.Overlay.Expanded;
-using Alvefen.Overlay.Expanded.Pages;
-using Alvefen.Overlay.Localization;
 using Alvefen.Overlay.Models;
 using Alvefen.Overlay.Services;
 using Alvefen.Overlay.Services.SkinCodes;
@@ -78,7 +75,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                ShowToast(UiText(L.ShopSkinEditorClipboard, ex.Message), ToastKind.Error, 5);
+                ToastWindow.ShowMessage(this, Loc.T("Skin_CopyFailed") + " " + ex.Message, error: true);
             }
         }, true);
         copy.Margin = new(0, 8, 0, 0);

@@ -80,7 +80,7 @@ public partial class MainWindow
 
         if (!_groupsCreateOpen)
         {
-            var create = GroupsButton(Loc.T("Ov_Groups_Create"), "NxPrimaryButtonStyle", "GroupsCreateOpen", () => { _groupsCreateOpen = true; RenderGroupsSurfaces(true); return Task.CompletedTask; }, enabled: false);
+            var create = GroupsButton(Loc.T("Ov_Groups_Create"), "NxPrimaryButtonStyle", "GroupsCreateOpen", () => { _groupsCreateOpen = true; RenderGroupsSurfaces(true); return Task.CompletedTask; }, small: false);
             stack.Children.Add(GroupsButtonRow(12, create));
         }
         else
@@ -89,8 +89,8 @@ public partial class MainWindow
             stack.Children.Add(GroupsField(Loc.T("Ov_Groups_NameLabel"), GroupsInput(ref _groupsCreateName, 32, "GroupsCreateName", Loc.T("Ov_Groups_NameLabel")), 0));
             stack.Children.Add(GroupsHelp(Loc.T("Ov_Groups_NameEmptyHint"), 4));
             stack.Children.Add(GroupsField(Loc.T("Ov_Groups_DescriptionLabel"), GroupsInput(ref _groupsCreateDescription, 140, "GroupsCreateDescription", Loc.T("Ov_Groups_DescriptionLabel"), multiline: true), 8));
-            var confirm = GroupsButton(Loc.T("Ov_Groups_CreateConfirm"), "NxPrimaryButtonStyle", "GroupsCreateConfirm", CreateGroupAsync, enabled: false);
-            var cancel = GroupsButton(Loc.T("Common_Cancel"), "NxGhostButtonStyle", "GroupsCreateCancel", () => { _groupsCreateOpen = false; RenderGroupsSurfaces(true); return Task.CompletedTask; }, enabled: false);
+            var confirm = GroupsButton(Loc.T("Ov_Groups_CreateConfirm"), "NxPrimaryButtonStyle", "GroupsCreateConfirm", CreateGroupAsync, small: false);
+            var cancel = GroupsButton(Loc.T("Common_Cancel"), "NxGhostButtonStyle", "GroupsCreateCancel", () => { _groupsCreateOpen = false; RenderGroupsSurfaces(true); return Task.CompletedTask; }, small: false);
             stack.Children.Add(GroupsButtonRow(12, confirm, cancel));
         }
 
@@ -297,7 +297,7 @@ public partial class MainWindow
         };
         AutomationProperties.SetAutomationId(checkBox, "GroupsVoiceSwitch");
         AutomationProperties.SetName(checkBox, Loc.T("Ov_Groups_GroupVoice"));
-        checkBox.Click += async (_, _) => await ToggleGroupVoiceAsync(checkBox, () => _ = RefreshGroupsContextAsync(true));
+        checkBox.Click += async (_, _) => await ToggleGroupVoiceAsync(checkBox, () => _ = FetchGroupsAsync(true));
 
         return new Border
         {

@@ -1,10 +1,6 @@
 using Alvefen.Contracts;
-using Alvefen.Overlay.Chat;
-using Alvefen.Overlay.Gate;
 using Alvefen.Overlay.Modules;
-using Alvefen.Overlay.Modules.Dossier;
 using Alvefen.Overlay.Modules.Wydalanie;
-using Alvefen.Overlay.OpenWiki;
 using Alvefen.Overlay.Preferences;
 using Alvefen.Overlay.Services;
 using System;
@@ -145,7 +141,7 @@ private async Task SafeAction(Func<Task> action)
     {
         // The action already succeeded. Refreshing the rest of the
         // overlay afterwards must never re-announce it as a failure.
-        await RefreshAllAsync(localWrite: true);
+        await RefreshAllAsync(forceRender: true);
     }
     catch
     {
@@ -166,15 +162,15 @@ private async Task ParkCurrentDinoAsync()
     {
         if (IsLoaded && IsVisible)
             ToastWindow.ShowMessage(this,
-                $"{GarageErrorText.ActionLabel(GarageAction.Park)}: {Loc.F("Ov_Garage_ParkDelayHint", GarageErrorText.Duration(buildSeconds))}");
+                $"{GarageErrorText.ActionLabel(GarageAction.Pack)}: {Loc.F("Ov_Garage_ParkDelayHint", GarageErrorText.Duration(buildSeconds))}");
     }
 
-    var result = await App.AlvefenApi.ParkGarageAsync();
+    var result = await App.AlvefenApi.ParkGarageAsync(CancellationToken.None);
 
     if (result.Error is { } error)
     {
-        WatchUnconfirmedGarage(error, previousStateKey, GarageAction.Park, slotsBefore);
-        throw GarageWriteFailure(error, GarageAction.Park);
+        WatchUnconfirmedGarage(error, previousStateKey, GarageAction.Pack, slotsBefore);
+        throw GarageWriteFailure(error, GarageAction.Pack);
     }
 
     ClearGarageIssue();
@@ -185,18 +181,18 @@ private async Task ParkCurrentDinoAsync()
 private async Task AfterGameStateChangedAsync()
 {
     try { await RefreshWalletAsync(); } catch { }
-    _ = RefreshAllAsync(localWrite: true);
+    _ = RefreshAllAsync(forceRender: true);
 }
 private async Task RestoreGarageDinoAsync(string garageDinoId)
 {
     if (App.AlvefenApi == null) throw new InvalidOperationException(Loc.T("Ov_Garage_NotConnected"));
     string previousStateKey = StorageStateKey();
-    var result = await App.AlvefenApi.RestoreGarageAsync(garageDinoId);
+    var result = await App.AlvefenApi.RestoreGarageAsync(garageDinoId, CancellationToken.None);
 
     if (result.Error is { } error)
     {
-        WatchUnconfirmedGarage(error, previousStateKey, GarageAction.Restore);
-        throw GarageWriteFailure(error, GarageAction.Restore);
+        WatchUnconfirmedGarage(error, previousStateKey, GarageAction.Unpack);
+        throw GarageWriteFailure(error, GarageAction.Unpack);
     }
 
     ClearGarageIssue();
@@ -209,7 +205,7 @@ private void WatchUnconfirmedGarage(ApiError error, string previousStateKey,
 {
     if (error.Garage?.Kind != "unconfirmed") return;
 
-    if (action == GarageAction.Park && error.Garage.ParkDelaySeconds is { } buildSeconds
+    if (action == GarageAction.Pack && error.Garage.ParkDelaySeconds is { } buildSeconds
         && slotsBefore != null)
     {
         // Server is still building the dossier: watch until a new park slot appears.
@@ -246,7 +242,7 @@ private async Task WatchLateParkAsync(IReadOnlySet<string> slotsBefore, TimeSpan
 
         try
         {
-            var result = await App.AlvefenApi.GetGarageAsync();
+            var result = await App.AlvefenApi.GetGarageAsync(CancellationToken.None);
             if (result.Value == null) continue;
             _storage = AlvefenGarageAdapter.Build(result.Value);
         }
@@ -262,7 +258,7 @@ private async Task WatchLateParkAsync(IReadOnlySet<string> slotsBefore, TimeSpan
             PublishGarageNotification("park", Loc.T("Notify_GarageParked"), Loc.T("Notify_ServerConfirmed"));
             if (IsLoaded && IsVisible)
                 ToastWindow.ShowMessage(this,
-                    $"{GarageErrorText.ActionLabel(GarageAction.Park)}: {Loc.T("Ov_Garage_LateConfirmed")}");
+                    $"{GarageErrorText.ActionLabel(GarageAction.Pack)}: {Loc.T("Ov_Garage_LateConfirmed")}");
             if (_tab == "storage") RenderCurrentTab();
             await AfterGameStateChangedAsync();
             return;
@@ -277,7 +273,7 @@ private async Task RefreshGarageUntilChangedAsync(string previousStateKey)
     if (App.AlvefenApi == null) return;
     for (int attempt = 0; attempt < 5; attempt++)
     {
-        try { _storage = AlvefenGarageAdapter.Build((await App.AlvefenApi.GetGarageAsync()).Value); }
+        try { _storage = AlvefenGarageAdapter.Build((await App.AlvefenApi.GetGarageAsync(CancellationToken.None)).Value); }
         catch { break; }
         if (StorageStateKey() != previousStateKey) return;
         await Task.Delay(500);
@@ -287,7 +283,7 @@ private async Task SwapGarageDinoAsync(string garageDinoId, string targetSpecies
 {
     if (App.AlvefenApi == null) throw new InvalidOperationException(Loc.T("Ov_Garage_NotConnected"));
     string previousStateKey = StorageStateKey();
-    var result = await App.AlvefenApi.RestoreGarageAsync(garageDinoId);
+    var result = await App.AlvefenApi.RestoreGarageAsync(garageDinoId, CancellationToken.None);
 
     if (result.Error is { } error)
     {
@@ -473,10 +469,10 @@ private async void Update_Click(object sender, RoutedEventArgs e)
     await CheckForUpdatesManuallyAsync();
 }
 public Task CheckForUpdatesManuallyAsync()
-    => OverlayUpdateUi.CheckAsync(this, userInitiated: true);
+    => OverlayUpdateUi.CheckAsync(this, manual: true);
 private Task CheckForAutoUpdateAsync(bool startup)
     => App.Settings.AutoUpdateEnabled
-        ? OverlayUpdateUi.CheckAsync(this, userInitiated: false)
+        ? OverlayUpdateUi.CheckAsync(this, manual: false)
         : Task.CompletedTask;
 private void Minimize_Click(object sender, RoutedEventArgs e)
 {

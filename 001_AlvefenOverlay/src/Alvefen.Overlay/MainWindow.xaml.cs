@@ -13,7 +13,6 @@ using Alvefen.Overlay.Map;
 using Alvefen.Overlay.Models;
 using Alvefen.Overlay.StatusHud;
 using Alvefen.Overlay.Utils;
-using Alvefen.Overlay.Updates;
 using Alvefen.Overlay.Preferences;
 using Alvefen.Overlay.Dino3D;
 using System.Windows.Media.Imaging;
@@ -25,10 +24,6 @@ using Alvefen.Overlay.Services;
 using Alvefen.Overlay.Services.Features;
 using Alvefen.Overlay.Services.Live;
 using ShopFilter = Alvefen.Overlay.Services.ShopFilter;
-using DialogsLog = Alvefen.Overlay.Services.OverlayDialogs;
-using Alvefen.Overlay.Components;
-using NotificationsLog = Alvefen.Overlay.Services.OverlayNotifications;
-using NotificationsWindow = Alvefen.Overlay.Preferences.NotificationsWindow;
 using Alvefen.Overlay.Modules.Wydalanie;
 
 namespace Alvefen.Overlay;
@@ -158,8 +153,8 @@ public partial class MainWindow : Window
     private FrameworkElement? _groupsRoot; // the tab root this tab's signature belongs to
     private string? _groupsWidgetSignature;
     private Grid? _groupsSearchField;
-    private readonly List<(Run Run, DateTimeOffset EndsAt)> _groupsCountdowns = [];
-    private readonly List<(PlayerGroupMemberDto Member, Border Panel, TextBlock Icon, Run Time)> _groupsVoiceRows = [];
+    private readonly List<(Run label, DateTimeOffset deadline)> _groupsCountdowns = [];
+    private readonly List<(PlayerGroupMemberDto member, Border row, TextBlock glyph, Run? activity)> _groupsVoiceRows = [];
     private OverlayLayoutMode _appliedLayoutMode = OverlayLayoutMode.Compact;
 
     // === Notification center ===
@@ -243,7 +238,7 @@ public partial class MainWindow : Window
     private Canvas? _mapMarkerCanvas;
 
     // ----- Tab state -----
-    private string _tab = DefaultOverlayTabs.Dashboard;
+    private string _tab = "dashboard";
     private string? _selectedStorageId;
     private string? _lastRenderedStorageStateKey;
 
@@ -256,8 +251,8 @@ public partial class MainWindow : Window
     private bool _skinShopLoading;
     private DateTime? _skinShopLastLoadedAt;
     private string? _shopSearchQuery;
-    private ShopFilter _dinoShopFilter = ShopFilter.Default;
-    private ShopFilter _skinShopFilter = ShopFilter.Default;
+    private ShopFilter _dinoShopFilter = ShopFilter.All;
+    private ShopFilter _skinShopFilter = ShopFilter.All;
     private IReadOnlyList<OwnedSkinDto>? _skinShopOwned;
     private ApiError? _skinShopOwnedError;
     private IReadOnlySet<string>? _skinShopOwnedIds;
@@ -277,7 +272,7 @@ public partial class MainWindow : Window
     private DateTime? _skinPalettesLoadedAt;
     private readonly Dictionary<string, string> _shopSelectedId = [];
 
-    private ExpandedShopLayout _shopExpandedLayout = ExpandedShopLayout.Off;
+    private ExpandedShopLayout? _shopExpandedLayout;
     private ExtrasShopDto? _extrasLastSuccess;
     private ApiError? _extrasLastError;
     private DateTime? _extrasLastLoadedAt;

@@ -67,7 +67,7 @@ public partial class ServerSelectionWindow : System.Windows.Window
         SetBusy(true);
         try
         {
-            var result = await App.SwitchCoordinator.SwitchAsync(selected.ServerId, "manual");
+            var result = await App.SwitchCoordinator.SwitchAsync(selected.ServerId, "manual", CancellationToken.None);
             switch (result)
             {
                 case ServerSwitchResult.Switched:

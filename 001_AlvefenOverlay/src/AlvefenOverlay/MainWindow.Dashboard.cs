@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Alvefen.Contracts;
-using Alvefen.Overlay.Catalog;
 using Alvefen.Overlay.Dino3D;
 using Alvefen.Overlay.Services;
 using Alvefen.Overlay.Utils;
@@ -145,10 +144,10 @@ public partial class MainWindow : Window
     private void SyncDino3DViewerActivity()
     {
         // Each tab gets its own preview so viewers can pause independently.
-        SetDino3DViewerActive(_dashboardDinoViewer, _tab == "dashboard");
-        SetDino3DViewerActive(_storageDinoViewer, _tab == "storage");
-        SetDino3DViewerActive(_skinDinoViewer, _tab == "skin");
-        SetDino3DViewerActive(_skinPreviewViewer, _tab == "shop" && _shopSection == "skin" && IsExpandedView);
+        SetDinoViewerActive(_dashboardDinoViewer, _tab == "dashboard");
+        SetDinoViewerActive(_storageDinoViewer, _tab == "storage");
+        SetDinoViewerActive(_skinDinoViewer, _tab == "skin");
+        SetDinoViewerActive(_skinPreviewViewer, _tab == "shop" && _shopSection == "skin" && IsExpandedView);
 
         var running = new[] { _dashboardDinoViewer, _storageDinoViewer, _skinDinoViewer, _skinPreviewViewer }
             .Count(v => v is not null && !v.IsPaused && !v.IsDisposed);
@@ -255,7 +254,7 @@ public partial class MainWindow : Window
             {
                 DrawAldaDexPois(_aldaDexPoiCanvas);
             }
-            UpdateMiniMap(recenter: false);
+            UpdateMiniMap(evenIfHidden: false);
         };
         controls.Children.Add(poisToggle);
 
@@ -545,7 +544,7 @@ public partial class MainWindow : Window
         {
             var itemId = item.Id;
             var itemName = string.IsNullOrWhiteSpace(item.Name) ? "Teleport" : item.Name;
-            var canRun = online && !string.IsNullOrWhiteSpace(itemId) && !_teleportPendingIdIs(itemId);
+            var canRun = online && !string.IsNullOrWhiteSpace(itemId) && _teleportPendingId != itemId;
             LocationsList.Children.Add(LocationsRow(itemId, itemName, canRun));
         }
     }

@@ -18,13 +18,8 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Alvefen.Overlay.Dino3D;
 using Alvefen.Contracts;
-using Alvefen.Overlay.Connection;
-using Alvefen.Overlay.Integration;
-using Alvefen.Overlay.Decor;
-using Alvefen.Overlay.FishTank;
 using Alvefen.Overlay.Map;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.Update;
 using Alvefen.Overlay.Utils;
 namespace Alvefen.Overlay;
 
@@ -91,7 +86,7 @@ public partial class MainWindow : Window
     {
         if (SelfWorldPositionForMap() is not { } world)
         {
-            ToastWindow.ShowMessage(this, Loc.T("Ov_Map_PositionUnknown"), isError: false);
+            ToastWindow.ShowMessage(this, Loc.T("Ov_Map_PositionUnknown"), error: false);
             return;
         }
 
@@ -100,7 +95,7 @@ public partial class MainWindow : Window
             : ProjectPlayerMapToPercent(world.X, world.Y);
         if (pos is not { } mapPos)
         {
-            ToastWindow.ShowMessage(this, Loc.T("Ov_Map_PositionLoadFailed"), isError: false);
+            ToastWindow.ShowMessage(this, Loc.T("Ov_Map_PositionLoadFailed"), error: false);
             return;
         }
 
@@ -254,7 +249,10 @@ public partial class MainWindow : Window
     /// <summary>
     /// World → map percent via the map definition.
     /// </summary>
-    private (double, double) ProjectGatewayMapToPercent(double worldX, double worldY) =>
+    // The gateway map's calibration (server calibration applied over the verified default).
+    private static Map.AldaDexMapDefinition MapDefinition => Map.AldaDexMapDefinition.Current;
+
+    private (double PercentX, double PercentZ) ProjectGatewayMapToPercent(double worldX, double worldY) =>
         MapDefinition.ProjectToPercent(worldX, worldY);
 
     /// <summary>
@@ -375,7 +373,7 @@ public partial class MainWindow : Window
             return DashNotice(
                 Loc.T("Dash_NotOnServer"),
                 Loc.T("OwnerPreview_DashHint"),
-                buttonContent: null);
+                right: null);
         }
 
         _dashboardCountdownLiveText = new TextBlock
@@ -389,7 +387,7 @@ public partial class MainWindow : Window
         return DashNotice(
             Loc.T("Dash_NotOnServer"),
             Loc.T("Dash_NotOnServerHint"),
-            buttonContent: _dashboardCountdownLiveText);
+            right: _dashboardCountdownLiveText);
     }
 
     /// <summary>Read-only 3D dino viewer for the dashboard, created on first use.</summary>

@@ -13,15 +13,16 @@ using Microsoft.Win32;
 using System.Net.WebSockets;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
+using AldaDexAdmin = Alvefen.Overlay.Services.AldaDexAdmin;
 
 namespace Alvefen.Overlay
 {
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : System.Windows.Window
     {
         /// <summary>Runs one player-wheel action (the identifier is the stable key, never display text): a tab swaps the overlay to that tab, <c>voice</c> toggles the voice widget, <c>support</c> opens the bottom support bar, <c>settings</c> opens the settings window. Refuses anything that is not available right now, and returns whether it acted.</summary>
         private bool RunPlayerWheelAction(string id)
         {
-            if (!PlayerWheelAvailability(id).Available)
+            if (PlayerWheelAvailability(id) is not { Visible: true, Enabled: true })
             {
                 OverlayRuntimeLog.Live("UI ACTION WHEEL", id + " refused (not available anymore)");
                 return false;
@@ -293,7 +294,7 @@ namespace Alvefen.Overlay
         private bool ShowAdminNoticeWhileHidden(string message)
         {
             if (IsLoaded && IsVisible) return false;
-            ToastWindow.ShowMessage(null, "Alvefen Admin: " + message, isError: true);
+            ToastWindow.ShowMessage(null, "Alvefen Admin: " + message, error: true);
             return true;
         }
 

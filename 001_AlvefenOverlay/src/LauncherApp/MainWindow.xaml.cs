@@ -18,7 +18,6 @@ using Microsoft.Web.WebView2.Core;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Dino3D;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.Services.Configs;
 using Alvefen.Overlay.Services.Live;
 using Alvefen.Overlay.Services.PlayerWeb;
 
@@ -41,14 +40,6 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>Shared open/close path for the notification panel.</summary>
-    private void SetNotificationPanelOpen(bool open)
-    {
-        NotificationPanelScrim.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
-        NotificationPanel.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
-        Push(nameof(NotificationPanelOpen));
-    }
-
     private TextBlock NotificationTabLabel(string target, string label)
     {
         var block = new TextBlock
@@ -60,14 +51,6 @@ public partial class MainWindow : Window
         AutomationProperties.SetAutomationId(block, $"NotificationTab_{target}");
         _notificationTabLabels[target] = block;
         return block;
-    }
-
-    /// <summary>Persist and publish every notification transition.</summary>
-    private void MutateNotifications(Action<List<NotificationEntry>> mutation)
-    {
-        mutation(_notificationCenter.Notifications);
-        _notificationCenter.Save();
-        PublishNotifications();
     }
 
     /// <summary>Marks the entry read, then opens the tab (or the support panel) it points at.</summary>

@@ -114,25 +114,23 @@ namespace Alvefen.Overlay
                 executeScript: (script, _) => _webAdminBrowser.CoreWebView2.ExecuteScriptAsync(script),
                 executeAsyncScript: (script, correlationId, ct) => ExecuteAsyncScriptViaWebMessageAsync(script, correlationId, ct),
                 urlMatchesPlayerPage: UrlMatchesPlayerPage,
-                buildSelectedPlayerUrl: BuildSelectedPlayerUrl,
-                serverId: () => _context.AldaDexServerId,
-                alvefenServerId: () => _context.ServerId,
-                operatorIdentity: () => (!string.IsNullOrWhiteSpace(App.Settings.DiscordName) ? App.Settings.DiscordName : App.Settings.SteamId ?? "unknown", App.Settings.SteamId),
-                ticketRequests: null,
+                buildPlayerUrl: BuildSelectedPlayerUrl,
+                getExpectedAldaDexServerId: () => _context.AldaDexServerId,
+                getAlvefenServerId: () => _context.ServerId,
+                getAdminIdentity: () => (!string.IsNullOrWhiteSpace(App.Settings.DiscordName) ? App.Settings.DiscordName : App.Settings.SteamId ?? "unknown", App.Settings.SteamId),
                 buildTicketUrl: BuildTicketUrl,
-                buildAreaUrl: BuildServerSubPageUrl,
-                buildHomeUrl: aldaDexServerId => string.IsNullOrWhiteSpace(aldaDexServerId) ? null : BuildHomeUrl(aldaDexServerId),
-                adminGateway: null);
+                buildServerSubPageUrl: BuildServerSubPageUrl,
+                buildServerOverviewUrl: aldaDexServerId => string.IsNullOrWhiteSpace(aldaDexServerId) ? null : BuildHomeUrl(aldaDexServerId));
             host.PopulationStateRead += (aldaDexServerId, state) =>
                 PushServerLimitsMirror(
                     aldaDexServerId,
-                    populationState: ServerLimitsMirrorSync.ToMirror(state),
-                    groupLimitsState: null);
+                    population: ServerLimitsMirrorSync.ToMirror(state),
+                    groupLimits: null);
             host.GroupLimitsStateRead += (aldaDexServerId, state) =>
                 PushServerLimitsMirror(
                     aldaDexServerId,
-                    populationState: null,
-                    groupLimitsState: ServerLimitsMirrorSync.ToMirror(state));
+                    population: null,
+                    groupLimits: ServerLimitsMirrorSync.ToMirror(state));
             AdminSessionHost = host;
         }
 
@@ -224,7 +222,7 @@ namespace Alvefen.Overlay
         async Task LoadPlayerPageAsync(string steamId)
         {
             string? error = null;
-            try { error = (await AdminSessionHost!.ReadPlayerAdminPageStateAsync(steamId, _closed.Token)).Failure; }
+            try { error = (await AdminSessionHost!.ReadPlayerAdminPageStateAsync(steamId, _closed.Token)).ReadError; }
             catch (OperationCanceledException) { return; }
             catch { error = "unexpected_response"; }
             finally { if (_playerPageLoadingFor == steamId) _playerPageLoadingFor = null; }

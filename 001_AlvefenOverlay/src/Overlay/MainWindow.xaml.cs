@@ -14,7 +14,6 @@ using Alvefen.Contracts;
 using Alvefen.Overlay.Map;
 using Alvefen.Overlay.Models;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.Updates;
 using Alvefen.Overlay.Utils;
 
 namespace Alvefen.Overlay;
@@ -388,9 +387,9 @@ public partial class MainWindow : Window
     void ConfigureStandaloneSkinEditor()
     {
         Title = Loc.T("Skin_WindowTitle");
-        MinWidth = SkinWindowWidth(expanded: false);
+        MinWidth = SkinWindowWidth(sideOpen: false);
         MinHeight = 560;
-        Width = SkinWindowWidth(expanded: false);
+        Width = SkinWindowWidth(sideOpen: false);
         Height = Math.Min(780, SystemParameters.WorkArea.Height - 40);
         ResizeMode = ResizeMode.NoResize;
         RootGrid.Background = new SolidColorBrush(Color.FromArgb(1, 0, 0, 0));
@@ -430,14 +429,14 @@ public partial class MainWindow : Window
         }
 
         RestoreStandaloneSkinBounds();
-        Width = SkinWindowWidth(expanded: false);
+        Width = SkinWindowWidth(sideOpen: false);
         // Se lo stato del sito cambia mentre l'editor e' aperto, la scheda mostra lo stato aggiornato.
         Action websiteChanged = () => OnStandaloneSkinWebsiteStateChanged();
         App.PlayerWebsite.StateChanged += websiteChanged;
         Closed += (_, _) => App.PlayerWebsite.StateChanged -= websiteChanged;
         // Revalida periodicamente l'entitlement finche' l'editor e' aperto.
         var entitlementTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
-        entitlementTimer.Tick += (_, _) => _ = App.PlayerWebsite.RefreshEntitlementAsync();
+        entitlementTimer.Tick += (_, _) => _ = App.PlayerWebsite.RefreshEntitlementAsync(false);
         entitlementTimer.Start();
         Closed += (_, _) => entitlementTimer.Stop();
 
@@ -513,7 +512,7 @@ public partial class MainWindow : Window
             IReadOnlyList<IReadOnlyList<(double, double)>> trail = _trail.Segments
                 .Where(seg => seg.Count >= 2)
                 .Select(seg => seg
-                    .Select(p => ProjectGatewayMapToPercent(p.WorldX, p.WorldZ))
+                    .Select(p => ProjectGatewayMapToPercent(p.X, p.Y))
                     .ToList())
                 .ToList();
             // The POI layer is shown only when `_showAldaDexPois` is on and an overlay map is loaded.
@@ -524,7 +523,7 @@ public partial class MainWindow : Window
                     .Select(p =>
                     {
                         var pts = p.WorldPoints
-                            .Select(wp => ProjectGatewayMapToPercent(wp.WorldX, wp.WorldZ))
+                            .Select(wp => ProjectGatewayMapToPercent(wp.x, wp.y))
                             .ToList();
                         return new MiniMapPoi(
                             pts[0].PercentX,
@@ -532,7 +531,7 @@ public partial class MainWindow : Window
                             p.Color,
                             p.Name,
                             p.Kind == ProjectedPoiKind.Point ? null : pts,
-                            IsPolygon: p.Kind == ProjectedPoiKind.Polygon);
+                            Closed: p.Kind == ProjectedPoiKind.Polygon);
                     })
                     .ToList();
             layers = new MiniMapLayers(_freshwaterImage, _showTrail, trail, pois);

@@ -26,7 +26,7 @@ public partial class MainWindow
         {
             return;
         }
-        await RunGroupsActionAsync(api => api.DisbandGroupAsync(), _ => Loc.T("Ov_Groups_Done_Disbanded"));
+        await RunGroupsActionAsync(api => api.DisbandGroupAsync(CancellationToken.None), _ => Loc.T("Ov_Groups_Done_Disbanded"));
     }
 
     private TextBox GroupsSearchBox()
@@ -76,7 +76,7 @@ public partial class MainWindow
             _groupsSearchErrorCode = null;
             if (changed)
             {
-                RenderGroupsSurfaces(forceCard: true);
+                RenderGroupsSurfaces(force: true);
             }
             return;
         }
@@ -104,9 +104,10 @@ public partial class MainWindow
         {
             return;
         }
+        if (App.AlvefenApi is not { } api) return;
         _groupsSearching = true;
-        RenderGroupsSurfaces(forceCard: true);
-        var result = await _api.SearchGroupPlayersAsync(query);
+        RenderGroupsSurfaces(force: true);
+        var result = await api.SearchGroupPlayersAsync(query, CancellationToken.None);
         if ((_groupsSearchBox?.Text.Trim() ?? "") != query)
         {
             return;
@@ -115,7 +116,7 @@ public partial class MainWindow
         if (result.Ok && result.Value is not null)
         {
             _groupsSearchQuery = query;
-            _groupsSearchResults = result.Value.Results;
+            _groupsSearchResults = result.Value.Players;
             _groupsSearchAt = DateTime.UtcNow;
             _groupsSearchErrorCode = null;
         }
@@ -125,7 +126,7 @@ public partial class MainWindow
             _groupsSearchQuery = null;
             _groupsSearchErrorCode = result.Error?.Code ?? "unknown";
         }
-        RenderGroupsSurfaces(forceCard: true);
+        RenderGroupsSurfaces(force: true);
     }
 
     private IReadOnlyList<PlayerGroupSearchResultDto>? CurrentGroupsSearchResults()
@@ -165,7 +166,7 @@ public partial class MainWindow
             _groupsEditOpen,
             _groupsSearching,
             _groupsSearchErrorCode,
-            search is null ? "-" : string.Join(",", search.Select(GroupsPresentation.Signature)),
+            search is null ? "-" : string.Join(",", search.Select(p => $"{p.PlayerRef}:{p.Name}:{p.InGroup}:{p.Invited}")),
             GroupsPresentation.OpenInvites(_groups, now).Count,
             GroupsPresentation.OpenOutgoing(_groups?.Group, now).Count,
             columns,

@@ -14,7 +14,6 @@ using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
 using Alvefen.Overlay.Models;
 using System.Web;
-using Alvefen.Overlay.Services.Theming;
 using Alvefen.Overlay.Support;
 
 namespace Alvefen.Overlay;
@@ -232,19 +231,20 @@ public partial class MainWindow : Window
                 combo.SelectedItem = item;
             }
         }
-        combo.SelectionChanged += (_, _) =>
+        var form = new SupportCreateForm
         {
-            _supportCreateCategory = (combo.SelectedItem as ComboBoxItem)?.Tag as string;
-            (categories.Categories.FirstOrDefault(c => c.Id == _supportCreateCategory) ?? categories.Categories[0]).Let(selected =>
-                categoryHelp.Text = isEn() ? selected.HelpEn : selected.HelpDe);
+            window = this, create = create, limitReached = limitReached, categories = categories,
+            categoryHelp = categoryHelp, subjectCounter = subjectCounter, bodyCounter = bodyCounter, combo = combo,
         };
+        combo.SelectionChanged += form.OnCategoryChanged;
         stack.Children.Add(SupportFieldLabel(Loc.T("Support_Category")));
         stack.Children.Add(combo);
         stack.Children.Add(categoryHelp);
 
         var subject = new TextBox { Style = SupportStyle("NxInputStyle"), MaxLength = 120, Text = _supportCreateSubject, IsEnabled = !_supportBusy };
         AutomationProperties.SetAutomationId(subject, "SupportSubject");
-        subject.TextChanged += (_, _) => subjectCounter.Text = subject.Text.Length + "/" + PlayerTicketRules.SubjectMaxLength;
+        form.subject = subject;
+        subject.TextChanged += form.OnSubjectChanged;
         stack.Children.Add(SupportFieldLabel(Loc.T("Support_Subject"), 14));
         stack.Children.Add(subject);
         stack.Children.Add(subjectCounter);
@@ -265,10 +265,8 @@ public partial class MainWindow : Window
             IsEnabled = !_supportBusy,
         };
         AutomationProperties.SetAutomationId(body, "SupportMessage");
-        body.TextChanged += (_, _) =>
-        {
-            bodyCounter.Text = body.Text.Length + "/" + PlayerTicketRules.BodyMaxLength;
-        };
+        form.body = body;
+        body.TextChanged += form.OnBodyChanged;
         stack.Children.Add(SupportFieldLabel(Loc.T("Support_Message"), 10));
         stack.Children.Add(body);
         stack.Children.Add(bodyCounter);
@@ -292,14 +290,14 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            _supportCreateCategory = null;
-            _supportCreateSubject = null;
-            _supportCreateBody = null;
+            _supportCreateCategory = "";
+            _supportCreateSubject = "";
+            _supportCreateBody = "";
             _supportActionError = null;
             ShowSupportList();
-            _ = RefreshSupportAsync();
+            ReloadSupportList();
         };
-        create.Click += (_, _) => _ = CreateSupportTicketAsync(categories, create, combo, subject, body);
+        create.Click += form.OnCreateClick;
         actions.Children.Add(cancel);
         actions.Children.Add(create);
         stack.Children.Add(actions);
@@ -309,9 +307,7 @@ public partial class MainWindow : Window
         {
             combo.SelectedIndex = 0;
         }
-        categoryHelp.Text = (categories.Categories.FirstOrDefault(c => c.Id == _supportCreateCategory) ?? categories.Categories[0]).Let(c => isEn() ? c.HelpEn : c.HelpDe);
-        subjectCounter.Text = subject.Text.Length + "/" + PlayerTicketRules.SubjectMaxLength;
-        bodyCounter.Text = body.Text.Length + "/" + PlayerTicketRules.BodyMaxLength;
+        form.UpdateState();
         return root;
     }
 

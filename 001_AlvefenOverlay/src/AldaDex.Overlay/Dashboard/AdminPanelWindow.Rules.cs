@@ -77,7 +77,7 @@ public partial class AdminPanelWindow
                     Text = name,
                     VerticalAlignment = VerticalAlignment.Top
                 }));
-                row.Children.Add(Field(AdminText.ServerTexts.AllowedPerGroup, count));
+                row.Children.Add(Field(AdminText.ServerTexts.MaxCount, count));
                 row.Children.Add(remove);
                 limitPanel.Children.Add(row);
             }
@@ -87,32 +87,25 @@ public partial class AdminPanelWindow
         CurrentTarget.Children.Add(limitPanel);
         if (species.Count > 0)
         {
-            var pick = SearchSelect(species.Select(s => new AdminOption(s, s)), width: 220);
+            var pick = SearchSelect(species.Select(s => new AdminOption(s, s)), null, width: 220);
             var add = new Button { Content = AdminText.ServerTexts.AddLimit, Style = Res("AdminSecondaryButtonStyle"), Margin = new Thickness(0, 22, 0, 0), VerticalAlignment = VerticalAlignment.Top };
             add.Click += (_, _) =>
             {
-                var selected = ((FrameworkElement)pick).Tag as string ?? "";
+                var selected = pick.SelectedValueKey ?? "";
                 if (selected.Length == 0)
                 {
-                    AdminFieldError.Show(pick, AdminText.ServerTexts.MixpackSpeciesRequired);
+                    AdminFieldError.Show(pick, AdminText.ChooseOption);
                     return;
                 }
 
                 if (limits.Any(l => l.Species == selected))
                 {
-                    AdminFieldError.Show(pick, AdminText.ServerTexts.MixpackSpeciesDuplicate);
+                    AdminFieldError.Show(pick, AdminText.ServerTexts.LimitExists);
                     return;
                 }
 
                 limits.Add((selected, "1"));
-                pick.Tag = null;
-                pick.Children.Clear();
-                pick.Children.Add(new TextBlock
-                {
-                    Text = AdminText.ServerTexts.MixpackSpeciesPick,
-                    Style = Res("AdminFieldInputEmptyStyle"),
-                    VerticalAlignment = VerticalAlignment.Center
-                });
+                pick.SelectedOption = null;
                 BuildLimitRows();
             };
             var row = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
@@ -182,9 +175,9 @@ public partial class AdminPanelWindow
                     VerticalAlignment = VerticalAlignment.Top
                 };
                 row.Children.Add(Field(AdminText.ServerTexts.SpeciesA, SearchSelect(species.Select(s => new AdminOption(s, s)), pair.A, width: PaletteChipsMinWidth)));
-                row.Children.Add(Field(AdminText.ServerTexts.MinA, minA));
+                row.Children.Add(Field(AdminText.ServerTexts.LimitA, minA));
                 row.Children.Add(Field(AdminText.ServerTexts.SpeciesB, SearchSelect(species.Select(s => new AdminOption(s, s)), pair.B, width: PaletteChipsMinWidth)));
-                row.Children.Add(Field(AdminText.ServerTexts.MinB, minB));
+                row.Children.Add(Field(AdminText.ServerTexts.LimitB, minB));
                 row.Children.Add(remove);
                 rulePairPanel.Children.Add(row);
             }
@@ -196,28 +189,28 @@ public partial class AdminPanelWindow
         if (species.Count > 1)
         {
             var options = species.Select(s => new AdminOption(s, s)).ToList();
-            var pa = SearchSelect(options, width: PaletteChipsMinWidth);
-            var pb = SearchSelect(options, width: PaletteChipsMinWidth);
+            var pa = SearchSelect(options, null, width: PaletteChipsMinWidth);
+            var pb = SearchSelect(options, null, width: PaletteChipsMinWidth);
             var addPair = new Button { Content = AdminText.ServerTexts.AddPair, Style = Res("AdminSecondaryButtonStyle"), Margin = new Thickness(0, 22, 0, 0), VerticalAlignment = VerticalAlignment.Top };
             addPair.Click += (_, _) =>
             {
-                var selectedA = pa.Tag as string ?? "";
-                var selectedB = pb.Tag as string ?? "";
+                var selectedA = pa.SelectedValueKey ?? "";
+                var selectedB = pb.SelectedValueKey ?? "";
                 if (selectedA.Length == 0)
                 {
-                    AdminFieldError.Show(pa, AdminText.ServerTexts.RulePairASpeciesRequired);
+                    AdminFieldError.Show(pa, AdminText.ChooseOption);
                     return;
                 }
 
                 if (selectedB.Length == 0)
                 {
-                    AdminFieldError.Show(pb, AdminText.ServerTexts.RulePairBSpeciesRequired);
+                    AdminFieldError.Show(pb, AdminText.ChooseOption);
                     return;
                 }
 
                 if (string.Equals(selectedA, selectedB, StringComparison.Ordinal))
                 {
-                    AdminFieldError.Show(pb, AdminText.ServerTexts.RulePairSpeciesMustDiffer);
+                    AdminFieldError.Show(pb, AdminText.ServerTexts.PickTwoDifferent);
                     return;
                 }
 
@@ -227,12 +220,13 @@ public partial class AdminPanelWindow
                         || (string.Equals(p.A, selectedB, StringComparison.OrdinalIgnoreCase)
                             && string.Equals(p.B, selectedA, StringComparison.OrdinalIgnoreCase))))
                 {
-                    AdminFieldError.Show(pb, AdminText.ServerTexts.RulePairDuplicate);
+                    AdminFieldError.Show(pb, AdminText.ServerTexts.PairExists);
                     return;
                 }
 
                 rulePairs.Add((selectedA, selectedB, "1", "1"));
-                ClearPickers(pa, pb);
+                pa.SelectedOption = null;
+                pb.SelectedOption = null;
                 BuildRulePairRows();
             };
             var row = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
@@ -252,19 +246,7 @@ public partial class AdminPanelWindow
         CurrentTarget.Children.Add(WarningBox(AdminText.ServerTexts.MixpackRulesReplaceWarning));
         CurrentTarget.Children.Add(StyledButton(AdminText.ServerTexts.ApplyMixpackRules, "AdminWarningButtonStyle", async () =>
         {
-            var warnSecondsList = new List<int>();
-            if (warnSeconds.Text.Trim().Length > 0)
-            {
-                foreach (var raw in warnSeconds.Text.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
-                {
-                    if (!AdminNumber.TryRead(warnSeconds, 0, 3600, true, out var n, raw))
-                    {
-                        return;
-                    }
-
-                    warnSecondsList.Add((int)n);
-                }
-            }
+            var warnSecondsList = AldaDexAdminServerArgs.ParseWarnSeconds(warnSeconds.Text);
 
             if (!minBoxes.All(box =>
                     AdminNumber.TryRead(box.A, 0, 64, true, out _) & AdminNumber.TryRead(box.B, 0, 64, true, out _))
@@ -297,21 +279,22 @@ public partial class AdminPanelWindow
                 pairList.Add(new MixpackRulePair(rulePairs[i].A, rulePairs[i].B, (int)pairMinA, (int)pairMinB));
             }
 
-            var draft = new MixpackRulesDraft(
+            var draft = new MixpackRulesConfig(
                 enabled.IsChecked == true,
                 (int)maxDist_,
                 (int)minSpecies_,
-                (int)maxGroup_, (int)grace_, (int)interval_, (int)health_, (int)hunger_, (int)thirst_, (int)stamina_, (int)bleed_, (int)combat_, percent.IsChecked == true, (int)minGrowth_,
-                warnSecondsList, warnMessage.Text, punishMessage.Text, exempt.Selected.ToList(),
-                pairMode.SelectedValue?.ToString() ?? "block",
-                pairList,
-                limitList);
+                (int)maxGroup_, (int)grace_, warnSecondsList, warnMessage.Text, punishMessage.Text,
+                PunishIntervalSec: (int)interval_, CombatSec: (int)combat_, HungerDrain: (int)hunger_, ThirstDrain: (int)thirst_,
+                StaminaDrain: (int)stamina_, HealthDrain: (int)health_, BleedDamage: (int)bleed_, PercentDrain: percent.IsChecked == true,
+                SpeciesLimits: limitList, MinGrowth: minGrowth_ / 100, ExemptSpecies: exempt.SelectedValues.ToList(),
+                PairMode: pairMode.SelectedValue?.ToString() ?? "block",
+                Pairs: pairList);
             if (!Guard(AdminCapability.SetMixpackRules))
             {
                 return;
             }
 
-            await ReportServerWriteResultAsync(await AdminSessionHost.SetMixpackRulesAsync(draft, _closed.Token), AdminText.Saved);
+            await ReportServerWriteResultAsync(await AdminSessionHost.SetMixpackRulesAsync(state, draft, _closed.Token), AdminText.Saved);
         }));
         EndCard();
     }
@@ -323,7 +306,7 @@ public partial class AdminPanelWindow
         var canCreate = Verified(AdminCapability.CreateAnnouncement);
         SectionHeader(AdminText.ServerTexts.Announcements, AdminText.ServerTexts.AnnouncementsSubtitle,
             canCreate && state != null ? AdminText.ServerTexts.NewAnnouncement : null,
-            () => { _announcementSelected = "new"; RenderContent(); });
+            () => { _announcementSelected = "new"; Rerender(slot, () => RenderAnnouncements(state, err)); });
         if (state == null)
         {
             ReadFailed("Announcements", err);
@@ -358,13 +341,13 @@ public partial class AdminPanelWindow
                 TableRow(cols,
                     new UIElement[]
                     {
-                        Cell(name, bold: true),
+                        Cell(name, strong: true),
                         Cell(FormatInterval(a.IntervalSec)),
                         Cell($"{a.DurationSec} s", mono: true),
                         Cell(a.LastSentAt == null ? AdminText.Never : RelativeTime(a.LastSentAt)!, mono: true),
-                        StatusBadge(a.Enabled ? BadgeKind.Green : BadgeKind.Neutral, a.Enabled ? AdminText.Active : AdminText.Off)
+                        StatusBadge(a.Enabled ? BadgeKind.Enabled : BadgeKind.Neutral, a.Enabled ? AdminText.Active : AdminText.Off)
                     },
-                    () => { _announcementSelected = a.Id; RenderContent(); },
+                    () => { _announcementSelected = a.Id; Rerender(slot, () => RenderAnnouncements(state, err)); },
                     selected?.Id == a.Id);
             }
         }
@@ -417,8 +400,8 @@ public partial class AdminPanelWindow
                 return;
             }
             var result = await AdminSessionHost.CreateAnnouncementAsync(draft, _closed.Token);
-            _announcementSelected = result.AnnouncementId ?? _announcementSelected;
-            await ReportServerWriteResultAsync(result, AdminText.Created);
+            if (result.Success) _announcementSelected = null;
+            await ReportServerWriteResultAsync(result, AdminText.Saved);
         }));
         EndCard();
     }

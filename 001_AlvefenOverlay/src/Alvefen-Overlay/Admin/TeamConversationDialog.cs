@@ -22,7 +22,7 @@ using WpfTextChangedEventArgs = System.Windows.Controls.TextChangedEventArgs;
 using WpfTextWrapping = System.Windows.TextWrapping;
 using WpfUri = System.Uri;
 using WpfUriKind = System.UriKind;
-using WpfUIElementCollection = System.Windows.UIElementCollection;
+using WpfUIElementCollection = System.Windows.Controls.UIElementCollection;
 using WpfVisibility = System.Windows.Visibility;
 using WpfWindow = System.Windows.Window;
 

@@ -17,16 +17,16 @@ public partial class AdminPanelWindow
         {
             try
             {
-                var renderedFrom = dxy.CapabilitySnapshot();
+                var renderedFrom = window.CapabilitySnapshot();
                 foreach (var page in capabilityPages)
                 {
-                    await dxy.AdminSessionHost.RefreshServerCapabilitiesAsync(page).WaitAsync(ticket.Token);
+                    await window.AdminSessionHost.RefreshServerCapabilitiesAsync(page).WaitAsync(ticket.Token);
                 }
 
                 // Re-check the gate after the last await and never re-render over newer content.
-                if (ticket.IsCurrent && dxy.CapabilitySnapshot() != renderedFrom)
+                if (ticket.IsCurrent && window.CapabilitySnapshot() != renderedFrom)
                 {
-                    dxy.Fill(slot, render);
+                    window.Fill(slot, render);
                 }
             }
             catch (OperationCanceledException)

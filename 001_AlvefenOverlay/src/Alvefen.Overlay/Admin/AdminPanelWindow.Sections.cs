@@ -59,7 +59,7 @@ public partial class AdminPanelWindow
 
             MetricRow(Loc.T("AdminUi_Extras_StatusInAldaDex"),
                 o.AldaDexEnabled ? Loc.T("AdminUi_Extras_StatusActive") : Loc.T("AdminUi_Extras_StatusDisabled"),
-                o.AldaDexEnabled ? BadgeKind.Active : BadgeKind.Locked);
+                o.AldaDexEnabled ? BadgeKind.Enabled : BadgeKind.Disabled);
             MetricRow(Loc.T("AdminUi_Extras_AldaDexId"), o.OfferId, mono: true);
             EndCard();
 
@@ -83,9 +83,9 @@ public partial class AdminPanelWindow
                 var save = new System.Windows.Controls.Button { Content = ExtrasTexts.SaveSettings, Style = Res("AdminPrimaryButtonStyle"), HorizontalAlignment = HorizontalAlignment.Left };
                 save.Click += async (_, _) =>
                 {
-                    var result = await _api.SetExtrasOfferSettingAsync(
-                        o.Kind,
-                        new AdminExtrasOfferSettingDto(o.OfferId, active.IsChecked == true, (defaultSelect.SelectedValue ?? "Enabled") == "Disabled", Valueless(description.Text)),
+                    var result = await _api.SaveExtrasOfferAsync(
+                        o.Kind, o.OfferId,
+                        new SaveExtrasOfferSettingRequestDto(active.IsChecked == true, (defaultSelect.SelectedValue ?? "Enabled") == "Disabled" ? SpeciesAvailability.Disabled : SpeciesAvailability.Enabled, Valueless(description.Text)),
                         _closed.Token);
                     if (!result.Ok)
                     {
@@ -94,7 +94,7 @@ public partial class AdminPanelWindow
                     }
 
                     ToastWindow.ShowMessage(this, ExtrasTexts.SettingsSaved);
-                    await LoadExtrasAsync();
+                    await LoadExtrasAsync(false);
                 };
                 CurrentTarget.Children.Add(save);
             }
@@ -141,14 +141,14 @@ public partial class AdminPanelWindow
                 var removeButton = canEdit || (o.BaseMissing && data.CanManage && o.TierOfOfferId is null)
                     ? LinkButton(ExtrasTexts.Remove, async () =>
                     {
-                        var result = await _api.RemoveExtrasRuleAsync(o.Kind, new AdminExtrasRuleRemoveDto(o.OfferId, rule.SpeciesKey), _closed.Token);
+                        var result = await _api.DeleteExtrasRuleAsync(o.Kind, o.OfferId, rule.SpeciesKey, _closed.Token);
                         if (!result.Ok)
                         {
                             ToastWindow.ShowMessage(this, Loc.Error(result.Error), true);
                             return;
                         }
 
-                        await LoadExtrasAsync();
+                        await LoadExtrasAsync(false);
                     })
                     : null;
 

@@ -517,7 +517,7 @@ public partial class AdminPanelWindow : Window
         internal void RenderCachedFresh()
         {
             render(cached, null);
-            window.AgeHint(at);
+            window.AgeHint(at, false);
         }
 
         internal void RenderFailure()
@@ -544,7 +544,7 @@ public partial class AdminPanelWindow : Window
         internal void RenderCachedWithError()
         {
             loader.render(loader.cached, null);
-            loader.window.AgeHint(loader.at, stale: false, error);
+            loader.window.AgeHint(loader.at, refreshing: false, error);
         }
 
         internal void RenderResult()
@@ -552,7 +552,7 @@ public partial class AdminPanelWindow : Window
             loader.render(state, error);
             if (state != null)
             {
-                loader.window.AgeHint(DateTimeOffset.UtcNow);
+                loader.window.AgeHint(DateTimeOffset.UtcNow, false);
             }
         }
     }
@@ -571,35 +571,6 @@ public partial class AdminPanelWindow : Window
 
         public gj()
         {
-        }
-
-        [AsyncStateMachine(typeof(auw))]
-        internal Task RunAsync()
-        {
-            auw machine = default(auw);
-            machine.builder = AsyncTaskMethodBuilder.Create();
-            machine.owner = this;
-            machine.state = -1;
-            machine.builder.Start(ref machine);
-            return machine.builder.Task;
-        }
-
-        [StructLayout(LayoutKind.Auto)]
-        internal partial struct auw : IAsyncStateMachine
-        {
-            public int state;
-
-            public AsyncTaskMethodBuilder builder;
-
-            public gj owner;
-
-            private string snapshot;
-
-            private string[] pages;
-
-            private int index;
-
-            private TaskAwaiter awaiter;
         }
     }
 }

@@ -145,7 +145,7 @@ public partial class MainWindow
         var image = ProductPreview(DinoImage(title), title[..1].ToUpperInvariant(), ShopRowPreviewSize, "");
         var action = PriceAndAction(dino.ShopDinoId, dino.Price, state,
             () => BuyAsync(dino.ShopDinoId, title, dino.Price, isDino: true,
-                async () => (await App.AlvefenApi.BuyDinoAsync(dino.ShopDinoId)).Error), slim: true);
+                async () => (await App.AlvefenApi.BuyDinoAsync(dino.ShopDinoId, CancellationToken.None)).Error), slim: true);
         var meta = ShopPresentation.SlimLine([speciesLine, mutationLine]);
         return ShopSlimRow(image, title, meta, details, action,
             dino.PlayerSold == true ? NeutralBadge(Loc.T("Shop_PlayerOffer")) : null);
@@ -165,7 +165,7 @@ public partial class MainWindow
         var owned = _skinShopOwnedById?.GetValueOrDefault(skin.ShopSkinId);
         var action = PriceAndAction(skin.ShopSkinId, skin.Price, state,
             () => BuyAsync(skin.ShopSkinId, name, skin.Price, isDino: false,
-                async () => (await App.AlvefenApi.BuySkinAsync(skin.ShopSkinId)).Error),
+                async () => (await App.AlvefenApi.BuySkinAsync(skin.ShopSkinId, CancellationToken.None)).Error),
             state == ShopItemState.Owned ? OwnedSkinButton(owned!, name) : null, slim: true);
         var slimMeta = ShopPresentation.SlimLine([meta, skin.Category?.Trim()]);
         var ownedBadge = state == ShopItemState.Owned ? OwnedBadge(owned!) : null;
@@ -355,6 +355,13 @@ public partial class MainWindow
             priceText.Inlines.Add(new Run(Loc.T("Shop_PriceUnknown")) { FontSize = slim ? 10.5d : 11.5, Foreground = NxBrush("NxTextMuted") });
         }
         column.Children.Add(priceText);
+        // The button sits beside the price (slim) or under it.
+        void PlaceOwnedAction(FrameworkElement element)
+        {
+            if (slim) Grid.SetColumn(element, 1);
+            else Grid.SetRow(element, 2);
+            column.Children.Add(element);
+        }
 
         if (ownedAction is not null)
         {
@@ -390,6 +397,13 @@ public partial class MainWindow
         action.Margin = new Thickness(0, 6, 0, 0);
         PlaceOwnedAction(action);
         return column;
+    }
+
+    // One purchase at a time: the buy action owns its confirmation, errors and refresh.
+    private async Task CommitPurchaseAsync(Func<Task> buy)
+    {
+        if (_actionInFlight) return;
+        await buy();
     }
 
     private Style ShopBuyStyle()

@@ -165,8 +165,8 @@ namespace Alvefen.Overlay
                 outcome = await PlayerGrowthWorkflow.RunAsync(before, target,
                     async edit =>
                     {
-                        var armed = await AdminSessionHost.SetPlayerStatsAsync(steamId, edit,
-                            expectedPreviousGrowthPercent: edit.GrowthPercent is null ? null : beforePercent,
+                        var armed = await AdminSessionHost.SetPlayerStatsAsync(steamId, edit, "",
+                            previousGrowthPercent: edit.GrowthPercent is null ? null : beforePercent,
                             ct: _closed.Token);
                         if (armed.Success && edit.GrowthPercent is not null)
                             ToastWindow.ShowMessage(this, AdminText.GrowthWaiting);
@@ -212,7 +212,7 @@ namespace Alvefen.Overlay
             try
             {
                 outcome = await PlayerGrowthWorkflow.AlignAsync(pending.Before, pending.TargetPercent,
-                    edit => AdminSessionHost.SetPlayerStatsAsync(steamId, edit, ct: _closed.Token),
+                    edit => AdminSessionHost.SetPlayerStatsAsync(steamId, edit, "", ct: _closed.Token),
                     FreshCharacterReader(steamId),
                     DelayAsync,
                     _closed.Token,
@@ -247,7 +247,7 @@ namespace Alvefen.Overlay
                 case GrowthOutcomeKind.GrowthRejected:
                     ToastWindow.ShowMessage(this, DescribeActionError(outcome.ErrorCode), true);
                     break;
-                case GrowthOutcomeKind.Stabilized:
+                case GrowthOutcomeKind.Success:
                     if (_pendingVitalsRefill?.SteamId == steamId) _pendingVitalsRefill = null;
                     ToastWindow.ShowMessage(this, string.Format(AdminText.GrowthStabilized,
                         FormatPercent(target)));
@@ -269,9 +269,9 @@ namespace Alvefen.Overlay
             Caption(AdminText.VitalsBlock, 0);
 
             var vitals = character.Vitals;
-            var healthBox = VitalBox(vitals.Health, vitals.MaxHealth);
-            var hungerBox = VitalBox(vitals.Hunger, vitals.MaxHunger);
-            var thirstBox = VitalBox(vitals.Thirst, vitals.MaxThirst);
+            var healthBox = VitalPercentBox(vitals.Health, vitals.MaxHealth);
+            var hungerBox = VitalPercentBox(vitals.Hunger, vitals.MaxHunger);
+            var thirstBox = VitalPercentBox(vitals.Thirst, vitals.MaxThirst);
             FieldRow(
                 PercentField(AdminText.Health, healthBox, null),
                 PercentField(AdminText.Hunger, hungerBox, null),
@@ -367,7 +367,7 @@ namespace Alvefen.Overlay
                 if (check.ZeroHungerOrThirst && !ConfirmDialogWindow.Ask(this,
                     AdminText.VitalsZeroConfirmTitle, AdminText.VitalsZeroConfirmText,
                     AdminText.SendAnyway, AdminText.Cancel)) return;
-                var result = await AdminSessionHost.SetPlayerStatsAsync(steamId, edit, ct: _closed.Token);
+                var result = await AdminSessionHost.SetPlayerStatsAsync(steamId, edit, "", ct: _closed.Token);
                 ToastWindow.ShowMessage(this,
                     result.Success ? AdminText.VitalsApplied : DescribeActionError(result.ErrorCode),
                     !result.Success);
@@ -386,7 +386,7 @@ namespace Alvefen.Overlay
 
         private static string VitalProblemText(VitalProblem problem) => problem switch
         {
-            VitalProblem.NotPositive => AdminText.HealthMustBePositive,
+            VitalProblem.AtOrBelowZero => AdminText.HealthMustBePositive,
             VitalProblem.Negative => AdminText.ValueNotNegative,
             _ => string.Format(AdminText.ValueAboveMax, PercentText(100)),
         };
@@ -454,7 +454,7 @@ namespace Alvefen.Overlay
                 var raw = PlayerCharacterRules.StaminaFromPercent(
                     cur, max, staminaState?.Stamina, staminaState?.MaxStamina);
                 if (!Guard(AdminCapability.SetStamina)) return;
-                var result = await AdminSessionHost.SetStaminaAsync(steamId, raw, max, ct: _closed.Token);
+                var result = await AdminSessionHost.SetStaminaAsync(steamId, raw, max, "", ct: _closed.Token);
                 await ReportWriteResultAsync(result, steamId, AdminText.StaminaApplied);
             }, "AdminPrimaryButtonStyle"));
             _cardTargets.Pop();
@@ -473,31 +473,11 @@ namespace Alvefen.Overlay
             FieldRow(Field(AdminText.Carbs, carbBox), Field(AdminText.Protein, proteinBox),
                 Field(AdminText.Lipids, lipidBox));
             Hint(known is null ? AdminText.NutritionUnavailable : AdminText.NutritionOnlyChanged);
-            var applyNutrition = ApplyButton(AdminText.ApplyNutrition, async () =>
-            {
-                // "0" means unknown (never read from the game): a zero field is sent unchanged.
-                var hasKnownValue = known?.Carb is > 0 || known?.Protein is > 0 || known?.Lipid is > 0;
-                // Das Admin-Menue sendet Volumen, Cd, Pr und Fl ausschliesslich als 0..100 Prozent.
-                // Ohne sichtbaren Spielerwert gibt es keine sichere Gegenrechnung auf Spielmaße.
-                if (!hasKnownValue && (carbBox.Text.Length > 0 || proteinBox.Text.Length > 0
-                    || lipidBox.Text.Length > 0))
-                {
-                    ToastWindow.ShowMessage(this, AdminText.NutritionRereadFirst, true);
-                    return;
-                }
-                if (!AdminNumber.TryRead(carbBox, 0, 100, false, out var cd, hasKnownValue ? known?.Carb : null)
-                    || !AdminNumber.TryRead(proteinBox, 0, 100, false, out var pr, hasKnownValue ? known?.Protein : null)
-                    || !AdminNumber.TryRead(lipidBox, 0, 100, false, out var fl, hasKnownValue ? known?.Lipid : null)) return;
-                var edit = new PlayerStatsEdit(Cd: cd, Pr: pr, Fl: fl);
-                if (!Guard(AdminCapability.SetPlayerStats)) return;
-                var result = await AdminSessionHost.SetPlayerStatsAsync(steamId, edit, ct: _closed.Token);
-                await ReportWriteResultAsync(result, steamId, AdminText.NutritionApplied);
-            }, "AdminPrimaryButtonStyle");
-            carbBox.TextChanged += (_, _) => UpdateButtonState();
-            proteinBox.TextChanged += (_, _) => UpdateButtonState();
-            lipidBox.TextChanged += (_, _) => UpdateButtonState();
+            var applyNutrition = ApplyButton(AdminText.ApplyNutrition,
+                () => ApplyNutritionCoreAsync(steamId, carbBox, proteinBox, lipidBox, known), "AdminPrimaryButtonStyle");
+            BindNutritionApply(applyNutrition, known, carbBox, proteinBox, lipidBox);
             CurrentTarget.Children.Add(applyNutrition);
-            UpdateButtonState();
+            applyNutrition.IsEnabled = false;
             _cardTargets.Pop();
         }
     }

@@ -5,9 +5,6 @@ using System.Windows;
 using System.Windows.Media;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.ViewModels;
-using Alvefen.Overlay.Views.Controls;
-using Alvefen.Overlay.Views.Pages;
 using MemberVoice = Alvefen.Overlay.Services.GroupsPresentation.MemberVoice;
 namespace Alvefen.Overlay;
 
@@ -108,19 +105,13 @@ public partial class MainWindow
                 Loc.T("Ov_Groups_MakeLeader"),
                 "NxGhostButtonStyle",
                 "GroupsMakeLeader_" + index,
-                () => ExecuteGroupCommandAsync(
-                    () => ApiClient.PromoteGroupLeaderAsync(_connection!, member.MemberUserId, CancellationToken.None),
-                    "Errors_Profile_Group_Promote"),
+                () => TransferGroupLeaderAsync(member),
                 true);
             var remove = GroupsButton(
                 Loc.T("Ov_Groups_Remove"),
                 "NxGhostButtonStyle",
                 "GroupsRemove_" + index,
-                () => ExecuteGroupCommandAsync(
-                    () => group.MembersCanListen
-                        ? ApiClient.RemovePlayerGroupVoiceListeningMemberAsync(_connection!, member.MemberUserId, CancellationToken.None)
-                        : ApiClient.RemovePlayerGroupMemberAsync(_connection!, member.MemberUserId, CancellationToken.None),
-                    "Errors_Profile_Group_Remove"),
+                () => RemoveGroupMemberAsync(member),
                 true);
 
             remove.Foreground = SupportBrush("NxDanger");
@@ -221,17 +212,7 @@ public partial class MainWindow
         };
         AutomationProperties.SetAutomationId(invite, "GroupsMembersCanInvite");
         AutomationProperties.SetName(invite, Loc.T("Ov_Groups_MembersCanInvite"));
-        invite.Click += async (_, _) => await ExecuteGroupCommandAsync(
-            () => ApiClient.UpdatePlayerGroupSettingsAsync(
-                _connection!,
-                new ClientPlayerGroupSettingsUpdateRequest(
-                    invite.IsChecked == true,
-                    group.MembersCanListen,
-                    GroupInviteMode.MutualListening,
-                    group.Name,
-                    group.Description),
-                CancellationToken.None),
-            "Errors_Profile_Group_Settings");
+        invite.Click += async (_, _) => await SetMembersCanInviteAsync(invite.IsChecked == true);
         stack.Children.Add(invite);
         if (!_groupsEditOpen)
         {
@@ -247,7 +228,7 @@ public partial class MainWindow
         var cancel = GroupsButton(Loc.T("Common_Cancel"), "NxGhostButtonStyle", "GroupsEditCancel", () =>
         {
             _groupsEditOpen = false;
-            RerenderGroups(keepEditOpen: false);
+            RenderGroupsSurfaces(force: true);
             return Task.CompletedTask;
         }, false);
         stack.Children.Add(GroupsButtonRow(12, save, cancel));

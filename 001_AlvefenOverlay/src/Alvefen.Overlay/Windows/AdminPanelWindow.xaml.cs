@@ -9,7 +9,7 @@ namespace Alvefen.Overlay;
 
 public partial class AdminPanelWindow : Window
 {
-    internal static class WeatherTexts
+    internal static partial class WeatherTexts
     {
         public static string Save => AdminText.Save;
         public static string Unsaved => Loc.T("AdminUi_Weather_Unsaved");

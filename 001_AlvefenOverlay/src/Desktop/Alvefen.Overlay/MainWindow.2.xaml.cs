@@ -16,12 +16,9 @@ using System.Globalization;
 using System.Text.Json;
 using Microsoft.Win32;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.Services.Backends;
-using Alvefen.Overlay.Services.Chat;
-using Alvefen.Overlay.Services.Logs;
 using Alvefen.Overlay.Services.Voice;
 using Alvefen.Contracts;
-using UpdateCore;
+using Alvefen.Overlay.UpdateCore;
 
 namespace Alvefen.Overlay
 {

@@ -23,12 +23,19 @@ internal sealed partial class StatusHudItemWindow : Window
     private readonly Grid _editFrame;
     private string _size = StatusHudLayout.SizeNormal;
     private bool _editMode;
+    private Rect _screen;
+    private Vector _offset;
+    private Point? _dragStartCursor;
+    private Vector _dragStartOffset;
 
     public string Item { get; }
     public Vector Offset => _offset;
     public bool EditMode => _editMode;
 
     public event Action<string, Vector>? Committed;
+
+    /// <summary>Asked before a move; false keeps the body where it is (another body is there).</summary>
+    public Func<string, Vector, bool>? CanPlace { get; init; }
 
     public StatusHudItemWindow(string item,
         IEnumerable<(StatusHudGeometry.Node Node, StatusHudBadge Badge)> badges, string label)

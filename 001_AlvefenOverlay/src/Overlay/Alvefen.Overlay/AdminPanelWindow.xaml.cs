@@ -15,7 +15,6 @@ using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
 using Alvefen.Overlay.Services.AldaDexAdmin;
 using Alvefen.Overlay.UpdateCore;
-using Alvefen.Overlay.ViewModels;
 using MediaColor = System.Windows.Media.Color;
 using Application = System.Windows.Application;
 using Brush = System.Windows.Media.Brush;

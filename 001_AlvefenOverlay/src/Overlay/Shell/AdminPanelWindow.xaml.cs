@@ -8,7 +8,7 @@ using Alvefen.Overlay.Services.AldaDexAdmin;
 
 namespace Alvefen.Overlay;
 
-public partial class AdminPanelWindow : Window, IComponentConnector
+public partial class AdminPanelWindow : Window
 {
     internal static class RestoreTexts
     {

@@ -13,7 +13,7 @@ namespace Alvefen.Overlay;
 
 public partial class AdminPanelWindow : Window
 {
-    private async Task RefreshPlayerCoreAsync()
+    private async Task LoadPlayerBundle()
     {
         var selected = Selected;
         if (selected is null) return;
@@ -182,7 +182,7 @@ public partial class AdminPanelWindow : Window
 
     private async Task ApplyNutritionCoreAsync(string steamId,
         System.Windows.Controls.TextBox carbBox, System.Windows.Controls.TextBox proteinBox,
-        System.Windows.Controls.TextBox lipidBox, OverlayAdminPlayerDto? known)
+        System.Windows.Controls.TextBox lipidBox, NutritionState? known)
     {
         if (!TryReadNutritionEdit(carbBox, known?.Carb, out var carb) |
             !TryReadNutritionEdit(proteinBox, known?.Protein, out var protein) |
@@ -193,7 +193,7 @@ public partial class AdminPanelWindow : Window
             return;
         }
         if (!Guard(AdminCapability.SetNutrition)) return;
-        var result = await AdminSessionHost.SetNutritionAsync(steamId, carb, protein, lipid, cancellationToken: _closed.Token);
+        var result = await AdminSessionHost.SetNutritionAsync(steamId, carb, protein, lipid, "", _closed.Token);
         await ReportWriteResultAsync(result, steamId, AdminText.NutritionApplied);
     }
 }

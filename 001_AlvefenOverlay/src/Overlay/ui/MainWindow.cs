@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Alvefen.Overlay.Services;
+using PlayerWeb = Alvefen.Overlay.Services.PlayerWeb;
 
 namespace Alvefen.Overlay;
 
@@ -53,7 +54,7 @@ public partial class MainWindow
                 Width = 9,
                 Height = 9,
                 Margin = new Thickness(0, 0, 3, 0),
-                Fill = Brush(item.Skin.Colors.TryGetValue(region.Key, out var col) ? col : "#333333")
+                Fill = Brush(item.Skin.Colors.TryGetValue(region.Id, out var col) ? col : "#333333")
             });
         }
         left.Children.Add(swatches);
@@ -77,18 +78,17 @@ public partial class MainWindow
                 : string.Format(Loc.T("Skin_PresetWrongSpecies"), item.Species, model.Species)
         };
         AutomationProperties.SetAutomationId(load, "SkinPresetLoad");
-        load.Click += async (_, _) =>
+        load.Click += (_, _) =>
         {
-            var result = await App.PlayerWebsite.ReadSkinPresetsAsync();
-            if (!result.IsSuccess)
+            var status = model.LoadImported(item.Skin) switch
             {
-                SetSkinStatus(PlayerWebsiteText.Describe(result.Error));
-                return;
-            }
-            var fresh = result.Value.Presets.FirstOrDefault(p => p.Id == item.Id);
-            if (fresh is null) { RenderSkinSide(); return; }
-            model.LoadFrom(skinFromPreset(fresh));
-            SetSkinStatus(string.Format(Loc.T("Skin_LoadedStatus"), fresh.Name));
+                PresetLoadResult.Loaded => string.Format(Loc.T("Skin_PresetLoaded"), item.Name),
+                PresetLoadResult.WrongSpecies => string.Format(Loc.T("Skin_PresetWrongSpecies"), item.Species, model.Species),
+                PresetLoadResult.NoValidColors => Loc.T("Skin_PresetNoColors"),
+                _ => model.BlockedReason ?? SkinEditorModel.LoadFailedText,
+            };
+            SetSkinStatus(status);
+            _skinRefreshMain?.Invoke();
         };
         actions.Children.Add(load);
         var more = new Button
@@ -150,13 +150,13 @@ public partial class MainWindow
         else
         {
             var created = await App.AlvefenApi.CreateSkinPresetAsync(
-                cleanName, model.Species, colors, variation: variation, pattern: pattern, theme: theme);
+                cleanName, model.Species, colors, variation: variation, pattern: pattern, theme: theme, ct: CancellationToken.None);
             if (created is null)
             {
                 SetSkinStatus(Loc.T("Skin_PresetSaveFailed"));
                 return;
             }
-            try { _skinAlvefenPresets = await App.AlvefenApi.GetSkinPresetsAsync(); }
+            try { _skinAlvefenPresets = await App.AlvefenApi.GetSkinPresetsAsync(CancellationToken.None); }
             catch { }
         }
         SetSkinStatus(string.Format(Loc.T("Skin_PresetSaved"), cleanName));
@@ -185,12 +185,12 @@ public partial class MainWindow
         }
         else if (Guid.TryParse(item.Id, out var id))
         {
-            if (!await App.AlvefenApi.DeleteSkinPresetAsync(id))
+            if (!await App.AlvefenApi.DeleteSkinPresetAsync(id, CancellationToken.None))
             {
                 SetSkinStatus(Loc.T("Skin_PresetDeleteFailed"));
                 return;
             }
-            try { _skinAlvefenPresets = await App.AlvefenApi.GetSkinPresetsAsync(); }
+            try { _skinAlvefenPresets = await App.AlvefenApi.GetSkinPresetsAsync(CancellationToken.None); }
             catch { }
         }
         if (_skinSidePanel == "presets") RenderSkinSide();
@@ -202,8 +202,8 @@ public partial class MainWindow
         if (item.AlvefenPreset is not { } preset || _skinModel?.Female is not { } female) return;
         if (preset.Species is not { Length: > 0 } species) return;
         var colors = SkinEditorModel.Regions.ToDictionary(
-            r => r.Key,
-            r => item.Skin.Colors.TryGetValue(r.Key, out var col) ? col : _skinModel.ColorOf(r.Key),
+            r => r.Id,
+            r => item.Skin.Colors.TryGetValue(r.Id, out var col) ? col : _skinModel.ColorOf(r.Id),
             StringComparer.OrdinalIgnoreCase);
         var payload = PlayerWeb.WebsiteSkinPresets.Create(
             preset.Id.ToString(), preset.Name, species, female, colors,
@@ -218,8 +218,8 @@ public partial class MainWindow
             return;
         }
         _skinWebsitePresets = saved;
-        await App.AlvefenApi.DeleteSkinPresetAsync(preset.Id);
-        try { _skinAlvefenPresets = await App.AlvefenApi.GetSkinPresetsAsync(); }
+        await App.AlvefenApi.DeleteSkinPresetAsync(preset.Id, CancellationToken.None);
+        try { _skinAlvefenPresets = await App.AlvefenApi.GetSkinPresetsAsync(CancellationToken.None); }
         catch { }
         SetSkinStatus(string.Format(Loc.T("Skin_PresetMoved"), preset.Name));
         if (_skinSidePanel == "presets") RenderSkinSide();
@@ -366,70 +366,9 @@ public partial class MainWindow
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 6, 0, 0)
         });
-        Skin.SkinStringData? parsed = null;
-        input.TextChanged += (_, _) =>
-        {
-            load.IsEnabled = false;
-            preview.Children.Clear();
-            parsed = null;
-            var value = input.Text.Trim().EndsWith('=') ? input.Text.Trim()[..^1] : input.Text.Trim();
-            if (value.Length == 0) return;
-            if (string.IsNullOrWhiteSpace(model.BaseString))
-            {
-                preview.Children.Add(new TextBlock
-                {
-                    Text = Loc.T("Skin_ImportNoBase"),
-                    Foreground = (Brush)FindResource("NxWarning"),
-                    TextWrapping = TextWrapping.Wrap
-                });
-                return;
-            }
-            if (Skin.TryDecompress(model.BaseString) is not { } baseData)
-            {
-                preview.Children.Add(new TextBlock
-                {
-                    Text = Loc.T("Skin_ImportInvalidBase"),
-                    Foreground = (Brush)FindResource("NxWarning"),
-                    TextWrapping = TextWrapping.Wrap
-                });
-                return;
-            }
-            try
-            {
-                var decoded = Skin.DecompressAndCheckInstanceStringOrThrow(baseData, value);
-                parsed = decoded;
-                preview.Children.Add(new TextBlock
-                {
-                    Text = $"{Loc.T("Skin_Species")}: {decoded.textMaster.species}",
-                    Style = (Style)FindResource("NxHelpStyle")
-                });
-                foreach (var region in SkinEditorModel.Regions)
-                {
-                    preview.Children.Add(new TextBlock
-                    {
-                        Text = $"{Loc.T($"Skin_Region_{region.Key}")}: {decoded.textMaster.dictionaryAssets.GetValueOrDefault(region.Key, "—")}",
-                        Style = (Style)FindResource("NxHelpStyle"),
-                        TextWrapping = TextWrapping.Wrap
-                    });
-                }
-                load.IsEnabled = true;
-            }
-            catch (InvalidOperationException ex)
-            {
-                preview.Children.Add(new TextBlock
-                {
-                    Text = ex.Message,
-                    Foreground = (Brush)FindResource("NxWarning"),
-                    TextWrapping = TextWrapping.Wrap
-                });
-            }
-        };
-        load.Click += (_, _) =>
-        {
-            if (parsed is null) return;
-            model.LoadFromParsed(parsed);
-            SetSkinStatus(Loc.T("Skin_ImportLoaded"));
-            tabSelect("appearance");
-        };
+        // Live preview of the pasted code; loading puts it into the draft (not applied).
+        var import = new un { gda = this, model = model, input = input, preview = preview, load = load };
+        input.TextChanged += import.OnInputChanged;
+        load.Click += import.OnLoadClick;
     }
 } // Namespace: Alvefen.Overlay

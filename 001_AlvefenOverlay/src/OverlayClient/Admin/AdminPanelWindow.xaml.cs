@@ -30,7 +30,7 @@ namespace Alvefen.Overlay
             Success = 1,
         }
 
-        private async Task RunAuto(Func<Task> action, bool bypassCooldown = false)
+        private async Task RunCore(Func<Task> action, bool bypassCooldown)
         {
             if (_closed.IsCancellationRequested)
             {

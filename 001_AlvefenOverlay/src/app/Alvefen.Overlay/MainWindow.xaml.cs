@@ -64,7 +64,7 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Top
             };
             AutomationProperties.SetAutomationId(close, "SkinClose");
-            close.Click += (_, _) => WindowHost.CloseCurrent();
+            close.Click += (_, _) => Close();
             Grid.SetColumn(close, 1);
             header.Children.Add(close);
         }
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         var actions = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
         switch (view)
         {
-            case SkinAccessView.SignedOutAnonymous:
+            case SkinAccessView.NoAccess:
                 var discord = SkinAccessPresentation.CommunityUrl(App.Branding.CommunityUrl);
                 if (discord != null)
                 {
@@ -137,10 +137,10 @@ public partial class MainWindow : Window
                     actions.Children.Add(SkinButton(Loc.T("Skin_Support"), "SkinSupport", OpenSupportFromSkinEditor));
                 }
                 break;
-            case SkinAccessView.SignedOutLinked:
+            case SkinAccessView.NotConnected:
                 actions.Children.Add(SkinButton(Loc.T("Skin_SignIn"), "SkinSignIn", SkinSignInFromAccess, primary: true));
                 break;
-            case SkinAccessView.RetryEntitlement:
+            case SkinAccessView.TemporarilyUnavailable:
                 actions.Children.Add(SkinButton(Loc.T("Skin_Retry"), "SkinRetry", SkinRetryFromAccess));
                 break;
         }
@@ -338,9 +338,9 @@ public partial class MainWindow : Window
         stack.Children.Add(actions);
 
         _skinRefreshMain = () => RenderSkinMain(model);
-        _skinApplyAvailabilityRefresh = () => ApplyEntitlementAvailability(model);
+        _skinApplyAvailabilityRefresh = () => ApplyEntitlementAvailability(model, apply, notice);
         RefreshRow1SpeciesTiles();
-        ApplyEntitlementAvailability(model);
+        ApplyEntitlementAvailability(model, apply, notice);
         _skinMain.Child = content;
     }
 
@@ -392,10 +392,10 @@ public partial class MainWindow : Window
                 }
             }
             // Prepare first; the website then applies the prepared payload.
-            var prepared = await App.AlvefenApi.PrepareSkinApplyAsync(colors, variation, pattern, theme);
+            var prepared = await App.AlvefenApi.PrepareSkinApplyAsync(colors, variation, pattern, theme, CancellationToken.None);
             if (prepared.Error != null || prepared.Value == null)
             {
-                SetSkinStatus(DescribeSkinApplyError(prepared.Error ?? new ApiError("skin_apply_failed")));
+                SetSkinStatus(DescribeSkinApplyError(prepared.Error ?? new ApiError("skin_apply_failed", Loc.T("Skin_ApplyFailed"))));
                 return;
             }
             outcome = await App.PlayerWebsite.ApplySkinAsync(

@@ -33,6 +33,7 @@ public partial class App : WpfApplication
 
     internal const string WebView2DownloadUrl = "https://go.microsoft.com/fwlink/p/?LinkId=2124703";
     private static DiagnosticsWindow? _diagnosticsWindow;
+    private static DispatcherTimer? _mandatoryUpdateTimer;
     public static MainWindow? OverlayWindow { get; set; }
     public static SettingsStore Store { get; private set; } = new();
     public static Models.AppSettings Settings { get; private set; } = new();
@@ -188,7 +189,7 @@ public partial class App : WpfApplication
                 return Task.FromResult((403, "{\"error\":\"feature_not_licensed\"}"));
             }
 
-            return AlvefenApi!.VoiceRequestAsync(method, path, body);
+            return AlvefenApi!.VoiceRequestAsync(method, path, body, CancellationToken.None);
         });
         SwitchCoordinator = new ServerSwitchCoordinator(AlvefenApi, ServerContext, Branding, ApplyBranding);
         SwitchCoordinator.ServerSwitched += bootstrap =>
@@ -271,7 +272,7 @@ public partial class App : WpfApplication
         _mandatoryUpdateTimer.Start();
     }
 
-    public static async Task<ResumeOutcome> TryResolveServerAndBootstrapAsync(System.Threading.CancellationToken ct)
+    public static async Task<ResumeOutcome> TryResolveServerAndBootstrapAsync(System.Threading.CancellationToken ct = default)
     {
         var servers = await AlvefenApi!.GetMyServersAsync(ct);
         if (servers is null)
@@ -280,7 +281,7 @@ public partial class App : WpfApplication
         }
 
         // A successful lookup can still be empty: the identity holds no servers.
-        var decision = ServerSelectionPlanner.Decide(servers, ReadLastServerPreference());
+        var decision = ServerSelectionPlanner.Decide(servers, ReadLastServerPreference(), null);
         return await ActOnDecisionAsync(decision, ct);
     }
 
@@ -338,20 +339,21 @@ public partial class App : WpfApplication
         _serverResolutionInFlight = true;
         try
         {
-            var servers = await AlvefenApi.GetMyServersAsync();
+            var servers = await AlvefenApi.GetMyServersAsync(CancellationToken.None);
             if (servers is null)
             {
                 // Lookup failed (transport/auth): leave the current server context as is.
                 return;
             }
 
-            var decision = ServerSelectionPlanner.Decide(servers, ReadLastServerPreference());
+            var decision = ServerSelectionPlanner.Decide(servers, ReadLastServerPreference(), null);
             switch (decision.Kind)
             {
                 case ServerSelectionDecisionKind.AutoSelect:
                     await SwitchCoordinator.SwitchAsync(
                         decision.ServerId!.Value,
-                        "active-server-lost");
+                        "active-server-lost",
+                        CancellationToken.None);
                     break;
                 case ServerSelectionDecisionKind.RequireSelection:
                     await OverlayWindow.Dispatcher.InvokeAsync(() => ServerSelectionWindow.ShowSelection(OverlayWindow, servers));
@@ -390,7 +392,7 @@ public partial class App : WpfApplication
     /// The usable servers the signed-in identity is a member of, other than the
     /// active one; a failed lookup yields null.
     /// </summary>
-    public static async Task<System.Collections.Generic.IReadOnlyList<ServerSummaryDto>?> GetUsableAlternativeServersAsync(System.Threading.CancellationToken ct)
+    public static async Task<System.Collections.Generic.IReadOnlyList<ServerSummaryDto>?> GetUsableAlternativeServersAsync(System.Threading.CancellationToken ct = default)
     {
         var servers = await AlvefenApi!.GetMyServersAsync(ct);
         return servers is null
@@ -400,7 +402,7 @@ public partial class App : WpfApplication
 
     public static async Task<ResumeOutcome> SelectServerAndBootstrapAsync(
         System.Guid serverId,
-        System.Threading.CancellationToken ct)
+        System.Threading.CancellationToken ct = default)
     {
         if (!await AlvefenApi!.SelectServerAsync(serverId, ct))
         {
@@ -509,7 +511,7 @@ public partial class App : WpfApplication
         }
     }
 
-    public static async Task<BootstrapFetchResult> RefreshLicenseStateAsync(System.Threading.CancellationToken ct)
+    public static async Task<BootstrapFetchResult> RefreshLicenseStateAsync(System.Threading.CancellationToken ct = default)
     {
         var bootstrapResult = await AlvefenApi!.TryGetBootstrapAsync(ct);
         if (bootstrapResult.Bootstrap is null)
@@ -637,7 +639,7 @@ public partial class App : WpfApplication
                 await Task.Delay(delay);
             }
 
-            session = await AlvefenApi!.CheckSessionAsync();
+            session = await AlvefenApi!.CheckSessionAsync(CancellationToken.None);
             // Never log the token, account identifiers, or the /me payload.
             OverlayRuntimeLog.PlayerAuth($"alvefen-session check attempt={attempt + 1} result={session.Kind} status={session.Status?.ToString() ?? "-"}");
             if (session.Kind != SessionCheckKind.Transient)

@@ -86,7 +86,7 @@ public partial class LoginWindow : Window
         {
             RetryBtn.IsEnabled = false;
             SetStatus(Loc.T("Login_CheckingServers"));
-            var outcome = await App.TryResolveServerAndBootstrapAsync();
+            var outcome = await App.TryResolveServerAndBootstrapAsync(CancellationToken.None);
             await HandleBootstrapOutcomeAsync(outcome);
         }
         catch (Exception)
@@ -115,7 +115,7 @@ public partial class LoginWindow : Window
             catch
             {
                 exchangeCode = await App.SteamLogin
-                    .LoginAndGetExchangeCodeAsync(App.ApiBaseUrl);
+                    .LoginAndGetExchangeCodeAsync(App.ApiBaseUrl, CancellationToken.None);
             }
 
             if (string.IsNullOrWhiteSpace(exchangeCode))
@@ -131,7 +131,7 @@ public partial class LoginWindow : Window
                 return;
             }
 
-            var session = await App.AlvefenApi.ExchangeSessionAsync(exchangeCode);
+            var session = await App.AlvefenApi.ExchangeSessionAsync(exchangeCode, CancellationToken.None);
             if (session == null)
             {
                 SetStatus(Loc.T("Login_Failed"));
@@ -139,7 +139,7 @@ public partial class LoginWindow : Window
             }
 
             App.SessionStore.Save(session.SessionToken, session.ExpiresAt);
-            var me = await App.AlvefenApi.GetMeAsync();
+            var me = await App.AlvefenApi.GetMeAsync(CancellationToken.None);
             if (me == null)
             {
                 SetStatus(Loc.T("Login_Failed"));
@@ -150,7 +150,7 @@ public partial class LoginWindow : Window
             App.SaveSettings();
             SetStatus(Loc.T("Login_FindingServer"));
 
-            var outcome = await App.TryResolveServerAndBootstrapAsync();
+            var outcome = await App.TryResolveServerAndBootstrapAsync(CancellationToken.None);
             await HandleBootstrapOutcomeAsync(outcome);
         }
         catch (OperationCanceledException)
@@ -177,7 +177,7 @@ public partial class LoginWindow : Window
         {
             ConnectBtn.IsEnabled = false;
             SetStatus(Loc.F("Login_ConnectingTo", selected.ServerName));
-            var outcome = await App.SelectServerAndBootstrapAsync(selected.ServerId);
+            var outcome = await App.SelectServerAndBootstrapAsync(selected.ServerId, CancellationToken.None);
             await HandleBootstrapOutcomeAsync(outcome);
         }
         finally

@@ -71,7 +71,7 @@ public partial class MainWindow
     private Task OpenGroupsCreateFormAsync()
     {
         _groupsCreateOpen = true;
-        RenderGroupsSurfaces(list: true);
+        RenderGroupsSurfaces(force: true);
         Dispatcher.BeginInvoke(() => _groupsCreateName?.Focus(), System.Windows.Threading.DispatcherPriority.Input);
         return Task.CompletedTask;
     }
@@ -129,13 +129,13 @@ public partial class MainWindow
     private void InvalidateShopHeaderFromAnyThread() => Dispatcher.Invoke(() =>
     {
         _shopHeaderRenderedFor = null;
-        if (_tab == "shop") RenderShop(animateCart: false);
+        if (_tab == "shop") RenderShop(forceRender: false);
     });
 
     private void InvalidateShopHeaderOnUi()
     {
         _shopHeaderRenderedFor = null;
-        if (_tab == "shop") RenderShop(animateCart: false);
+        if (_tab == "shop") RenderShop(forceRender: false);
     }
     private void OnCloseButtonClick(object a, RoutedEventArgs b) => Close();
 
@@ -276,7 +276,7 @@ public partial class MainWindow
         UpdateOfflineCountdown();
         UpdatePreJoinCountdown();
     }
-    private async void OnUpdateTimerTick(object a, EventArgs b) => await CheckForAutoUpdateAsync();
+    private async void OnUpdateTimerTick(object a, EventArgs b) => await CheckForAutoUpdateAsync(startup: false);
     private async void OnLicenseTimerTick(object a, EventArgs b) => await RefreshLicenseStateAsync();
 
     private async void OnWindowLoaded(object a, RoutedEventArgs b)
@@ -288,7 +288,7 @@ public partial class MainWindow
             _hotkeys.Pressed += OnHotkey;
             SyncGenericWidgetsFromSettings();
             await CheckForAutoUpdateAsync(startup: true);
-            await InitializeAldaDexOverlayConnectionAsync();
+            await RefreshOverlayLinkAsync();
             OfferDiscordLinkOnceAsync();
             StartPlayerMessages();
             StartPlayerAuthAsync();
@@ -421,7 +421,7 @@ public partial class MainWindow
                 if (_mapCardBuilt && _mapMarkerCanvas is not null)
                     DrawPlayerMapMarkers(_mapMarkerCanvas, new List<JsonNode>());
                 if (_trailCanvas is not null) DrawTrailLayer(_trailCanvas);
-                UpdateMiniMap(force: false);
+                UpdateMiniMap(evenIfHidden: false);
             }
             if (_mapCardBuilt && _aldaDexPoiCanvas is not null) DrawAldaDexPois(_aldaDexPoiCanvas);
         }
@@ -432,13 +432,13 @@ public partial class MainWindow
         await Task.Delay(TimeSpan.FromSeconds(30));
         _overlayLinkRecheckPending = false;
         if (_overlayConnected is null && IsLoaded)
-            await InitializeAldaDexOverlayConnectionAsync();
+            await RefreshOverlayLinkAsync();
     }
 
     internal static double? ReadOptionalNumber(JsonNode? node)
     {
         if (node is null) return null;
-        var value = node.Num(double.NaN);
+        var value = JsonFx.Num(node, double.NaN);
         if (double.IsNaN(value)) return null;
         return value;
     }
@@ -463,9 +463,9 @@ public partial class MainWindow
     private void AddDashVitalRow(string label, string color, double? percent, Panel rows) =>
         rows.Children.Add(percent is { } vital
             ? DashVitalRow(label, VitalPercent.Format(vital), VitalPercent.Clamp(vital), color)
-            : DashVitalRow(label, "–", null, color, unknown: true));
+            : DashVitalRow(label, "–", null, color, mutedValue: true));
 
-    internal static string ReadDinoSpecies(JsonNode item) => SanitizeText(item.FirstString("Dino", "species", "Species", "class", "Class", "dinoClass", "DinoClass", "respawnClass", "RespawnClass", "name", "Name", "token.species", "token.class", "snapshot.species", "entry.species"));
+    internal static string ReadDinoSpecies(JsonNode item) => SanitizeText(JsonFx.FirstString(item, "Dino", "species", "Species", "class", "Class", "dinoClass", "DinoClass", "respawnClass", "RespawnClass", "name", "Name", "token.species", "token.class", "snapshot.species", "entry.species"));
 
     private void CollectMutationEffectNames(JsonNode? n, ICollection<string> result)
     {

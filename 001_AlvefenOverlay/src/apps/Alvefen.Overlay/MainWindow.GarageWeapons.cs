@@ -12,14 +12,14 @@ public partial class MainWindow
 {
     private string? CurrentGarageIssueText()
     {
-        if (this._garageIssue is not { } issue) return null;
-        if (!string.Equals(issue.Scope, this.GarageCooldownScope(), StringComparison.Ordinal) || DateTimeOffset.UtcNow - issue.At > GarageIssueShownFor)
+        if (this._garageIssue is not (var scope, var action, var text, var at)) return null;
+        if (!string.Equals(scope, GarageCooldownScope(), StringComparison.Ordinal) || DateTimeOffset.UtcNow - at > GarageIssueShownFor)
         {
             this._garageIssue = null;
             return null;
         }
 
-        return GarageErrorText.ActionLabel(issue.Action) + ": " + issue.Text;
+        return GarageErrorText.ActionLabel(action) + ": " + text;
     }
     private void OnGarageCooldownTick(object? sender, EventArgs e)
     {
@@ -53,14 +53,14 @@ public partial class MainWindow
         Action update = () =>
         {
             var lines = new List<string>(3);
-            var scope = this.GarageCooldownScope();
+            var scope = GarageCooldownScope();
             var any = this._garageCooldown.RemainingSeconds(scope, GarageCooldownKind.Any);
             var garage = this._garageCooldown.RemainingSeconds(scope, GarageCooldownKind.Garage);
             var swap = this._garageCooldown.RemainingSeconds(scope, GarageCooldownKind.Swap);
 
             if (any > 0) lines.Add(Loc.F("Ov_Garage_CooldownCountdown", GarageErrorText.Duration(any)));
-            if (garage > 0) lines.Add(GarageErrorText.ActionLabel(GarageAction.Garage) + ": " + Loc.F("Ov_Garage_Err_CooldownGarage", GarageErrorText.Duration(garage)));
-            if (swap > 0) lines.Add($"{GarageErrorText.ActionLabel(GarageAction.Swap)} / {GarageErrorText.ActionLabel(GarageAction.Respray)}: {Loc.F("Ov_Garage_Err_CooldownSwap", GarageErrorText.Duration(swap))}");
+            if (garage > 0) lines.Add(GarageErrorText.ActionLabel(GarageAction.Pack) + ": " + Loc.F("Ov_Garage_Err_CooldownGarage", GarageErrorText.Duration(garage)));
+            if (swap > 0) lines.Add($"{GarageErrorText.ActionLabel(GarageAction.Swap)} / {GarageErrorText.ActionLabel(GarageAction.Swap)}: {Loc.F("Ov_Garage_Err_CooldownSwap", GarageErrorText.Duration(swap))}");
 
             if (this.CurrentGarageIssueText() is { } issue) lines.Add(issue);
             line.Text = string.Join("\n", lines);
@@ -85,7 +85,7 @@ public partial class MainWindow
     private void ApplyGarageCooldown(Button button, GarageAction action)
     {
         var wasEnabled = button.IsEnabled;
-        var remaining = this._garageCooldown.RemainingSeconds(this.GarageCooldownScope(), action);
+        var remaining = this._garageCooldown.RemainingSeconds(GarageCooldownScope(), action);
         var (enabled, tip) = GarageCooldownState.Gate(wasEnabled, button.ToolTip as string, remaining, Loc.F("Ov_Garage_CooldownTooltip", GarageErrorText.Duration(remaining)));
 
         if (enabled == wasEnabled) return;
@@ -118,7 +118,7 @@ public partial class MainWindow
         try
         {
             var (outcome, limits) = await probe.ReadGarageLimitsConfigAsync(context.AldaDexServerId, context.ServerId, ct);
-            if (outcome != AdminGateOutcome.Granted || limits is null) return;
+            if (outcome != AdminGateOutcome.Allowed || limits is null) return;
 
             var update = new GarageLimitsMirrorUpdateDto(context.AldaDexServerId, limits);
             if (!GarageLimitsMirrorSync.ShouldPush(context.ServerId, GarageLimitsMirrorSync.Signature(update), DateTimeOffset.UtcNow)) return;
@@ -175,7 +175,7 @@ public partial class MainWindow
 
         try
         {
-            var result = await App.AlvefenApi.GetGroupsAsync();
+            var result = await App.AlvefenApi.GetGroupsAsync(CancellationToken.None);
             if (server != App.ServerContext.Server?.Id) return;
             if (result.Error is null && result.Value is { } groups)
             {
@@ -183,9 +183,9 @@ public partial class MainWindow
                 return;
             }
 
-            this.HandleGroupsError(result.Error ?? new ApiError("overlay_invalid_response"), fromPoll: true);
+            this.HandleGroupsError(result.Error ?? new ApiError("overlay_invalid_response", Loc.T("Ov_Error_InvalidResponse")), fromPoll: true);
         }
-        catch { this._groupsError = new ApiError("overlay_network"); }
+        catch { this._groupsError = new ApiError("overlay_network", Loc.T("Ov_Error_AlvefenUnreachable")); }
         finally { this._groupsFetching = false; }
     }
 
@@ -352,7 +352,7 @@ public partial class MainWindow
                 return;
             }
 
-            this.HandleGroupsError(result.Error ?? new ApiError("overlay_invalid_response"), fromPoll: false);
+            this.HandleGroupsError(result.Error ?? new ApiError("overlay_invalid_response", Loc.T("Ov_Error_InvalidResponse")), fromPoll: false);
         }
         catch { this.SetGroupsStatus(GroupsPresentation.ErrorText("overlay_network"), isError: true); }
         finally
@@ -388,7 +388,7 @@ public partial class MainWindow
             return Task.CompletedTask;
         }
 
-        return this.RunGroupsActionAsync((api) => api.CreateGroupAsync(name, description.Length == 0 ? null : description), (_) =>
+        return this.RunGroupsActionAsync((api) => api.CreateGroupAsync(name, description.Length == 0 ? null : description, CancellationToken.None), (_) =>
         {
             if (this._groupsCreateName is not null) this._groupsCreateName.Text = "";
             if (this._groupsCreateDescription is not null) this._groupsCreateDescription.Text = "";
@@ -414,7 +414,7 @@ public partial class MainWindow
             return Task.CompletedTask;
         }
 
-        return this.RunGroupsActionAsync((api) => api.UpdateGroupAsync(name, description, null), (_) =>
+        return this.RunGroupsActionAsync((api) => api.UpdateGroupAsync(name, description, null, CancellationToken.None), (_) =>
         {
             this._groupsEditOpen = false;
             return Loc.T("Ov_Groups_Done_Saved");
@@ -422,14 +422,14 @@ public partial class MainWindow
     }
 
     /// <summary>Changes only whether members may invite.</summary>
-    private Task SetMembersCanInviteAsync(bool allow) => this.RunGroupsActionAsync((api) => api.UpdateGroupAsync(null, null, allow), (_) => Loc.T("Ov_Groups_Done_Saved"));
+    private Task SetMembersCanInviteAsync(bool allow) => this.RunGroupsActionAsync((api) => api.UpdateGroupAsync(null, null, allow, CancellationToken.None), (_) => Loc.T("Ov_Groups_Done_Saved"));
 
     /// <summary>The member's own voice flag; no status line, the card shows the answer.</summary>
-    private Task SetOwnGroupVoiceAsync(bool enabled) => this.RunGroupsActionAsync((api) => api.SetGroupVoiceAsync(enabled));
+    private Task SetOwnGroupVoiceAsync(bool enabled) => this.RunGroupsActionAsync((api) => api.SetGroupVoiceAsync(enabled, CancellationToken.None));
 
     private Task InviteGroupPlayerAsync(PlayerGroupSearchResultDto player)
         => this.RunGroupsActionAsync(
-            (api) => api.InviteToGroupAsync(player.PlayerRef),
+            (api) => api.InviteToGroupAsync(player.PlayerRef, CancellationToken.None),
             (_) =>
             {
                 this._groupsSearchResults = this._groupsSearchResults?.Select((r) => r.PlayerRef == player.PlayerRef ? r with { Invited = true } : r).ToList();
@@ -438,26 +438,26 @@ public partial class MainWindow
 
     private Task AcceptGroupInviteAsync(PlayerGroupInviteDto invite)
         => this.RunGroupsActionAsync(
-            (api) => api.AcceptGroupInviteAsync(invite.InviteId),
+            (api) => api.AcceptGroupInviteAsync(invite.InviteId, CancellationToken.None),
             (state) => Loc.F("Ov_Groups_Done_Joined", state.Group is { } group ? GroupsPresentation.DisplayName(group) : GroupsPresentation.InviteGroupName(invite)));
 
-    private Task DeclineGroupInviteAsync(PlayerGroupInviteDto invite) => this.RunGroupsActionAsync((api) => api.DeclineGroupInviteAsync(invite.InviteId));
+    private Task DeclineGroupInviteAsync(PlayerGroupInviteDto invite) => this.RunGroupsActionAsync((api) => api.DeclineGroupInviteAsync(invite.InviteId, CancellationToken.None));
 
-    private Task WithdrawGroupInviteAsync(PlayerGroupOutgoingInviteDto invite) => this.RunGroupsActionAsync((api) => api.WithdrawGroupInviteAsync(invite.InviteId));
+    private Task WithdrawGroupInviteAsync(PlayerGroupOutgoingInviteDto invite) => this.RunGroupsActionAsync((api) => api.WithdrawGroupInviteAsync(invite.InviteId, CancellationToken.None));
 
     /// <summary>Hands the leadership to a member after the player confirms it.</summary>
     private async Task TransferGroupLeaderAsync(PlayerGroupMemberDto member)
     {
         if (!this.ConfirmGroups(Loc.T("Ov_Groups_MakeLeaderConfirmTitle"), Loc.F("Ov_Groups_MakeLeaderConfirm", member.Name), Loc.T("Ov_Groups_MakeLeader"))) return;
         var target = GroupsPresentation.FreshRef(this._groups?.Group, member);
-        await this.RunGroupsActionAsync((api) => api.TransferGroupLeaderAsync(target), (_) => Loc.T("Ov_Groups_Done_Saved"));
+        await this.RunGroupsActionAsync((api) => api.TransferGroupLeaderAsync(target, CancellationToken.None), (_) => Loc.T("Ov_Groups_Done_Saved"));
     }
 
     private async Task RemoveGroupMemberAsync(PlayerGroupMemberDto member)
     {
         if (!this.ConfirmGroups(Loc.T("Ov_Groups_RemoveConfirmTitle"), Loc.F("Ov_Groups_RemoveConfirm", member.Name), Loc.T("Ov_Groups_Remove"))) return;
         var target = GroupsPresentation.FreshRef(this._groups?.Group, member);
-        await this.RunGroupsActionAsync((api) => api.RemoveGroupMemberAsync(target));
+        await this.RunGroupsActionAsync((api) => api.RemoveGroupMemberAsync(target, CancellationToken.None));
     }
 
     private async Task LeaveGroupAsync()
@@ -471,6 +471,6 @@ public partial class MainWindow
         }
 
         if (!this.ConfirmGroups(Loc.T("Ov_Groups_Leave"), message, Loc.T("Ov_Groups_Leave"))) return;
-        await this.RunGroupsActionAsync((api) => api.LeaveGroupAsync(), (_) => Loc.T("Ov_Groups_Done_Left"));
+        await this.RunGroupsActionAsync((api) => api.LeaveGroupAsync(CancellationToken.None), (_) => Loc.T("Ov_Groups_Done_Left"));
     }
 }

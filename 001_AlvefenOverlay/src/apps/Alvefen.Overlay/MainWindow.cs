@@ -113,7 +113,7 @@ public partial class MainWindow
         var currentHealth = PercentValue(JsonFx.FirstNumber(current, 0, "health", "vitals.health"));
         var write = IsGarageWriteFeatureUsable();
         var rulesState = GarageStateForRules();
-        var storeDecision = GarageActionRules.Evaluate(GarageAction.Store, rulesState, species, !string.IsNullOrWhiteSpace(id));
+        var storeDecision = GarageActionRules.Evaluate(GarageAction.Unpack, rulesState, species, !string.IsNullOrWhiteSpace(id));
         var swapDecision = GarageActionRules.Evaluate(GarageAction.Swap, rulesState, species, !string.IsNullOrWhiteSpace(id));
         // Pack/Unpack/Swap in one equal-width row, the cooldown line directly above.
         var actions = new System.Windows.Controls.Primitives.UniformGrid { Rows = 1, Columns = 3,
@@ -125,14 +125,14 @@ public partial class MainWindow
         unpackBtn.ToolTip = !write ? (object)GarageWriteUnavailableReason()
             : storeAllowed ? (object)Loc.T("Ov_Garage_UnpackTooltip")
             : (object)GarageErrorText.DecisionText(storeDecision, currentSpecies, species);
-        unpackBtn.Click += OnStoreCurrentDinoClick;        // ② unpack
+        unpackBtn.Click += async (_, _) => await SafeAction(() => RestoreGarageDinoAsync(id));        // ② unpack
         var swapBtn = new Button { Content = Loc.T("Ov_Garage_SwapButton"), Height = 36, IsEnabled = swapDecision.Allowed && write };
         swapBtn.ToolTip = !write ? (object)GarageWriteUnavailableReason()
             : swapDecision.Allowed
                 ? Loc.F("Ov_Garage_SwapTooltip", species)
                 : GarageErrorText.DecisionText(swapDecision, currentSpecies, species);
-        swapBtn.Click += OnSwapCurrentWithSelectedClick;   // ③ swap
-        ApplyGarageCooldown(unpackBtn, GarageAction.Store);
+        swapBtn.Click += async (_, _) => await SafeAction(() => SwapGarageDinoAsync(id, species));   // ③ swap
+        ApplyGarageCooldown(unpackBtn, GarageAction.Unpack);
         ApplyGarageCooldown(swapBtn, GarageAction.Swap);
 
         stack.Children.Add(GarageCooldownLine());          // cooldown — directly above
@@ -155,7 +155,7 @@ public partial class MainWindow
             Dino3D.Dino3DViewerHost.Attach(v, viewer);
             var storageView = new Dino3D.Dino3DViewState(species,
                 gender == "-" ? null : gender,
-                Dino3D.SkinPalette.Default, Dino3D.Dino3DViewSource.Storage);
+                Dino3D.SkinPalette.Default, Dino3D.Dino3DViewSource.Storage, false);
             Dino3D.Dino3DViewerHost.ApplyAsync(v, storageView,
                 Loc.T("Ov_Garage_NoDinoSelected"));
         }
@@ -173,6 +173,11 @@ public partial class MainWindow
         // Vitals are always visible.
         stack.Children.Add(LiveSection("♥  " + Loc.T("Dash_Vitals").ToUpper(Loc.Culture)));
         var vitalGrid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2 };
+        void VitalFraction(string label, string color, params string[] paths)
+        {
+            var raw = JsonFx.FirstNumber(item, double.NaN, paths);
+            AddDashVitalRow(label, color, double.IsNaN(raw) ? null : VitalPercent.OfFraction(raw, "garage." + paths[0]), vitalGrid);
+        }
         VitalFraction(Loc.T("Dash_Health"), "#FF477A", "health", "vitals.health", "token.health");
         VitalFraction(Loc.T("Dash_Hunger"), "#E7B934", "hunger", "vitals.hunger", "token.hunger");
         VitalFraction(Loc.T("Dash_Thirst"), "#43BDEB", "thirst", "vitals.thirst", "token.thirst");
@@ -190,12 +195,12 @@ public partial class MainWindow
         var dino = CurrentDino();
         var capacity = GarageCapacity();
         return new GaragePlayerState(
-            PlayerOnline: IsPlayerOnline(),
-            HasDino: dino != null,
-            CurrentSpecies: dino == null ? null : JsonFx.FirstString(dino, "-", "species", "class", "dinoClass"),
-            CurrentHealth: dino == null ? null : PercentValue(JsonFx.FirstNumber(dino, 0, "health", "vitals.health")),
-            StoredCount: capacity?.Stored,
-            Limit: capacity?.Limit);
+            Online: IsPlayerOnline(),
+            HasLiveDino: dino != null,
+            LiveSpecies: dino == null ? null : JsonFx.FirstString(dino, "-", "species", "class", "dinoClass"),
+            HealthPercent: dino == null ? null : PercentValue(JsonFx.FirstNumber(dino, 0, "health", "vitals.health")),
+            Parked: capacity?.Used,
+            MaxParked: capacity?.Max);
     }
 
     private static double PercentValue(double value)
@@ -275,7 +280,7 @@ public partial class MainWindow
             ResetGroupsState();
             ResyncOwnerPreview();
             ResetNotificationScopeState();
-            await RefreshAllAsync(force: true);
+            await RefreshAllAsync(forceRender: true);
         }
         catch
         {
@@ -363,7 +368,7 @@ public partial class MainWindow
         if (App.AlvefenApi == null) return;
         try
         {
-            var usable = await App.GetUsableAlternativeServersAsync();
+            var usable = await App.GetUsableAlternativeServersAsync(CancellationToken.None);
             if (LicenseLockOverlay.Visibility == Visibility.Visible
                 && usable is { Count: > 0 })
             {
@@ -381,7 +386,7 @@ public partial class MainWindow
         if (App.AlvefenApi == null)
             return;
 
-        var result = await App.RefreshLicenseStateAsync();
+        var result = await App.RefreshLicenseStateAsync(CancellationToken.None);
         if (result.Status == BootstrapFetchStatus.NoActiveServer)   // server deactivated/removed
         {
             await OnActiveServerLostAsync();
@@ -406,7 +411,7 @@ public partial class MainWindow
         LicenseLockSwitchServerButton.IsEnabled = false;
         try
         {
-            var servers = await App.GetUsableAlternativeServersAsync();
+            var servers = await App.GetUsableAlternativeServersAsync(CancellationToken.None);
             if (servers == null || servers.Count == 0)
             {
                 LicenseLockSwitchServerButton.Visibility = Visibility.Collapsed;
@@ -447,7 +452,7 @@ public partial class MainWindow
         ApiResult<WalletResponseDto> walletResult;
         try
         {
-            walletResult = await App.AlvefenApi.GetWalletAsync();
+            walletResult = await App.AlvefenApi.GetWalletAsync(CancellationToken.None);
         }
         catch
         {

@@ -21,9 +21,6 @@ using Alvefen.Overlay.Preferences;
 using Alvefen.Overlay.Services;
 using Forms = System.Windows.Forms;
 using AlvefenContracts = Alvefen.Contracts;
-using static Alvefen.Overlay.Services.Helpers;
-using static Alvefen.Overlay.Services.PathService;
-using static Alvefen.Overlay.Services.Ui;
 using DrawingColor = System.Drawing.Color;
 using DrawingPoint = System.Drawing.Point;
 using DrawingSize = System.Drawing.Size;
@@ -33,9 +30,6 @@ namespace Alvefen.Overlay;
 
 public partial class MainWindow : Window
 {
-    private Dino3DViewerControl? _dashboardDinoViewer;
-    private Dino3DViewerControl? _storageDinoViewer;
-
     private void BuildNutrientsSidebar()
     {
         NutrientsSidebarList.Children.Clear();
@@ -127,7 +121,7 @@ public partial class MainWindow : Window
         var denied = false;
         try
         {
-            var result = await api.GetAdminAccessAsync();
+            var result = await api.GetAdminAccessAsync(CancellationToken.None);
             if (result.Ok && result.Value is not null) access = result.Value;
             else denied = IsAdminDenial(result.Error?.Code);
         }
@@ -285,7 +279,7 @@ public partial class MainWindow : Window
         var longPoll = false;
         try
         {
-            var result = await api.GetPlayerMessagesAsync(PlayerMessagesLongPollSeconds);
+            var result = await api.GetPlayerMessagesAsync(PlayerMessagesLongPollSeconds, CancellationToken.None);
             if (!result.Ok || result.Value is not { } inbox)
             {
                 _notifyMessagesOk = false;
@@ -339,7 +333,7 @@ public partial class MainWindow : Window
     }
 
     private bool IsGateActive => _standaloneSkinEditor
-        || (_gate.State == OverlayGateState.Open) || _ownerPreviewOpen;
+        || (_gate.State == OverlayGateState.Active) || _ownerPreviewOpen;
 
     private void ApplyOverlayGate(PlayerReadOutcome read)
     {
@@ -500,7 +494,7 @@ public partial class MainWindow : Window
         _questsLastFetchedAt = DateTime.UtcNow;
         try
         {
-            var result = await App.AlvefenApi.GetQuestsAsync();
+            var result = await App.AlvefenApi.GetQuestsAsync(CancellationToken.None);
             if (result.Error is null && result.Value is not null)
             {
                 _quests = result.Value;

@@ -47,6 +47,7 @@ public partial class SettingsWindow
     string? _capturePending;
     bool _flashSaved;
     bool _allowClose;
+    readonly System.Windows.Threading.DispatcherTimer _flashTimer;
 
     public SettingsWindow(MainWindow main)
     {
@@ -1038,7 +1039,7 @@ public partial class SettingsWindow
         var segments = ActionWheelRules.Normalize(_draft.Wheel).Slots.Select(id =>
         {
             var action = ActionWheelCatalog.Find(id);
-            return action is null || !_main.PlayerWheelAvailability(id).Enabled ? null : new ActionWheelWindow.Segment(id, Loc.T(action.LabelKey), action.Glyph, true, action.Destructive);
+            return action is null || !_main.PlayerWheelAvailability(id).Enabled ? null : new ActionWheelWindow.Segment(id, Loc.T(action.LabelKey), action.Glyph, true, action.Destructive, "");
         }).ToList();
         new ActionWheelWindow("preview", segments, "toggle", _draft.Wheel.Scale, _draft.Wheel.Opacity, Loc.T("Wheel_Preview"), Loc.T("Wheel_Preview_Running"), 0, _ => true)
             .ShowAtPointer(VisualTreeHelper.GetDpi(this).DpiScaleX);
@@ -1227,7 +1228,7 @@ public partial class SettingsWindow
     async Task SwitchServerAsync()
     {
         IReadOnlyList<ServerSummaryDto>? servers;
-        try { servers = await App.GetUsableAlternativeServersAsync(); }
+        try { servers = await App.GetUsableAlternativeServersAsync(CancellationToken.None); }
         catch { servers = null; }
         if (servers is null)
         {

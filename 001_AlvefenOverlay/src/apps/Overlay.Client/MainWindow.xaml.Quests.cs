@@ -281,7 +281,7 @@ public partial class MainWindow
             Text = QuestPresentation.Name(quest),
             Style = SupportStyle("NxValueStyle"),
             FontSize = 13,
-            Foreground = SupportBrush(state != QuestState.Expired ? "NxTextPrimary" : "NxTextSecondary"),
+            Foreground = SupportBrush(state != QuestState.Claimed ? "NxTextPrimary" : "NxTextSecondary"),
             TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center,
         });
@@ -367,11 +367,11 @@ public partial class MainWindow
             Margin = new Thickness(3),
             BorderBrush = SupportBrush(state switch
             {
-                QuestState.Active => "NxBorderStrong",
+                QuestState.Open => "NxBorderStrong",
                 QuestState.Completed => "NxSuccess",
                 _ => "NxBorderSubtle",
             }),
-            Opacity = state == QuestState.Expired ? StorageScenePictureOpacity : 1.0,
+            Opacity = state == QuestState.Claimed ? StorageScenePictureOpacity : 1.0,
             Child = inner,
             ToolTip = new ToolTip
             {

@@ -84,6 +84,46 @@ public sealed class ServerLiveModel
         return null;
     }
 
+    /// <summary>Applies one server frame. A snapshot replaces the whole state and proves a roster; a delta changes only the
+    /// fields it carries (null = unchanged) and needs a snapshot first; a heartbeat only keeps a held roster fresh. Frames
+    /// behind the connection's sequence, of another protocol version or of another type are rejected.</summary>
+    public LiveApplyResult Apply(LiveFrameDto frame, double now)
+    {
+        if (!_connected) return LiveApplyResult.Rejected(LiveApplyResult.NotConnected);
+        if (frame.V != LiveProtocol.Version) return LiveApplyResult.Rejected(LiveApplyResult.BadVersion);
+        var snapshot = frame.Type == LiveProtocol.Snapshot;
+        var heartbeat = frame.Type == LiveProtocol.Heartbeat;
+        if (!snapshot && !heartbeat && frame.Type != LiveProtocol.Delta) return LiveApplyResult.Rejected(LiveApplyResult.UnknownType);
+        if (!snapshot && !HasSnapshot) return LiveApplyResult.Rejected(LiveApplyResult.NoSnapshot);
+        // A heartbeat may repeat the newest data frame's sequence; a data frame must move it forward.
+        if (heartbeat ? frame.Seq < _lastSeq : frame.Seq <= _lastSeq) return LiveApplyResult.Rejected(LiveApplyResult.OldSequence);
+        _lastSeq = frame.Seq;
+        LastFrameAt = now;
+        if (heartbeat) return new LiveApplyResult(true, false, false, false);
+
+        var d = frame.Data ?? new LivePlayerDataDto();
+        var present = snapshot ? d.Present ?? false : d.Present ?? Present;
+        var position = snapshot ? d.Position : d.Position ?? Position;
+        var health = snapshot ? d.Health : d.Health ?? Health;
+        var stamina = snapshot ? d.Stamina : d.Stamina ?? Stamina;
+        var hunger = snapshot ? d.Hunger : d.Hunger ?? Hunger;
+        var thirst = snapshot ? d.Thirst : d.Thirst ?? Thirst;
+        var growth = snapshot ? d.Growth : d.Growth ?? Growth;
+        var result = new LiveApplyResult(
+            true,
+            position != Position,
+            health != Health || stamina != Stamina || hunger != Hunger || thirst != Thirst || growth != Growth,
+            present != Present);
+        Present = present;
+        Position = position;
+        (Health, Stamina, Hunger, Thirst, Growth) = (health, stamina, hunger, thirst, growth);
+        Species = snapshot ? d.Species : d.Species ?? Species;
+        Gender = snapshot ? d.Gender : d.Gender ?? Gender;
+        if (snapshot) HasSnapshot = true;
+        MarkData(frame, now);
+        return result;
+    }
+
     /// <summary>Records when healthy data was last accepted and the frame's server time.</summary>
     private void MarkData(LiveFrameDto frame, double now)
     {

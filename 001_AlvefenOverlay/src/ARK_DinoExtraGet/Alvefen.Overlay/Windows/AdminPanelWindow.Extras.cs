@@ -19,16 +19,10 @@ public partial class AdminPanelWindow
         };
         b.Click += async (_, _) =>
         {
-            if (Confirm(question, AdminText.Title) != MessageBoxResult.Yes)
-                return;
-            ChangePreview[] previews =
-            [
-                new("Extras", question, ProductArea.Extras, $"Modules.Vip.Extras.{o.Kind}.{o.OfferId}.Species", null, null),
-            ];
-            if (!await RunSafetyAsync(previews))
+            if (!ConfirmDialogWindow.Ask(this, text + "?", question, text, AdminText.Cancel))
                 return;
             await ExtrasWriteAsync(
-                () => _api.SetExtrasRuleAsync(new ExtrasRuleUpdateDto("*", o.Kind, o.OfferId, action), _closed.Token),
+                () => _api.ExtrasBulkAsync(o.Kind, o.OfferId, action, _closed.Token),
                 AdminText.Saved);
         };
         return b;
@@ -36,8 +30,8 @@ public partial class AdminPanelWindow
 
     private UIElement AvailabilityCell(SpeciesAvailability availability) => availability switch
     {
-        SpeciesAvailability.Allowed => StatusBadge(BadgeKind.Enabled, ExtrasTexts.Allowed),
-        SpeciesAvailability.Blocked => StatusBadge(BadgeKind.Warning, ExtrasTexts.Blocked),
+        SpeciesAvailability.Enabled => StatusBadge(BadgeKind.Enabled, ExtrasTexts.Allowed),
+        SpeciesAvailability.Disabled => StatusBadge(BadgeKind.Warning, ExtrasTexts.Blocked),
         _ => StatusBadge(BadgeKind.Neutral, ExtrasTexts.Inherit),
     };
 
@@ -110,9 +104,9 @@ public partial class AdminPanelWindow
     internal static string ExtrasPriceSummary(int basePrice, ExtrasPriceMode mode, int? value) =>
         mode switch
         {
-            ExtrasPriceMode.Additional when value is { } additional =>
+            ExtrasPriceMode.Surcharge when value is { } additional =>
                 "+" + Loc.Number(additional) + " → " + Loc.Number(ExtrasRules.PriceFor(basePrice, new ExtrasSpeciesRuleDto("x", SpeciesAvailability.Inherit, null, null, null, mode, additional)).Item1),
-            ExtrasPriceMode.Custom when value is { } custom => Loc.F("AdminUi_Extras_PriceSummaryFixed", Loc.Number(ExtrasRules.PriceFor(basePrice, new ExtrasSpeciesRuleDto("x", SpeciesAvailability.Inherit, null, null, null, mode, custom)).Item1)),
+            ExtrasPriceMode.FixedTotal when value is { } custom => Loc.F("AdminUi_Extras_PriceSummaryFixed", Loc.Number(ExtrasRules.PriceFor(basePrice, new ExtrasSpeciesRuleDto("x", SpeciesAvailability.Inherit, null, null, null, mode, custom)).Item1)),
             _ => ExtrasTexts.PriceInherit,
         };
 
@@ -124,7 +118,7 @@ public partial class AdminPanelWindow
 
         int? value = null;
         if (mode != ExtrasPriceMode.Inherit && (!TryOptionalInt(valueText, out value) || value is null))
-            return (mode == ExtrasPriceMode.Custom ? Loc.T("AdminUi_Extras_EnterFixedPrice") : Loc.T("AdminUi_Extras_EnterSurcharge"), false);
+            return (mode == ExtrasPriceMode.FixedTotal ? Loc.T("AdminUi_Extras_EnterFixedPrice") : Loc.T("AdminUi_Extras_EnterSurcharge"), false);
 
         var errors = ExtrasRules.ValidatePrice(mode, value, basePrice);
         if (errors.Count > 0)

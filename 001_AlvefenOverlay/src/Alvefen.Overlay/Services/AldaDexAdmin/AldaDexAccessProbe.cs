@@ -183,16 +183,16 @@ public sealed class AldaDexAccessProbe : IDisposable
             getCurrentSource: () => _controller?.CoreWebView2.Source,
             executeScript: (script, _) => _controller!.CoreWebView2.ExecuteScriptAsync(script),
             executeAsyncScript: ExecuteAsyncScriptAsync,
-            isSameResourcePath: (a, b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase),
-            resolveCredentialsFor: (_, _) => null,
-            resolveConfiguredServerId: () => aldaDexServerId,
-            resolveAlvefenServerId: () => alvefenServerId,
-            resolveSessionIdentity: () => ("access-probe", null),
-            auditSink: _ => { },
-            apiEndpoint: (id, subPage) => !string.IsNullOrWhiteSpace(id) && !string.IsNullOrWhiteSpace(subPage)
+            urlMatchesPlayerPage: (a, b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase),
+            buildPlayerUrl: (_, _) => "", // the probe reads access only and opens no player page
+            getExpectedAldaDexServerId: () => aldaDexServerId,
+            getAlvefenServerId: () => alvefenServerId,
+            getAdminIdentity: () => ("access-probe", null),
+            audit: _ => { },
+            buildServerSubPageUrl: (id, subPage) => !string.IsNullOrWhiteSpace(id) && !string.IsNullOrWhiteSpace(subPage)
                 ? $"https://aldadex.eu/dashboard/servers/{Uri.EscapeDataString(id)}/{Uri.EscapeDataString(subPage)}"
                 : null,
-            serverDetailUrl: id => !string.IsNullOrWhiteSpace(id)
+            buildServerOverviewUrl: id => !string.IsNullOrWhiteSpace(id)
                 ? $"https://aldadex.eu/dashboard/servers/{Uri.EscapeDataString(id)}"
                 : null);
     }

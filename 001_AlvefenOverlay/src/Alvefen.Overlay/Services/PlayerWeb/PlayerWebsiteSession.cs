@@ -65,7 +65,7 @@ public sealed class PlayerWebsiteSession
     {
         if (_slugLoaded) return _slug;
         if (App.AlvefenApi is null) return null;
-        var info = await App.AlvefenApi.GetPlayerWebsiteAsync();
+        var info = await App.AlvefenApi.GetPlayerWebsiteAsync(CancellationToken.None);
         if (info.Error is not null) return null;
         _slug = PlayerWebsiteRules.IsValidSlug(info.Value?.WebsiteSlug) ? info.Value!.WebsiteSlug : null;
         _slugLoaded = true;

@@ -34,7 +34,7 @@ public partial class AdminPanelWindow
         if (_accessRevoked)
             return;
 
-        var visibleGroupKeys = VisibleServerGroupKeys(showVoice: true).ToList();
+        var visibleGroupKeys = VisibleServerGroupKeys(includeOverview: true).ToList();
         if (visibleGroupKeys.Count == 0)
         {
             ShowNoPermissions();
@@ -43,7 +43,7 @@ public partial class AdminPanelWindow
         if (!visibleGroupKeys.Contains(_serverGroup))
             _serverGroup = visibleGroupKeys[0];
 
-        var subs = ServerGroups.FirstOrDefault(g => g.Group == _serverGroup).Subs
+        var subs = ServerGroups.FirstOrDefault(g => g.Key == _serverGroup).Sections
             ?.Where(sb => GroupVisible(_serverGroup, sb.Key))
             .Select(sb => sb.Key).ToList();
 
@@ -68,8 +68,8 @@ public partial class AdminPanelWindow
         _serverScroll?.ScrollToTop();
         FadeIn(_serverContent);
         string heading = _serverGroup == "Diagnostics"
-            ? AdminText.ServerDiagnostics : ServerGroups.First(g => g.Group == _serverGroup).Label;
-        PageHeader(heading, GroupMeta[_serverGroup].Caption);
+            ? AdminText.ServerDiagnostics : ServerGroups.First(g => g.Key == _serverGroup).Title;
+        PageHeader(heading, GroupMeta[_serverGroup].Subtitle);
         AppendSubNavigation();
 
         var sub = _serverSub.GetValueOrDefault(_serverGroup);
@@ -120,7 +120,8 @@ public partial class AdminPanelWindow
                              "mixpacking");
                 if (Allowed(AdminArea.MixpackRules))
                     LoadCard(NewSlot(), AdminText.ServerTexts.MixpackRules, "mixpack-rules",
-                             host.ReadMixpackRulesPageStateAsync, RenderMixpackRulesCard, ticket, forceRefresh,
+                             host.ReadMixpackRulesPageStateAsync,
+                             (s, e) => AppendMixpackRulesCard(s, e, host.GetCachedPageState<MixpackPageState>("mixpacking").Value?.Species ?? Array.Empty<string>()), ticket, forceRefresh,
                              "mixpack-rules");
                 break;
             case "Rules":
@@ -170,11 +171,11 @@ public partial class AdminPanelWindow
                 {
                     LoadCard(NewSlot(), AdminText.ServerTexts.ActivityLog,
                              "logs" + AldaDexAdminSessionHost.BuildLogsQueryString(query),
-                             ct => host.ReadLogsPageAsync(
-                                 new LogsQuery(query.Search, query.Kind, query.Player), ct),
+                             ct => host.ReadLogsPageAsync(query, ct),
                              AppendLogViewerCard, ticket, forceRefresh);
                     LoadCard(NewSlot(), AdminText.ServerTexts.ChatLog, "logs",
-                             host.ReadLogsConfigPageStateAsync, RenderLogsConfigCard,
+                             host.ReadLogsConfigPageStateAsync,
+                             (s, e) => { AppendChatLogCard(s, e); AppendLogsFeedsCard(s, e); },
                              ticket, forceRefresh, "logs");
                 }
                 if (Allowed(AdminArea.Killfeed))
@@ -193,7 +194,7 @@ public partial class AdminPanelWindow
     private void AppendSubNavigation()
     {
         var subs = ServerGroups
-            .FirstOrDefault(g => g.Group == _serverGroup).Subs
+            .FirstOrDefault(g => g.Key == _serverGroup).Sections
             ?.Where(sb => GroupVisible(_serverGroup, sb.Key)).ToArray();
         if (subs is not { Length: > 1 })
             return;
@@ -206,7 +207,7 @@ public partial class AdminPanelWindow
                     _logsQuery = new LogsQuery(null, null, null);
                 ShowServerSection();
             },
-            align: false));
+            wrap: false));
     }
 
     /// <summary>
@@ -407,7 +408,7 @@ public partial class AdminPanelWindow
     }
 
     private T? Cached<T>(string page) where T : class =>
-        AdminSessionHost?.GetCachedPageState<T>(page).State;
+        AdminSessionHost?.GetCachedPageState<T>(page).Value;
 
     /// <summary>Locale-aware on/off toggle label shared by every summary card.</summary>
     private static string OnOff(bool on) => on ? AdminText.On : AdminText.Off;

@@ -185,6 +185,11 @@ public sealed class AppSettings
 
     public double MiniMapSize { get; set; } = 300;
 
+    /// <summary>Where the standalone skin editor was last left; null until it was moved once.</summary>
+    public double? SkinEditorLeft { get; set; }
+
+    public double? SkinEditorTop { get; set; }
+
     public bool MiniMapLocked { get; set; } = true;
 
     public bool MiniMapClickThroughWhenLocked { get; set; } = true;

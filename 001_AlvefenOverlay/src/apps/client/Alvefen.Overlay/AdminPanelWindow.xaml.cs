@@ -400,8 +400,8 @@ public partial class AdminPanelWindow : Window
         var status = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
         if (o.BaseMissing) status.Children.Add(StatusBadge(BadgeKind.Danger, ExtrasTexts.Orphaned));
         else if (!o.AldaDexEnabled) status.Children.Add(StatusBadge(BadgeKind.Warning, ExtrasTexts.AldaDexOff));
-        else status.Children.Add(StatusBadge(o.Setting.Active ? BadgeKind.Success : BadgeKind.Neutral, o.Setting.Active ? ExtrasTexts.Active : ExtrasTexts.Inactive));
-        if (o.Setting.DefaultAvailability == SpeciesAvailability.Blocked)
+        else status.Children.Add(StatusBadge(o.Setting.Active ? BadgeKind.Enabled : BadgeKind.Neutral, o.Setting.Active ? ExtrasTexts.Active : ExtrasTexts.Inactive));
+        if (o.Setting.DefaultAvailability == SpeciesAvailability.Disabled)
             status.Children.Add(StatusBadge(BadgeKind.Warning, Loc.T("AdminUi_Extras_DefaultBlocked")));
         if (o.SpeciesRules.Count > 0) status.Children.Add(StatusBadge(BadgeKind.Accent, Loc.Plural("AdminUi_Extras_SpeciesRuleCount", o.SpeciesRules.Count)));
         if (tiers.Count > 0) status.Children.Add(StatusBadge(BadgeKind.Accent, Loc.Plural("AdminUi_Extras_TierCount", tiers.Count)));

@@ -31,7 +31,6 @@ using Microsoft.Win32;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
 using Alvefen.Overlay.Services.AldaDexAdmin;
-using Alvefen.Overlay.Services.AldaDexAdmin.Soundboard;
 using WPFTextBox = System.Windows.Controls.TextBox;
 using Alvefen.Overlay.UpdateCore;
 using Application = System.Windows.Application;

@@ -12,7 +12,6 @@ using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
-using Alvefen.Overlay.Services.Configs;
 using Alvefen.Overlay.Services.Live;
 using Alvefen.Overlay.Services.PlayerWeb;
 

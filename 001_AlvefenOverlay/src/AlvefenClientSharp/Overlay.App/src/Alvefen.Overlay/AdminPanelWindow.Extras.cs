@@ -213,7 +213,7 @@ public partial class AdminPanelWindow
 
         if (refreshShop)
         {
-            RenderExtrasShop(refresh: true);
+            RenderExtrasShop(forceRefresh: true);
         }
         else
         {

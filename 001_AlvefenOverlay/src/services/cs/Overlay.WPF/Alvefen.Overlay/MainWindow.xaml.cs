@@ -16,14 +16,10 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Effects;
 using Microsoft.Win32;
 using Alvefen.Contracts;
-using Alvefen.Overlay.Client;
-using Alvefen.Overlay.Mirror;
-using Alvefen.Overlay.Native;
 using Alvefen.Overlay.Services;
 using WinFormsScreen = System.Windows.Forms.Screen;
 using WinFormsMessageBox = System.Windows.Forms.MessageBox;
 using CoreWebView2Environment = Microsoft.Web.WebView2.Core.CoreWebView2Environment;
-using static Alvefen.Overlay.Services.GameModeReadiness.Stage;
 
 namespace Alvefen.Overlay;
 
@@ -38,7 +34,7 @@ public partial class MainWindow : Window
         string costText2 = ((chosen == null) ? null : TeleportPresentation.Cost(chosen.Cost, cost, Loc.Culture));
         if (chosen != null && !TeleportPresentation.CanAfford(chosen.Cost, balance))
         {
-            ToastWindow.ShowMessage(this, Loc.F("Teleport_NotEnough", name, costText2, TeleportPresentation.Cost(balance, cost, Loc.Culture)), isError: true);
+            ToastWindow.ShowMessage(this, Loc.F("Teleport_NotEnough", name, costText2, TeleportPresentation.Cost(balance, cost, Loc.Culture)), error: true);
             return;
         }
         StringBuilder message2 = new StringBuilder(Loc.F("Teleport_ConfirmQuestion", name));
@@ -61,13 +57,13 @@ public partial class MainWindow : Window
         }
         if (_actionInFlight)
         {
-            ToastWindow.ShowMessage(this, Loc.T("Teleport_Busy"), isError: true);
+            ToastWindow.ShowMessage(this, Loc.T("Teleport_Busy"), error: true);
         }
         else if (ConfirmDialogWindow.Ask(this, name.ToUpper(Loc.Culture), message2.ToString(), Loc.T("Teleport_ConfirmButton"), Loc.T("Teleport_CancelButton")))
         {
             if (_actionInFlight || App.AlvefenApi == null)
             {
-                ToastWindow.ShowMessage(this, Loc.T("Teleport_Busy"), isError: true);
+                ToastWindow.ShowMessage(this, Loc.T("Teleport_Busy"), error: true);
             }
             else
             {
@@ -92,14 +88,14 @@ public partial class MainWindow : Window
                     {
                         _teleportLocationsLastFetchedAt = null;
                     }
-                    ToastWindow.ShowMessage(this, AlvefenErrorText.Describe(api.Error), isError: true);
+                    ToastWindow.ShowMessage(this, AlvefenErrorText.Describe(api.Error), error: true);
                 }
                 else
                 {
                     ToastWindow.ShowMessage(this, Loc.F("Teleport_Done", name));
                     await RefreshWalletAsync();
                     RenderSidebarBalance();
-                    RefreshAllAsync(force: true);
+                    RefreshAllAsync(forceRender: true);
                 }
             }
         }

@@ -88,7 +88,7 @@ namespace Alvefen.Overlay
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
                 var (outcome, population, groupLimits) = await probe.ReadServerLimitsConfigAsync(
                     context.AldaDexServerId, context.ServerId, timeout.Token);
-                if (outcome != AdminGateOutcome.Confirmed)
+                if (outcome != AdminGateOutcome.Allowed)
                 {
                     // Debug, not live: this repeats on every refresh and is simply silent when
                     // AldaDex is off or the browsing admin is not in it.
@@ -264,7 +264,7 @@ namespace Alvefen.Overlay
                 _overlayPositionAtLiveLoss = null;
                 if (ProjectPlayerMapToPercent(position.X, position.Y) is { } percent)
                     _liveHeading.Add(position.X, position.Y,
-                        percent.X / 100 * MapImageWidth, percent.Y / 100 * MapImageHeight);
+                        percent.Item1 / 100 * MapImageWidth, percent.Item2 / 100 * MapImageHeight);
                 if (double.IsFinite(_liveStatsLastPositionAt))
                     _liveStatsPositionIntervalSum += now - _liveStatsLastPositionAt;
                 _liveStatsLastPositionAt = now;
@@ -426,7 +426,7 @@ namespace Alvefen.Overlay
                 bar.Children.Add(new Border
                 {
                     CornerRadius = new CornerRadius(2),
-                    Background = SupportBrush(state == QuestState.Active ? "NxAccent" : "NxSuccess")
+                    Background = SupportBrush(state == QuestState.Open ? "NxAccent" : "NxSuccess")
                 });
             }
             return bar;

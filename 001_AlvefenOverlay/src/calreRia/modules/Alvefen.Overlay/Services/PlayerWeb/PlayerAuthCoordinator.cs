@@ -118,7 +118,7 @@ public sealed class PlayerAuthCoordinator
     {
         var environment = await _website.EnvironmentAsync();
         var outcome = await PlayerAuthWindow.RunAsync(
-            owner, environment, new PlayerAuthPlan(AlvefenLogin: true, false, false, null, App.ApiBaseUrl));
+            owner, environment, new PlayerAuthPlan(Alvefen: true, false, false, null, App.ApiBaseUrl));
         return outcome.AlvefenCode;
     }
 
@@ -150,10 +150,10 @@ public sealed class PlayerAuthCoordinator
 
             var environment = await _website.EnvironmentAsync();
             var outcome = await PlayerAuthWindow.RunAsync(owner, environment, new PlayerAuthPlan(
-                AlvefenLogin: false,
+                Alvefen: false,
                 Website: needWebsite && slug is not null,
                 Overlay: needOverlay,
-                WebsiteSlug: slug,
+                Slug: slug,
                 ApiBaseUrl: App.ApiBaseUrl));
 
             if (outcome.WebsiteSteamId is { } websiteSteamId)
@@ -213,7 +213,7 @@ public sealed class PlayerAuthCoordinator
 
         try
         {
-            if (App.AlvefenApi is not null) await App.AlvefenApi.DisconnectOverlayAsync();
+            if (App.AlvefenApi is not null) await App.AlvefenApi.DisconnectOverlayAsync(CancellationToken.None);
         }
         catch { /* the player asked to sign out; the API is invisible either way */ }
 
