@@ -54,6 +54,31 @@ public sealed class LiveTests
         Assert.Equal(LiveApplyResult.NotConnected, model.NotLiveReason(0));
     }
 
+    [Fact]
+    public void Model_TakesASnapshotWhole_DeltasOnlyWhatTheyCarry_AndRejectsOutOfOrderFrames()
+    {
+        var model = new ServerLiveModel();
+        LiveFrameDto Frame(string type, long seq, LivePlayerDataDto? data = null, int v = LiveProtocol.Version) =>
+            new(v, type, seq, DateTimeOffset.UnixEpoch, data!);
+        model.BeginConnection();
+
+        Assert.Equal(LiveApplyResult.NoSnapshot, model.Apply(Frame(LiveProtocol.Delta, 1, new() { Health = 0.5 }), 0).Rejection);
+        var first = model.Apply(Frame(LiveProtocol.Snapshot, 1, new() { Present = true, Health = 0.9, Hunger = 0.4, Position = new(1, 2, 3) }), 0);
+        Assert.Equal(new LiveApplyResult(true, true, true, true), first);
+        Assert.True(model.HasLivePosition(1));
+
+        var delta = model.Apply(Frame(LiveProtocol.Delta, 2, new() { Health = 0.5 }), 1);
+        Assert.Equal(new LiveApplyResult(true, false, true, false), delta);
+        Assert.Equal((0.5, 0.4), (model.Health, model.Hunger));
+
+        Assert.Equal(LiveApplyResult.OldSequence, model.Apply(Frame(LiveProtocol.Delta, 2, new() { Health = 0.1 }), 2).Rejection);
+        Assert.Equal(LiveApplyResult.BadVersion, model.Apply(Frame(LiveProtocol.Delta, 3, v: 2), 2).Rejection);
+        Assert.Equal(LiveApplyResult.UnknownType, model.Apply(Frame(LiveProtocol.Pong, 3), 2).Rejection);
+        Assert.True(model.Apply(Frame(LiveProtocol.Heartbeat, 2), 2.5).Accepted);
+        Assert.True(model.IsFresh(4));
+        Assert.False(model.IsFresh(4.6));
+    }
+
     private sealed class Recorder
     {
         public readonly ConcurrentQueue<ServerLiveStatus> Statuses = new();
