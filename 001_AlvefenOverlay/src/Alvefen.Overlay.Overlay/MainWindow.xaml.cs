@@ -72,11 +72,11 @@ public partial class MainWindow : Window
         var snapshotSpecies = _currentPlayer.Current.Dino?.Species;
         var model = new ServerLimitsBoard.Input(limits, snapshotSpecies, App.Branding.ServerDisplayName, _serverLimitsFetching, _serverLimitsFailed, DateTimeOffset.UtcNow, layout);
         var visibleRows = ServerLimitsView.Rows(limits, snapshotSpecies);
-        var observableSignature = string.Join("|", visibleRows.Select(static row => $"{row.Species}={row.Value}:{row.Player}:{row.Color}:{row.Current}:{row.Tooltip}"))
+        var observableSignature = string.Join("|", visibleRows.Select(static row => $"{row.Species}={row.PopulationText}:{row.IsOwn}:{row.Band}:{row.StatusLabel}:{row.Segments}:{row.GroupText}"))
             + $"#{ServerLimitsView.StateText(limits, model.Refreshing, model.LastRefreshFailed, model.Now)}#{layout}#{limits?.PlayersOnline}#{limits?.GroupLimitsAvailable}";
         if (observableSignature == _serverLimitsBoardSignature && ServerLimitsPanel.Child is not null) return;
         _serverLimitsBoardSignature = observableSignature;
-        OverlayRuntimeLog.Live("SERVERLIMITS", $"overlaySpecies={limits?.Species.Count.ToString() ?? "-"} renderedSpecies={visibleRows.Count} populationAvailable={limits?.PopulationAvailable.ToString() ?? "-"} currentSpecies={snapshotSpecies ?? "-"} ownMarked={visibleRows.Count(static row => row.Player)}");
+        OverlayRuntimeLog.Live("SERVERLIMITS", $"overlaySpecies={limits?.Species.Count.ToString() ?? "-"} renderedSpecies={visibleRows.Count} populationAvailable={limits?.PopulationAvailable.ToString() ?? "-"} currentSpecies={snapshotSpecies ?? "-"} ownMarked={visibleRows.Count(static row => row.IsOwn)}");
         double restoreOffset = 0;
         var existing = ServerLimitsPanel.Child;
         if (existing is not null)
@@ -171,8 +171,8 @@ public partial class MainWindow : Window
     private PrimeGoals ResolvePrimeGoals()
     {
         var primeNode = JsonFx.FirstNode(_dashboard, "prime", "primeProgress", "tasks.prime", "player.prime", "player.primeProgress", "player.tasks.prime", "account.prime", "account.primeProgress", "progress.prime", "quests.prime", "missions.prime");
-        double? scalarCompleted = JsonDouble(JsonFx.FirstNode(primeNode, "completed", "done", "finished", "current", "progressDone")) ?? JsonDouble(JsonFx.FirstNode(_dashboard, "primeCompleted", "player.primeCompleted"));
-        double? scalarTotal = JsonDouble(JsonFx.FirstNode(primeNode, "total", "max", "count", "progressTotal")) ?? JsonDouble(JsonFx.FirstNode(_dashboard, "primeTotal", "player.primeTotal"));
+        double? scalarCompleted = ReadOptionalNumber(JsonFx.FirstNode(primeNode, "completed", "done", "finished", "current", "progressDone")) ?? ReadOptionalNumber(JsonFx.FirstNode(_dashboard, "primeCompleted", "player.primeCompleted"));
+        double? scalarTotal = ReadOptionalNumber(JsonFx.FirstNode(primeNode, "total", "max", "count", "progressTotal")) ?? ReadOptionalNumber(JsonFx.FirstNode(_dashboard, "primeTotal", "player.primeTotal"));
         var livePrime = _currentPlayer.Current.Prime is { HasValue: true } prime ? prime.Value : null;
         var goals = Alvefen.Overlay.Utils.PrimeGoalsResolver.Resolve(livePrime, primeNode, scalarCompleted, scalarTotal, _primeFallback);
         Alvefen.Overlay.Services.OverlayRuntimeLog.Live("prime-goals", $"source={goals.Source} count={goals.Completed}/{goals.Total} flags={goals.DoneFlags}/{goals.Rows.Count}" + (goals.CountMismatch ? " MISMATCH(count!=flags)" : ""));

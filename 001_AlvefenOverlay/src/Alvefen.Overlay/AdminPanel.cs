@@ -163,7 +163,7 @@ namespace Alvefen.Overlay
             {
                 _logsQuery = new LogsQuery(string.IsNullOrEmpty(type.SelectedValueKey) ? null : type.SelectedValueKey,
                     search.Text, null);
-                ShowServerSection(force: false);
+                ShowServerSection(forceRefresh: false);
                 await Task.CompletedTask;
             });
             filter.Margin = new Thickness(0, 22, 8, 0);
@@ -174,7 +174,7 @@ namespace Alvefen.Overlay
                 var newest = StyledButton(AdminText.ServerTexts.Newest, "AdminGhostButtonStyle", async () =>
                 {
                     _logsQuery = _logsQuery with { Before = null };
-                    ShowServerSection(force: false);
+                    ShowServerSection(forceRefresh: false);
                     await Task.CompletedTask;
                 });
                 newest.Margin = new Thickness(0, 22, 8, 0);
@@ -222,7 +222,7 @@ namespace Alvefen.Overlay
                 CurrentTarget.Children.Add(StyledButton(AdminText.ServerTexts.LoadOlder, "AdminSecondaryButtonStyle", async () =>
                 {
                     _logsQuery = _logsQuery with { Before = before };
-                    ShowServerSection(force: false);
+                    ShowServerSection(forceRefresh: false);
                     await Task.CompletedTask;
                 }));
             }
@@ -304,7 +304,7 @@ namespace Alvefen.Overlay
                 return;
             }
             Caption(AdminText.ServerTexts.NewRouting, S4);
-            var channel = Select(ChannelOptions(state.Channels, state.Threads), width: PaletteFieldWidth);
+            var channel = Select(ChannelOptions(state.Channels, state.Threads, ""), "", width: PaletteFieldWidth);
             AddLabeled((AdminText.ServerTexts.ChannelOrThread, (FrameworkElement)channel));
             var chip = Res("AdminChipStyle");
             var typePanel = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };

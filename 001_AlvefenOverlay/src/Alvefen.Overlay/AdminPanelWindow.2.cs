@@ -53,15 +53,15 @@ public partial class AdminPanelWindow : Window
 
         // Draft state lives on the window so the dialog's own refreshes (which rebuild it)
         // never take focus or typed text with them.
-        var earlier = _discordCreatePending is { } pending && pending.SteamId == p.SteamId ? pending.Draft : null;
+        var earlier = _discordCreatePending is { } pending && pending.SteamUserId == p.SteamId ? pending.Draft : null;
         var playerName = o.PlayerName ?? p.Name ?? p.SteamId;
         var dialog = new DiscordTicketForPlayerDialog(this, playerName, DiscordStateText(o), o.Categories, earlier);
         if (dialog.ShowDialog() != true || dialog.Request is not { } form) return;
 
         // A submit that timed out still counts if the server accepted it — retrying
         // with the same key is what keeps the ticket from being created twice.
-        var idempotencyKey = _discordCreatePending is { } retry && retry.SteamId == p.SteamId && retry.Draft == form
-            ? retry.Key
+        var idempotencyKey = _discordCreatePending is { } retry && retry.SteamUserId == p.SteamId && retry.Draft == form
+            ? retry.RequestId
             : Guid.NewGuid().ToString("N");
         _discordCreatePending = (p.SteamId, form, idempotencyKey);
 

@@ -228,7 +228,7 @@ public partial class AdminPanelWindow : Window
                 s, gender, elder, catalogs.Species, catalogs.Mutations);
             if (plan == null)
             {
-                var message = problem switch
+                var problemText = problem switch
                 {
                     DinoRestoreProblem.SpeciesNotInCatalog => string.Format(RestoreTexts.SpeciesNotOffered, offered),
                     DinoRestoreProblem.MutationNotInCatalog => string.Format(RestoreTexts.MutationNotOffered, offered),
@@ -236,7 +236,7 @@ public partial class AdminPanelWindow : Window
                     DinoRestoreProblem.GenderRequired => RestoreTexts.GenderRequired,
                     _ => RestoreTexts.ElderRequired,
                 };
-                ToastWindow.ShowMessage(this, message, error: true);
+                ToastWindow.ShowMessage(this, problemText, error: true);
                 return;
             }
             // _cachedDetail, wenn er zu diesem Spieler gehört.

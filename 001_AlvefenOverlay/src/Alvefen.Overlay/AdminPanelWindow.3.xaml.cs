@@ -60,7 +60,7 @@ public partial class AdminPanelWindow : Window
         {
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
             actions.Children.Add(StyledButton(GarageTexts.Discard, "AdminSecondaryButtonStyle",
-                () => SaveGarageValuesAsync(steamId, dino, dino.Growth != null ? PercentText((dino.Growth ?? 0) * 100) : "", healthText: PercentText(dino.Health ?? 0), hungerText: PercentText(dino.Hunger ?? 0), thirstText: PercentText(dino.Thirst ?? 0)), busyButton: true));
+                () => SaveGarageValuesAsync(steamId, dino, dino.Growth != null ? PercentText((dino.Growth ?? 0) * 100) : "", healthText: PercentText(dino.Health ?? 0), hungerText: PercentText(dino.Hunger ?? 0), thirstText: PercentText(dino.Thirst ?? 0))));
             actions.Children.Add(ApplyButton(GarageTexts.Save, () => SaveGarageValuesAsync(steamId, dino, growth.Text, health.Text, hunger.Text, thirst.Text), "AdminPrimaryButtonStyle"));
             CurrentTarget.Children.Add(actions);
         }
@@ -85,12 +85,12 @@ public partial class AdminPanelWindow : Window
             var elderHost = new ContentControl();
             void RenderElder()
             {
-                elderHost.Content = CatalogPicker("Elder", elderType is null ? "" : $"{elderType}-Elder",
-                    AldaDexMutationCatalog.ItemsOfKind("Elder", state.Mutations), picked =>
-                    {
-                        elderType = picked is null ? null : AldaDexMutationCatalog.RelationOf(picked);
-                        RenderElder();
-                    }, nullItemText: GarageTexts.ElderNone);
+                elderHost.Content = Segments(AdminText.ElderTypes, elderType ?? "", picked =>
+                {
+                    elderType = picked;
+                    AdminFieldError.Show(elderHost, null);
+                    RenderElder();
+                });
             }
             RenderElder();
             CurrentTarget.Children.Add(Field(GarageTexts.Elder, elderHost,
@@ -99,16 +99,15 @@ public partial class AdminPanelWindow : Window
             CurrentTarget.Children.Add(ApplyButton(GarageTexts.SaveMutations,
                 async () =>
                 {
-                    var newGroups = editor.ToGroups();
-                    var groups = new MutationGroups(
-                        newGroups.Active,
-                        newGroups.Parent,
-                        AldaDexMutationCatalog.IsElderMutation(newGroups.ElderA) ? newGroups.ElderA : elderType,
-                        AldaDexMutationCatalog.IsElderMutation(newGroups.ElderB) ? newGroups.ElderB : null);
-                    string? problem = AdminEditRules.ValidateGarageMutations(groups, dino);
-                    if (problem != null)
+                    if (!editor.TryGetGroups(out var groups, out var problem))
                     {
-                        ToastWindow.ShowMessage(this, problem, true);
+                        ToastWindow.ShowMessage(this, problem ?? AdminText.InvalidValue, true);
+                        return;
+                    }
+                    if (elderType is not { } pickedElder)
+                    {
+                        AdminFieldError.Show(elderHost, GarageTexts.ElderRequired);
+                        ToastWindow.ShowMessage(this, GarageTexts.ElderRequired, true);
                         return;
                     }
                     if (Selected != steamId || _bundleSteamId != steamId)
@@ -118,11 +117,10 @@ public partial class AdminPanelWindow : Window
                     }
                     if (!Guard(AdminCapability.EditGarageDinoMutations)) return;
 
-                    var runtimeResult = await AdminSessionHost!.EditGarageDinoMutationsAsync(steamId, dino.Id, groups.Active, groups.Parent, groups.ElderA, groups.ElderB, elderType ?? "", _closed.Token);
+                    var runtimeResult = await AdminSessionHost!.EditGarageDinoMutationsAsync(steamId, dino.Id, groups.Active, groups.Parent, groups.ElderA, groups.ElderB, pickedElder, _closed.Token);
                     await AfterGarageWriteAsync(steamId, runtimeResult, after =>
                         after.Dinos.FirstOrDefault(d => d.Id == dino.Id) is { } saved
-                        && AdminEditRules.GarageGroupsView(saved.Active, saved.Parent, saved.ElderA, saved.ElderB) is { } view
-                        && view.Issue == null && view.Active.SlotsEqual(groups.Active));
+                        && AdminEditRules.GarageMutationsApplied(saved, groups, pickedElder));
                 }, "AdminPrimaryButtonStyle"));
         }
         else
@@ -147,7 +145,7 @@ public partial class AdminPanelWindow : Window
             reason.MaxLength = 256;
             CurrentTarget.Children.Add(Field(GarageTexts.DeleteReason, reason, null));
             var del = StyledButton(GarageTexts.DeleteButton, "AdminDangerButtonStyle",
-                () => DeleteGarageDinoAsync(steamId, dino, reason.Text ?? ""), busyButton: true);
+                () => DeleteGarageDinoAsync(steamId, dino, reason.Text ?? ""));
             del.HorizontalAlignment = HorizontalAlignment.Left;
             CurrentTarget.Children.Add(del);
         }

@@ -266,7 +266,7 @@ public partial class AdminPanelWindow
             return;
         }
 
-        this.Caption(Loc.T("AdminTeam_Section"), fixedGap: 8);
+        this.Caption(Loc.T("AdminTeam_Section"), top: 8);
         var cell = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
         if (this.CanStartTeamConversations())
         {

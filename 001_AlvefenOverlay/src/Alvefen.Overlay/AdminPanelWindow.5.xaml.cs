@@ -75,29 +75,18 @@ public partial class AdminPanelWindow
         _adminBasemapRequested = true;
         _ = Task.Run(async () =>
         {
-            byte[] png;
+            AldaDexMapAssets.Result assets;
             try
             {
-                png = await MapBasemapGenerator.GetAsync(
-                    App.Settings.ServerId, App.Settings.MapSeed, App.Settings.MapSize,
-                    App.Settings.MapTerrainGenerationMajor, App.Settings.MapTerrainGenerationMinor);
+                assets = await new AldaDexMapAssets().EnsureAsync(_closed.Token);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // 底图失败不影响看板。
-                LocalDiagnostics.Event("map.basemap.admin_failed", new
-                {
-                    serverId = App.Settings.ServerId,
-                    exception = ex.GetType().Name,
-                    error = ex.Message
-                });
+                OverlayRuntimeLog.Lifetime("map.basemap.admin_failed", ex.GetType().Name + ": " + ex.Message);
                 return;
             }
-            Dispatcher.Invoke(() =>
-            {
-                _adminBasemap = MapBasemapGenerator.ToImageSource(png);
-                if (_tab == "Map") DrawAdminMap();
-            });
+            Dispatcher.Invoke(new BasemapLoad { assets = assets, window = this }.Apply);
         });
     }
 

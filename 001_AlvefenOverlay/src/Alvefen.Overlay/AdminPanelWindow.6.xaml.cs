@@ -237,12 +237,12 @@ public partial class AdminPanelWindow : Window
         if (p.Character is not { Vitals: { } v } character) return;
         var grid = new ColumnsPanel { MinColumnWidth = 150, ColumnGap = S5, RowGap = 4, Margin = new(0, 8, 0, 0) };
         AutomationProperties.SetAutomationId(grid, "AdminPlayerMeters");
-        Vital(grid, AdminText.Health, v.Health, v.MaxHealth);
-        Vital(grid, AdminText.Growth, character.Growth, 1);
-        Vital(grid, AdminText.Hunger, v.Hunger, v.MaxHunger);
-        Vital(grid, AdminText.Thirst, v.Thirst, v.MaxThirst);
+        VitalMeter(grid, AdminText.Health, v.Health, v.MaxHealth);
+        VitalMeter(grid, AdminText.Growth, character.Growth, 1);
+        VitalMeter(grid, AdminText.Hunger, v.Hunger, v.MaxHunger);
+        VitalMeter(grid, AdminText.Thirst, v.Thirst, v.MaxThirst);
         if (FreshPlayerPage(p.SteamId)?.Stamina is { Stamina: { } stamina, MaxStamina: { } maxStamina })
-            Vital(grid, AdminText.Stamina, stamina, maxStamina);
+            VitalMeter(grid, AdminText.Stamina, stamina, maxStamina);
         if (grid.Children.Count > 0) CurrentTarget.Children.Add(grid);
     }
 

@@ -75,12 +75,14 @@ public partial class AdminPanelWindow
 		void SetMode(string m)
 		{
 			mode = m;
-			modeHost.Content = MakeSegmented([
-				("daynight", AdminText.ServerTexts.ModeDayNight),
-				("durationBased", AdminText.ServerTexts.ModeDuration)
-			], mode, SetMode);
-			minutesRow.Visibility = mode == "daynight" ? Visibility.Visible : Visibility.Collapsed;
-			speedRow.Visibility = mode == "durationBased" ? Visibility.Visible : Visibility.Collapsed;
+			var segments = Segments([
+				("minutes", AdminText.ServerTexts.ModeMinutes),
+				("speed", AdminText.ServerTexts.ModeSpeed)
+			], mode, SetMode, false);
+			segments.Margin = new Thickness(0);
+			modeHost.Content = segments;
+			minutesRow.Visibility = mode == "minutes" ? Visibility.Visible : Visibility.Collapsed;
+			speedRow.Visibility = mode == "speed" ? Visibility.Visible : Visibility.Collapsed;
 		}
 
 		SetMode(mode);
@@ -105,28 +107,12 @@ public partial class AdminPanelWindow
 		}
 
 		CurrentTarget.Children.Add(WarningBox(AdminText.ServerTexts.DayCycleReplaceWarning));
-		CurrentTarget.Children.Add(StyledButton(AdminText.ServerTexts.ApplyDayCycle, "AdminPrimaryButtonStyle", async () =>
+		// Der Schreibweg (Prüfung, Guard, Host, Ergebnis) liegt im DayCycleEditor.
+		CurrentTarget.Children.Add(StyledButton(AdminText.ServerTexts.ApplyDayCycle, "AdminPrimaryButtonStyle", () => new DayCycleEditor
 		{
-			if (!AdminNumber.TryRead(dayLen, 1, 100000, true, out var dayMin) || !AdminNumber.TryRead(nightLen, 1, 100000, true, out var nightMin) || !AdminNumber.TryRead(daySpeed, 0.000001, 1000, true, out var dSpeed) || !AdminNumber.TryRead(nightSpeed, 0.000001, 1000, true, out var nSpeed) || fixedBox.Text.Trim().Length > 0 && !AdminNumber.TryRead(fixedBox, 0, 1440, true, out _))
-			{
-				return;
-			}
-
-			var timeZone = StringInput(AldaDexAdminMessages.TimeZone, state.Config.ServerTimeZone, AldaDexAdminMessages.TimeZoneHelp, TimeZoneOptions(state.Config.ServerTimeZone));
-			if (timeZone == null)
-			{
-				return;
-			}
-
-			var cfg = new DayCycleConfig(enabled.IsChecked == true, mode, (int)dayMin, (int)nightMin, freeze.IsChecked == true, fixedBox.Text.Trim().Length == 0 ? null : double.Parse(fixedBox.Text, CultureInfo.InvariantCulture), (int)dSpeed, (int)nSpeed, timeZone, state.Config.BaseSpeed);
-			if (!Confirm(AdminText.Replace, AdminText.ServerTexts.DayCycleReplaceConfirm, AldaDexAdminMessages.DayCycle(state.Config.ServerName), AdminText.Apply, AdminText.Cancel) || !Guard(AdminCapability.SetDayCycleConfig))
-			{
-				return;
-			}
-
-			var res = await AdminSessionHost.SetDayCycleConfigAsync(state, cfg, _closed.Token);
-			await ReportServerWriteResultAsync(res, AdminText.Applied);
-		}));
+			owner = this, state = state, c = c, mode = mode, enabled = enabled, freeze = freeze,
+			dayLen = dayLen, nightLen = nightLen, daySpeed = daySpeed, nightSpeed = nightSpeed, fixedBox = fixedBox,
+		}.SaveAsync()));
 		EndCard();
 	}
 
@@ -167,7 +153,7 @@ public partial class AdminPanelWindow
 			var active = new CheckBox { IsChecked = r.Enabled, ToolTip = AdminText.ServerTexts.RuleActive };
 			var mode = Select([("count", AdminText.ServerTexts.CapCount), ("percent", AdminText.ServerTexts.CapPercent)], r.CapMode, width: 116);
 			var cap = AdminNumber.Numeric(InputBox(r.Cap.ToString(CultureInfo.InvariantCulture), 72));
-			TableRow(rowGrid, [Cell(species, bold: true), active, mode, cap]);
+			TableRow(rowGrid, [Cell(species, strong: true), active, mode, cap]);
 			rows[species] = (active, mode, cap);
 		}
 
@@ -226,7 +212,7 @@ public partial class AdminPanelWindow
 		SectionHeader(AdminText.ServerTexts.RestoreBlock, AdminText.ServerTexts.RestoreBlockSubtitle);
 		if (state.RestoreBlock is not { } rb)
 		{
-			ReadFailed("Garage Restore Block");
+			ReadFailed("Garage Restore Block", null);
 			EndCard();
 			return;
 		}
@@ -263,7 +249,7 @@ public partial class AdminPanelWindow
 		SectionHeader(AdminText.ServerTexts.PopulationBoard, AdminText.ServerTexts.PopulationBoardSubtitle);
 		if (state.Board is not { } b)
 		{
-			ReadFailed("Population Board");
+			ReadFailed("Population Board", null);
 			EndCard();
 			return;
 		}
@@ -293,27 +279,11 @@ public partial class AdminPanelWindow
 			return;
 		}
 
-		CurrentTarget.Children.Add(StyledButton(AdminText.Apply, "AdminPrimaryButtonStyle", async () =>
+		// Der Schreibweg (Prüfung, Guard, Host, Ergebnis) liegt im PopulationBoardEditor.
+		CurrentTarget.Children.Add(StyledButton(AdminText.Apply, "AdminPrimaryButtonStyle", () => new PopulationBoardEditor
 		{
-			if (!AdminNumber.TryRead(cadence, 1, 1440, true, out var cad))
-			{
-				return;
-			}
-
-			var board = new PopulationBoardConfig(web.IsChecked == true, discord.IsChecked == true, channel.SelectedValueKey ?? string.Empty, (int)cad);
-			if (board.DiscordEnabled && string.IsNullOrWhiteSpace(board.ChannelId) && !Confirm(AdminText.ServerTexts.ApplyPopulationBoard, AdminText.ServerTexts.PopulationNoChannelClears, AdminText.ServerTexts.ApplyPopulationBoard, AdminText.Cancel))
-			{
-				return;
-			}
-
-			if (!Guard(AdminCapability.SetPopulationBoard))
-			{
-				return;
-			}
-
-			var res = await AdminSessionHost.SetPopulationBoardAsync(state, board, _closed.Token);
-			await ReportServerWriteResultAsync(res, AdminText.Applied);
-		}));
+			owner = this, state = state, b = b, web = web, discord = discord, channel = channel, cadence = cadence,
+		}.SaveAsync()));
 		EndCard();
 	}
 
@@ -361,7 +331,7 @@ public partial class AdminPanelWindow
 				var box = AdminNumber.Numeric(InputBox(pairs[i].Max, 72));
 				box.TextChanged += (_, _) => pairs[index] = (pairs[index].A, pairs[index].B, box.Text);
 				maxBoxes.Add(box);
-				TableRow(PairColumns, [Cell($"{pairs[i].A} + {pairs[i].B}", bold: true), box, RemoveIconButton(() =>
+				TableRow(PairColumns, [Cell($"{pairs[i].A} + {pairs[i].B}", strong: true), box, RemoveIconButton(() =>
 				{
 					pairs.RemoveAt(index);
 					RenderPairs();
@@ -376,8 +346,8 @@ public partial class AdminPanelWindow
 		if (state.Species.Count > 1)
 		{
 			var options = state.Species.Select(s => new AdminOption(s, s)).ToList();
-			var pickA = SearchSelect(options, chipMaxWidth: PaletteChipsMinWidth);
-			var pickB = SearchSelect(options, chipMaxWidth: PaletteChipsMinWidth);
+			var pickA = SearchSelect(options, null, width: PaletteChipsMinWidth);
+			var pickB = SearchSelect(options, null, width: PaletteChipsMinWidth);
 			var add = new Button { Content = AdminText.ServerTexts.AddPair, Style = Res("AdminSecondaryButtonStyle"), Margin = new(0, 22, 0, 0), VerticalAlignment = VerticalAlignment.Top };
 			add.Click += (_, _) =>
 			{
@@ -427,7 +397,7 @@ public partial class AdminPanelWindow
 				return;
 			}
 
-			var value = new MixpackConfig(enabled.IsChecked == true, (int)mg, (int)cd, (int)md, allPairs.IsChecked == true, outPairs);
+			var value = new MixpackConfig(enabled.IsChecked == true, allPairs.IsChecked == true, (int)mg, (int)cd, (int)md, outPairs);
 			if (!ConfirmDialogWindow.Ask(this, AdminText.ServerTexts.ApplyMixpacking, AdminText.ServerTexts.MixpackingReplaceConfirm, AdminText.Apply, AdminText.Cancel) || !Guard(AdminCapability.SetMixpackConfig))
 			{
 				return;

@@ -437,6 +437,9 @@ namespace Alvefen.Overlay
         /// <summary>Close hint plus the palette footer hint.</summary>
         internal static string FooterHintText(string key) => $"{CloseHintText(key)} · {Loc.T("AdminUi_Palette_FooterHint")}";
 
+        /// <summary>"F8: Close" — the admin hotkey that closes the panel, in the palette hint's form.</summary>
+        internal static string CloseHintText(string key) => $"{key}: {AdminText.Close}";
+
         internal static bool PaletteFieldCompact(double headerWidth, double otherWidth, double chipsWidth = 0)
         {
             if (!double.IsFinite(headerWidth) || headerWidth <= 0)

@@ -444,8 +444,8 @@ public partial class AdminPanelWindow : Window
                 _replyDraft = "";
                 RenderReplyComposer(true);
             }
-            InvalidateManagementState(ManagementState.TicketDetails);
-            await ReportTicketWriteResultAsync(result);
+            AdminSessionHost.InvalidatePageState($"tickets/{_selectedTicket}");
+            await ReportTicketWriteResultAsync(result, _replyInternal ? AdminText.InternalNoteAdded : AdminText.ReplySent);
         }, "AdminPrimaryButtonStyle");
         send.Margin = new Thickness(0);
         send.ToolTip = Alvefen.Overlay.Services.Loc.T("AdminUi_Composer_SendShortcut");

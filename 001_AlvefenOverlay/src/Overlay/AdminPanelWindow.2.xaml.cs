@@ -30,7 +30,7 @@ public partial class AdminPanelWindow
             await AdminSessionHost.RefreshServerCapabilitiesAsync("overview", _closed.Token).WaitAsync(ticket.Token);
             if (ticket.IsCurrent && CapabilitySnapshot() != before)
             {
-                RenderActiveServer();
+                ShowServerSection();
             }
         }
         catch (OperationCanceledException)

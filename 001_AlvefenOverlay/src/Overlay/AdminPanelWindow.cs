@@ -307,102 +307,32 @@ public partial class AdminPanelWindow : Window
         if (CanWrite(Services.AldaDexAdmin.AdminCapability.SendMessages))
         {
             Hint(MessageTexts.OfflineNote);
-            var chips = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
-            var results = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
-
-            var search = new TextBox { Text = _messageSearch, MaxLength = 60, Width = 360, HorizontalAlignment = HorizontalAlignment.Left, ToolTip = MessageTexts.Search };
-            var body = TextArea(_messageDraft, 520, 96);
-            body.MaxLength = 1000;
-            var counter = new TextBlock
+            // Auswahl, Suche und Zähler führt der MessageComposer; das Senden der MessageSendScope.
+            var scope = new MessageSendScope { window = this, state = state };
+            var composer = new MessageComposer
             {
-                Style = Res("AdminHelpStyle"),
-                Margin = new Thickness(0, 4, 0, 0),
-            };
-
-            void Refresh()
-            {
-                chips.Children.Clear();
-                var available = _data?.Where(p => state.Eligible(p.SteamId)).ToList()
-                    ?? new List<Contracts.OverlayAdminPlayerDto>();
-                foreach (var recipient in state.SelectedRecipients(available))
+                scope = scope,
+                chips = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) },
+                results = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) },
+                search = new TextBox { Text = _messageSearch, MaxLength = 60, Width = 360, HorizontalAlignment = HorizontalAlignment.Left, ToolTip = MessageTexts.Search },
+                body = TextArea(_messageDraft, 520, 96),
+                counter = new TextBlock
                 {
-                    var steamId = recipient.SteamId;
-                    var removal = new Button
-                    {
-                        Content = recipient.Name + "  ×",
-                        ToolTip = MessageTexts.Remove,
-                        Style = Res("AdminSegmentStyle"),
-                        Margin = new Thickness(0, 0, 6, 6),
-                        Padding = new Thickness(10, 4, 10, 4),
-                    };
-                    removal.Click += (_, _) => { state.SelectedSteamIds.Remove(steamId); Refresh(); };
-                    chips.Children.Add(removal);
-                }
-                results.Children.Clear();
-                var matches = state.Matches(available);
-                if (matches.Count == 0 || string.IsNullOrWhiteSpace(state.Search))
-                    results.Children.Add(new TextBlock
-                    {
-                        Text = string.IsNullOrWhiteSpace(state.Search)
-                            ? (state.SelectedSteamIds.Count == 0 ? MessageTexts.SearchHint : MessageTexts.RecipientsSelected(state.SelectedSteamIds.Count))
-                            : MessageTexts.NoMatch,
-                        FontSize = 12,
-                        Foreground = ResBrush("AdminMutedTextBrush"),
-                    });
-                else
-                    foreach (var match in matches)
-                    {
-                        var choice = new Button
-                        {
-                            Content = match.Name,
-                            Style = Res("AdminSegmentStyle"),
-                            Margin = new Thickness(0, 0, 6, 6),
-                            Padding = new Thickness(10, 4, 10, 4),
-                        };
-                        var steamId = match.SteamId;
-                        choice.Click += (_, _) =>
-                        {
-                            if (state.Select(steamId)) { state.Search = ""; Refresh(); }
-                        };
-                        results.Children.Add(choice);
-                    }
-                counter.Text = $"{state.Body.Length} / {1000}";
-            }
-
-            search.TextChanged += (_, _) =>
-            {
-                state.Search = search.Text;
-                _messageSearch = search.Text;
-                Refresh();
+                    Style = Res("AdminHelpStyle"),
+                    Margin = new Thickness(0, 4, 0, 0),
+                },
             };
-            body.TextChanged += (_, _) =>
-            {
-                state.Body = body.Text;
-                _messageDraft = body.Text;
-                var full = state.Body.Length >= 1000;
-                counter.Text = $"{state.Body.Length} / {1000}";
-                counter.Foreground = full ? ResBrush("AdminWarningBrush") : ResBrush("AdminMutedTextBrush");
-                counter.ToolTip = full ? string.Format(MessageTexts.ErrorInvalid, 1000) : null;
-            };
-            CurrentTarget.Children.Add(Field(MessageTexts.Search, search));
+            composer.body.MaxLength = 1000;
+            composer.search.TextChanged += composer.OnSearchChanged;
+            composer.body.TextChanged += composer.OnBodyChanged;
+            CurrentTarget.Children.Add(Field(MessageTexts.Search, composer.search));
             Caption(MessageTexts.Recipients, 8);
-            CurrentTarget.Children.Add(chips);
-            CurrentTarget.Children.Add(results);
-            CurrentTarget.Children.Add(Field(MessageTexts.Body, body));
-            CurrentTarget.Children.Add(counter);
-            CurrentTarget.Children.Add(ApplyButton(MessageTexts.Send, async () =>
-            {
-                var sent = await _panelApi.SendPlayerMessageAsync(state.SelectedSteamIds.ToArray(), state.Body);
-                // Only the draft is discarded; sent text becomes history.
-                if (sent is { Ok: true } && sent.Sent.Count > 0)
-                {
-                    state.KeepSent(sent.Sent);
-                    state.SelectedSteamIds.Clear();
-                    state.Body = "";
-                    _messageDraft = "";
-                }
-            }, "AdminPrimaryButtonStyle"));
-            Refresh();
+            CurrentTarget.Children.Add(composer.chips);
+            CurrentTarget.Children.Add(composer.results);
+            CurrentTarget.Children.Add(Field(MessageTexts.Body, composer.body));
+            CurrentTarget.Children.Add(composer.counter);
+            CurrentTarget.Children.Add(ApplyButton(MessageTexts.Send, scope.SendAsync, "AdminPrimaryButtonStyle"));
+            composer.Render();
         }
         else NotVerifiedHint(Services.AldaDexAdmin.AdminCapability.SendMessages);
 
@@ -416,7 +346,7 @@ public partial class AdminPanelWindow : Window
             head.Children.Add(new TextBlock { Text = sent.PlayerName, Style = Res("AdminLabelStyle"), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 8, 0) });
             head.Children.Add(new TextBlock { Text = string.Format(MessageTexts.From, sent.SenderName), Style = Res("AdminHelpStyle"), Margin = new Thickness(0, 0, 8, 0) });
             head.Children.Add(new TextBlock { Text = sent.CreatedAt?.ToLocalTime().ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.GetCultureInfo("de-DE")) ?? "", Style = Res("AdminHelpStyle"), Margin = new Thickness(0, 0, 8, 0) });
-            head.Children.Add(StatusBadge(sent.Read ? BadgeKind.Confirmed : BadgeKind.Warning, sent.Read ? MessageTexts.Read : MessageTexts.Unread));
+            head.Children.Add(StatusBadge(sent.Read ? BadgeKind.Enabled : BadgeKind.Warning, sent.Read ? MessageTexts.Read : MessageTexts.Unread));
             row.Children.Add(head);
             row.Children.Add(new TextBlock { Text = sent.Body, Style = Res("AdminHelpStyle"), Foreground = ResBrush("AdminBodyTextBrush"), TextWrapping = TextWrapping.Wrap });
             CurrentTarget.Children.Add(row);

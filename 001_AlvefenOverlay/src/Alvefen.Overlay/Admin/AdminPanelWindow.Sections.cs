@@ -20,8 +20,8 @@ public partial class AdminPanelWindow
             LinkButton(ExtrasTexts.Back, () =>
             {
                 _extrasRuleDraft = null;
-                _currentSection = Section.Extras;
-                RenderCurrent();
+                _extrasEditing = null;
+                RenderExtrasView();
             }));
 
         var canEdit = data.CanManage
@@ -37,7 +37,7 @@ public partial class AdminPanelWindow
         {
             var baseName = data.Offers.FirstOrDefault(x => x.OfferId == baseId)?.Name ?? baseId;
             CurrentTarget.Children.Add(WarningBox(o.TierRemoved ? ExtrasTierTexts.RemovedTier(baseName) : ExtrasTierTexts.TierOf(baseName)));
-            CurrentTarget.Children.Add(LinkButton(ExtrasTierTexts.ToBase, () => OpenExtrasOffer(baseId)));
+            CurrentTarget.Children.Add(LinkButton(ExtrasTierTexts.ToBase, () => { _extrasEditing = (o.Kind, baseId); RenderExtrasView(); }));
         }
         else if (o.BaseMissing)
         {
@@ -85,7 +85,7 @@ public partial class AdminPanelWindow
                 {
                     var result = await _api.SaveExtrasOfferAsync(
                         o.Kind, o.OfferId,
-                        new SaveExtrasOfferSettingRequestDto(active.IsChecked == true, (defaultSelect.SelectedValue ?? "Enabled") == "Disabled" ? SpeciesAvailability.Disabled : SpeciesAvailability.Enabled, Valueless(description.Text)),
+                        new SaveExtrasOfferSettingRequestDto(active.IsChecked == true, (defaultSelect.SelectedValueKey ?? "Enabled") == "Disabled" ? SpeciesAvailability.Disabled : SpeciesAvailability.Enabled, Valueless(description.Text)),
                         _closed.Token);
                     if (!result.Ok)
                     {
@@ -93,7 +93,7 @@ public partial class AdminPanelWindow
                         return;
                     }
 
-                    ToastWindow.ShowMessage(this, ExtrasTexts.SettingsSaved);
+                    ToastWindow.ShowMessage(this, Loc.T("AdminUi_Extras_Saved"));
                     await LoadExtrasAsync(false);
                 };
                 CurrentTarget.Children.Add(save);
@@ -161,7 +161,7 @@ public partial class AdminPanelWindow
                         Cell(rule.WindowHours is { } w ? $"{w} h" : "—", muted: rule.WindowHours is null),
                         Cell(rule.CooldownSeconds is { } cs ? FormatSeconds(cs) : "—", muted: rule.CooldownSeconds is null),
                         removeButton,
-                    }, canEdit ? () => OpenExtrasRuleEditor(o, rule) : null);
+                    }, canEdit ? () => { _extrasRuleDraft = rule; RenderExtrasView(); } : (Action?)null);
             }
         }
 
@@ -196,11 +196,12 @@ public partial class AdminPanelWindow
                     var breakdown = new TextBlock { FontFamily = (FontFamily)FindResource("AdminMonoFont"), FontSize = 12, Margin = new Thickness(0, 4, 0, 8), TextWrapping = TextWrapping.Wrap };
                     void ApplyPriceMode()
                     {
-                        var mode = Enum.TryParse<ExtrasPriceMode>(modeSelect.SelectedValue, out var parsedMode) ? parsedMode : ExtrasPriceMode.Inherit;
+                        var mode = Enum.TryParse<ExtrasPriceMode>(modeSelect.SelectedValueKey, out var parsedMode) ? parsedMode : ExtrasPriceMode.Inherit;
                         priceField.Visibility = mode is ExtrasPriceMode.Inherit ? Visibility.Collapsed : Visibility.Visible;
-                        (priceField.Child as TextBlock)!.Text = mode is ExtrasPriceMode.FixedTotal ? ExtrasTexts.PriceValueFixed : ExtrasTexts.PriceValueSurcharge;
-                        var (_, finalPrice) = ExtrasPriceCalculator.Calculate(o.Price, mode, ExtrasPriceCalculator.TryParseDecimal(valueBox.Text));
-                        breakdown.Text = ExtrasTexts.PriceBreakdown(o.Price, finalPrice, mode is ExtrasPriceMode.FixedTotal ? ExtrasTexts.PriceFixed : ExtrasTexts.PriceSurcharge);
+                        ((TextBlock)((StackPanel)priceField).Children[0]).Text = mode is ExtrasPriceMode.FixedTotal ? ExtrasTexts.PriceValueFixed : ExtrasTexts.PriceValueSurcharge;
+                        var (text, ok) = ExtrasPriceBreakdown(o.Price, mode, valueBox.Text);
+                        breakdown.Text = text;
+                        breakdown.SetResourceReference(TextBlock.ForegroundProperty, ok ? "AdminBodyTextBrush" : "AdminWarningBrush");
                     }
 
                     modeSelect.SelectionChanged += (_, _) => ApplyPriceMode();

@@ -19,11 +19,6 @@ namespace Alvefen.Overlay;
 
 public partial class AdminPanelWindow : Window
 {
-    private sealed partial class en
-    {
-        internal Task<ApiResult<IngameAdminManualListDto>> AddManualAsync() => dtj.dtf._api.AddIngameAdminManualAsync(id, label, dtj.dtf._closed.Token);
-    }
-
     private sealed class KeySelectScope
     {
         public Action<string> select;

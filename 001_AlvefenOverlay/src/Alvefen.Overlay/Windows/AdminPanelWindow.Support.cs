@@ -83,7 +83,7 @@ public partial class AdminPanelWindow
     private void OpenTeamConversationInTickets(Guid id)
     {
         _ticketOrigin = AdminTicketOrigin.All;
-        _ticketQuery = new TicketQueueQuery(null, false);
+        _ticketQuery = new TicketQueueQuery(null, false, null);
         SelectTab("Support");
         SelectTeamConversation(id);
     }

@@ -123,7 +123,7 @@ namespace Alvefen.Overlay
             var teamLinked = CanUseTeamTickets();
             if (teamLinked)
             {
-                if (_ownerMode && _ticketOrigin == AdminTicketOrigin.Player)
+                if (_ownerMode && _ticketOrigin == AdminTicketOrigin.AldaDex)
                 {
                     _ticketOrigin = AdminTicketOrigin.All;
                 }
@@ -136,7 +136,7 @@ namespace Alvefen.Overlay
                 {
                     originKey = _ticketOrigin switch
                     {
-                        AdminTicketOrigin.Player => "player",
+                        AdminTicketOrigin.AldaDex => "player",
                         AdminTicketOrigin.Team => "team",
                         AdminTicketOrigin.Discord => "discord",
                         _ => "all",
@@ -160,7 +160,7 @@ namespace Alvefen.Overlay
                     {
                         _ticketOrigin = key switch
                         {
-                            "player" => AdminTicketOrigin.Player,
+                            "player" => AdminTicketOrigin.AldaDex,
                             "team" => AdminTicketOrigin.Team,
                             "discord" => AdminTicketOrigin.Discord,
                             _ => AdminTicketOrigin.All,
@@ -179,7 +179,7 @@ namespace Alvefen.Overlay
             }
             var status = _ticketQuery.Status ?? "all";
             var segmented = Segments(AdminText.TicketQueueFilters.Select(
-                f => (f.Key ?? "all", f.Label)), status, key => ApplyQueueQuery(
+                f => (f.Value ?? "all", f.Label)), status, key => ApplyQueueQuery(
                     _ticketQuery with { Status = key == "all" ? null : key }));
             segmented.Margin = new Thickness(0, 0, 0, 12);
             filterStack.Children.Add(segmented);
@@ -196,7 +196,7 @@ namespace Alvefen.Overlay
             var loading = _ticketQueueLoadingFor != null || _teamInboxLoading || _discordInboxLoading;
             bool showPlayer, showTeam, showDiscord;
             string countText;
-            var playerOrigin = _ticketOrigin is AdminTicketOrigin.All or AdminTicketOrigin.Player;
+            var playerOrigin = _ticketOrigin is AdminTicketOrigin.All or AdminTicketOrigin.AldaDex;
             showPlayer = playerOrigin && queueRows != null;
             showTeam = _ticketOrigin is AdminTicketOrigin.All or AdminTicketOrigin.Team;
             showTeam = showTeam && teamRows != null;

@@ -99,11 +99,11 @@ public partial class AdminPanelWindow
         MetricRow(
             AdminText.PrimeEligible,
             prime.Eligible ? AdminText.Yes : AdminText.No,
-            prime.Eligible ? BadgeKind.Active : BadgeKind.Muted);
+            prime.Eligible ? BadgeKind.Enabled : BadgeKind.Neutral);
         MetricRow(
             AdminText.PrimeElder,
             prime.IsElder ? AdminText.Yes : AdminText.No,
-            prime.IsElder ? BadgeKind.Info : BadgeKind.Muted);
+            prime.IsElder ? BadgeKind.Accent : BadgeKind.Neutral);
         MetricRow(
             AdminText.PrimeProgress,
             $"{prime.Completed} / {prime.Required}");
@@ -232,7 +232,7 @@ public partial class AdminPanelWindow
             else
             {
                 Help(AdminText.MutationsLoading);
-                LoadingRows();
+                LoadingRows(2);
             }
             EndCard();
             return;
@@ -304,7 +304,8 @@ public partial class AdminPanelWindow
                 groups.Parent,
                 groups.ElderA,
                 groups.ElderB,
-                cancellationToken: _closed.Token);
+                "",
+                _closed.Token);
             await ReportWriteResultAsync(
                 result,
                 steamId,
@@ -605,49 +606,13 @@ public partial class AdminPanelWindow
             Style = Res("AdminWarningButtonStyle")
         };
 
-        bool pending = false;
-        amountBox.TextChanged += (_, _) => ApplyWalletGate();
-        giveBtn.Click += async (_, _) => await SubmitAsync(false);
-        takeBtn.Click += async (_, _) => await SubmitAsync(true);
         buttons.Children.Add(giveBtn);
         buttons.Children.Add(takeBtn);
         CurrentTarget.Children.Add(buttons);
-
-        async Task SubmitAsync(bool isDebit)
-        {
-            if (!AldaDexWallet.IsValidAmountText(amountBox.Text))
-            {
-                AdminFieldError.Show(amountBox, AdminText.InvalidWalletAmount);
-                return;
-            }
-            if (!Guard(AdminCapability.AdjustBalance))
-            {
-                return;
-            }
-            var result = await AdminSessionHost!.AdjustBalanceAsync(
-                steamId,
-                amountBox.Text,
-                isDebit,
-                reasonBox.Text,
-                _closed.Token);
-            await ReportWriteResultAsync(
-                result,
-                steamId,
-                AdminText.BalanceUpdated);
-        }
-
-        void ApplyWalletGate()
-        {
-            var allowed = WalletWriteAllowed(
-                steamId,
-                amountBox.Text,
-                pending);
-            giveBtn.IsEnabled = allowed;
-            takeBtn.IsEnabled = allowed;
-        }
+        WireBalanceActions(steamId, amountBox, giveBtn, takeBtn, reasonBox);
 
         // No usable balance means both write actions wait.
-        ApplyWalletGate();
+        giveBtn.IsEnabled = takeBtn.IsEnabled = WalletWriteAllowed(steamId, amountBox.Text, false);
         EndCard();
     }
 
@@ -709,12 +674,12 @@ public partial class AdminPanelWindow
             {
                 InlineError(
                     AdminText.SpeciesCatalogUnavailable,
-                    (AdminText.Retry, () => RetryCatalogs(steamId)));
+                    (AdminText.Retry, () => RetryCatalogs(steamId, false)));
             }
             else
             {
                 Help(AdminText.SpeciesLoading);
-                LoadingRows();
+                LoadingRows(2);
             }
             EndCard();
             return;
@@ -727,71 +692,20 @@ public partial class AdminPanelWindow
             catalogs.Species[0],
             240);
         var growthBox = AdminNumber.Numeric(InputBox("100", 96));
-        var gender = "Male";
-        var elderType = "none";
+        var gender = AdminText.Genders[0].Value;
+        var elderType = AdminText.ElderTypes[0].Value;
         var genderHost = new ContentControl();
         var elderHost = new ContentControl();
         Render();
 
         void Render()
         {
-            static AdminOption[] GenderOptions(bool micro) =>
-            [
-                new(string.Empty, AdminText.GeneratedGender)
-                {
-                    Description = AdminText.Placeholder
-                },
-                new(
-                    micro ? "Microraptor_Male" : "Male",
-                    AdminText.GenderMale),
-                new(
-                    micro ? "Microraptor_Female" : "Female",
-                    AdminText.GenderFemale)
-            ];
-
-            static void RestyleRadios(Panel group)
-            {
-                foreach (var child in group.Children)
-                {
-                    if (child is RadioButton radio)
-                    {
-                        radio.Style = radio.IsChecked == true
-                            ? RadioChipChosenStyle!
-                            : RadioChipStyle!;
-                    }
-                }
-            }
-
-            var genders = GenderOptions(
-                AldaDexSpecies.UsesMicroraptorNames(
-                    speciesBox.SelectedValue));
-            if (!string.IsNullOrEmpty(gender) &&
-                genders.All(o => o.Value != gender))
-            {
-                gender = genders[1].Value;
-            }
-            genderHost.Content = RadioGroup(
-                genders,
-                gender,
-                v =>
-                {
-                    gender = v;
-                    if (genderHost.Content is Panel genderGroup)
-                    {
-                        RestyleRadios(genderGroup);
-                    }
-                });
-            elderHost.Content = RadioGroup(
-                ElderTypes,
-                elderType,
-                v =>
-                {
-                    elderType = v;
-                    if (elderHost.Content is Panel elderGroup)
-                    {
-                        RestyleRadios(elderGroup);
-                    }
-                });
+            genderHost.Content = Segments(AdminText.Genders.Select(g => (g.Value, g.Label)), gender,
+                v => { gender = v; Render(); }, false);
+            elderHost.Content = Segments(AdminText.ElderTypes.Select(e => (e.Value, e.Label)), elderType,
+                v => { elderType = v; Render(); }, false);
+            ((FrameworkElement)genderHost.Content).Margin = new Thickness(0);
+            ((FrameworkElement)elderHost.Content).Margin = new Thickness(0);
         }
 
         FieldRow(
@@ -808,19 +722,13 @@ public partial class AdminPanelWindow
         Hint(AdminText.MutationsStageHint);
         var addBtn = ApplyButton(AdminText.GarageAddButton, async () =>
         {
-            if (speciesBox.SelectedValue is not { } species)
+            if (speciesBox.SelectedValueKey is not { } species)
             {
                 return;
             }
 
             if (!AdminNumber.TryRead(growthBox, 1, 100, false, out var growth))
             {
-                return;
-            }
-
-            if (gender.Length == 0)
-            {
-                AdminFieldError.Show(genderHost, AdminText.GenderRequired);
                 return;
             }
 
@@ -843,14 +751,14 @@ public partial class AdminPanelWindow
             var result = await AdminSessionHost!.AddPlayerGarageDinoAsync(
                 steamId,
                 species,
-                (int)growth!.Value,
-                gender.Length == 0 ? null : gender,
-                elderType == "none" ? null : elderType,
-                null,
+                growth,
+                gender,
                 groups.Active,
+                groups.Parent,
                 groups.ElderA,
                 groups.ElderB,
-                groups.Parent,
+                elderType,
+                "",
                 _closed.Token);
             await ReportWriteResultAsync(
                 result,
@@ -932,6 +840,6 @@ public partial class AdminPanelWindow
             return;
         }
 
-        ShowServerSection(bypassStateGuard: false);
+        ShowServerSection(forceRefresh: false);
     }
 }

@@ -14,13 +14,13 @@ public partial class MainWindow : Window
 
     private sealed partial class DelegateModule : IOverlayFeatureModule
     {
-        public string Name => this.fio;
+        public string Name => this._name;
 
-        public IReadOnlyList<string> FeatureKeys => this.fip;
+        public IReadOnlyList<string> FeatureKeys => this._keys;
 
-        public void Activate() => this.fiq();
+        public void Activate() => this._activate();
 
-        public void Deactivate() => this.fir();
+        public void Deactivate() => this._deactivate();
     }
 
     private sealed class SkinRegionSlot

@@ -17,11 +17,17 @@ public partial class AdminPanelWindow
     {
     }
 
+    /// <summary>Platform owner mode: no AldaDex session, an empty access set, only the owner's areas.</summary>
+    public AdminPanelWindow(AlvefenApiClient api, OverlayAdminAccessDto context, bool ownerMode, AdminWindowPlacement? placement = null)
+        : this(api, context, AdminOwnerMode.EmptyAccess(context.AldaDexServerId), ownerMode, placement)
+    {
+    }
+
     /// <summary>Builds the palette's read-only view of the panel: permitted tabs, server pages, the selected player and the roster.</summary>
     internal AdminPaletteSnapshot PaletteSnapshot()
     {
         if (!CanUsePalette) return AdminPaletteSnapshot.Empty;
-        var tabs = NavTabs.Where(b => IsTabAllowed((string)b.Tag!)).Select(b => new AdminPaletteTab((string)b.Tag!, AdminCommandPalette.Plain(b.Content))).ToList();
+        var tabs = NavTabs.Where(b => IsTabAllowed((string)b.Tag!)).Select(b => new AdminPaletteTab((string)b.Tag!, RailLabel(b), RailGlyph(b))).ToList();
 
         var pages = new List<AdminPaletteServerPage>();
         if (IsTabAllowed("Server"))
@@ -29,12 +35,12 @@ public partial class AdminPanelWindow
             foreach (var key in VisibleServerGroupKeys(true))
             {
                 var g = ServerGroups.FirstOrDefault(g => g.Key == key);
-                var groupName = key == "Diagnostics" ? AdminText.ServerDiagnostics : g.GroupTitle;
-                var theme = GroupMeta.TryGetValue(key, out var m) ? m.Theme : "";
-                var subs = (g.Subs ?? []).Where(sb => GroupVisible(key, sb.Tag)).ToList();
+                var groupName = key == "Diagnostics" ? AdminText.ServerDiagnostics : g.Title;
+                var theme = GroupMeta.TryGetValue(key, out var m) ? m.Icon : "";
+                var subs = (g.Sections ?? []).Where(sb => GroupVisible(key, sb.Key)).ToList();
                 if (subs.Count > 1)
                     foreach (var sb in subs)
-                        pages.Add(new AdminPaletteServerPage(key, sb.Tag, $"{AdminText.NavServer} › {groupName} › {sb.Name}", theme));
+                        pages.Add(new AdminPaletteServerPage(key, sb.Key, $"{AdminText.NavServer} › {groupName} › {sb.Title}", theme));
                 else
                     pages.Add(new AdminPaletteServerPage(key, null, AdminText.NavServer + " › " + groupName, theme));
             }

@@ -78,14 +78,14 @@ namespace Alvefen.Overlay
                 // Re-gate the re-render too, so a card that was superseded meanwhile
                 // cannot repaint itself from a stale ticket.
                 if (ticket.IsCurrent) RenderVoiceGroupsCard(slot, ticket);
-            }, primary: true));
+            }));
             EndCard();
         }
 
         private async Task JumpToWeatherAsync(Alvefen.Overlay.Services.AldaDexAdmin.WeatherPageState state, AdminSelect preset, TextBox transitionBox)
         {
             if (preset.SelectedValueKey is not { } key || !state.Presets.Contains(key)) { AdminFieldError.Show(preset, AdminText.ChooseOption); return; }
-            if (!AdminNumber.TryRead(transitionBox, 0, 3600, positiveOnly: true, out var transition)) return;
+            if (!AdminNumber.TryRead(transitionBox, 0, 3600, integer: true, out var transition)) return;
             if (!ConfirmDialogWindow.Ask(this, WeatherTexts.NowConfirmTitle, string.Format(WeatherTexts.NowConfirmText, AdminText.WeatherPresetLabel(key), (int)transition), WeatherTexts.NowButton, AdminText.Cancel)) return;
             if (!Guard(AdminCapability.JumpToWeather)) return;
             var result = await AdminSessionHost.JumpToWeatherAsync(key, (int)transition, _closed.Token);
@@ -103,7 +103,7 @@ namespace Alvefen.Overlay
         {
             bool fixedMode = fixedSwitch.IsChecked == true;
             double value = state.NightBrightnessValue;
-            if (fixedMode && !AdminNumber.TryRead(valueBox, 0, 5, positiveOnly: false, out value)) return;
+            if (fixedMode && !AdminNumber.TryRead(valueBox, 0, 5, integer: false, out value)) return;
             if (!AdminEditRules.IsValidNightBrightness(value)) { AdminFieldError.Show(valueBox, AdminText.InvalidValue); return; }
             if (!Guard(AdminCapability.SetNightBrightness)) return;
             var result = await AdminSessionHost.SetNightBrightnessAsync(fixedMode, value, _closed.Token);
@@ -111,7 +111,7 @@ namespace Alvefen.Overlay
             var (readback, error) = await AdminSessionHost.ReadWeatherPageStateAsync(_closed.Token);
             bool confirmed = readback != null && readback.NightBrightnessEnabled == fixedMode && (!fixedMode || Math.Abs(readback.NightBrightnessValue - value) < 0.001);
             ToastWindow.ShowMessage(this, confirmed ? WeatherTexts.BrightnessSaved : WeatherTexts.NotApplied, error: !confirmed);
-            if (_tab == "Server") ShowServerSection(force: false);
+            if (_tab == "Server") ShowServerSection(forceRefresh: false);
         }
         private bool? _liveLoop;
 

@@ -77,7 +77,7 @@ public partial class AdminPanelWindow
             }
             var result = await AdminSessionHost.SetKillfeedConfigAsync(state, updated, _closed.Token);
             await ReportServerWriteResultAsync(result, AdminText.Saved);
-        }, border: true));
+        }));
         EndCard();
     }
 
@@ -93,7 +93,7 @@ public partial class AdminPanelWindow
         }
 
         MetricRow(AdminText.TicketStatus, state.Enabled ? AdminText.On : AdminText.Off,
-            state.Enabled ? BadgeKind.Success : BadgeKind.Muted);
+            state.Enabled ? BadgeKind.Enabled : BadgeKind.Disabled);
         if (!Verified(AdminCapability.SetLiveFeedEnabled))
         {
             NotVerifiedHint(AdminCapability.SetLiveFeedEnabled);
@@ -112,8 +112,7 @@ public partial class AdminPanelWindow
                 }
                 var result = await AdminSessionHost.SetLiveFeedEnabledAsync(!state.Enabled, _closed.Token);
                 await ReportServerWriteResultAsync(result, AdminText.Saved);
-            },
-            border: true));
+            }));
         EndCard();
     }
 
@@ -188,7 +187,7 @@ public partial class AdminPanelWindow
         var loaded = false;
         void Render()
         {
-            RenderServerControlOverviewCard(status, error, loaded);
+            Fill(slot, () => RenderServerControlOverviewCard(status, error, loaded));
         }
         Render();
         LoadAlvefenServerCardAsync(ticket, (result, loadError) =>
@@ -198,16 +197,6 @@ public partial class AdminPanelWindow
             loaded = true;
             Render();
         });
-        if (!Allowed(AdminArea.ServerControl))
-        {
-            return;
-        }
-
-        if (AdminSessionHost is { } host)
-        {
-            host.RestartProgress += HandleRestartProgress;
-            slot.Unloaded += (_, _) => host.RestartProgress -= HandleRestartProgress;
-        }
     }
 
     private void RenderServerControlOverviewCard(Contracts.OverlayAdminServerDto? status, ApiError? error, bool loaded)
@@ -241,7 +230,7 @@ public partial class AdminPanelWindow
             else if (status is null)
             {
                 var message = MainWindow.DescribeAdminAccessError(error);
-                InlineError(message, (AdminText.Retry, () => _ = OpenServerAreaAsync(AdminArea.ServerControl)));
+                InlineError(message, (AdminText.Retry, () => ShowServerMaintenance()));
             }
             else
             {
@@ -380,7 +369,7 @@ public partial class AdminPanelWindow
             }
             if (GroupVisible("Maintenance", null))
             {
-                var edit = LinkButton(Loc.T("AdminUi_ServerOverview_Edit"), () => _ = OpenServerAreaAsync(AdminArea.Maintenance));
+                var edit = LinkButton(Loc.T("AdminUi_ServerOverview_Edit"), () => ShowServerMaintenance());
                 AutomationProperties.SetAutomationId(edit, "AdminServerRestartsEdit");
                 Grid.SetColumn(edit, 2);
                 head.Children.Add(edit);

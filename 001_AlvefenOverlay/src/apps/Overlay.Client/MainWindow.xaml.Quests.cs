@@ -92,7 +92,7 @@ public partial class MainWindow
                 IsEnabled = !_questsFetching,
             };
             AutomationProperties.SetAutomationId(refresh, "QuestsRefresh");
-            refresh.Click += async (_, _) => await RestoreMyQuestsAsync(true, false);
+            refresh.Click += async (_, _) => await RefreshQuestsNowAsync();
             Grid.SetColumn(refresh, 1);
             grid.Children.Add(refresh);
         }
@@ -161,7 +161,7 @@ public partial class MainWindow
                 Margin = new Thickness(0, 12, 0, 0),
             };
             AutomationProperties.SetAutomationId(retry, "QuestsRetry");
-            retry.Click += async (_, _) => await RestoreMyQuestsAsync(true, false);
+            retry.Click += async (_, _) => await RefreshQuestsNowAsync();
             panel.Children.Add(retry);
         }
 

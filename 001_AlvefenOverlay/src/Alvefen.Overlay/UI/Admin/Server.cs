@@ -186,7 +186,7 @@ public partial class AdminPanelWindow
             }
             case "Diagnostics":
                 var slot = NewSlot();
-                _ = FillAsync(slot, ticket, () => ShowDiagnostics(AdminSessionHost));
+                _ = FillAsync(slot, ticket, new ServerPageScope { window = this, host = AdminSessionHost }.RenderDiagnosticsAsync);
                 break;
         }
     }
@@ -291,8 +291,11 @@ public partial class AdminPanelWindow
             Fill(slot, () => render(cached, null!));
         else
             LoadingCard(slot, title);
-        _ = Repaint(slot, ticket, title, capabilityPages, read, render, host, cached,
-                    forceRefresh, stale);
+        _ = new CachedCardLoader<T>
+        {
+            window = this, slot = slot, ticket = ticket, title = title, capabilityPages = capabilityPages,
+            read = read, render = render, host = host, cached = cached, at = at, stale = stale,
+        }.RefreshAsync();
     }
 
     /// <summary>
@@ -303,7 +306,8 @@ public partial class AdminPanelWindow
         LatestRequestGate.RequestTicket ticket, params string[] capabilityPages)
     {
         Fill(slot, render);
-        _ = ValidateCapabilityCardAsync(slot, capabilityPages, ticket, render);
+        _ = new gj { window = this, slot = slot, capabilityPages = capabilityPages, ticket = ticket, render = render }
+            .SweepCapabilitiesAsync();
     }
 
     /// <summary>
@@ -353,13 +357,18 @@ public partial class AdminPanelWindow
         var maintenanceSlot = NewSlot();
         EndCardRow();
 
-        RefreshOverviewCards();
+        var overview = new OverviewRefresh
+        {
+            owner = this, ticket = ticket, restarts = restartSlot!, environmentSlot = environmentSlot,
+            rulesSlot = rulesSlot, communicationSlot = communicationSlot, maintenanceSlot = maintenanceSlot,
+        };
+        overview.RenderSummaries();
 
         // No cached server summary ⇒ the cards show "Loading…" stubs — but
         // the snapshot lands quietly, no panel-wide spinner.
-        PrefetchServerSummaryAsync(RefreshOverviewCards, forceRefresh);
+        PrefetchServerSummaryAsync(overview.RenderIfCurrent, forceRefresh);
         if (restartSlot is not null)
-            StartRestartTicker(RenderRestartOverview, ticket);
+            RenderSessionTimerOverview(ticket, overview.RenderRestarts);
     }
 
     /// <summary>A live-state summary card: small caps title, one line, tap opens.</summary>

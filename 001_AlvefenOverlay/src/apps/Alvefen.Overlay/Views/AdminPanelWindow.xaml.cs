@@ -471,39 +471,40 @@ namespace Alvefen.Overlay
         private (bool Visible, bool Enabled, string? Hint) AdminWheelAvailability(string id, string? steamId)
         {
             if (!CanUseWheel) return (false, false, null);
+            var scope = new WheelPlanScope { steamId = steamId };
             switch (id)
             {
-                case "admin.players": return Tab("Players");
-                case "admin.map": return Tab("Map");
-                case "admin.server": return Tab("Server");
-                case "admin.announcements": return ServerGroupTab("Communication");
-                case "admin.activity": return ServerGroupTab("Activity");
-                case "admin.tickets": return Tab("Support");
-                case "admin.team": return Tab("Team");
-                case "admin.webadmin": return Tab("WebAdmin");
+                case "admin.players": return PlanForTab("Players", ref scope);
+                case "admin.map": return PlanForTab("Map", ref scope);
+                case "admin.server": return PlanForTab("Server", ref scope);
+                case "admin.announcements": return PlanForGroup("Communication", ref scope);
+                case "admin.activity": return PlanForGroup("Activity", ref scope);
+                case "admin.tickets": return PlanForTab("Support", ref scope);
+                case "admin.team": return PlanForTab("Team", ref scope);
+                case "admin.webadmin": return PlanForTab("WebAdmin", ref scope);
             }
             if (steamId is null) return (false, false, null);
             switch (id)
             {
-                case "admin.player.details": return Tab("Players");
-                case "admin.player.garage": return Tab("Garage");
-                case "admin.player.wallet": return Tab("Wallet");
-                case "admin.player.map": return Tab("Map");
+                case "admin.player.details": return PlanForTab("Players", ref scope);
+                case "admin.player.garage": return PlanForTab("Garage", ref scope);
+                case "admin.player.wallet": return PlanForTab("Wallet", ref scope);
+                case "admin.player.map": return PlanForTab("Map", ref scope);
                 // Whole-section actions additionally need the real section on the player page.
-                case "admin.player.character": return SectionAction(AdminCapability.SetCharacter);
-                case "admin.player.supply": return SectionAction(AdminCapability.SetStamina, AdminCapability.SetNutrition);
-                case "admin.player.messages": return SectionAction(AdminCapability.SendDirectMessage, AdminCapability.WarnPlayer, AdminCapability.RevokeWarning);
-                case "admin.player.moderation": return SectionAction(AdminCapability.KickPlayer, AdminCapability.SlayPlayer, AdminCapability.BanPlayer);
+                case "admin.player.character": return PlanForAnyOf(new[] { AdminCapability.SetCharacter }, ref scope);
+                case "admin.player.supply": return PlanForAnyOf(new[] { AdminCapability.SetStamina, AdminCapability.SetNutrition }, ref scope);
+                case "admin.player.messages": return PlanForAnyOf(new[] { AdminCapability.SendDirectMessage, AdminCapability.WarnPlayer, AdminCapability.RevokeWarning }, ref scope);
+                case "admin.player.moderation": return PlanForAnyOf(new[] { AdminCapability.KickPlayer, AdminCapability.SlayPlayer, AdminCapability.BanPlayer }, ref scope);
                 case "admin.player.kick":
                     {
-                        var kick = VerbAction(AdminCapability.KickPlayer);
+                        (bool Visible, bool Enabled, string? Hint) kick = PlanForCapability(AdminCapability.KickPlayer, ref scope);
                         // An enabled kick is held back while the online state is still unknown and disabled when the
                         // player is known to be offline.
                         if (kick.Enabled && PlayerOnline(steamId) is null) return (true, false, Loc.T("Wheel_Hint_Checking"));
                         if (kick.Enabled && PlayerOnline(steamId) == false) return (true, false, AdminText.PlayerOffline);
                         return kick;
                     }
-                case "admin.player.slay": return VerbAction(AdminCapability.SlayPlayer);
+                case "admin.player.slay": return PlanForCapability(AdminCapability.SlayPlayer, ref scope);
                 default: return (false, false, null);
             }
         }

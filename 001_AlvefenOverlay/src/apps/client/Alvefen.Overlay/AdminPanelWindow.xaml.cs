@@ -80,7 +80,7 @@ public partial class AdminPanelWindow : Window
         reply.MaxWidth = double.PositiveInfinity;
         reply.HorizontalAlignment = HorizontalAlignment.Stretch;
         reply.MaxLength = 2000;
-        reply.TextChanged += (_, _) => _discordReplyDraft = reply.Text;
+        reply.TextChanged += (_, _) => { _discordReplyDraft = reply.Text; _discordReplyRequestId = ""; };
         panel.Children.Add(reply);
         var ticketId = ticket.Id;
         var send = ApplyButton(Loc.T("AdminTeam_Send"), async () =>
@@ -91,19 +91,14 @@ public partial class AdminPanelWindow : Window
                 ToastWindow.ShowMessage(this, Loc.T("AdminTicket_EmptyComment"));
                 return;
             }
-            var r = await _api.AddAdminDiscordCommentAsync(ticketId,
-                new AdminDiscordCommentCreateDto(text), _closed.Token);
-            if (r.Ok && _tab == AdminText.TicketDetails)
+            // A resend of the same draft keeps its request id, so the reply is never posted twice.
+            if (string.IsNullOrEmpty(_discordReplyRequestId)) _discordReplyRequestId = Guid.NewGuid().ToString("N");
+            var r = await _api.ReplyAdminDiscordTicketAsync(ticketId, text, _discordReplyRequestId, _closed.Token);
+            if (r.Ok && r.Value is { } updated)
             {
                 _discordReplyDraft = "";
-                _context.SelectedDiscordTicket ??= new OverlayAdminDiscordTicketDto { Id = ticketId };
-                _context.SelectedDiscordTicket.Comments ??= [];
-                foreach (var c in r.Value ?? [])
-                {
-                    if (_context.SelectedDiscordTicket.Comments.All(item => item.Id != c.Id))
-                        _context.SelectedDiscordTicket.Comments.Add(c);
-                }
-                ApplyDiscordDetail(_context.SelectedDiscordTicket, true);
+                _discordReplyRequestId = "";
+                if (_selectedDiscordTicket == ticketId) ApplyDiscordDetail(updated, true);
             }
             else if (!r.Ok) ToastWindow.ShowMessage(this, MainWindow.DescribeAdminAccessError(r.Error), true);
         }, "AdminPrimaryButtonStyle");
@@ -114,7 +109,7 @@ public partial class AdminPanelWindow : Window
         // The native TextBox swallows Enter, so Enter sends while Shift+Enter stays a newline.
         reply.PreviewKeyDown += (_, e) =>
         {
-            if (e.Key != Key.Enter || e.Handled || !DiscordSplitRules.ShouldSend(e.Key, Keyboard.Modifiers)) return;
+            if (e.Key != Key.Enter || e.Handled || (Keyboard.Modifiers & ModifierKeys.Shift) != 0) return;
             e.Handled = true;
             send.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         };
@@ -160,7 +155,7 @@ public partial class AdminPanelWindow : Window
                 Style = Res("AdminSecondaryButtonStyle"), Height = 30,
                 HorizontalAlignment = HorizontalAlignment.Left,
             };
-            openProfile.Click += (_, _) => _ = OpenPlayerProfileAsync(steam);
+            openProfile.Click += (_, _) => OpenPlayerProfile(steam);
             CurrentTarget.Children.Add(openProfile);
         }
         else
@@ -211,8 +206,8 @@ public partial class AdminPanelWindow : Window
             CurrentTarget.Children.Add(claim);
             var closeDone = ApplyButton(Loc.T("AdminTicket_CloseConversation"), new Func<Task>(async () =>
             {
-                var r = await _api.CloseAdminDiscordTicketAsync(ticketId, new AdminDiscordTicketActionRequest(), _closed.Token);
-                if (r.Ok) ToastWindow.ShowMessage(this, Loc.T("AdminTicket_ConversationClosed"));
+                var r = await _api.CloseAdminDiscordTicketAsync(ticketId, null, _closed.Token);
+                if (r.Ok && r.Value != null) { ToastWindow.ShowMessage(this, Loc.T("AdminTicket_ConversationClosed")); ApplyDiscordDetail(r.Value, true); }
                 else ToastWindow.ShowMessage(this, MainWindow.DescribeAdminAccessError(r.Error), true);
             }), "AdminSecondaryButtonStyle");
             closeDone.Margin = new Thickness(0, 8, 0, 0);
@@ -230,8 +225,8 @@ public partial class AdminPanelWindow : Window
             {
                 var reopen = ApplyButton(Loc.T("AdminTicket_Reopen"), new Func<Task>(async () =>
                 {
-                    var r = await _api.ReopenAdminDiscordTicketAsync(ticketId, new AdminDiscordTicketActionRequest(), _closed.Token);
-                    if (r.Ok) ToastWindow.ShowMessage(this, Loc.T("AdminTicket_ConversationReopened"));
+                    var r = await _api.ReopenAdminDiscordTicketAsync(ticketId, _closed.Token);
+                    if (r.Ok && r.Value != null) { ToastWindow.ShowMessage(this, Loc.T("AdminTicket_ConversationReopened")); ApplyDiscordDetail(r.Value, true); }
                     else ToastWindow.ShowMessage(this, MainWindow.DescribeAdminAccessError(r.Error), true);
                 }), "AdminSecondaryButtonStyle");
                 reopen.Margin = new Thickness(0, 12, 0, 0);
@@ -258,12 +253,22 @@ public partial class AdminPanelWindow : Window
                     return;
                 }
                 delete.IsEnabled = false;
-                await RunActionAsync(async () =>
+                var r = await _api.DeleteAdminDiscordTicketAsync(ticketId, _closed.Token);
+                if (!r.Ok)
                 {
-                    var r = await _api.DeleteAdminDiscordTicketAsync(ticketId, _closed.Token);
-                    if (r.Ok) return "deleted";
-                    return await TeamAuthorityRecovery(r.Error, () => true, RenderDiscordTicketActions);
-                }, Loc.T("AdminTicket_Deleted"));
+                    delete.IsEnabled = true;
+                    ToastWindow.ShowMessage(this, MainWindow.DescribeAdminAccessError(r.Error), true);
+                    return;
+                }
+                _discordInbox = _discordInbox?.Where(t => t.Id != ticketId).ToList();
+                _selectedDiscordTicket = null;
+                _discordDetail = null;
+                _replyComposerFor = null;
+                ToastWindow.ShowMessage(this, Loc.T("AdminTicket_Deleted"), false);
+                RenderQueuePane();
+                RenderThreadPane();
+                RenderManagementPane();
+                LoadDiscordInbox(true);
             };
             CurrentTarget.Children.Add(delete);
         }
@@ -333,7 +338,7 @@ public partial class AdminPanelWindow : Window
         ClearRoot();
         if (_extrasEditing is { } editing)
         {
-            var offer = data.Offers.FirstOrDefault(o => o.Kind == editing.Kind && o.OfferId == editing.OfferId);
+            var offer = data.Offers.FirstOrDefault(o => o.Kind == editing.Kind && o.OfferId == editing.Id);
             if (offer is not null)
             {
                 var tierState = _extrasTiers;
@@ -374,7 +379,7 @@ public partial class AdminPanelWindow : Window
             EmptyState(Loc.T("AdminUi_Extras_NoOffersTitle"), Loc.T("AdminUi_Extras_NoOffersText"));
             return;
         }
-        BeginCardRow(cardWidth: 260);
+        BeginCardRow(minColumnWidth: 260);
         foreach (var o in offers) ExtrasOfferCard(o, ActiveTiersOf(data, o));
         EndCardRow();
     }

@@ -95,7 +95,7 @@ public partial class AdminPanelWindow : Window
         if (conv is null)
         {
             Caption(AdminText.TicketManagement);
-            LoadingRows(4, rowHeight: 38);
+            LoadingRows(4, 38);
             return;
         }
 
@@ -123,7 +123,7 @@ public partial class AdminPanelWindow : Window
             Height = 30,
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        profileBtn.Click += (_, _) => { _ = ShowTeamPlayerProfileAsync(steamId); };
+        profileBtn.Click += OpenConversationPlayerHandler(steamId);
         CurrentTarget.Children.Add(profileBtn);
 
         Divider(S4, S4);
@@ -141,7 +141,7 @@ public partial class AdminPanelWindow : Window
         if (conv.Status != "closed")
         {
             var id = conv.Id;
-            var close = ApplyButton(Loc.T("AdminTicket_CloseConversation"), () => TeamCloseAsync(id),
+            var close = ApplyButton(Loc.T("AdminTicket_CloseConversation"), CloseConversationAction(id),
                 "AdminSecondaryButtonStyle");
             close.Margin = new Thickness(0, 12, 0, 0);
             CurrentTarget.Children.Add(close);
@@ -158,7 +158,7 @@ public partial class AdminPanelWindow : Window
             if (CanManageTeamTickets())
             {
                 var reopenId = conv.Id;
-                var reopen = ApplyButton(Loc.T("AdminTicket_Reopen"), () => TeamReopenAsync(reopenId),
+                var reopen = ApplyButton(Loc.T("AdminTicket_Reopen"), ReopenConversationAction(reopenId),
                     "AdminSecondaryButtonStyle");
                 reopen.Margin = new Thickness(0, 12, 0, 0);
                 CurrentTarget.Children.Add(reopen);
@@ -177,14 +177,13 @@ public partial class AdminPanelWindow : Window
                 Margin = new Thickness(0, 8, 0, 0),
             };
             AutomationProperties.SetAutomationId(delete, "AdminTeamTicketDelete");
-            delete.Click += (_, _) => TeamDeleteConfirmOpen(deleteId);
+            delete.Click += DeleteConversationHandler(delete, deleteId);
             CurrentTarget.Children.Add(delete);
         }
 
         Divider(S4, S4);
         var others = (_teamInbox ?? Array.Empty<OverlayAdminConversationDto>())
-            .Where(c => string.Equals(c.PlayerSteamId, conv.PlayerSteamId, StringComparison.OrdinalIgnoreCase)
-                        && !string.Equals(c.Id, conv.Id, StringComparison.OrdinalIgnoreCase))
+            .Where(OtherConversationsOfPlayer(conv))
             .ToList();
         Caption(string.Format(Loc.T("AdminTicket_PreviousTickets"), others.Count));
         if (others.Count == 0)
@@ -202,7 +201,7 @@ public partial class AdminPanelWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Height = 28,
             };
-            row.Click += (_, _) => _ = TeamOpenTicketAsync(otherId);
+            row.Click += SelectOtherConversationHandler(otherId);
             CurrentTarget.Children.Add(row);
         }
     }
@@ -210,106 +209,13 @@ public partial class AdminPanelWindow : Window
     private void RenderVoiceSettingsCard(StackPanel slot, LatestRequestGate.RequestTicket ticket)
     {
         LoadingCard(slot, Loc.T("AdminUi_Voice_Title"));
-        _ = LoadAsync();
-
-        async Task LoadAsync()
-        {
-            var voice = await AdminDataSource.TryReadVoiceSettingsAsync(ticket, _closed.Token);
-            if (!AdminDataSource.IsCurrent(ticket, _closed.Token) || voice is null)
-            {
-                slot.Children.Remove(slot.Children.Count > 0 ? slot.Children[^1] : null!);
-                RenderInto(slot, () =>
-                {
-                    SectionHeader(Loc.T("AdminUi_Voice_Title"));
-                    NotVerifiedHint(AdminCapability.SetVoiceMaxRange);
-                });
-                return;
-            }
-            var r = String.Equals(voice.Mode, "3d", StringComparison.OrdinalIgnoreCase)
-                ? AdminVoiceContent.ThreeD(voice)
-                : AdminVoiceContent.Classic(voice);
-            var max = voice.Active ? voice.MaxActive : voice.MaxDefault;
-            Proposed(max, voice.MaxMax, $"{6}.{max}fach");
-
-            var inputs = r.Setting.Rows.OfType<SliderInput>().ToList();
-            var outlook = inputs.Count > 0
-                ? VoiceSyntheticOutlook.Build(r.Summary.Value, inputs.Select(i => ((double)i.Value, i.Max, i.Label))) : null;
-            foreach (var input in inputs) input.SyntheticOutlookText = null;
-            var panel = RenderChangeCard(activeGroups: Array.Empty<DiffGroup>(),
-                setting: r.Setting, preview: r.Preview, confirmLabel: AdminText.VoiceActive,
-                confirm: DisableOrFail,
-                onChange: () =>
-                {
-                    var v6 = inputs.SelectMany(i => new[] { (i.Slot, 6), (i.Slot, 3), (i.Slot, 0) }.Where(t => t.Item2 == i.Level))
-                        .ToDictionary(g => g.Slot, g => g.Item2, StringComparer.Ordinal);
-                    var v3 = inputs.SelectMany(i => new[] { (i.Slot, 6), (i.Slot, 3), (i.Slot, 0) }.Where(t => t.Item2 == i.Level))
-                        .ToDictionary(g => g.Slot, g => (int)Math.Round(g.Item2 * 3d / 6d), StringComparer.Ordinal);
-                    var nextMax = v3["effectiveMax"];
-                    if (outlook is not null)
-                    {
-                        for (var i = 0; i < inputs.Count; i++)
-                        {
-                            var pair = r.Summary.Outlook(nextMax, v6, v3)[i];
-                            inputs[i].SyntheticOutlookText = pair.CaptureState == SyntheticCaptureState.NotCaptured
-                                ? null : pair.Value;
-                        }
-                    }
-                    return r.Compose(nextMax, v6, v3);
-                });
-            if (outlook is not null)
-            {
-                for (var i = 0; i < inputs.Count; i++)
-                {
-                    var pair = outlook[i];
-                    inputs[i].SyntheticOutlookText = pair.CaptureState == SyntheticCaptureState.NotCaptured
-                        ? null : pair.Value;
-                }
-                var subline = CurrentTarget.Children.OfType<TextBlock>().FirstOrDefault(
-                    t => ReferenceEquals(t.Style, (Style)FindResource("AdminHelpStyle")));
-                if (subline is not null) subline.Text = r.Summary.Value.WithEffectiveMax(voice.Active ? voice.MaxActive : voice.MaxDefault).PlayerMax.ToString();
-            }
-            var stateNotice = CurrentTarget.Children.OfType<TextBlock>().FirstOrDefault(
-                t => string.Equals(t.Tag as string, "AdminActiveVoiceNeedsRange", StringComparison.Ordinal));
-            if (stateNotice is not null) stateNotice.Visibility = voice.Active && voice.MaxActive > voice.MaxDefault
-                ? Visibility.Visible : Visibility.Collapsed;
-            if (!voice.Active) { FailWith(panel, Notice(AdminCapability.SetVoiceMaxRange, WriteDisableDescription),
-                b => { FixButton(panel, b); if (panel.Footer?.Children.OfType<UIElement>().FirstOrDefault() is { } first) first.Visibility = Visibility.Collapsed; }); return; }
-            slot.Children.Remove(slot.Children.Count > 0 ? slot.Children[^1] : null!);
-            RenderInto(slot, () =>
-            {
-                SectionHeader(Loc.T("AdminUi_Voice_Title"),
-                    $"{Loc.T("AdminUi_Dashboard_VoiceParty")}: {voice.QuickLimitRequests} / {voice.QuickLimitActive} {Loc.T("AdminUi_Voice_ConnectionN")}");
-                panel.Setting.Margin = new Thickness(0, 12, 0, 0);
-                Card.Children.Add(panel.Setting);
-                Panel.SetZIndex(panel.Preview, 2);
-                Card.Children.Add(panel.Preview);
-            });
-
-            async Task<bool> DisableOrFail()
-            {
-                var result = await DisableVoiceLimitAsync(voice, ticket);
-                if (result.Success) return true;
-                ShowWriteFailure(result, panel);
-                return false;
-            }
-        }
+        _ = LoadVoiceSettingsCardAsync(slot, ticket);
     }
 
     private void RenderVoiceGroupsCard(StackPanel slot, LatestRequestGate.RequestTicket ticket)
     {
         LoadingCard(slot, Loc.T("AdminUi_VoiceGroups_Title"));
-        _ = LoadAsync();
-
-        async Task LoadAsync()
-        {
-            var page = await AdminDataSource.TryReadVoiceGroupsPageAsync(ticket, _closed.Token);
-            if (!AdminDataSource.IsCurrent(ticket, _closed.Token) || page is null)
-            {
-                RenderInto(slot, () => { SectionHeader(Loc.T("AdminUi_VoiceGroups_Title")); NotVerifiedHint(AdminCapability.ListVoiceGroups); });
-                return;
-            }
-            RenderInto(slot, () => RenderVoiceGroupsContent(page, refresh: () => { slot.Children.Clear(); _ = LoadAsync(); }));
-        }
+        _ = FillVoiceGroupsCardAsync(ticket, slot);
     }
 
     // 'weather' draft helpers. Dirty is a comparison of the draft against the
@@ -378,8 +284,7 @@ public partial class AdminPanelWindow : Window
             var jumpRow = new WrapPanel();
             jumpRow.Children.Add(Field(WeatherTexts.Preset, preset));
             jumpRow.Children.Add(Field(WeatherTexts.Transition, transitionBox));
-            var go = ApplyButton(WeatherTexts.NowButton, () =>
-                _ = PerformWeatherJumpAsync(preset.SelectedValue, ParseInt(transitionBox.Text)),
+            var go = ApplyButton(WeatherTexts.NowButton, () => JumpToWeatherAsync(state, preset, transitionBox),
                 "AdminPrimaryButtonStyle");
             go.Margin = new Thickness(0, 22, 8, 0);
             go.VerticalAlignment = VerticalAlignment.Top;
@@ -403,7 +308,7 @@ public partial class AdminPanelWindow : Window
                 InputBox(state.NightBrightnessValue.ToString("0.0#", CultureInfo.InvariantCulture), width: 96));
             var brightnessRow = new WrapPanel();
             brightnessRow.Children.Add(Field(WeatherTexts.BrightnessValue, valueBox));
-            var save = ApplyButton(WeatherTexts.Save, () => _ = PerformSetBrightnessAsync(null), "AdminPrimaryButtonStyle");
+            var save = ApplyButton(WeatherTexts.Save, () => SaveNightBrightnessAsync(state, fixedSwitch, valueBox), "AdminPrimaryButtonStyle");
             save.Margin = new Thickness(0, 22, 8, 0);
             save.VerticalAlignment = VerticalAlignment.Top;
             brightnessRow.Children.Add(save);
@@ -414,8 +319,7 @@ public partial class AdminPanelWindow : Window
                 (valueBox.Parent as UIElement)!.Visibility = Visibility.Visible;
                 valueBox.IsEnabled = fixedSwitch.IsChecked == true;
             }
-            fixedSwitch.Checked += (_, _) => { SyncBrightnessFields(); _ = PerformSetBrightnessAsync(true); };
-            fixedSwitch.Unchecked += (_, _) => { SyncBrightnessFields(); _ = PerformSetBrightnessAsync(false); };
+            BindNightBrightnessValueBox(fixedSwitch, valueBox);
             SyncBrightnessFields();
             EndCard();
         }
@@ -453,7 +357,7 @@ public partial class AdminPanelWindow : Window
         _cardTargets.Push(_weatherStepsHost);
         try
         {
-            Caption(string.Format(AdminText.WeatherSteps, _weatherDraftSteps.Count), topMargin: 12);
+            Caption(string.Format(AdminText.WeatherSteps, _weatherDraftSteps.Count), 12);
             if (_weatherDraftSteps.Count == 0)
             {
                 Help(WeatherTexts.NoSteps);

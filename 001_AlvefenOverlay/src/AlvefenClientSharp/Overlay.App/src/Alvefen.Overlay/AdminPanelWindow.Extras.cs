@@ -33,13 +33,13 @@ public partial class AdminPanelWindow
         var priceIndex = ExtrasTierPrices(snapshot);
         if (priceIndex is null)
         {
-            InlineError(ExtrasTierTexts.DuplicateIds, (AdminText.Retry, () => RenderExtrasShop(refresh: true)));
+            InlineError(ExtrasTierTexts.DuplicateIds, (AdminText.Retry, () => RenderExtrasShop(forceRefresh: true)));
             return;
         }
 
         if (!priceIndex.TryGetValue(o.OfferId, out var basePrice))
         {
-            InlineError(Loc.T("AdminUi_ExtrasTier_BaseMissing"), (AdminText.Retry, () => RenderExtrasShop(refresh: true)));
+            InlineError(Loc.T("AdminUi_ExtrasTier_BaseMissing"), (AdminText.Retry, () => RenderExtrasShop(forceRefresh: true)));
             return;
         }
 
@@ -185,10 +185,10 @@ public partial class AdminPanelWindow
         }
 
         _extrasBusy = true;
-        (string Message, bool Ok, bool RefreshShop) result;
+        (string Message, bool IsError, bool TiersChanged) result;
         try
         {
-            result = await RunExtrasTierSaveAsync(host, o, plan);
+            result = await SaveExtrasTiersAsync(host, o, plan);
         }
         catch (OperationCanceledException)
         {
@@ -199,13 +199,13 @@ public partial class AdminPanelWindow
             _extrasBusy = false;
         }
 
-        var (message, ok, refreshShop) = result;
+        var (message, isError, refreshShop) = result;
         if (message.Length == 0)
         {
             return;
         }
 
-        ToastWindow.ShowMessage(this, message, ok);
+        ToastWindow.ShowMessage(this, message, isError);
         if (_tab != "Shop")
         {
             return;
@@ -412,7 +412,7 @@ public partial class AdminPanelWindow
         Caption(AdminText.SectionMutations, 16);
         if (mutations.Count == 0)
         {
-            Line(AdminText.NoMutations, muted: false);
+            Line(AdminText.NoMutations);
         }
         else
         {

@@ -82,7 +82,7 @@ public partial class AdminPanelWindow
                 CurrentTarget.Children.Add(StyledButton(
                     hide ? Loc.T("AdminUi_PanelVis_Hide") : Loc.T("AdminUi_PanelVis_Show"),
                     hide ? "AdminWarningButtonStyle" : "AdminPrimaryButtonStyle",
-                    ApplyAsync, primary: true));
+                    ApplyAsync));
                 EndCard();
             });
         });
