@@ -30,7 +30,7 @@ public partial class AdminPanelWindow
         ClearRoot();
         _serverScroll?.ScrollToTop();
         PageHeader(ServerGroups.First(g => g.Key == "Overview").Title, GroupMeta["Overview"].Subtitle);
-        StateNotice("session_missing");
+        if (_ownerMode) AppendOwnerModeCard(); else StateNotice("session_missing");
         ShowServerControlOverview(NewSlot(), ticket);
         return Task.CompletedTask;
     }

@@ -44,7 +44,7 @@ public partial class MainWindow
         _mapAssets = new AldaDexMapAssets();
         _trail = new PositionTracker();
         _wydalanie = new WydalanieCardState();
-        _primeFallback = [];
+        _primeFallback = Alvefen.Contracts.PrimeGoalsModel.DefaultLabels;
         InitializeComponent();
         InitializeSupportPanel();
         InitializeNotificationCenter();

@@ -286,6 +286,7 @@ public partial class MainWindow
             var source = (HwndSource)PresentationSource.FromVisual(this);
             _hotkeys = new HotkeyService(source.Handle, App.Settings, FeatureHotkeyAllowed);
             _hotkeys.Pressed += OnHotkey;
+            StartWydalanieHotkeys();
             SyncGenericWidgetsFromSettings();
             await CheckForAutoUpdateAsync(startup: true);
             await RefreshOverlayLinkAsync();

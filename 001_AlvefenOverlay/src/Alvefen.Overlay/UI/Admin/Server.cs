@@ -97,13 +97,15 @@ public partial class AdminPanelWindow
             case "Environment":
             {
                 var environmentState = NewSlot();
+                var environment = new EnvironmentPageScope { environmentState = environmentState, page = new ServerPageScope { window = this, ticket = ticket, host = host } };
+                environment.RefreshEnvironmentState();
                 if (Allowed(AdminArea.Weather))
                     LoadCard(NewSlot(), AdminText.Weather, "weather",
                              host.ReadWeatherPageStateAsync,
-                             RenderWeatherCard, ticket, forceRefresh, "weather");
+                             environment.RenderWeather, ticket, forceRefresh, "weather");
                 if (Allowed(AdminArea.DayCycle))
                     LoadCard(NewSlot(), AdminText.ServerTexts.DayCycle, "day-cycle",
-                             host.ReadDayCyclePageStateAsync, RenderDayCycleCard,
+                             host.ReadDayCyclePageStateAsync, environment.RenderDayCycle,
                              ticket, forceRefresh, "day-cycle");
                 break;
             }

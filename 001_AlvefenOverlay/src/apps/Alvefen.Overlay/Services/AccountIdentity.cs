@@ -12,6 +12,8 @@ public static class AccountIdentity
         settings.SteamId = me.SteamId64 ?? "";
         settings.AccountName = me.DisplayName ?? "";
         settings.DiscordName = me.DiscordLinked ? me.DiscordDisplayName ?? "" : "";
+        // The signed-in account brings its own hotkey bindings (before any hotkey is registered).
+        Alvefen.Overlay.Preferences.HotkeyProfiles.Activate(settings, settings.SteamId);
     }
 
     /// <summary>The account name, else the Discord name, else the Steam id.</summary>

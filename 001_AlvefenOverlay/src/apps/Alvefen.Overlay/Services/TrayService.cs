@@ -10,6 +10,7 @@ public sealed class TrayService : IDisposable
     private readonly NotifyIcon _icon;
     private readonly ToolStripItem _showItem;
     private readonly ToolStripItem _miniMapItem;
+    private readonly ToolStripItem _diagnosticsItem;
     private readonly ToolStripItem _quitItem;
     public TrayService()
     {
@@ -22,6 +23,7 @@ public sealed class TrayService : IDisposable
         var menu = new ContextMenuStrip();
         _showItem = menu.Items.Add(Loc.T("Ov_Tray_ShowOverlay"), null, (_, _) => App.OverlayWindow?.ShowOverlay());
         _miniMapItem = menu.Items.Add(Loc.T("Ov_Tray_MiniMap"), null, (_, _) => App.OverlayWindow?.ToggleMiniMap());
+        _diagnosticsItem = menu.Items.Add(Loc.T("Ov_Tray_Diagnostics"), null, (_, _) => App.ShowDiagnostics());
         _quitItem = menu.Items.Add(Loc.T("App_Quit"), null, (_, _) => App.RequestShutdown("tray: Beenden"));
         _icon.ContextMenuStrip = menu;
         Loc.LanguageChanged += ApplyTexts;
@@ -32,6 +34,7 @@ public sealed class TrayService : IDisposable
     {
         _showItem.Text = Loc.T("Ov_Tray_ShowOverlay");
         _miniMapItem.Text = Loc.T("Ov_Tray_MiniMap");
+        _diagnosticsItem.Text = Loc.T("Ov_Tray_Diagnostics");
         _quitItem.Text = Loc.T("App_Quit");
     }
 

@@ -172,8 +172,8 @@ namespace Alvefen.Overlay
             {
                 _serverLive ??= new ServerLiveClient(
                     ct => App.AlvefenApi!.GetLiveTicketAsync(ct),
-                    OnServerLiveFrame,
-                    OnServerLiveStatus,
+                    (frame, receivedAt) => Dispatcher.BeginInvoke(() => OnServerLiveFrame(frame, receivedAt)),
+                    status => Dispatcher.BeginInvoke(() => OnServerLiveStatus(status)),
                     LiveClock);
                 if (!_serverLive.Running) LogLiveGate(true, "player on server");
                 _serverLive.Start();
