@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -436,25 +435,5 @@ public sealed class MiniMapWindow : Window
     }
 
     // Click-through unless the widgets take the mouse, or the player turned click-through off.
-    private void ApplyWindowStyle()
-    {
-        var handle = new WindowInteropHelper(this).Handle;
-        if (handle == IntPtr.Zero) return;
-        var ex = GetWindowLongPtr(handle, GwlExStyle).ToInt64();
-        ex |= WsExToolWindow | WsExNoActivate;
-        if (_editMode || !App.Settings.MiniMapClickThroughWhenLocked) ex &= ~(long)WsExTransparent;
-        else ex |= WsExTransparent;
-        SetWindowLongPtr(handle, GwlExStyle, (IntPtr)ex);
-    }
-
-    private const int GwlExStyle = -20;
-    private const int WsExTransparent = 32;
-    private const int WsExToolWindow = 128;
-    private const int WsExNoActivate = 0x08000000;
-
-    [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-    private static extern IntPtr GetWindowLongPtr(IntPtr hWnd, int nIndex);
-
-    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
-    private static extern IntPtr SetWindowLongPtr(IntPtr hWnd, int nIndex, IntPtr newStyle);
+    private void ApplyWindowStyle() => StatusHud.StatusHudItemWindow.ApplyOverlayWindowStyle(this, _editMode || !App.Settings.MiniMapClickThroughWhenLocked);
 }

@@ -163,9 +163,13 @@ internal sealed partial class StatusHudItemWindow : Window
         ApplyWindowStyle();
     }
 
-    private void ApplyWindowStyle()
+    private void ApplyWindowStyle() => ApplyOverlayWindowStyle(this, _editMode);
+
+    /// <summary>An overlay window that never activates and stays off the task switcher; the mouse passes through it
+    /// unless it <paramref name="takesMouse"/>.</summary>
+    internal static void ApplyOverlayWindowStyle(Window window, bool takesMouse)
     {
-        var handle = new WindowInteropHelper(this).Handle;
+        var handle = new WindowInteropHelper(window).Handle;
         if (handle == IntPtr.Zero) return;
 
         const int gwlExStyle = -20;
@@ -175,7 +179,7 @@ internal sealed partial class StatusHudItemWindow : Window
 
         var ex = GetWindowLongPtr(handle, gwlExStyle).ToInt64();
         ex |= wsExToolWindow | wsExNoActivate;
-        if (_editMode) ex &= ~(long)wsExTransparent;
+        if (takesMouse) ex &= ~(long)wsExTransparent;
         else ex |= wsExTransparent;
         SetWindowLongPtr(handle, gwlExStyle, (IntPtr)ex);
     }
