@@ -281,6 +281,7 @@ public partial class MainWindow
 
     private async void OnWindowLoaded(object a, RoutedEventArgs b)
     {
+        InitializePreJoinGate();
         if (!_standaloneSkinEditor)
         {
             var source = (HwndSource)PresentationSource.FromVisual(this);
