@@ -22,14 +22,6 @@ public partial class MainWindow
     // Mirrors the AldaDex server config for staff (StartServerLimitsConfigRefresh).
     private DispatcherTimer? _serverLimitsConfigTimer;
 
-    // A map toolbar button (MapControlButton) with its click handler.
-    private System.Windows.Controls.Button MapToolbarButton(string label, RoutedEventHandler click)
-    {
-        var button = MapControlButton(label, "#50F6FF", label);
-        button.Click += click;
-        return button;
-    }
-
     // The player's per-tab reads under /api/v1/me that the open tab shows: the map tab's
     // server limits, teleport catalog and live map; each skips itself while another tab shows.
     private Task RefreshMeAsync() => Task.WhenAll(
