@@ -395,10 +395,7 @@ public sealed class MiniMapWindow : Window
         }
         else
         {
-            left = Math.Clamp(left, SystemParameters.VirtualScreenLeft,
-                Math.Max(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - _size));
-            top = Math.Clamp(top, SystemParameters.VirtualScreenTop,
-                Math.Max(SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight - _size));
+            (left, top) = MiniWidgetWindow.OnVirtualScreen(left, top, _size, _size);
         }
         _placing = true;
         Left = left;

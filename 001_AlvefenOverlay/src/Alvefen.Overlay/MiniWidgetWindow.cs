@@ -184,10 +184,7 @@ public sealed class MiniWidgetWindow : Window
         double left, top;
         if (layout.X >= 0 && layout.Y >= 0)
         {
-            left = Math.Clamp(layout.X, SystemParameters.VirtualScreenLeft,
-                Math.Max(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - width));
-            top = Math.Clamp(layout.Y, SystemParameters.VirtualScreenTop,
-                Math.Max(SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight - height));
+            (left, top) = OnVirtualScreen(layout.X, layout.Y, width, height);
         }
         else
         {
@@ -199,6 +196,13 @@ public sealed class MiniWidgetWindow : Window
         Top = top;
         _placing = false;
     }
+
+    /// <summary>A saved position pulled back so the whole window stays on the virtual screen.</summary>
+    internal static (double Left, double Top) OnVirtualScreen(double left, double top, double width, double height) =>
+        (Math.Clamp(left, SystemParameters.VirtualScreenLeft,
+            Math.Max(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - width)),
+         Math.Clamp(top, SystemParameters.VirtualScreenTop,
+            Math.Max(SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight - height)));
 
     private void Remember()
     {
