@@ -140,21 +140,29 @@ public partial class AdminPanelWindow : Window
             _refresh.Click += RefreshClicked;
             _hotkey.Click += HotkeyClicked;
             _close.Click += CloseClicked;
-            var headerTools = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            headerTools.Children.Add(_onlineChip);
-            headerTools.Children.Add(_sessionChip);
-            headerTools.Children.Add(_paletteField);
-            headerTools.Children.Add(_paletteIcon);
-            headerTools.Children.Add(_refresh);
+            _hotkey.Content = Glyph("\uE765");
+            _close.Content = Glyph("\uE8BB");
+            var headerChips = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            headerChips.Children.Add(_onlineChip);
+            headerChips.Children.Add(_sessionChip);
+            var headerTools = new StackPanel { Orientation = Orientation.Horizontal };
             headerTools.Children.Add(_hotkey);
             headerTools.Children.Add(_close);
-            _headerBar.Children.Add(_headerTitle);
-            _headerBar.Children.Add(headerTools);
+            // Title | chips | palette field | palette icon | refresh | hotkey + close (UpdatePaletteFieldMode reads 0, 3-5).
+            foreach (var width in new[] { GridLength.Auto, Star, GridLength.Auto, GridLength.Auto, GridLength.Auto, GridLength.Auto })
+                _headerBar.ColumnDefinitions.Add(new ColumnDefinition { Width = width });
+            var column = 0;
+            foreach (var part in new UIElement[] { _headerTitle, headerChips, _paletteField, _paletteIcon, _refresh, headerTools })
+            {
+                Grid.SetColumn(part, column++);
+                _headerBar.Children.Add(part);
+            }
             _headerBar.MouseLeftButtonDown += DragHeader;
 
             var searchBox = new Grid();
             searchBox.Children.Add(_search);
             searchBox.Children.Add(_searchHint);
+            _players.ItemTemplate = (DataTemplate)FindResource("AdminPlayerRowTemplate");
             var playerList = new Grid();
             playerList.Children.Add(_players);
             playerList.Children.Add(_empty);

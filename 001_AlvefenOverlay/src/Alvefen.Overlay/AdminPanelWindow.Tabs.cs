@@ -19,6 +19,9 @@ public partial class AdminPanelWindow
         _data = result.Value!.Players;
         _listLoaded = true;
         Filter();
+        if (AdminPlayerListStateRules.From(result.Value.State ?? "", _data.Count) == AdminPlayerListState.Delayed)
+            _status.Text = Loc.T("Admin_ListDelayed");
+        ShowSelection();
     }
 
     // Search text and overlay filter narrow the loaded roster; the selection survives when still listed.
@@ -98,13 +101,27 @@ public partial class AdminPanelWindow
     {
         if (_detailError is not null)
             InlineError(_detailError, (AdminText.Retry, LoadBundleClicked));
+        // Identity and actions on top, the contact card in the aside, the edit cards below.
+        var columns = new AdminPlayerColumnsPanel();
+        CurrentTarget.Children.Add(columns);
+        _cardTargets.Push(columns.Top);
+        BeginPlayerIdentityCard(p);
         AppendPlayerMeters(p);
+        EndPlayerIdentityCard();
         AppendPlayerQuickActions(p);
+        _cardTargets.Pop();
+        _cardTargets.Push(columns.Aside);
+        BeginPlayerContactCard();
         AppendPlayerPosition(p);
-        AppendAdminWriteSections(p);
         AppendPlayerMessages(p);
         AppendTeamConversations(p);
         AppendDiscordTicketForPlayer(p);
+        EndPlayerContactCard();
+        _cardTargets.Pop();
+        _cardTargets.Push(columns.Rest);
+        AppendAdminWriteSections(p);
+        _cardTargets.Pop();
+        ApplyPendingWheelAnchor();
     }
 
     private void RenderWallet(string steamId)

@@ -438,6 +438,9 @@ public partial class AdminPanelWindow : Window
 		}
 		ShowSelection();
 		UpdateControls();
+		// Opened from elsewhere (the map's "Open profile") on a player whose bundle is not loaded.
+		if (tab == "Players" && Selected is { } steam && steam != _bundleSteamId)
+			_ = RunAuto(LoadPlayerBundle);
 	}
 
 	private void ApplyListColumn()

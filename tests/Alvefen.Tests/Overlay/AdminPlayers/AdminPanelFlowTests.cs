@@ -22,6 +22,15 @@ public class AdminPanelFlowTests
         Assert.True(AdminRequestRules.NeedsLoad(Now.AddSeconds(-20), Now, forceFresh: false));
     }
 
+    [Fact]
+    public void A_stale_rate_limited_or_unavailable_roster_reads_as_delayed_even_with_players()
+    {
+        Assert.Equal(AdminPlayerListState.Delayed, AdminPlayerListStateRules.From("Stale", 3));
+        Assert.Equal(AdminPlayerListState.Delayed, AdminPlayerListStateRules.From("RateLimited", 0));
+        Assert.Equal(AdminPlayerListState.Available, AdminPlayerListStateRules.From("", 3));
+        Assert.Equal(AdminPlayerListState.Empty, AdminPlayerListStateRules.From("Fresh", 0));
+    }
+
     [Theory]
     [InlineData("provider_rate_limited", true)]
     [InlineData("overlay_network", true)]
