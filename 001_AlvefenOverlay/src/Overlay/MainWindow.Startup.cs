@@ -45,6 +45,8 @@ public partial class MainWindow
         _trail = new PositionTracker();
         _wydalanie = new WydalanieCardState();
         _primeFallback = Alvefen.Contracts.PrimeGoalsModel.DefaultLabels;
+        _leftVisible = true;
+        _rightVisible = true;
         InitializeComponent();
         InitializeSupportPanel();
         InitializeNotificationCenter();
