@@ -86,6 +86,7 @@ public partial class MainWindow : Window
             if (_overlayConnected == true)
             {
                 _currentPlayer.ApplyOverlayMe(null, connected: true);
+                _overlayMeTimer.Interval = OverlayMeTargetInterval();
                 _overlayMeTimer.Start();
                 PollOverlayMeAsync();
             }
