@@ -116,6 +116,8 @@ public partial class App : WpfApplication
         Store = new SettingsStore();
         Settings = Store.Load();
         Loc.SetLanguage(Loc.Resolve(Settings.Language));
+        ApplyTextResources();
+        Loc.LanguageChanged += ApplyTextResources;
 
         if (!WebView2RuntimeInstalled())
         {
@@ -251,6 +253,13 @@ public partial class App : WpfApplication
                 w => w.IsVisible),
             OverlayUpdatePolicy.StartupTrigger(checkUpdatesRequested, Settings.AutoUpdateEnabled));
         StartMandatoryUpdateTimer();
+    }
+
+    // The texts that the windows take through SetResourceReference, in the current language.
+    private void ApplyTextResources()
+    {
+        foreach (var key in new[] { "Dash_Carbs", "Dash_Protein", "Dash_Fats", "Dash_NoDinoHint", "Dash_Malnutrition", "Dash_LastKnown" })
+            Resources[key] = Loc.T(key);
     }
 
     // Polls for a mandatory update in the background.
