@@ -39,6 +39,10 @@ public partial class ServerSelectionWindow : System.Windows.Window
     {
         TitleText.Text = Loc.T(availabilityMode ? "Ov_ServerSelect_UnavailableTitle" : "Ov_ServerSelect_Title");
         SubtitleText.Text = Loc.T(availabilityMode ? "Ov_ServerSelect_UnavailableSubtitle" : "Ov_ServerSelect_Subtitle");
+        RetryBtn.Content = Loc.T("Ov_Loading_Retry");
+        ConnectBtn.Content = Loc.T("Ov_ServerSelect_Connect");
+        CloseBtn.Content = Loc.T("Ov_Chat_Close");
+        CloseIconBtn.ToolTip = Loc.T("Ov_Chat_CloseTooltip");
         ServerList.SetServers(servers);
         ConnectBtn.Visibility = availabilityMode ? Visibility.Collapsed : Visibility.Visible;
         RetryBtn.Visibility = availabilityMode ? Visibility.Visible : Visibility.Collapsed;
