@@ -162,6 +162,7 @@ public partial class App : WpfApplication
             }
 
             updateManifestUrl = configuration["Alvefen:UpdateManifestUrl"];
+            AlvefenProductLinks.Support = configuration["Alvefen:SupportUrl"]?.Trim() ?? "";
             AldaDexAdminWritesEnabled = configuration.GetValue<bool>("Alvefen:AldaDexWebSessionAdminWrites");
             var adminWritesOverride = Environment.GetEnvironmentVariable("Alvefen__AldaDexWebSessionAdminWrites");
             LogStartupDiagnostics(
