@@ -27,7 +27,6 @@ public partial class MainWindow
     private string? _selectedStorageKey;
     private string? _initialSpecies;
     private Point? _playerMapDragStart;
-    private string _skinResultText = "";
 
     // The overlay window, or (standaloneSkinEditor) the skin editor that skinParent opens.
     public MainWindow(bool standaloneSkinEditor = false, MainWindow? skinParent = null)
@@ -68,9 +67,7 @@ public partial class MainWindow
         Closed += OnClosedDetachServerSwitch;
         Closed += OnWindowClosed;
         ApplyRefreshTimerState();
-        // The periodic update check; the first check runs once the window has loaded (OnWindowLoaded).
-        _updateTimer.Interval = TimeSpan.FromMinutes(Math.Clamp(App.Settings.AutoUpdateCheckMinutes, 5, 180));
-        if (App.Settings.AutoUpdateEnabled && !_standaloneSkinEditor) _updateTimer.Start();
+        ApplyUpdateTimerState();
         _offlineLimit = OfflineShutdownAfter;
         if (!_standaloneSkinEditor)
         {

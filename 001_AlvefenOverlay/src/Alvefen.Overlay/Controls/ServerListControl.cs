@@ -42,7 +42,7 @@ public sealed class ServerListControl : UserControl
             {
                 var reason = new TextBlock
                 {
-                    Text = string.IsNullOrWhiteSpace(server.AvailabilityReason) ? Loc.T("Login_ServerUnavailable") : server.AvailabilityReason,
+                    Text = $"{ServerAvailabilityText.Badge(server.AvailabilityState)} · {ServerAvailabilityText.ReasonOrFallback(server)}",
                     FontSize = 11,
                     TextWrapping = TextWrapping.Wrap,
                 };

@@ -8,8 +8,6 @@ public enum PlayerConnectionState
 {
     Checking,
     Connected,
-    Connecting,
-    NotConnected,
     SignedOut,
     SignInRequired,
     ActionRequired,
