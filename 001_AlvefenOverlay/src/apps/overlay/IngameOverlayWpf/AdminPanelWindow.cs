@@ -259,9 +259,9 @@ public partial class AdminPanelWindow : Window
         Caption(WeatherTexts.LoopTitle);
         Hint(WeatherTexts.LoopHint);
         CurrentTarget.Children.Add(WeatherSwitch(WeatherTexts.Enabled, WeatherTexts.EnabledHint,
-            _weatherDraftEnabled, canConfig, v => _weatherDraftEnabled = v));
+            _weatherDraftEnabled, canConfig, v => { _weatherDraftEnabled = v; RenderWeatherSteps(state, canConfig); }));
         CurrentTarget.Children.Add(WeatherSwitch(WeatherTexts.Loop, WeatherTexts.LoopSwitchHint,
-            _weatherDraftLoop, canConfig, v => _weatherDraftLoop = v));
+            _weatherDraftLoop, canConfig, v => { _weatherDraftLoop = v; RenderWeatherSteps(state, canConfig); }));
 
         _weatherStepsHost = new StackPanel();
         CurrentTarget.Children.Add(_weatherStepsHost);
@@ -420,7 +420,7 @@ public partial class AdminPanelWindow : Window
         preset.IsEnabled = canConfig;
         preset.SelectionChanged += (_, _) =>
         {
-            if (preset.SelectedValue is string value)
+            if (preset.SelectedValueKey is { } value)
             {
                 _weatherDraftSteps[index] = _weatherDraftSteps[index] with { Preset = value };
                 RenderWeatherSteps(state, canConfig);
