@@ -287,7 +287,7 @@ public partial class AdminPanelWindow
                 PunishIntervalSec: (int)interval_, CombatSec: (int)combat_, HungerDrain: (int)hunger_, ThirstDrain: (int)thirst_,
                 StaminaDrain: (int)stamina_, HealthDrain: (int)health_, BleedDamage: (int)bleed_, PercentDrain: percent.IsChecked == true,
                 SpeciesLimits: limitList, MinGrowth: minGrowth_ / 100, ExemptSpecies: exempt.SelectedValues.ToList(),
-                PairMode: pairMode.SelectedValue?.ToString() ?? "block",
+                PairMode: pairMode.SelectedValueKey ?? "block",
                 Pairs: pairList);
             if (!Guard(AdminCapability.SetMixpackRules))
             {
