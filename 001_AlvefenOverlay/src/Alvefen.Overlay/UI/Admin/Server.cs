@@ -89,6 +89,7 @@ public partial class AdminPanelWindow
         var host = AdminSessionHost;
         if (host is null)
             return;
+        var page = new ServerPageScope { window = this, ticket = ticket, host = host };
         switch (_serverGroup)
         {
             case "Overview":
@@ -97,7 +98,7 @@ public partial class AdminPanelWindow
             case "Environment":
             {
                 var environmentState = NewSlot();
-                var environment = new EnvironmentPageScope { environmentState = environmentState, page = new ServerPageScope { window = this, ticket = ticket, host = host } };
+                var environment = new EnvironmentPageScope { environmentState = environmentState, page = page };
                 environment.RefreshEnvironmentState();
                 if (Allowed(AdminArea.Weather))
                     LoadCard(NewSlot(), AdminText.Weather, "weather",
@@ -123,7 +124,7 @@ public partial class AdminPanelWindow
                 if (Allowed(AdminArea.MixpackRules))
                     LoadCard(NewSlot(), AdminText.ServerTexts.MixpackRules, "mixpack-rules",
                              host.ReadMixpackRulesPageStateAsync,
-                             (s, e) => AppendMixpackRulesCard(s, e, host.GetCachedPageState<MixpackPageState>("mixpacking").Value?.Species ?? Array.Empty<string>()), ticket, forceRefresh,
+                             page.RenderMixpackRules, ticket, forceRefresh,
                              "mixpack-rules");
                 break;
             case "Rules":
@@ -173,11 +174,11 @@ public partial class AdminPanelWindow
                 {
                     LoadCard(NewSlot(), AdminText.ServerTexts.ActivityLog,
                              "logs" + AldaDexAdminSessionHost.BuildLogsQueryString(query),
-                             ct => host.ReadLogsPageAsync(query, ct),
+                             new EnvironmentPageScope { query = query, page = page }.ReadLogsAsync,
                              AppendLogViewerCard, ticket, forceRefresh);
                     LoadCard(NewSlot(), AdminText.ServerTexts.ChatLog, "logs",
                              host.ReadLogsConfigPageStateAsync,
-                             (s, e) => { AppendChatLogCard(s, e); AppendLogsFeedsCard(s, e); },
+                             page.RenderLogsConfig,
                              ticket, forceRefresh, "logs");
                 }
                 if (Allowed(AdminArea.Killfeed))
@@ -188,7 +189,7 @@ public partial class AdminPanelWindow
             }
             case "Diagnostics":
                 var slot = NewSlot();
-                _ = FillAsync(slot, ticket, new ServerPageScope { window = this, host = AdminSessionHost }.RenderDiagnosticsAsync);
+                _ = FillAsync(slot, ticket, page.RenderDiagnosticsAsync);
                 break;
         }
     }
