@@ -17,8 +17,6 @@ namespace Alvefen.Overlay;
 /// </summary>
 internal sealed class AdminWheelDialog : Window
 {
-    private static readonly string[] SlotPositionKeys = { "Wheel_Pos_Top", "Wheel_Pos_TopRight", "Wheel_Pos_Right", "Wheel_Pos_BottomRight", "Wheel_Pos_Bottom", "Wheel_Pos_BottomLeft", "Wheel_Pos_Left", "Wheel_Pos_TopLeft" };
-
     private readonly MainWindow _main;
     private readonly Window _owner;
     private readonly StackPanel _body = new();
@@ -140,12 +138,12 @@ internal sealed class AdminWheelDialog : Window
     {
         var panel = new StackPanel();
         panel.Children.Add(Heading(title));
-        for (var i = 0; i < slots.Count && i < SlotPositionKeys.Length; i++)
+        for (var i = 0; i < slots.Count && i < SettingsWindow.SlotPositionKeys.Length; i++)
         {
             var index = i;
             panel.Children.Add(new TextBlock
             {
-                Text = Loc.F("Wheel_Slot", index + 1, Loc.T(SlotPositionKeys[index])),
+                Text = Loc.F("Wheel_Slot", index + 1, Loc.T(SettingsWindow.SlotPositionKeys[index])),
                 FontSize = 11,
                 Foreground = _muted,
                 Margin = new Thickness(0, 4, 0, 2)

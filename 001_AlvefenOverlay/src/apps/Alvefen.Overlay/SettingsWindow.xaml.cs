@@ -23,7 +23,7 @@ namespace Alvefen.Overlay;
 /// <summary>Settings as an Overlay-app window: a navigation tab bar above one content page, never a stack of accordions.</summary>
 public partial class SettingsWindow
 {
-    static readonly string[] SlotPositionKeys = { "Wheel_Pos_Top", "Wheel_Pos_TopRight", "Wheel_Pos_Right", "Wheel_Pos_BottomRight", "Wheel_Pos_Bottom", "Wheel_Pos_BottomLeft", "Wheel_Pos_Left", "Wheel_Pos_TopLeft" };
+    internal static readonly string[] SlotPositionKeys = { "Wheel_Pos_Top", "Wheel_Pos_TopRight", "Wheel_Pos_Right", "Wheel_Pos_BottomRight", "Wheel_Pos_Bottom", "Wheel_Pos_BottomLeft", "Wheel_Pos_Left", "Wheel_Pos_TopLeft" };
     internal static readonly string[] Tabs = { "general", "widgets", "hotkeys", "wheel", "voice", "performance", "account", "about" };
     static string _lastTab = "general";
 
