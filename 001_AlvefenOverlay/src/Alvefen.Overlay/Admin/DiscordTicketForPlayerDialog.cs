@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
@@ -9,8 +8,8 @@ using Alvefen.Overlay.Services;
 namespace Alvefen.Overlay;
 
 /// <summary>
-/// Compact themed modal for opening a Discord ticket for a player (same chrome as
-/// <see cref="TeamConversationDialog"/>). An earlier, unsent draft for the same player is put
+/// Compact themed modal for opening a Discord ticket for a player (in
+/// <see cref="AdminDialogChrome"/>). An earlier, unsent draft for the same player is put
 /// back into the fields; the filled form comes back as <see cref="Request"/>.
 /// </summary>
 internal sealed class DiscordTicketForPlayerDialog : Window
@@ -36,26 +35,8 @@ internal sealed class DiscordTicketForPlayerDialog : Window
         Title = Loc.T("AdminDiscordCreate_Open");
         Width = 520;
         SizeToContent = SizeToContent.Height;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        ResizeMode = ResizeMode.NoResize;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        Topmost = true;
 
-        var root = new StackPanel { Margin = new Thickness(22, 18, 22, 18) };
-        var titleText = new TextBlock
-        {
-            Text = Loc.T("AdminDiscordCreate_Open"),
-            Style = (Style)FindResource("AdminSectionTitleStyle"),
-            Margin = new Thickness(0, 0, 0, 12),
-        };
-        titleText.MouseLeftButtonDown += (_, e) =>
-        {
-            if (e.ButtonState == MouseButtonState.Pressed) DragMove();
-        };
-        root.Children.Add(titleText);
+        var root = new StackPanel();
         root.Children.Add(Label(Loc.T("AdminTeam_Player")));
         root.Children.Add(new TextBlock
         {
@@ -150,14 +131,7 @@ internal sealed class DiscordTicketForPlayerDialog : Window
         buttons.Children.Add(create);
         root.Children.Add(buttons);
 
-        Content = new Border
-        {
-            Background = (Brush)FindResource("AdminPanelBrush"),
-            BorderBrush = (Brush)FindResource("AdminCardBorderBrush"),
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(10),
-            Child = root,
-        };
+        AdminDialogChrome.Apply(this, owner, Loc.T("AdminDiscordCreate_Open"), root);
         Loaded += (_, _) => subject.Focus();
     }
 
