@@ -275,8 +275,7 @@ public partial class AdminPanelWindow : Window
 
     private void SelectPlayerFromMap(string steamId)
     {
-        if (_players.ItemsSource is not IEnumerable<PlayerRow> rows) return;
-        var row = rows.FirstOrDefault(r => r.Player.SteamId == steamId);
+        var row = PlayerRowFor(steamId);
         if (row == null) return;
         _players.SelectedItem = row;
         _players.ScrollIntoView(row);
