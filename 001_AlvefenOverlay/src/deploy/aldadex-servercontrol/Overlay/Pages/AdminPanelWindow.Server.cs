@@ -32,7 +32,7 @@ public partial class AdminPanelWindow
 
         async Task LoadAsync()
         {
-            var result = await _api.GetAdminServerAsync(_closed.Token);
+            var result = await host.LoadServerStatusAsync(_closed.Token);
             if (!ticket.IsCurrent)
             {
                 return;
