@@ -163,19 +163,19 @@ public partial class AdminPanelWindow
         var host = AdminSessionHost;
         if (host is null || _prefetchRunning) return;
         var jobs = new Queue<Func<Task>>();
-        QueuePrefetch<WeatherPageState>(jobs, AdminArea.Weather, "weather", host.ReadWeatherPageStateAsync, force);
-        QueuePrefetch<DayCyclePageState>(jobs, AdminArea.DayCycle, "day-cycle", host.ReadDayCyclePageStateAsync, force);
-        QueuePrefetch<PopulationPageState>(jobs, AdminArea.Population, "population", host.ReadPopulationPageStateAsync, force);
-        QueuePrefetch<GroupLimitsPageState>(jobs, AdminArea.GroupLimits, "group-limits", host.ReadGroupLimitsPageStateAsync, force);
-        QueuePrefetch<MixpackPageState>(jobs, AdminArea.Mixpacking, "mixpacking", host.ReadMixpackPageStateAsync, force);
-        QueuePrefetch<AnnouncementsPageState>(jobs, AdminArea.Announcements, "announcements", host.ReadAnnouncementsPageStateAsync, force);
-        QueuePrefetch<AutoRestartConfig>(jobs, AdminArea.AutoRestart, "auto-restart", host.ReadAutoRestartPageStateAsync, force);
-        QueuePrefetch<AiWipePageState>(jobs, AdminArea.AiWipe, "ai-wipe", host.ReadAiWipePageStateAsync, force);
+        QueuePrefetch<WeatherPageState>(jobs, AdminArea.Weather, "weather", host.ReadWeatherPageStateAsync, force, onProgress);
+        QueuePrefetch<DayCyclePageState>(jobs, AdminArea.DayCycle, "day-cycle", host.ReadDayCyclePageStateAsync, force, onProgress);
+        QueuePrefetch<PopulationPageState>(jobs, AdminArea.Population, "population", host.ReadPopulationPageStateAsync, force, onProgress);
+        QueuePrefetch<GroupLimitsPageState>(jobs, AdminArea.GroupLimits, "group-limits", host.ReadGroupLimitsPageStateAsync, force, onProgress);
+        QueuePrefetch<MixpackPageState>(jobs, AdminArea.Mixpacking, "mixpacking", host.ReadMixpackPageStateAsync, force, onProgress);
+        QueuePrefetch<AnnouncementsPageState>(jobs, AdminArea.Announcements, "announcements", host.ReadAnnouncementsPageStateAsync, force, onProgress);
+        QueuePrefetch<AutoRestartConfig>(jobs, AdminArea.AutoRestart, "auto-restart", host.ReadAutoRestartPageStateAsync, force, onProgress);
+        QueuePrefetch<AiWipePageState>(jobs, AdminArea.AiWipe, "ai-wipe", host.ReadAiWipePageStateAsync, force, onProgress);
         if (jobs.Count == 0) return;
         _prefetchRunning = true;
         try
         {
-            await Task.WhenAll(RunPrefetchQueueAsync(jobs, onProgress), RunPrefetchQueueAsync(jobs, onProgress));
+            await Task.WhenAll(RunPrefetchQueueAsync(jobs), RunPrefetchQueueAsync(jobs));
         }
         finally
         {
