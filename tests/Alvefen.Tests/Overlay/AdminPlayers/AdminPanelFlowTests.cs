@@ -2,7 +2,6 @@ using System.Net;
 using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
 using Alvefen.Overlay.Services.AldaDexAdmin;
-using Alvefen.Tests.Overlay.Pc;
 using Xunit;
 
 namespace Alvefen.Tests.Overlay.AdminPlayers;

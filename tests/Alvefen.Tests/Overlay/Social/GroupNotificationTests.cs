@@ -1,6 +1,5 @@
 using Alvefen.Contracts;
 using Alvefen.Overlay.Services;
-using Alvefen.Tests.Overlay.Pc;
 using Xunit;
 using Kind = Alvefen.Overlay.Services.GroupNotifications.Kind;
 
