@@ -67,4 +67,13 @@ public sealed class UpdatePolicyTests
     [InlineData("Meldevio Overlay", "1.4.0", "Stable", false)]
     public void Edition_InstallsOnlyItsOwnProductAtTheManifestVersion(string product, string version, string running, bool installable) =>
         Assert.Equal(installable, OverlayEdition.IsInstallableUpdate(product, version, running, "1.4.0"));
+
+    [Fact]
+    public void Edition_ADefaultBuildIsAnInstallableUpdateAtItsOwnVersion()
+    {
+        var overlay = typeof(OverlayEdition).Assembly;
+        var product = overlay.GetCustomAttribute<AssemblyProductAttribute>()?.Product;
+        var version = overlay.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        Assert.True(OverlayEdition.IsInstallableUpdate(product, version, OverlayEdition.Name, overlay.GetName().Version!.ToString(3)));
+    }
 }
