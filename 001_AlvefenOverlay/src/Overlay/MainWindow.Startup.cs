@@ -67,7 +67,6 @@ public partial class MainWindow
         Closed += OnClosedDetachServerSwitch;
         Closed += OnWindowClosed;
         ApplyRefreshTimerState();
-        ApplyUpdateTimerState();
         _offlineLimit = OfflineShutdownAfter;
         if (!_standaloneSkinEditor)
         {

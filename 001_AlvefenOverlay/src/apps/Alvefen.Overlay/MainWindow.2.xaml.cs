@@ -290,6 +290,7 @@ public partial class MainWindow
             StartWydalanieHotkeys();
             SyncGenericWidgetsFromSettings();
             await CheckForAutoUpdateAsync(startup: true);
+            ApplyUpdateTimerState(); // the periodic check; its immediate check falls in the one-minute throttle
             await RefreshOverlayLinkAsync();
             OfferDiscordLinkOnceAsync();
             StartPlayerMessages();
