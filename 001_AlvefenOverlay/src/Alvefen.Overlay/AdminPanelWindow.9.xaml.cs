@@ -142,6 +142,11 @@ public partial class AdminPanelWindow : Window
             _close.Click += CloseClicked;
             _hotkey.Content = Glyph("\uE765");
             _close.Content = Glyph("\uE8BB");
+            _paletteIcon.Content = Glyph("\uE721");
+            _webBack.Content = Glyph("\uE72B");
+            _webForward.Content = Glyph("\uE72A");
+            _webRefresh.Content = Glyph("\uE72C");
+            _webHome.Content = Glyph("\uE80F");
             var headerChips = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             headerChips.Children.Add(_onlineChip);
             headerChips.Children.Add(_sessionChip);
