@@ -56,6 +56,11 @@ public partial class AdminPanelWindow
             {
                 var name = limit.Species;
                 var count = TextArea(limit.Count, double.NaN, MinHeight);
+                count.TextChanged += (_, _) =>
+                {
+                    var i = limits.FindIndex(l => l.Species == name);
+                    if (i >= 0) limits[i] = (name, count.Text);
+                };
                 limitBoxes.Add(count);
                 var remove = new Button
                 {
@@ -64,7 +69,7 @@ public partial class AdminPanelWindow
                     Margin = new Thickness(8, 22, 0, 0),
                     VerticalAlignment = VerticalAlignment.Top
                 };
-                remove.Click += (_, _) => { limits.Remove((name, limit.Count)); BuildLimitRows(); };
+                remove.Click += (_, _) => { limits.RemoveAll(l => l.Species == name); BuildLimitRows(); };
                 var row = new WrapPanel
                 {
                     Margin = new Thickness(0, 0, 0, 10),
@@ -161,22 +166,29 @@ public partial class AdminPanelWindow
         {
             rulePairPanel.Children.Clear();
             minBoxes.Clear();
+            var rowIndex = 0;
             foreach (var pair in rulePairs)
             {
-                var currentPair = pair;
+                var index = rowIndex++;
                 var minA = TextArea(pair.MinA, double.NaN, MinHeight);
                 var minB = TextArea(pair.MinB, double.NaN, MinHeight);
+                minA.TextChanged += (_, _) => { var p = rulePairs[index]; rulePairs[index] = (p.A, p.B, minA.Text, p.MinB); };
+                minB.TextChanged += (_, _) => { var p = rulePairs[index]; rulePairs[index] = (p.A, p.B, p.MinA, minB.Text); };
                 minBoxes.Add((minA, minB));
                 var remove = new Button { Content = AdminText.Remove, Style = Res("AdminSecondaryButtonStyle"), Margin = new Thickness(8, 22, 0, 0), VerticalAlignment = VerticalAlignment.Top };
-                remove.Click += (_, _) => { rulePairs.Remove(currentPair); BuildRulePairRows(); };
+                remove.Click += (_, _) => { rulePairs.RemoveAt(index); BuildRulePairRows(); };
                 var row = new WrapPanel
                 {
                     Margin = new Thickness(0, 0, 0, 10),
                     VerticalAlignment = VerticalAlignment.Top
                 };
-                row.Children.Add(Field(AdminText.ServerTexts.SpeciesA, SearchSelect(species.Select(s => new AdminOption(s, s)), pair.A, width: PaletteChipsMinWidth)));
+                var selectA = SearchSelect(species.Select(s => new AdminOption(s, s)), pair.A, width: PaletteChipsMinWidth);
+                var selectB = SearchSelect(species.Select(s => new AdminOption(s, s)), pair.B, width: PaletteChipsMinWidth);
+                selectA.SelectionChanged += (_, _) => { var p = rulePairs[index]; rulePairs[index] = (selectA.SelectedValueKey ?? p.A, p.B, p.MinA, p.MinB); };
+                selectB.SelectionChanged += (_, _) => { var p = rulePairs[index]; rulePairs[index] = (p.A, selectB.SelectedValueKey ?? p.B, p.MinA, p.MinB); };
+                row.Children.Add(Field(AdminText.ServerTexts.SpeciesA, selectA));
                 row.Children.Add(Field(AdminText.ServerTexts.LimitA, minA));
-                row.Children.Add(Field(AdminText.ServerTexts.SpeciesB, SearchSelect(species.Select(s => new AdminOption(s, s)), pair.B, width: PaletteChipsMinWidth)));
+                row.Children.Add(Field(AdminText.ServerTexts.SpeciesB, selectB));
                 row.Children.Add(Field(AdminText.ServerTexts.LimitB, minB));
                 row.Children.Add(remove);
                 rulePairPanel.Children.Add(row);
