@@ -45,7 +45,7 @@ internal sealed class TeamConversationDialog : WpfWindow
         {
             Source = new WpfUri("/Alvefen.Overlay;component/AdminPanelStyles.xaml", WpfUriKind.Relative),
         });
-        if (owner!.TryFindResource("AdminAccent") is System.Windows.Media.Brush brush)
+        if (owner?.TryFindResource("AdminAccent") is System.Windows.Media.Brush brush)
         {
             Resources["AdminAccent"] = brush;
             Resources["NxAccent"] = brush;
