@@ -242,7 +242,9 @@ public sealed class AdminSearchableSelect : ContentControl
 
     public bool CommitSearch()
     {
-        var match = Filter(_text.Text).FirstOrDefault();
+        var match = _selected is not null && (_text.Text ?? "").Trim() == _selected.Label
+            ? _selected
+            : Filter(_text.Text).FirstOrDefault();
         if (match is null)
         {
             Revert();
