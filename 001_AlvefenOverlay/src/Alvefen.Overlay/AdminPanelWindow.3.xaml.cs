@@ -60,7 +60,7 @@ public partial class AdminPanelWindow : Window
         {
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
             actions.Children.Add(StyledButton(GarageTexts.Discard, "AdminSecondaryButtonStyle",
-                () => SaveGarageValuesAsync(steamId, dino, dino.Growth != null ? PercentText((dino.Growth ?? 0) * 100) : "", healthText: PercentText(dino.Health ?? 0), hungerText: PercentText(dino.Hunger ?? 0), thirstText: PercentText(dino.Thirst ?? 0))));
+                () => ResetGarageValues(dino, growth, health, hunger, thirst)));
             actions.Children.Add(ApplyButton(GarageTexts.Save, () => SaveGarageValuesAsync(steamId, dino, growth.Text, health.Text, hunger.Text, thirst.Text), "AdminPrimaryButtonStyle"));
             CurrentTarget.Children.Add(actions);
         }
@@ -149,6 +149,15 @@ public partial class AdminPanelWindow : Window
             del.HorizontalAlignment = HorizontalAlignment.Left;
             CurrentTarget.Children.Add(del);
         }
+    }
+
+    private static Task ResetGarageValues(GarageAdminDino dino, TextBox growth, TextBox health, TextBox hunger, TextBox thirst)
+    {
+        growth.Text = ScaledValueText(dino.Growth, 100);
+        health.Text = ScaledValueText(dino.Health, 1);
+        hunger.Text = ScaledValueText(dino.Hunger, 1);
+        thirst.Text = ScaledValueText(dino.Thirst, 1);
+        return Task.CompletedTask;
     }
 
     internal static bool TryParseGarageEdit(GarageAdminDino dino, string growthText, string healthText,
