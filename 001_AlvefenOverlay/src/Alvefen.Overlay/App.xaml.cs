@@ -363,7 +363,7 @@ public partial class MainWindow
             if (item is JsonObject obj && (LooksLikeMutationRecord(obj, key) || KeyNameMeansMutation(key)))
             {
                 var name = JsonFx.FirstString(obj, "", "name", "label", "title", "displayName", "value", "Name", "Label", "Title", "DisplayName", "Value");
-                if (string.IsNullOrWhiteSpace(name)) name = obj.FirstOrDefault().Value?.GetValue<string>() ?? "";
+                if (string.IsNullOrWhiteSpace(name)) name = obj.FirstOrDefault().Value is JsonValue firstValue && firstValue.TryGetValue(out string? firstText) ? firstText ?? "" : "";
                 Add(name);
             }
             else if (item is JsonValue value && KeyNameMeansMutation(key))
