@@ -43,14 +43,15 @@ public sealed class DinosaurAssetService : IDinosaurAssetService
         {
             if (!Directory.Exists(_folder)) return null;
             var target = Normalize(species);
+            foreach (var exactOnly in new[] { true, false })
             foreach (var pattern in _extensions)
             {
                 foreach (var path in Directory.EnumerateFiles(_folder, pattern, SearchOption.TopDirectoryOnly))
                 {
                     var candidate = Normalize(Path.GetFileNameWithoutExtension(path));
                     if (!candidate.Equals(target, StringComparison.OrdinalIgnoreCase)
-                        && !target.Contains(candidate, StringComparison.OrdinalIgnoreCase)
-                        && !candidate.Contains(target, StringComparison.OrdinalIgnoreCase)) continue;
+                        && (exactOnly || (!target.Contains(candidate, StringComparison.OrdinalIgnoreCase)
+                        && !candidate.Contains(target, StringComparison.OrdinalIgnoreCase)))) continue;
                     var bitmap = new BitmapImage();
                     bitmap.BeginInit();
                     bitmap.UriSource = new Uri(path, UriKind.Absolute);
