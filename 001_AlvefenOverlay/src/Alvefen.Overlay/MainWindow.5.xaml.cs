@@ -180,7 +180,7 @@ public partial class MainWindow
 		// ---- interaction wiring ----
 		void ApplyHueCursor()
 		{
-			hueCursor.Margin = new Thickness(hueBar.ActualWidth * (hue / 360) - 3, 0, 0, 0);
+			hueCursor.Margin = new Thickness(hueBar.Width * (hue / 360) - 3, 0, 0, 0);
 			svBase.Fill = new SolidColorBrush(SkinHsv.ToColor(hue, 1, 1));
 		}
 
@@ -197,6 +197,7 @@ public partial class MainWindow
 			syncing = true;
 			hexBox.Text = hexText.ToUpperInvariant();
 			syncing = false;
+			UpdateSwatch(hexBox.Text);
 			ApplyHueCursor();
 			ApplySvCursor();
 		}
@@ -208,7 +209,10 @@ public partial class MainWindow
 			sat = Math.Clamp(px / sv.ActualWidth, 0, 1);
 			val = 1 - Math.Clamp(py / sv.ActualHeight, 0, 1);
 			var c = SkinHsv.ToColor(hue, sat, val);
+			syncing = true;
 			hexBox.Text = SkinEditorModel.ToHex(c.R, c.G, c.B);
+			syncing = false;
+			ApplySvCursor();
 			model.SetColor(regionId, hexBox.Text);
 			UpdateSwatch(hexBox.Text);
 		}
@@ -218,7 +222,10 @@ public partial class MainWindow
 			if (hueBar.ActualWidth <= 0) return;
 			hue = Math.Clamp(clientX / hueBar.ActualWidth, 0, 1) * 360;
 			var c = SkinHsv.ToColor(hue, sat, val);
+			syncing = true;
 			hexBox.Text = SkinEditorModel.ToHex(c.R, c.G, c.B);
+			syncing = false;
+			ApplyHueCursor();
 			model.SetColor(regionId, hexBox.Text);
 			UpdateSwatch(hexBox.Text);
 		}
