@@ -238,8 +238,8 @@ public partial class MainWindow
             var poiX = JsonFx.FirstNumber(poi, 0, "x", "location.x");
             var poiY = JsonFx.FirstNumber(poi, 0, "y", "location.y");
             if (ProjectPlayerMapToPercent(poiX, poiY) is not var (poiLeft, poiTop)) continue;
-            var px = Math.Clamp(poiLeft / 100.0 * w, markerSize, w - markerSize);
-            var py = Math.Clamp(poiTop / 100.0 * h, markerSize, h - markerSize);
+            var px = Math.Clamp(poiLeft / 100.0 * w, markerSize, Math.Max(markerSize, w - markerSize));
+            var py = Math.Clamp(poiTop / 100.0 * h, markerSize, Math.Max(markerSize, h - markerSize));
 
             var marker = new Ellipse
             {
@@ -379,6 +379,7 @@ public partial class MainWindow
             Brush? fill = null;
             Brush? stroke = null;
             try { fill = Brush(item.Color); stroke = Brush(item.Color); } catch { }
+            var labelColor = fill is null ? "#34d399" : item.Color;
             fill ??= Brush("#34d399");
             stroke ??= Brush("#34d399");
 
@@ -396,7 +397,7 @@ public partial class MainWindow
                     Canvas.SetTop(ellipse, points[0].Y - ellipse.Height / 2);
                     canvas.Children.Add(ellipse);
                     if (!string.IsNullOrWhiteSpace(item.Name))
-                        AddMarkerLabel(canvas, points[0].X, points[0].Y, 10, item.Name, item.Color);
+                        AddMarkerLabel(canvas, points[0].X, points[0].Y, 10, item.Name, labelColor);
                     break;
                 }
                 case ProjectedPoiKind.Line:
