@@ -360,7 +360,9 @@ public partial class AdminPanelWindow : Window
                             0, TimeSpan.FromMilliseconds(120)));
             };
             hide.GotKeyboardFocus += (_, _) =>
-                hide.BeginAnimation(UIElement.OpacityProperty, null);
+                hide.BeginAnimation(UIElement.OpacityProperty,
+                    new System.Windows.Media.Animation.DoubleAnimation(
+                        1, TimeSpan.FromMilliseconds(120)));
         }
         return border;
     }
