@@ -85,6 +85,7 @@ private FrameworkElement NxDragSlider(double value, Action<double> onChanged)
         root.CaptureMouse();
         Apply(e.GetPosition(root));
     };
+    root.MouseLeftButtonUp += (_, _) => root.ReleaseMouseCapture();
     thumb.DragDelta += (_, _) => Apply(Mouse.GetPosition(root));
     return root;
 }
