@@ -182,7 +182,7 @@ public sealed class MiniWidgetWindow : Window
         var width = Width > 0 ? Width : _baseWidth;
         var height = Height > 0 ? Height : _baseHeight;
         double left, top;
-        if (layout.X >= 0 && layout.Y >= 0)
+        if (layout.X != -1 || layout.Y != -1)
         {
             (left, top) = OnVirtualScreen(layout.X, layout.Y, width, height);
         }
