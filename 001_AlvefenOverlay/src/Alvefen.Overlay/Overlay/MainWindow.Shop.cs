@@ -125,7 +125,7 @@ public partial class MainWindow
 
     private Border DinoShopRow(ShopDinoDto dino)
     {
-        var title = dino.Species ?? "Dino";
+        var title = string.IsNullOrEmpty(dino.Species) ? "Dino" : dino.Species;
         var state = ShopPresentation.DinoState(dino, ShopBalance);
         var speciesLine = ShopPresentation.DinoMeta(dino);
         var details = new List<string?> { speciesLine };
