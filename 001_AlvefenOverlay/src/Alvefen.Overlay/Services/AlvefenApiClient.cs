@@ -667,8 +667,13 @@ public class AlvefenApiClient : IServerContextApi
         string token, string webSessionCookieHeader, CancellationToken ct, string? sid = null)
     {
         ApplyAuthHeader();
-        var response = await SendRawAsync(HttpMethod.Post, "/api/v1/me/overlay/connect",
-            new ConnectAldaDexOverlayRequestDto(token, webSessionCookieHeader, sid), ct);
+        HttpResponseMessage? response;
+        try
+        {
+            response = await SendRawAsync(HttpMethod.Post, "/api/v1/me/overlay/connect",
+                new ConnectAldaDexOverlayRequestDto(token, webSessionCookieHeader, sid), ct);
+        }
+        catch (TimeoutApiException ex) { return ApiResult<AldaDexOverlayStatusDto>.Failure(ex.ToApiError()); }
         if (response is null)
             return ApiResult<AldaDexOverlayStatusDto>.Failure(
                 new ApiError("overlay_network", Loc.T("Ov_Error_Network")));

@@ -131,6 +131,16 @@ public sealed class ApiClientTests
     }
 
     [Fact]
+    public async Task ConnectOverlay_ReportsATimeoutAsAFailure()
+    {
+        var api = new FakeApi(r => throw new TaskCanceledException("client timeout"));
+
+        var result = await api.Client().ConnectOverlayAsync("token", "cookie=1", CancellationToken.None);
+
+        Assert.Equal(new ApiError("overlay_timeout", Loc.T("Ov_Error_Timeout")), result.Error);
+    }
+
+    [Fact]
     public async Task Read_RethrowsWhenTheCallerCancelled()
     {
         using var cts = new CancellationTokenSource();
