@@ -267,7 +267,12 @@ public sealed class PlayerWebsiteSession
             userDataFolder: PlayerWebsiteRules.ProfileFolder);
     }
 
-    private Task<bool> EnsureHostAsync() => _hostReady ??= CreateHostAsync();
+    private Task<bool> EnsureHostAsync()
+    {
+        if (_hostReady is { IsCompleted: true } done && (!done.IsCompletedSuccessfully || !done.Result))
+            _hostReady = null;
+        return _hostReady ??= CreateHostAsync();
+    }
 
     private async Task<bool> CreateHostAsync()
     {
@@ -292,7 +297,13 @@ public sealed class PlayerWebsiteSession
             web.NavigationCompleted += (_, e) => _navigation?.TrySetResult(e.IsSuccess);
             web.NewWindowRequested += (_, e) => e.Handled = true;
             web.WebMessageReceived += OnWebMessage;
-            return await NavigateAsync(PlayerWebsiteRules.HostPageUrl);
+            bool ready = await NavigateAsync(PlayerWebsiteRules.HostPageUrl);
+            if (!ready)
+            {
+                _controller.Close();
+                _controller = null;
+            }
+            return ready;
         }
         catch
         {
