@@ -387,7 +387,13 @@ namespace Alvefen.Overlay
             }
             catch { /* writes stay hidden */ }
             finally { _capabilitiesLoading = false; }
-            if (_closed.IsCancellationRequested || version != _selectionVersion) return;
+            if (_closed.IsCancellationRequested) return;
+            if (version != _selectionVersion)
+            {
+                // The selection moved on while this refresh ran: repaint so the current player starts its own check.
+                if (_bundleSteamId is not null && _tab is not ("WebAdmin" or "Server" or "Support")) RenderTab();
+                return;
+            }
             _capabilitiesSteamId = steamId;
             UpdateSessionIndicator();
             if (_bundleSteamId == steamId && _tab is not ("WebAdmin" or "Server" or "Support")) RenderTab();
