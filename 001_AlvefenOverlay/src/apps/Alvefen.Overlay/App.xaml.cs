@@ -849,8 +849,8 @@ public partial class App : WpfApplication
 
     private static string WithAlpha(string color, string alpha)
     {
-        var clean = CleanColor(color, "#30F7FF").TrimStart('#');
-        return clean.Length == 8 ? "#" + alpha + clean[2..] : "#" + alpha + clean;
+        var parsed = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(CleanColor(color, "#30F7FF"))!;
+        return "#" + alpha + parsed.R.ToString("X2") + parsed.G.ToString("X2") + parsed.B.ToString("X2");
     }
 
     protected override void OnExit(ExitEventArgs e)
