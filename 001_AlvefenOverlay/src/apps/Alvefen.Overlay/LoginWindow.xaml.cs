@@ -180,6 +180,10 @@ public partial class LoginWindow : Window
             var outcome = await App.SelectServerAndBootstrapAsync(selected.ServerId, CancellationToken.None);
             await HandleBootstrapOutcomeAsync(outcome);
         }
+        catch (Exception)
+        {
+            SetStatus(Loc.T("Login_Failed"));
+        }
         finally
         {
             ConnectBtn.IsEnabled = true;
