@@ -404,19 +404,27 @@ namespace Alvefen.Overlay
             _pendingAsyncScriptResults.Clear();
         }
 
-        private void WebResetSession_Click(object sender, RoutedEventArgs e)
+        private async void WebResetSession_Click(object sender, RoutedEventArgs e)
         {
             if (!ConfirmDialogWindow.Ask(this, Loc.T("AdminUi_WebAdmin_ResetTitle"), Loc.T("AdminUi_WebAdmin_ResetText"), Loc.T("AdminUi_WebAdmin_ResetButton"), AdminText.Cancel))
                 return;
             try
             {
+                // The profile folder stays locked until the browser processes have exited.
+                var browserExited = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                if (_webAdminReady && _webAdminEnvironment is { } environment)
+                    environment.BrowserProcessExited += (_, _) => browserExited.TrySetResult(true);
+                else
+                    browserExited.TrySetResult(true);
                 DisposeWebAdmin();
+                await browserExited.Task;
                 var profileDir = Path.Combine(OverlayEdition.LocalOverlayDir, "WebView2", "Admin");
                 if (Directory.Exists(profileDir))
                     Directory.Delete(profileDir, recursive: true);
             }
-            catch
+            catch (Exception ex)
             {
+                LogWebAdmin("Session reset failed: " + ex.GetType().Name + ": " + ex.Message);
             }
             _ = OnWebAdminTabSelectedAsync();
         }
