@@ -433,9 +433,9 @@ public partial class AdminPanelWindow : Window
         {
             box.IsEnabled = canConfig;
         }
-        hold.LostFocus += (_, _) => { if (WeatherTexts.TryMinutes(hold.Text, out var sec)) _weatherDraftSteps[index] = _weatherDraftSteps[index] with { HoldSec = sec }; RenderWeatherSteps(state, canConfig); };
-        transition.LostFocus += (_, _) => { if (int.TryParse(transition.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var sec)) _weatherDraftSteps[index] = _weatherDraftSteps[index] with { TransitionSec = sec }; RenderWeatherSteps(state, canConfig); };
-        chance.LostFocus += (_, _) => { if (int.TryParse(chance.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var pct)) _weatherDraftSteps[index] = _weatherDraftSteps[index] with { Chance = pct }; RenderWeatherSteps(state, canConfig); };
+        hold.LostFocus += (_, _) => { if (WeatherTexts.TryMinutes(hold.Text, out var sec)) _weatherDraftSteps[index] = _weatherDraftSteps[index] with { HoldSec = sec }; RenderWeatherStepsUnlessEditing(state, canConfig); };
+        transition.LostFocus += (_, _) => { if (int.TryParse(transition.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var sec)) _weatherDraftSteps[index] = _weatherDraftSteps[index] with { TransitionSec = sec }; RenderWeatherStepsUnlessEditing(state, canConfig); };
+        chance.LostFocus += (_, _) => { if (int.TryParse(chance.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var pct)) _weatherDraftSteps[index] = _weatherDraftSteps[index] with { Chance = pct }; RenderWeatherStepsUnlessEditing(state, canConfig); };
 
         var fields = new WrapPanel();
         fields.Children.Add(Field(WeatherTexts.Preset, preset, step.Preset.Length == 0 ? WeatherTexts.PickPreset : null));
@@ -448,6 +448,16 @@ public partial class AdminPanelWindow : Window
 
     private static int ParseInt(string text)
         => int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : 0;
+
+    // Rebuilding while focus moves to another step field would discard that box.
+    private void RenderWeatherStepsUnlessEditing(WeatherPageState state, bool canConfig)
+    {
+        if (Keyboard.FocusedElement is TextBox box && _weatherStepsHost?.IsAncestorOf(box) == true)
+        {
+            return;
+        }
+        RenderWeatherSteps(state, canConfig);
+    }
 
     // One weather write, confirmed by re-reading the GET.
     private async Task SaveWeatherCycleAsync(WeatherPageState state)
