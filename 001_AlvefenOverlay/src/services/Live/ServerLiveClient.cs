@@ -56,7 +56,7 @@ public sealed class ServerLiveClient : IDisposable
     /// and <see cref="Stop"/> is the only way out of the loop.</summary>
     public void Start()
     {
-        if (Running) return;
+        if (Running && _cts is not null) return;
         _cts = new CancellationTokenSource();
         var ct = _cts.Token;
         _loop = Task.Run(() => RunAsync(ct), ct);
@@ -176,6 +176,7 @@ public sealed class ServerLiveClient : IDisposable
         finally
         {
             _connection = null;
+            cts.Cancel();
             if (ping is not null) { try { await ping.ConfigureAwait(false); } catch (OperationCanceledException) { } }
             ws.Dispose();
         }

@@ -162,6 +162,55 @@ public sealed class LiveTests
         Assert.Equal([ServerLiveStatus.Connecting, ServerLiveStatus.Connected, ServerLiveStatus.Backoff], rec.Statuses.Take(3));
     }
 
+    [Fact]
+    public async Task Client_StartedRightAfterStop_RunsANewLoop()
+    {
+        var firstTicket = new TaskCompletionSource();
+        var rec = new Recorder();
+        using var client = new ServerLiveClient(
+            async _ =>
+            {
+                if (Interlocked.Increment(ref rec.Tickets) == 1) await firstTicket.Task; // the stopped loop is still unwinding
+                return ApiResult<LiveTicketResponseDto>.Failure(new ApiError("live_not_configured", ""));
+            },
+            (f, _) => rec.Frames.Enqueue(f), rec.Statuses.Enqueue, () => 0);
+
+        client.Start();
+        Assert.True(await rec.Until(() => rec.Tickets == 1));
+        client.Stop();
+        client.Start();
+        firstTicket.SetResult();
+
+        Assert.True(await rec.Until(() => rec.Tickets == 2));
+    }
+
+    [Fact]
+    public async Task Client_DropsALinkThatSendsAnOversizedMessage()
+    {
+        var port = FreePort();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            var ws = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            var buffer = new byte[4096];
+            await ws.ReceiveAsync(buffer, CancellationToken.None);
+            await ws.SendAsync(new byte[70 * 1024], WebSocketMessageType.Text, true, CancellationToken.None);
+            await ws.ReceiveAsync(buffer, CancellationToken.None); // the socket stays open
+        });
+        var rec = new Recorder();
+        using var client = new ServerLiveClient(
+            _ => Task.FromResult(ApiResult<LiveTicketResponseDto>.Success(
+                new LiveTicketResponseDto($"ws://127.0.0.1:{port}/live", "tkt-1", DateTimeOffset.UtcNow.AddMinutes(1)))),
+            (f, _) => rec.Frames.Enqueue(f), rec.Statuses.Enqueue, () => 1.0);
+
+        client.Start();
+
+        Assert.True(await rec.Until(() => rec.Statuses.Contains(ServerLiveStatus.Backoff)));
+        Assert.Empty(rec.Frames);
+    }
+
     private static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
