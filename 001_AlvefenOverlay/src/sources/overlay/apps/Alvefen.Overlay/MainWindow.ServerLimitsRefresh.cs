@@ -465,7 +465,7 @@ namespace Alvefen.Overlay
             {
                 // Language change re-renders the open shop.
                 _shopLanguageHooked = true;
-                Loc.LanguageChanged += () => RenderShop(forceRender: true);
+                Loc.LanguageChanged += () => { if (_tab == "shop") RenderShop(forceRender: true); };
             }
             if (forceRender || _shopHeaderRenderedFor != _shopSection)
             {
