@@ -388,7 +388,7 @@ public sealed class MiniMapWindow : Window
     {
         var area = SystemParameters.WorkArea;
         double left = App.Settings.MiniMapLeft, top = App.Settings.MiniMapTop;
-        if (left < 0 || top < 0)
+        if (left == -1 && top == -1)
         {
             left = area.Right - _size - EdgeMargin;
             top = area.Bottom - _size - EdgeMargin;
