@@ -29,9 +29,9 @@ public partial class MainWindow : Window
         index is int value ? (value + 1).ToString(CultureInfo.CurrentCulture) : Loc.T("Skin_NotInCode");
 
     /// <summary>Skin code import: live preview of the pasted code and loading it into the editor model.</summary>
-    private sealed partial class un
+    private sealed partial class SkinCodeImport
     {
-        public MainWindow gda = null!;
+        public MainWindow window = null!;
         public SkinEditorModel model = null!;
         public TextBox input = null!;
         public StackPanel preview = null!;
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
                 preview.Children.Add(new TextBlock
                 {
                     Text = Loc.T(result.ErrorKey ?? "Skin_CodeUnsupported"),
-                    Foreground = (Brush)gda.FindResource("NxWarning"),
+                    Foreground = (Brush)window.FindResource("NxWarning"),
                     TextWrapping = TextWrapping.Wrap
                 });
                 return;
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
             foreach (var (region, _) in SkinEditorModel.Regions)
             {
                 var swatch = new Ellipse { Width = 12, Height = 12, Margin = new Thickness(0, 0, 4, 0) };
-                swatch.Fill = gda.Brush(skin.Colors.TryGetValue(region, out var hex) ? hex : "#333333");
+                swatch.Fill = window.Brush(skin.Colors.TryGetValue(region, out var hex) ? hex : "#333333");
                 swatch.ToolTip = hex;
                 swatches.Children.Add(swatch);
             }
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             if (skin.IsPartial)
             {
                 var partialNote = new TextBlock { Text = Loc.T("Skin_PartialImport") };
-                partialNote.Style = (Style)gda.FindResource("NxHelpStyle");
+                partialNote.Style = (Style)window.FindResource("NxHelpStyle");
                 partialNote.TextWrapping = TextWrapping.Wrap;
                 partialNote.Margin = new Thickness(0, 6, 0, 0);
                 preview.Children.Add(partialNote);
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
                 var wrongSpecies = new TextBlock
                 {
                     Text = string.Format(Loc.T("Skin_PresetWrongSpecies"), species, model.Species),
-                    Foreground = (Brush)gda.FindResource("NxWarning"),
+                    Foreground = (Brush)window.FindResource("NxWarning"),
                     TextWrapping = TextWrapping.Wrap
                 };
                 wrongSpecies.Margin = new Thickness(0, 6, 0, 0);
@@ -123,13 +123,13 @@ public partial class MainWindow : Window
             row.Children.Add(new TextBlock
             {
                 Text = key,
-                Foreground = (Brush)gda.FindResource("NxTextMuted"),
+                Foreground = (Brush)window.FindResource("NxTextMuted"),
                 FontSize = PlayerMapLabelSize
             });
             var valueText = new TextBlock
             {
                 Text = value,
-                Foreground = (Brush)gda.FindResource("NxTextPrimary"),
+                Foreground = (Brush)window.FindResource("NxTextPrimary"),
                 FontSize = PlayerMapLabelSize
             };
             Grid.SetColumn(valueText, 1);
@@ -150,12 +150,12 @@ public partial class MainWindow : Window
             }
 
             var result = model.LoadImported(parsed);
-            gda.SetSkinStatus(result == PresetLoadResult.Loaded
+            window.SetSkinStatus(result == PresetLoadResult.Loaded
                 ? string.Format(Loc.T("Skin_ImportLoaded"), parsed.Format)
                 : Loc.T("Skin_CodeInvalid"));
             if (result == PresetLoadResult.Loaded)
             {
-                gda.CloseSkinSide();
+                window.CloseSkinSide();
             }
         }
     }
@@ -608,7 +608,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class vt
+    private sealed partial class MapLayerToggles
     {
         public MainWindow window = null!;
         public Button trailToggle = null!;

@@ -9,7 +9,7 @@ namespace Alvefen.Overlay;
 
 public partial class AdminPanelWindow
 {
-    private sealed partial class gj
+    private sealed partial class CapabilitySweep
     {
         // Refreshes every capability page, then re-renders the slot only while the request is still
         // current and the capability snapshot changed since the sweep started.
@@ -428,7 +428,7 @@ public partial class AdminPanelWindow
         }
     }
 
-    private sealed partial class ha
+    private sealed partial class MixpackRulesForm
     {
         public List<(string Id, string Max)> limits;
         public List<System.Windows.Controls.TextBox> limitBoxes;
@@ -458,7 +458,7 @@ public partial class AdminPanelWindow
         public AdminMultiSelect exempt;
         public AdminSelect pairMode;
         public MixpackRulesPageState state;
-        public ha()
+        public MixpackRulesForm()
         {
         }
         internal void CaptureLimits()

@@ -552,7 +552,7 @@ public partial class AdminPanelWindow : Window
         }
     }
 
-    private sealed partial class gj
+    private sealed partial class CapabilitySweep
     {
         public AdminPanelWindow window;
 
@@ -564,7 +564,7 @@ public partial class AdminPanelWindow : Window
 
         public Action render;
 
-        public gj()
+        public CapabilitySweep()
         {
         }
     }

@@ -367,7 +367,7 @@ public partial class MainWindow
             Margin = new Thickness(0, 6, 0, 0)
         });
         // Live preview of the pasted code; loading puts it into the draft (not applied).
-        var import = new un { gda = this, model = model, input = input, preview = preview, load = load };
+        var import = new SkinCodeImport { window = this, model = model, input = input, preview = preview, load = load };
         input.TextChanged += import.OnInputChanged;
         load.Click += import.OnLoadClick;
     }

@@ -309,7 +309,7 @@ public partial class AdminPanelWindow
         LatestRequestGate.RequestTicket ticket, params string[] capabilityPages)
     {
         Fill(slot, render);
-        _ = new gj { window = this, slot = slot, capabilityPages = capabilityPages, ticket = ticket, render = render }
+        _ = new CapabilitySweep { window = this, slot = slot, capabilityPages = capabilityPages, ticket = ticket, render = render }
             .SweepCapabilitiesAsync();
     }
 
