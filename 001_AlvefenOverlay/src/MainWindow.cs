@@ -117,7 +117,7 @@ namespace Alvefen.Overlay
             layer.Children.Add(new Border
             {
                 CornerRadius = corner,
-                Background = Frozen(new SolidColorBrush(WpfMediaColor.FromRgb(4, (byte)PlayerMessagesLongPollSeconds, 17))),
+                Background = Frozen(new SolidColorBrush(WpfMediaColor.FromRgb(4, 10, 17))),
             });
             var picture = ExpandedBackdropPicture();
             if (picture != null)
@@ -165,11 +165,11 @@ namespace Alvefen.Overlay
                 StartPoint = new WpfPoint(0.5, 0.0),
                 EndPoint = new WpfPoint(0.5, 1.0),
             };
-            brush.GradientStops.Add(new GradientStop(WpfMediaColor.FromArgb(179, 4, (byte)PlayerMessagesLongPollSeconds, 17), 0.0));
-            brush.GradientStops.Add(new GradientStop(WpfMediaColor.FromArgb(89, 4, (byte)PlayerMessagesLongPollSeconds, 17), 0.16));
-            brush.GradientStops.Add(new GradientStop(WpfMediaColor.FromArgb(0, 4, (byte)PlayerMessagesLongPollSeconds, 17), 0.34));
-            brush.GradientStops.Add(new GradientStop(WpfMediaColor.FromArgb(0, 4, (byte)PlayerMessagesLongPollSeconds, 17), 0.78));
-            brush.GradientStops.Add(new GradientStop(WpfMediaColor.FromArgb(115, 4, (byte)PlayerMessagesLongPollSeconds, 17), 1.0));
+            brush.GradientStops.Add(new GradientStop(WpfMediaColor.FromArgb(179, 4, 10, 17), 0.0));
+            brush.GradientStops.Add(new GradientStop(WpfMediaColor.FromArgb(89, 4, 10, 17), 0.16));
+            brush.GradientStops.Add(new GradientStop(WpfMediaColor.FromArgb(0, 4, 10, 17), 0.34));
+            brush.GradientStops.Add(new GradientStop(WpfMediaColor.FromArgb(0, 4, 10, 17), 0.78));
+            brush.GradientStops.Add(new GradientStop(WpfMediaColor.FromArgb(115, 4, 10, 17), 1.0));
             return Frozen(brush);
         }
 
@@ -186,7 +186,7 @@ namespace Alvefen.Overlay
             scene.Children.Add(new Border
             {
                 CornerRadius = corner,
-                Background = Frozen(new SolidColorBrush(WpfMediaColor.FromRgb(4, (byte)PlayerMessagesLongPollSeconds, 17))),
+                Background = Frozen(new SolidColorBrush(WpfMediaColor.FromRgb(4, 10, 17))),
             });
             var picture = ExpandedBackdropPicture();
             if (picture != null)

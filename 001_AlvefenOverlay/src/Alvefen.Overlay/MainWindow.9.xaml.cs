@@ -147,7 +147,7 @@ public partial class MainWindow : Window
                 _overlayMeLastFetchedAt = DateTime.UtcNow;
                 PushMiniMapSample(new MiniMapSampleTiming(
                     result.Value?.SampleAgeMs,
-                    (sampleReady - sampleStart) * MapImageWidth,
+                    (sampleReady - sampleStart) * 1000,
                     sampleReady));
                 LogLiveResponse(result.Value);
                 _currentPlayer.ApplyOverlayMe(result.Value, connected: true);

@@ -98,7 +98,7 @@ namespace Alvefen.Overlay
             {
                 owner._skinRecentColors.RemoveAll(h => string.Equals(h, hex, StringComparison.OrdinalIgnoreCase));
                 owner._skinRecentColors.Insert(0, hex);
-                if (owner._skinRecentColors.Count > PlayerMessagesLongPollSeconds)
+                if (owner._skinRecentColors.Count > SkinRecentColorsMax)
                 {
                     owner._skinRecentColors.RemoveAt(owner._skinRecentColors.Count - 1);
                 }
