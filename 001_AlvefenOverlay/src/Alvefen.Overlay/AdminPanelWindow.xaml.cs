@@ -479,7 +479,7 @@ namespace Alvefen.Overlay
         private double NaturalChipsWidth()
         {
             double Chip(Border chip, TextBlock text) => chip.Visibility != Visibility.Visible ? 0 :
-                NaturalTextWidth(text) + 14 + chip.Padding.Left + chip.Padding.Right + chip.BorderThickness.Left + chip.BorderThickness.Right + ((FrameworkElement)chip).Margin.Left + ((FrameworkElement)chip).Margin.Right;
+                NaturalTextWidth(text) + 14 + chip.Padding.Left + chip.Padding.Right + chip.BorderThickness.Left + chip.BorderThickness.Right + chip.Margin.Left + chip.Margin.Right;
 
             return Chip(_onlineChip, _onlineChipText) + Chip(_sessionChip, _sessionText);
         }

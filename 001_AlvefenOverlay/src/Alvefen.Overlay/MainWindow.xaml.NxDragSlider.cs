@@ -78,8 +78,8 @@ private FrameworkElement NxDragSlider(double value, Action<double> onChanged)
         Layout();
         onChanged(value);
     }
-    ((FrameworkElement)root).Loaded += (_, _) => Layout();
-    ((FrameworkElement)root).SizeChanged += (_, _) => Layout();
+    root.Loaded += (_, _) => Layout();
+    root.SizeChanged += (_, _) => Layout();
     root.MouseLeftButtonDown += (_, e) =>
     {
         root.CaptureMouse();
