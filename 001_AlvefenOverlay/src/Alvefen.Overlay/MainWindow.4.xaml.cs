@@ -13,7 +13,7 @@ namespace Alvefen.Overlay;
 public partial class MainWindow : Window
 {
 
-    // ---------------- Extras (Phase 4b) ----------------
+    // ---------------- Extras ----------------
 
     // EN: Extras tab in the shop: offer cards, bought through the player website.
     // DE: Extras-Tab im Shop: Angebotskarten, Kauf über die Spieler-Website.

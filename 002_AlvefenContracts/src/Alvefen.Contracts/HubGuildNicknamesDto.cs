@@ -12,9 +12,9 @@ public sealed record HubNicknameDto(string DiscordUserId, string Nickname);
 
 /// <summary>
 /// One guild's full member-nickname snapshot, returned by GET
-/// /api/hub/discord/guilds/{guildId}/member-nicknames (#210). Tenant-owned
+/// /api/hub/discord/guilds/{guildId}/member-nicknames. Tenant-owned
 /// signed machine-read contract per 046, served through the existing
-/// ACESignedHubClient hop (#207) — never a standalone end-user route.
+/// ACESignedHubClient hop — never a standalone end-user route.
 ///
 /// `Complete = false` is a VALID denominator, not an error: it means the
 /// Hub has not yet completed a full enumeration for this guild, so

@@ -3,8 +3,8 @@ using System;
 namespace Alvefen.Contracts;
 
 /// <summary>
-/// One row of the owner's My-Tenants invite management list (#211) for the
-/// invite-tokens introduced by #207. All fields other than `DiscordId`/`Role`/
+/// One row of the owner's My-Tenants invite management list for the
+/// invite-tokens. All fields other than `DiscordId`/`Role`/
 /// `TenantId`/`Id`/`CreatedAt`/`Status` are nullable so a missing
 /// audit row or a missing optional column renders a plain placeholder, never
 /// throws.
@@ -27,7 +27,7 @@ public sealed record OwnerDiscordInviteDto(
     DateTimeOffset? RevokedAt);
 
 /// <summary>
-/// Request body for create-or-invite-member (#211). `DiscordId` must satisfy
+/// Request body for create-or-invite-member. `DiscordId` must satisfy
 /// `DiscordSnowflake.IsValid` server-side (046 §3 — 17–20 ASCII digits, no
 /// leading '0'), validated in integration-service rather than here.
 /// </summary>
@@ -37,7 +37,7 @@ public sealed record CreateDiscordInviteRequestDto(
     string? Note);
 
 /// <summary>
-/// Result of create-or-invite-member (#211). `Outcome` is
+/// Result of create-or-invite-member. `Outcome` is
 /// `"activated_existing_member"` (the Discord id matched an already-enrolled
 /// member) or `"invite_created"`. `Member` is non-null only for
 /// `"activated_existing_member"`; `Invite` is non-null only for

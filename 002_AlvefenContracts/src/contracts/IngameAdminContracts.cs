@@ -11,7 +11,7 @@ public sealed record IngameAdminResultDto(
 public sealed record IngameAdminResultAckDto(string AuditAction, bool? IngameAdmin);
 
 /// <summary>
-/// §11 Phase 1 — the agent's read of the board's game.ini admins, projected
+/// The agent's read of the board's game.ini admins, projected
 /// onto AlvefenMember identities with the AldaDex-recommended resolution.
 /// </summary>
 public sealed record IngameAdminMigrationEntryDto(

@@ -86,7 +86,7 @@ public partial class AdminPanelWindow : Window
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
         row.ColumnDefinitions.Add(new ColumnDefinition());
         row.Children.Add(new TextBlock { Text = label, Style = Res("AdminLabelStyle"), FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 8, 0) });
-        // #35: Forms-konform – fehlende Werte bleiben leise Text; Badge nur fuer Status-/Zustandswerte.
+        // Forms-konform – fehlende Werte bleiben leise Text; Badge nur fuer Status-/Zustandswerte.
         FrameworkElement value_el = value != null
             ? badge.HasValue
                 ? StatusBadge(badge.Value, value)
@@ -112,7 +112,7 @@ public partial class AdminPanelWindow : Window
     private void EmptyState(string title, string subtitle, string glyph = null)
     {
         var stack = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 48, 0, 48), MaxWidth = 360 };
-        // #35 (Forms, Logs.png): kleines Symbol oben, Titel, Untertitel - ein Muster fuer alle Leerzustande.
+        // Kleines Symbol oben, Titel, Untertitel - ein Muster fuer alle Leerzustande.
         if (glyph != null)
         {
             stack.Children.Add(new TextBlock { Text = glyph, FontFamily = (FontFamily)FindResource("AdminIconFont"), FontSize = 26, Foreground = ResBrush("AdminMutedTextBrush"), HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 12) });

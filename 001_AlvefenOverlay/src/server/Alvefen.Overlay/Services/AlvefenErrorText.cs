@@ -20,7 +20,7 @@ public static class AlvefenErrorText
     /// wins instead, regardless of whether the server sent a message.
     /// </summary>
     private static bool FullyCoveredByCode(string? code) => code is not null
-        // Provider-agnostic codes (QA 2026-05-13 §73) — never interpolate the server message;
+        // Provider-agnostic codes — never interpolate the server message;
         // always render the classified phrase, so no provider name leaks on German servers.
         && (code.StartsWith("provider_", StringComparison.Ordinal)
             || code.StartsWith("license_", StringComparison.Ordinal)
@@ -40,7 +40,7 @@ public static class AlvefenErrorText
         return CodeText(error) ?? Loc.T("Ov_Error_RequestFailed");
     }
 
-    // QA 2026-05-13 §65: the server's own number is authoritative (its park slots can be a free
+    // The server's own number is authoritative (its park slots can be a free
     // pool or a separate park list depending on which provider it runs), so derive the text from
     // the server's message instead of hard-coding "15" — fall back to the code text.
     private static string GarageFullCount(ApiError error)
