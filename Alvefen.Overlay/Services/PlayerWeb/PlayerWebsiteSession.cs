@@ -280,10 +280,7 @@ public sealed class PlayerWebsiteSession
         {
             IntPtr parent = _hostWindow?.Invoke() ?? IntPtr.Zero;
             if (parent == IntPtr.Zero)
-            {
-                _hostReady = null;
                 return false;
-            }
             CoreWebView2Environment environment = await EnvironmentAsync();
             _controller = await environment.CreateCoreWebView2ControllerAsync(parent);
             _controller.IsVisible = false;
@@ -307,7 +304,6 @@ public sealed class PlayerWebsiteSession
         }
         catch
         {
-            _hostReady = null;
             return false;
         }
     }
