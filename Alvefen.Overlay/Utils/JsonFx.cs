@@ -207,11 +207,11 @@ namespace Alvefen.Overlay.Utils
                 {
                     if (keys.Contains(kv.Key))
                     {
+                        var n = Num(kv.Value, double.NaN);
+                        if (!double.IsNaN(n)) return n;
                         var s = Str(kv.Value, "");
                         if (!string.IsNullOrWhiteSpace(s) && double.TryParse(s.Trim().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
                             return d;
-                        var n = Num(kv.Value, double.NaN);
-                        if (!double.IsNaN(n)) return n;
                     }
                 }
                 foreach (var kv in o)

@@ -86,6 +86,9 @@ public class DashboardJobTests
         Assert.Equal([true, false], goals.Rows.Select(r => r.Done));
         Assert.Equal((1d, 10d), (goals.Completed!.Value, goals.Total!.Value));
 
+        // GrowthPercentOrNull's fallback search returns a nested growth at full precision.
+        Assert.Equal(0.755, JsonFx.FindFirstNumberByKey(JsonNode.Parse("""{"data":{"growth":0.755}}"""), "growth"));
+
         Assert.False((bool)AlvefenDashboardAdapter.Build(null)["online"]!);
         Assert.Null(AlvefenDashboardAdapter.Build(null)["prime"]);
     }
