@@ -28,10 +28,11 @@ namespace Alvefen.Overlay
         {
             var previousValue = _widgetMeterValues.TryGetValue(border.Tag as string ?? "", out var previous) ? previous : 0;
             if (Math.Abs(previousValue - value) < .05) return;
+            if (border.ActualWidth <= 0) return;
             border.Tag = border.Tag as string ?? "";
             if (_widgetMeterValues.Count > 256) _widgetMeterValues.Clear();
             _widgetMeterValues[border.Tag as string ?? ""] = value;
-            if (border.Child is not Panel panel || panel.Children.Count == 0 || border.ActualWidth <= 0) return;
+            if (border.Child is not Panel panel || panel.Children.Count == 0) return;
             var liquid = panel.Children[0] as Grid;
             if (liquid == null) return;
             border.Background = LiquidTrack();
