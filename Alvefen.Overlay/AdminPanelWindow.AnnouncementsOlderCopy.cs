@@ -88,13 +88,15 @@ public partial class AdminPanelWindow
 
             var draft = new AnnouncementDraft(title.Text, message.Text,
                 (int)intervalSeconds, (int)durationSeconds, enabled.IsChecked == true);
-            if (!Guard(AdminCapability.CreateAnnouncement))
+            if (!Guard(selected is null ? AdminCapability.CreateAnnouncement : AdminCapability.UpdateAnnouncement))
             {
                 return;
             }
 
-            var result = await AdminSessionHost.CreateAnnouncementAsync(draft, _closed.Token);
-            await ReportServerWriteResultAsync(result, AdminText.ServerTexts.AnnouncementAdded);
+            var result = selected is null
+                ? await AdminSessionHost.CreateAnnouncementAsync(draft, _closed.Token)
+                : await AdminSessionHost.UpdateAnnouncementAsync(selected, draft, _closed.Token);
+            await ReportServerWriteResultAsync(result, selected is null ? AdminText.ServerTexts.AnnouncementAdded : AdminText.Saved);
         }
 
         CurrentTarget.Children.Add(StyledButton(AdminText.ServerTexts.AddAnnouncement,
